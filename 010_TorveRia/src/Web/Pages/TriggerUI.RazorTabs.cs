@@ -1,0 +1,6 @@
+namespace TorveRia.Web.Pages
+{
+    public partial class TriggerUI
+    {
+    }
+}

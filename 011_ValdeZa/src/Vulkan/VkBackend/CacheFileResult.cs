@@ -1,0 +1,7 @@
+using SmartAssembly.Attributes;
+
+namespace ValdeZa.Vulkan.VkBackend
+{
+    [DoNotObfuscateType]
+    internal enum CacheFileResult { Absent, Deleted, Failed }
+}
