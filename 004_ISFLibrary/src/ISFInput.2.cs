@@ -60,7 +60,7 @@ public readonly struct IsfRandom
 /// <summary>
 /// One knob group's state.
 /// </summary>
-public sealed class IsfGroupInfo { public bool Open { get; init; } }
+public sealed class IsfGroupInfo { public bool Open { get; set; } }
 
 /// <summary>A condition kept with its raw text for display.</summary>
 public sealed class IsfWarning
