@@ -23,8 +23,9 @@ namespace ISFLibrary
         {
             // Flags are reset first, so a failed or skipped analysis never leaves flags from an
             // earlier run.
-            if (attr?.INPUTS == null || string.IsNullOrEmpty(code)) return;
+            if (attr?.INPUTS == null) return;
             foreach (var c in attr.INPUTS) { if (c != null) { c.SoundByCode = false; c.SilentModeByCode = false; } }
+            if (string.IsNullOrEmpty(code)) return;
             try
             {
                 var status = Analyze(attr, code);

@@ -506,9 +506,9 @@ public sealed class CueRuntime : ICueRuntime, IDisposable
 
         lock (_sync)
         {
-            // Replacing a pooled cue disposes the old data, even if a group is still playing it.
+            // Replacing a pooled cue disposes the old data and stops the groups that played it.
             if (_cuePool.TryGetValue(cueId, out var existing))
-                existing.Dispose();
+                DisposePooled(existing);
 
             _cuePool[cueId] = cueData;
         }
@@ -538,6 +538,8 @@ public sealed class CueRuntime : ICueRuntime, IDisposable
                     existing.SetTarget(on: false, now, fadeOut ?? TimeSpan.Zero);
                     _fadingOut.Add(existing);
                 }
+                else if (existing.OwnsCue)
+                    existing.Cue.Dispose();
             }
 
             // The cue id is stored as CompositionId, which is how playback state reports CueId.
@@ -575,8 +577,8 @@ public sealed class CueRuntime : ICueRuntime, IDisposable
                 return false;
 
             _cuePool.Remove(cueId);
-            // Disposes pooled data even if a group still refers to it.
-            cueData.Dispose();
+            // Groups still playing the cue stop with it.
+            DisposePooled(cueData);
             return true;
         }
     }
@@ -586,9 +588,18 @@ public sealed class CueRuntime : ICueRuntime, IDisposable
         lock (_sync)
         {
             foreach (var cueData in _cuePool.Values)
-                cueData.Dispose();
+                DisposePooled(cueData);
             _cuePool.Clear();
         }
+    }
+
+    /// <summary>Disposes a pooled cue and drops the playbacks (playing or fading out) that read it.</summary>
+    private void DisposePooled(CueData cueData)
+    {
+        foreach (var groupId in _groups.Where(kv => kv.Value.Cue == cueData).Select(kv => kv.Key).ToList())
+            _groups.Remove(groupId);
+        _fadingOut.RemoveAll(p => p.Cue == cueData);
+        cueData.Dispose();
     }
 
     public bool IsGroupPlaying(string groupId)

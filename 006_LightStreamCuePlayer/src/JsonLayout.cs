@@ -16,6 +16,30 @@ namespace LightStreamCuePlayer
     }
 
     /// <summary>
+    /// One fixture of the layout: its id and where each of its parts is patched.
+    /// </summary>
+    public sealed class FixtureExportModel
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; init; } = string.Empty;
+
+        [JsonPropertyName("patch")]
+        public List<FixturePatchExportModel> Patch { get; init; } = new();
+    }
+
+    /// <summary>
+    /// A named group of fixtures, listed by fixture id.
+    /// </summary>
+    public sealed class FixtureGroupExportModel
+    {
+        [JsonPropertyName("id")]
+        public string Id { get; init; } = string.Empty;
+
+        [JsonPropertyName("fixtures")]
+        public List<string> Fixtures { get; init; } = new();
+    }
+
+    /// <summary>
     /// Where a fixture sits in the DMX output: which universe, its start address and how many
     /// channels it spans.
     /// </summary>

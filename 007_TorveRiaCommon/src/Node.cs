@@ -31,6 +31,13 @@ namespace TorveRia.Common
 		/// Backing collection for direct child nodes.
 		/// </summary>
 		private readonly FastObservableCollection<Node> _nodes;
+
+		public Node()
+		{
+			_nodes = new FastObservableCollection<Node>();
+			// Children added to the list get this node as their parent.
+			_nodes.CollectionChanged += OnNodesChanged;
+		}
 		/// <summary>
 		/// Gets or sets the parent node.
 		/// </summary>

@@ -8,19 +8,9 @@ public enum ConsoleBalanceMetric
 
         /// <summary>Пиксели трубок.</summary>
         Pixels,
-    }
 
-    /// <summary>Алгоритм распределения портов по контроллерам.</summary>
-    public enum PortLayoutMode
-    {
-        /// <summary>Порты как в БД, нумерация Universe своя для каждой консоли.</summary>
-        FromDatabase,
-
-        /// <summary>Перепаковка портов.</summary>
-        Repack,
-
-        /// <summary>Свёртка портов БД.</summary>
-        FoldDbPorts,
+        /// <summary>Каналы DMX трубок.</summary>
+        Channels,
     }
 
     /// <summary>Конвенция угла поворота панели.</summary>

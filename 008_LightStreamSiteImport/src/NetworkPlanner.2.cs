@@ -24,9 +24,9 @@ public static class NetworkPlanner
             if (seenPorts.Add((a.Controller.Id, a.Port))) portsOf[a.Lshu.Id] = portsOf.GetValueOrDefault(a.Lshu.Id) + 1;
         }
 
-        // The balance weight is either total pixels or distinct ports, chosen by config; an LSHU
-        // without assigned tubes weighs 0.
-        double LoadOf(SiteLshu u) => config.BalanceMetric == ConsoleBalanceMetric.Pixels
+        // The balance weight is either total pixels (channels are pixels × ChannelsPerPixel, so they
+        // split the same way) or distinct ports, chosen by config; an LSHU without assigned tubes weighs 0.
+        double LoadOf(SiteLshu u) => config.BalanceMetric is ConsoleBalanceMetric.Pixels or ConsoleBalanceMetric.Channels
             ? pixelsOf.GetValueOrDefault(u.Id)
             : portsOf.GetValueOrDefault(u.Id);
 

@@ -2,12 +2,6 @@ using System.Text.Json;
 
 namespace LightStreamSiteImport;
 
-/// <summary>Соглашение о развороте панели.</summary>
-public enum PanelRotationConvention
-{
-    Rotate180Base,
-}
-
 /// <summary>Зоны ШУ из каталога проекта: номер ШУ для каждого ЛШУ.</summary>
 public sealed class ShuZones
 {

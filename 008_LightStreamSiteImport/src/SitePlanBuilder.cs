@@ -24,6 +24,8 @@ public static class SitePlanBuilder
         // Ports are validated as assigned from the database, before Repack or Fold changes them,
         // so errors refer to the source layout.
         var assignments = AssignmentPlanner.Plan(db, config);
+        // Repack replaces db; the plan keeps the montage DB that its «нет ни одной панели» checks report on.
+        var montageDb = db;
         PlanValidator.ValidateAssignments(db, assignments, config);
         if (config.PortLayout == PortLayoutMode.Repack)
             (db, assignments) = PortRepacker.Repack(db, assignments, config);
@@ -38,10 +40,10 @@ public static class SitePlanBuilder
         // остаться валидны без перезавершивания трубок.
         var networkFixed = shuZones == null ? network : NetworkPlanner.Plan(db, assignments, config, null);
         var orderedFixed = shuZones == null ? ordered : OrderByNetwork(assignments, networkFixed);
-        // Only the AsInDatabase layout takes universes from the zoned network. Repack and Fold use
+        // Only the MachineFixed layout takes universes from the zoned network. Repack and Fold use
         // the zone-free plan.
         var universes = UniversePlanner.Plan(assignments,
-            config.PortLayout == PortLayoutMode.AsInDatabase ? network : networkFixed, config);
+            config.PortLayout == PortLayoutMode.MachineFixed ? network : networkFixed, config);
         var atlas = AtlasPlanner.Plan(orderedFixed, config);
         var geometry = GeometryPlanner.Plan(db, config, out var geometryReport);
         // Validation and summaries use the zoned order and network, while the mapping above was
@@ -51,7 +53,7 @@ public static class SitePlanBuilder
         return new SitePlan
         {
             Config = config,
-            Database = db,
+            Database = montageDb,
             OrderedAssignments = ordered,
             Network = network,
             Universes = universes,
@@ -175,7 +177,7 @@ public static class SitePlanBuilder
         });
         // The frozen-mapping notes apply only to modes that rebuild ports, since those compute
         // addresses from the zone-free plan.
-        if (plan.Config.PortLayout != PortLayoutMode.AsInDatabase)
+        if (plan.Config.PortLayout != PortLayoutMode.MachineFixed)
         {
             sb.AppendLine("Фиксация маппинга (трубки прошиваются адресами на монтаже):");
             sb.AppendLine("  • зафиксировано, от зон ШУ/IP/консолей НЕ зависит: цепочки портов (порт/слот/адрес), юниверсы, 2D-маппинг — совпадают со сборками до каталога зон");

@@ -38,7 +38,7 @@ public sealed class SitePlanSummary
             Controllers(plan),
             Ports(plan)
         };
-        if (plan.Config.PortLayout != PortLayoutMode.AsInDb) sections.Add(Fixation());
+        if (plan.Config.PortLayout != PortLayoutMode.MachineFixed) sections.Add(Fixation());
 
         return new SitePlanSummary
         {

@@ -29,7 +29,7 @@ public sealed class ControllerUniverses
         /// <summary>
         /// <para>Строит план Universe по контроллерам в порядке сети. Юниверсов на порт
         /// U = ⌈макс. занятые каналы порта / 512⌉ (не меньше 1).</para>
-        /// <para><see cref="PortLayoutMode.FromDatabase"/>: нумерация своя для каждой консоли.</para>
+        /// <para><see cref="PortLayoutMode.MachineFixed"/>: нумерация своя для каждой консоли.</para>
         /// <para>Остальные режимы: сквозная нумерация, U не больше <see cref="SiteImportConfig.UniversesPerPort"/>.</para>
         /// </summary>
         public static IReadOnlyDictionary<string, ControllerUniverses> Plan(
@@ -46,7 +46,7 @@ public sealed class ControllerUniverses
             }
 
             var plan = new Dictionary<string, ControllerUniverses>();
-            var perController = config.PortLayout != PortLayoutMode.FromDatabase;
+            var perController = config.PortLayout != PortLayoutMode.MachineFixed;
             var perConsole = new Dictionary<int, int>();
             var sequential = 0;
 
@@ -58,9 +58,9 @@ public sealed class ControllerUniverses
                 for (var p = 1; p <= portCount; p++)
                     if (usedChannels.TryGetValue((cn.Controller.Id, p), out var ch))
                         perPort = Math.Max(perPort, (ch + ChannelsPerUniverse - 1) / ChannelsPerUniverse);
-                // The ceiling applies only in the renumbering modes; FromDatabase accepts any
+                // The ceiling applies only in the renumbering modes; MachineFixed accepts any
                 // count.
-                if (config.PortLayout != PortLayoutMode.FromDatabase && perPort > config.UniversesPerPort)
+                if (config.PortLayout != PortLayoutMode.MachineFixed && perPort > config.UniversesPerPort)
                     throw new SitePlanValidationException(
                         $"Контроллер {cn.Controller.Id}: порт требует {perPort} юниверсов при потолке {config.UniversesPerPort}");
 

@@ -2,10 +2,8 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using TorveRia.Common.Interfaces.Remote;
-using TorveRia.Common.Logger;
 using TorveRia.Common.Utils;
 using TorveRia.Support.Diagnostics;
-using NorraNia.Services;
 using Prism.Ioc;
 
 namespace TorveRia.Support.Core;
@@ -634,6 +632,12 @@ public sealed partial class RemoteSupportService : IRemoteSupportService, IDispo
             return;
         }
 
+        await HandleLicensedCallAsync(id, toolName, args, ct);
+    }
+
+    /// <summary>Вызов инструмента после проверки лицензии.</summary>
+    internal async Task HandleLicensedCallAsync(string id, string toolName, JsonElement args, CancellationToken ct)
+    {
         var summary = toolName + " " + JsonOut.Cap(args.GetRawText(), 160);
         var observed = new ObservedCall(this, id, toolName, JsonOut.Cap(args.GetRawText(), 2000));
         bool ok = false;

@@ -196,7 +196,7 @@ public sealed partial class CrashReportPreparer
             return new PreparedReport(final,
                                       parts.SelectMany(p => p.ProcessIds).Distinct().OrderBy(p => p).ToArray(),
                                       parts.SelectMany(p => p.DumpIds).Distinct().OrderBy(p => p).ToArray(),
-                                      parts.SelectMany(p => p.Dumps).ToArray(), dumpOnly: false);
+                                      parts.SelectMany(p => p.Dumps).ToArray(), DumpOnly: false);
         }
         catch
         {

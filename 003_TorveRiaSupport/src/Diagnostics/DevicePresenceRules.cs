@@ -58,7 +58,7 @@ namespace TorveRia.Support.Diagnostics
             }
             if (key.Length == 0)
             {
-                return DevicePresence.NoReference;
+                return DevicePresence.Unlinked;
             }
             // A device never seen stays Unknown for the first settlePolls polls and only then
             // becomes Offline.
@@ -88,7 +88,7 @@ namespace TorveRia.Support.Diagnostics
             {
                 set.Add("send-error");
             }
-            if (presence == DevicePresence.NoReference)
+            if (presence == DevicePresence.Unlinked)
             {
                 set.Add("unlinked");
             }

@@ -61,7 +61,7 @@ namespace TorveRia.Support.Diagnostics
             catch (Exception ex)
             {
                 Log.Warn(ex, "Diagnostics bundle failed");
-                return new RemoteBundleResult(false, null, ex.Message);
+                return new RemoteBundleResult(false, null, ex.Message, 0L);
             }
             finally
             {

@@ -321,6 +321,76 @@ public static class SupportReport
         return string.IsNullOrWhiteSpace(note) ? head : head + " · " + note;
     }
 
+    /// <summary>Sends a report to support: the prepared crash package as it is, or a freshly built diagnostics archive; into the live session when there is one (the note carries the session code), else as a bundle with the license. Unreachable hub — the result says so, and the caller keeps the archive locally instead.</summary>
+    public static async Task<RemoteBundleResult> SendAsync(RemoteToolRegistry tools, HubClient hub, IContainerProvider services,
+        SupportReportRequest request, IProgress<SupportReportProgress>? progress, CancellationToken ct,
+        SessionUpload? upload = null, PreparedReport? prepared = null, string? sessionCode = null)
+    {
+        using var ticker = new StageTicker(progress);
+        var name = prepared is null ? BundleName(DateTime.Now, request.Crashes) : Path.GetFileName(prepared.Path);
+        var path = prepared?.Path ?? Path.Combine(Path.GetTempPath(), name);
+        try
+        {
+            // Without a session the bundle goes in under the license, and only while the hub has
+            // support switched on.
+            RemoteLicenseCredentials? credentials = null;
+            if (upload is null)
+            {
+                credentials = RemoteLicenseCredentials.Get(services);
+                if ((await hub.GetStatusAsync(null, ct)).Item1.Enabled != true) throw new SupportDisabledException();
+            }
+
+            if (prepared is null)
+            {
+                if (File.Exists(path)) File.Delete(path);
+                await BuildAsync(path, tools, services, request, ticker, ct);
+            }
+
+            var note = SessionNote(BundleNote(request.Note, request.Crashes), sessionCode);
+            var total = new FileInfo(path).Length;
+            ticker.Enter("upload");
+            using var stall = new UploadStall(ct);
+            var content = new ProgressStream(
+                new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete),
+                sent => { stall.Touch(); ticker.Bytes(sent, total); });
+
+            string? code;
+            if (upload is not null)
+            {
+                var answer = await stall.Run(upload(content, name, "report", "application/zip", stall.Token));
+                code = (string?)answer["code"] ?? sessionCode;
+            }
+            else
+            {
+                var client = RemoteClientInfo.Build(services);
+                AddCrashInfo(client, request.Crashes);
+                code = (await stall.Run(hub.UploadBundleAsync(content, name, null, note, client.ToJsonString(JsonOut.Options),
+                    stall.Token, credentials))).Item1;
+            }
+
+            ticker.Done();
+            Log.Info("Support report sent: {0} ({1} KB){2}", name, total / 1024, upload is null ? "" : " into session " + sessionCode);
+            return new RemoteBundleResult(true, code, null, total);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
+        catch (Exception e) when (IsUnreachable(e))
+        {
+            Log.Warn("Support report: хаб недоступен ({0})", e.Message);
+            return new RemoteBundleResult(false, null, e.Message, 0L, true, RemoteSendFailure.HubUnreachable);
+        }
+        catch (Exception e)
+        {
+            Log.Warn(e, "Support report failed");
+            return new RemoteBundleResult(false, null, e.Message, 0L);
+        }
+        finally
+        {
+            // Only the archive built here is temporary; a prepared package belongs to the preparer.
+            if (prepared is null)
+                try { File.Delete(path); } catch (Exception) { }
+        }
+    }
+
     /// <summary>Builds the report archive in the logs folder: logs, settings, system, the project's context and the crash files of the request. A partly written archive is deleted on failure.</summary>
     public static async Task<string> BuildArchiveAsync(RemoteToolRegistry tools, IContainerProvider services,
         SupportReportRequest request, IProgress<SupportReportProgress>? progress, CancellationToken ct)

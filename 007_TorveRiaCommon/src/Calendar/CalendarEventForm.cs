@@ -36,7 +36,7 @@ namespace TorveRia.Common.Calendar
 
         public string Title { get; set; } = string.Empty;
 
-        public EntityType Kind { get; set; } = EntityType.Cue;
+        public EntityType Kind { get; set; } = EntityType.Composition;
 
         public string StartTime { get; set; } = "18:00";
 

@@ -47,7 +47,7 @@ namespace TorveRia.Common.Calendar
         /// </summary>
         public static CalendarGroupPlay From(WhatPlaying whatPlaying) => whatPlaying.EntityType switch
         {
-            EntityType.SetList => Playlist(whatPlaying.EntityId),
+            EntityType.Playlist => Playlist(whatPlaying.EntityId),
             _ => Scene(whatPlaying.EntityId)
         };
 

@@ -9,7 +9,7 @@ namespace TorveRia.Common.Calendar;
 public enum Month
 {
 	/// <summary>January</summary>
-	January,
+	January = 1,
 	/// <summary>February</summary>
 	February,
 	/// <summary>March</summary>

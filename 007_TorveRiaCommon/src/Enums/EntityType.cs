@@ -14,5 +14,5 @@ public enum EntityType
 	[System.Runtime.Serialization.EnumMember(Value = "playlist")]
 	Playlist,
 	[System.Runtime.Serialization.EnumMember(Value = "cue")]
-	Cue
+	Composition
 }

@@ -245,6 +245,29 @@ public sealed class BakedFixtureLightData
         return at;
     }
 
+    /// <summary>
+    /// Matches the live records against the baked fixtures: <paramref name="recordOf"/>[j] gets
+    /// the record that baked fixture j stands for (or -1), <paramref name="baked"/>[i] whether
+    /// record i is covered by the bake. Each baked fixture takes at most one record, the first.
+    /// Returns the number of matched records.
+    /// </summary>
+    public int Match(ReadOnlySpan<TorveRia.Common.Interfaces.Graphics.FixtureLightInstance> records, Span<int> recordOf, Span<bool> baked)
+    {
+        recordOf.Fill(-1);
+        baked.Clear();
+        int matched = 0;
+        int n = Math.Min(records.Length, baked.Length);
+        for (int i = 0; i < n; i++)
+        {
+            int at = IndexOf(records[i]);
+            if (at < 0 || at >= recordOf.Length || recordOf[at] >= 0) continue;
+            recordOf[at] = i;
+            baked[i] = true;
+            matched++;
+        }
+        return matched;
+    }
+
     private Dictionary<FixtureKey, int>? _index;
 
     private readonly struct FixtureKey : IEquatable<FixtureKey>

@@ -30,11 +30,11 @@ public static class CameraSensorFormats
     };
 
     public static CameraSensorFormat FromInt(int value)
-        => Enum.IsDefined(typeof(CameraSensorFormat), value) ? (CameraSensorFormat)value : CameraSensorFormat.LightStream;
+        => Enum.IsDefined(typeof(CameraSensorFormat), value) ? (CameraSensorFormat)value : CameraSensorFormat.TorveRia;
 
     public static readonly CameraSensorFormat[] All =
     [
-        CameraSensorFormat.LightStream,
+        CameraSensorFormat.TorveRia,
         CameraSensorFormat.FullFrame,
         CameraSensorFormat.Super35,
         CameraSensorFormat.ApsC,

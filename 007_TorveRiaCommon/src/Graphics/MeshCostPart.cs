@@ -15,5 +15,6 @@ public enum MeshCostPart
 	BounceLight,
 	FixtureLight,
 	HazeLights,
-	SkyHaze
+	SkyHaze,
+	HazeShadows
 }

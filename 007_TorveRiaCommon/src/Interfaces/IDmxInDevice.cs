@@ -1,6 +1,5 @@
 using System;
 using TorveRia.Common.Events;
-using TorveRia.Common.Nodes;
 
 namespace TorveRia.Common.Interfaces
 {

@@ -38,6 +38,9 @@ namespace TorveRia.Common.Interfaces
 
         public IPreviewImage PreviewImage { get; }
 
+        /// <summary>The latest preview frame as an encoded image for the web preview; null when there is none.</summary>
+        public byte[]? PreviewImageBytes { get; }
+
         /// <summary>
         /// A null fade means the default fade is used.
         /// </summary>

@@ -1,4 +1,3 @@
-using TorveRia.Common.EngineUtils;
 
 namespace TorveRia.Common.Interfaces
 {

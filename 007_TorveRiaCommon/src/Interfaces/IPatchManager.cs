@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using TorveRia.Common.Enums;
-using TorveRia.Common.InteractiveCanvas;
-using TorveRia.Common.Nodes;
 using TorveRia.Common.Patch;
 using TorveRia.Common.Utils;
 using OpenTK.Mathematics;

@@ -1,5 +1,4 @@
 using System;
-using TorveRia.Common.EngineUtils;
 using System.Windows.Media.Imaging;
 
 namespace TorveRia.Common.Interfaces

@@ -1,4 +1,3 @@
-using TorveRia.Common.Models.Misc;
 
 namespace TorveRia.Common.Interfaces;
 

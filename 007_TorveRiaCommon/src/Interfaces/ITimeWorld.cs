@@ -1,4 +1,3 @@
-using TorveRia.Common.EngineUtils;
 using System;
 using System.Runtime.CompilerServices;
 using System.Windows;

@@ -1,4 +1,3 @@
-using TorveRia.Common.Models;
 
 namespace TorveRia.Common.PropertyValues;
 

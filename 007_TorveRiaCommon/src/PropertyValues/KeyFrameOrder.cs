@@ -1,4 +1,3 @@
-using TorveRia.Common.Commands;
 
 namespace TorveRia.Common.PropertyValues;
 

@@ -1,4 +1,3 @@
-using TorveRia.Common.Utility;
 using System;
 using System.Linq;
 using System.Windows;

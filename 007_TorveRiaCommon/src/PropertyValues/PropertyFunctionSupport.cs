@@ -1,4 +1,3 @@
-using TorveRia.Common.PropertyValues.Functions;
 
 namespace TorveRia.Common.PropertyValues;
 

@@ -1,4 +1,3 @@
-using TorveRia.Common.Commands;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Utils;
 using System;

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Text;
 using TorveRia.Common.Interfaces;
-using TorveRia.Common.Services;
 
 namespace TorveRia.Common.Utils
 {

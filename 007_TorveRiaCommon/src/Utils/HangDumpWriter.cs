@@ -88,7 +88,7 @@ namespace TorveRia.Common.Utils
         {
             get
             {
-                return Path.Combine(_dir, "LightStream.exe." + _pid.ToString(CultureInfo.InvariantCulture) + ".dmp");
+                return Path.Combine(_dir, CrashDumpStorage.ExeName + "." + _pid.ToString(CultureInfo.InvariantCulture) + ".dmp");
             }
         }
 

@@ -210,7 +210,7 @@ namespace TorveRia.Common.Utils
         }
 
         /// <summary>
-        /// True while a process with this pid runs and its name starts with "LightStream".
+        /// True while a process with this pid runs and its name starts with "TorveRia".
         /// </summary>
         private static bool IsLightStreamAlive(int pid)
         {
@@ -221,7 +221,7 @@ namespace TorveRia.Common.Utils
                     // A reused pid that belongs to another program counts as dead, so its leftover
                     // logs are swept.
                     return !process.HasExited
-                        && process.ProcessName.StartsWith("LightStream", StringComparison.OrdinalIgnoreCase);
+                        && process.ProcessName.StartsWith("TorveRia", StringComparison.OrdinalIgnoreCase);
                 }
             }
             catch

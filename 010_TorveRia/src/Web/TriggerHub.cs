@@ -3,7 +3,7 @@ using Microsoft.AspNetCore.SignalR;
 using System.Linq;
 using System.Threading.Tasks;
 using TorveRia.Web.Services;
-using TorveRia.Web.Pages.TriggerUI;
+using static TorveRia.Web.Pages.TriggerUI;
 
 namespace TorveRia.Web
 {

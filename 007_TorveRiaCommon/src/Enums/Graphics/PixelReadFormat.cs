@@ -8,5 +8,7 @@ public enum PixelReadFormat
 	/// <summary>Red, Green, Blue, Alpha — OpenGL native order.</summary>
 	RGBA,
 	/// <summary>Blue, Green, Red, Alpha — Windows System.Drawing.Bitmap native order.</summary>
-	BGRA
+	BGRA,
+	/// <summary>The Vulkan backend's name for <see cref="BGRA"/>.</summary>
+	Bgra8Unorm = BGRA
 }

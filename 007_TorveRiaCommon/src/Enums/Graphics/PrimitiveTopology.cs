@@ -18,5 +18,9 @@ public enum PrimitiveTopology
 	/// <summary>Connects each vertex to the next, and the last to the first.</summary>
 	LineLoop,
 	/// <summary>Draws a point at each vertex.</summary>
-	Points
+	Points,
+	/// <summary>The Vulkan backend's name for <see cref="Triangles"/>.</summary>
+	TriangleList = Triangles,
+	/// <summary>The Vulkan backend's name for <see cref="Lines"/>.</summary>
+	LineList = Lines
 }

@@ -19,5 +19,12 @@ public enum ShaderStageType
 	TessControlShader = 36488,
 
 	/// <summary>Compute shader.</summary>
-	ComputeShader = 37305
+	ComputeShader = 37305,
+
+	// Short names the Vulkan backend uses for the same stages.
+	Vertex = VertexShader,
+	Fragment = FragmentShader,
+	Geometry = GeometryShader,
+	Compute = ComputeShader,
+	PixelShader = FragmentShader
 }

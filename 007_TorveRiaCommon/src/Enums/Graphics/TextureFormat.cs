@@ -32,5 +32,21 @@ public enum TextureFormat
 	/// <summary>Red, Green, Blue, and Alpha components stored as unsigned normalised 16-bit values.</summary>
 	RGBA16,
 	/// <summary>Red, Green, and Blue as 10-bit unsigned normalised values, Alpha as 2 bits.</summary>
-	RGB10A2
+	RGB10A2,
+	/// <summary>Blue, Green and Red stored as bytes, padded to four bytes a pixel.</summary>
+	Bgr8,
+	/// <summary>Red, Green, Blue, and Alpha components stored as sRGB-encoded bytes.</summary>
+	RGBA8_UNorm_SRGB,
+
+	// Names the Vulkan backend uses for the formats above.
+	Rgba8 = RGBA8,
+	Bgra8 = BGRA8,
+	Rgba16F = RGBA16F,
+	Rgba32F = RGBA32F,
+	Rgb8 = RGB8,
+	Rg32F = RG32F,
+	Rgb32F = RGB32F,
+	Rgba16 = RGBA16,
+	Rgb10A2 = RGB10A2,
+	Depth24Stencil8 = Depth24
 }

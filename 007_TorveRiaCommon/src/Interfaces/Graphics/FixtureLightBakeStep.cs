@@ -9,6 +9,18 @@ namespace TorveRia.Common.Interfaces.Graphics
         Progress,
         Waiting,
         Done,
-        Failed
+        Failed,
+        /// <summary>The baker cannot run on this device (its pipeline could not be built).</summary>
+        Unavailable,
+        /// <summary>The bake needs textures that are not loaded yet.</summary>
+        MissingTextures,
+        /// <summary>The step needs a rendered frame before it can go on.</summary>
+        NeedFrame,
+
+        // Names the bakers use for the steps above.
+        Wait = Waiting,
+        Advance = Progress,
+        Complete = Done,
+        Error = Failed
     }
 }

@@ -85,6 +85,131 @@ public sealed class FixtureLightTree
         return MathF.Min(1f, band / AngularReference);
     }
 
+    /// <summary>
+    /// Groups the first <paramref name="count"/> leaves into nodes of at most
+    /// <see cref="MaxLeavesPerNode"/>: mergeable lights of one shape whose ranges agree within
+    /// <see cref="RangeTolerance"/> are split along their widest axis until each part is no wider
+    /// than its shortest range. A node is one light at its leaves' centroid reaching as far as
+    /// the farthest leaf does, followed by a list record of its leaf indices. Records hold the
+    /// leaves, then one light per node, then the node lists; Windows holds one window per leaf
+    /// and node, so a grid cell far enough from a node takes the node and a near cell its leaves.
+    /// </summary>
+    public void Build(ReadOnlySpan<FixtureLightInstance> leaves, int count)
+    {
+        count = Math.Clamp(count, 0, leaves.Length);
+        LeafCount = count;
+        NodeCount = GroupCount = GroupedLeaves = 0;
+        int maxNodes = count / 2;
+        Ensure(ref _records, count + 2 * maxNodes);
+        Ensure(ref _windows, count + maxNodes);
+        Ensure(ref _representative, maxNodes);
+        Ensure(ref _nodeLeaves, maxNodes * MaxLeavesPerNode);
+        Ensure(ref _nodeLeafCount, maxNodes);
+        Ensure(ref _order, count);
+        Ensure(ref _pos, count);
+        Ensure(ref _keys, count);
+        leaves.Slice(0, count).CopyTo(_records);
+        for (int i = 0; i < count; i++) _windows[i] = default;
+
+        int mergeable = 0;
+        for (int i = 0; i < count; i++)
+        {
+            _pos[i] = leaves[i].PosRange.Xyz;
+            if (Mergeable(leaves[i])) _keys[mergeable++] = new Key(leaves[i], i);
+        }
+        Array.Sort(_keys, 0, mergeable);
+
+        // Runs of one shape with ranges within tolerance of the run's first range form a group.
+        for (int start = 0; start < mergeable;)
+        {
+            int end = start + 1;
+            float r0 = _keys[start].Range;
+            while (end < mergeable && _keys[end].SameKind(_keys[start]) && _keys[end].Range - r0 <= RangeTolerance * r0) end++;
+            if (end - start >= 2)
+            {
+                int nodesBefore = NodeCount;
+                for (int k = start; k < end; k++) _order[k] = _keys[k].Index;
+                Split(_order.AsSpan(start, end - start), r0);
+                if (NodeCount > nodesBefore) GroupCount++;
+            }
+            start = end;
+        }
+
+        // Node lists go after the node lights, so the first SourceCount records are the sources.
+        for (int n = 0; n < NodeCount; n++)
+        {
+            var list = new float[ListFloats];
+            var nodeLeaves = LeavesOf(n);
+            for (int k = 0; k < nodeLeaves.Length; k++) list[k] = nodeLeaves[k];
+            list[ListFloats - 1] = nodeLeaves.Length;
+            _records[SourceCount + n] = new FixtureLightInstance
+            {
+                PosRange = new Vector4(list[0], list[1], list[2], list[3]),
+                DirCosInner = new Vector4(list[4], list[5], list[6], list[7]),
+                AxisCosOuter = new Vector4(list[8], list[9], list[10], list[11]),
+                UvFlags = new Vector4(list[12], list[13], list[14], list[15]),
+            };
+        }
+    }
+
+    /// <summary>Halves <paramref name="part"/> along its widest axis until a part fits one node.</summary>
+    private void Split(Span<int> part, float range)
+    {
+        if (part.Length < 2) return;
+        Vector3 lo = _pos[part[0]], hi = lo;
+        foreach (int i in part) { lo = Vector3.ComponentMin(lo, _pos[i]); hi = Vector3.ComponentMax(hi, _pos[i]); }
+        Vector3 size = hi - lo;
+        if (part.Length <= MaxLeavesPerNode && size.Length <= range)
+        {
+            AddNode(part);
+            return;
+        }
+        int axis = size.X >= size.Y && size.X >= size.Z ? 0 : size.Y >= size.Z ? 1 : 2;
+        var pos = _pos;
+        part.Sort((a, b) => pos[a][axis].CompareTo(pos[b][axis]));
+        int half = part.Length / 2;
+        Split(part.Slice(0, half), range);
+        Split(part.Slice(half), range);
+    }
+
+    private void AddNode(ReadOnlySpan<int> part)
+    {
+        int node = NodeCount++;
+        Vector3 center = Vector3.Zero;
+        foreach (int i in part) center += _pos[i];
+        center /= part.Length;
+        float spread = 0f, reach = 0f;
+        int representative = part[0];
+        float nearest = float.MaxValue;
+        foreach (int i in part)
+        {
+            float d = (_pos[i] - center).Length;
+            spread = MathF.Max(spread, d);
+            reach = MathF.Max(reach, d + _records[i].PosRange.W);
+            if (d < nearest) { nearest = d; representative = i; }
+        }
+        _representative[node] = representative;
+        _nodeLeafCount[node] = part.Length;
+        part.CopyTo(_nodeLeaves.AsSpan(node * MaxLeavesPerNode));
+        GroupedLeaves += part.Length;
+
+        var light = _records[representative];
+        light.PosRange = new Vector4(center, reach);
+        int source = LeafCount + node;
+        _records[source] = light;
+        _windows[source] = new FixtureLightWindow
+        {
+            Active = true, Center = center, Radius = spread,
+            ParentCenter = center, ParentRadius = float.PositiveInfinity,
+        };
+        foreach (int i in part)
+            _windows[i] = new FixtureLightWindow
+            {
+                Active = true, Center = _pos[i], Radius = 0f,
+                ParentCenter = center, ParentRadius = spread,
+            };
+    }
+
     private readonly struct Key : IComparable<Key>
     {
         private readonly int _dirX, _dirY, _dirZ, _cosInner, _cosOuter, _apexRadius, _flags;

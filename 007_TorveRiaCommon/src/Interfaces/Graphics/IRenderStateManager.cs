@@ -324,7 +324,7 @@ public interface IRenderStateManager
     void ForgetCaptureScreenSnapshot() {}
     bool ScreenSpaceAoInFrame => false;
     int HazeLightsInFrame => 0;
-    (int, int) LightTreeInFrame => (0, 0);
+    (int ActiveSpots, int MaxDepth) LightTreeInFrame => (0, 0);
     void RequestScreenColorFromCurrentTarget() {}
     void SetSunShadowSoftness(float radians) {}
     void SetColorGrading(ColorGradingSettings grading) {}
@@ -418,7 +418,7 @@ public interface IRenderStateManager
 
     // -------- Read-back and compute --------
     byte[]? DownloadTextureData(int textureId) => null;
-    (byte[]?, byte[]?) DownloadTextureDataPair(int texIdRgb, int texIdW)
+    (byte[]? rgbPixels, byte[]? wPixels) DownloadTextureDataPair(int texIdRgb, int texIdW)
         => (DownloadTextureData(texIdRgb), DownloadTextureData(texIdW));
     bool ComputeColorBuffer(int texIdRgb, int texIdW, Vector4[] uvData, int pointCount, Vector4[] colorBuffer, Vector4[] whiteBuffer) => false;
     void SetProjectionCombinePlan(int[] groups, int[] indices, int groupCount) {}

@@ -20,7 +20,7 @@ namespace TorveRia.Web.Pages;
 [Route("/system")]
 [Layout(typeof(TabLayout))]
 [Authorize]
-public class System : ComponentBase, IAsyncDisposable
+public class SystemPage : ComponentBase, IAsyncDisposable
 {
     [Inject]
     private WebAssetWatcher Assets { get; set; } = null!;
@@ -29,13 +29,13 @@ public class System : ComponentBase, IAsyncDisposable
     [Inject]
     private SystemMetricsHistory History { get; set; } = null!;
     [Inject]
-    private ILogger<System> Logger { get; set; } = null!;
+    private ILogger<SystemPage> Logger { get; set; } = null!;
     [Inject]
     private IJSRuntime JS { get; set; } = null!;
     [Inject]
     private HttpClient Http { get; set; } = null!;
     [Inject]
-    private IStringLocalizer<System> L { get; set; } = null!;
+    private IStringLocalizer<SystemPage> L { get; set; } = null!;
     private const int MaxHistory = 48;
     private const int HistoryMetricCount = 4;
     private const int SparklineHeight = 28;

@@ -235,13 +235,13 @@ namespace TorveRia.Web.Pages
                 }
                 break;
             case TileKind.Button:
-                if (t.Ctl != null) { t.Ctl.BoolValue = true; if (t.Ctl.PresetText != null) t.Ctl.PresetActive = true; await SendValueAsync(t.Ctl); }
+                if (t.Ctl != null) { t.Ctl.BoolValue = true; if (t.Ctl.PresetText != null) t.Ctl.PresetActive = true; await SendControlValue(t.Ctl); }
                 break;
             case TileKind.Text:
                 if (t.Ctl != null) OpenText(t); // tap opens the text edit, doesn't send
                 break;
             case TileKind.Toggle:
-                if (t.Ctl != null) { t.Ctl.BoolValue = !(t.Ctl.BoolValue ?? false); await SendValueAsync(t.Ctl); }
+                if (t.Ctl != null) { t.Ctl.BoolValue = !(t.Ctl.BoolValue ?? false); await SendControlValue(t.Ctl); }
                 break;
         }
     }

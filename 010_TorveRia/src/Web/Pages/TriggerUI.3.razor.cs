@@ -59,7 +59,7 @@ namespace TorveRia.Web.Pages
             else if (tile.Kind == TileKind.Slider && tile.Ctl != null && tile.IsAssigned)
             {
                 tile.Ctl.DoubleValue = value;
-                await SendValueAsync(tile.Ctl);
+                await SendControlValue(tile.Ctl);
             }
             else return;
             await RepaintAfterKnobAsync();
@@ -164,7 +164,7 @@ namespace TorveRia.Web.Pages
             if (!int.TryParse(e.Value?.ToString(), out int v)) return;
             v = Math.Clamp(v, 0, 255);
             ctl.ColorValue = RgbwHex.SetChannel(ctl.ColorValue, channel, v);
-            await SendValueAsync(ctl);
+            await SendControlValue(ctl);
         }
 
         #endregion
@@ -251,7 +251,7 @@ namespace TorveRia.Web.Pages
         private async Task TextKeyDownAsync(KeyboardEventArgs e)
         {
             if (e.Key == "Escape") CloseText();
-            else if (e.Key == "Enter") await ApplyTextAsync(textDraft);
+            else if (e.Key == "Enter") await SendText(textDraft);
         }
 
         /// <summary>Immediate update of the recent list (no duplicates, limit 8).</summary>

@@ -1213,7 +1213,7 @@ namespace TorveRia.Web.Pages
                             builder.AddAttribute(677, "title", recent);
                             // Tapping a recent entry applies it at once. It does not go through
                             // the draft.
-                            builder.AddAttribute(678, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ApplyTextAsync(recent)));
+                            builder.AddAttribute(678, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendText(recent)));
                             builder.AddContent(679, recent);
                             builder.CloseElement();
                         }
@@ -1233,7 +1233,7 @@ namespace TorveRia.Web.Pages
                     builder.AddAttribute(689, "class", "ls-btn primary");
                     // Apply sends the draft as typed. No blank check is done here, so an empty
                     // string may be sent.
-                    builder.AddAttribute(690, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ApplyTextAsync(textDraft)));
+                    builder.AddAttribute(690, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SendText(textDraft)));
                     builder.AddContent(691, Loc("MenuApply"));
                     builder.CloseElement();
                     builder.CloseElement();

@@ -1,5 +1,4 @@
 using TorveRia.Triggers;
-using TorveRia.Web.Pages.Base;
 using TorveRia.Web.Services;
 using TorveRia.Web.Shared;
 using Microsoft.AspNetCore.Authorization;
@@ -14,11 +13,6 @@ using System.Text.Json;
 
 namespace TorveRia.Web.Pages;
 
-[Authorize]
-[Authorize]
-[PanelAllowed]
-[Microsoft.AspNetCore.Components.Layout(typeof(TabLayout))]
-[Microsoft.AspNetCore.Components.Route("/trigger-ui")]
 public partial class TriggerUI : ComponentBase, IAsyncDisposable
 {
     sealed record MenuEntry(MenuRow Row, string Id, string Text, bool Enabled = true, bool Danger = false, string? Value = null, bool Checked = false);
@@ -115,8 +109,6 @@ public partial class TriggerUI : ComponentBase, IAsyncDisposable
     }
 
     public record CompositionDto(int Id, string Header, double Duration);
-
-    public partial record LiveDto(int Id, string Header, double Duration, double Elapsed);
 
     string textDraft = string.Empty;
 

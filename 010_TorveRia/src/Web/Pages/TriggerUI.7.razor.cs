@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Timers;
-using TorveRia.Common.Database.Models;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -13,16 +12,12 @@ using Microsoft.Extensions.FileProviders;
 using Prism.Events;
 using TorveRia.Triggers;
 using TorveRia.Web.Services;
-using TorveRia.Common.Enum;
 using TorveRia.Web.Shared;
 
 namespace TorveRia.Web.Pages;
 
 public partial class TriggerUI : ComponentBase, IAsyncDisposable
 {
-    // wire record for one option in the aggregated option-group drop-down
-    public record GroupOptionDto(int Kind, int ItemId, string? Header, double DurationSeconds, int ItemCount);
-
     // wire DTO for the aggregated option-group drop-down + the blackout target list / sync state / all-targets toggle
     public class GroupsBoardDto
     {

@@ -112,7 +112,7 @@ namespace TorveRia.Web.Pages
             }
             colorHue = hue;
             t.Ctl.ColorValue = RgbwHex.SetRgb(t.Ctl.ColorValue, hex);
-            await SendValueAsync(t.Ctl);
+            await SendControlValue(t.Ctl);
             // The re-render is skipped while a drag is in progress, so the grid is not redrawn
             // under the pointer; the value has already been sent.
             if (!dragging)
@@ -355,10 +355,10 @@ namespace TorveRia.Web.Pages
                     OpenText(t);
                     break;
                 case "cleartext":
-                    // ApplyTextAsync works on textTile, so the target is set first and no pane is
+                    // SendText works on textTile, so the target is set first and no pane is
                     // opened.
                     textTile = t;
-                    await ApplyTextAsync(string.Empty);
+                    await SendText(string.Empty);
                     break;
                 case "min":
                     if (t.Ctl == null)
@@ -415,7 +415,7 @@ namespace TorveRia.Web.Pages
                 return;
             }
             t.Ctl.DoubleValue = value;
-            await SendValueAsync(t.Ctl);
+            await SendControlValue(t.Ctl);
             await InvokeAsync(StateHasChanged);
         }
 

@@ -2,7 +2,6 @@ using System.Buffers.Binary;
 using System.IO.Pipes;
 using System.Net.NetworkInformation;
 using LibreHardwareMonitor.Hardware;
-using TorveRia.Triggers;
 
 namespace TorveRia.Web.Services;
 
@@ -16,7 +15,7 @@ public sealed record SystemMetricsSnapshot
     public long? MemoryTotalBytes { get; init; }
     public double? DiskPercent { get; init; }
     public double? CpuTemperature { get; init; }
-    public CpuTemperatureStatus CpuTemperatureStatus { get; init; } = CpuTemperatureStatus.Unavailable;
+    public CpuTemperatureStatus CpuTemperatureStatus { get; init; } = CpuTemperatureStatus.ServiceUnavailable;
     public double? GpuTemperature { get; init; }
     public double? NetworkReceiveMbps { get; init; }
     public double? NetworkSendMbps { get; init; }

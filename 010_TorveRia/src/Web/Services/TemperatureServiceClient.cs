@@ -19,7 +19,7 @@ internal sealed class TemperatureServiceClient
     /// </summary>
     private bool? _available;
 
-    public TemperatureServiceClient(ILogger logger, string pipeName = "LightStream.HardwareMonitor.v1")
+    public TemperatureServiceClient(ILogger logger, string pipeName = TemperaturePipeProtocol.PipeName)
     {
         _logger   = logger;
         _pipeName = pipeName;

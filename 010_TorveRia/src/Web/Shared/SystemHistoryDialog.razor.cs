@@ -19,7 +19,7 @@ public class SystemHistoryDialog : ComponentBase, IAsyncDisposable
 {
     [Inject] private WebAssetWatcher Assets { get; set; } = null!;
     [Inject] private IJSRuntime JS { get; set; } = null!;
-    [Inject] private IStringLocalizer<Pages.System> L { get; set; } = null!;
+    [Inject] private IStringLocalizer<Pages.SystemPage> L { get; set; } = null!;
     /// <summary>
     /// Order matters: the index into this array is the metric number passed to the module and sent
     /// back by the option buttons, so 0 is processor, 1 graphics card, 2 memory, 3 disk.

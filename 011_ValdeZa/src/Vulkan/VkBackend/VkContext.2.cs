@@ -33,8 +33,6 @@ namespace ValdeZa.Vulkan.VkBackend;
 /// </summary>
 public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
 {
-    internal bool _deviceLost;
-    private bool _frameCmdActive;
 
     public static int NextWaitId()
     {
@@ -476,9 +474,6 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
 
     // --- Batched single-time command state (main thread only) ---
     // Nested allowed: depth counter lets inner scopes join the outer batch.
-    private int _tsBatchDepth;
-    private CommandBuffer _tsBatchCommandBuffer;
-    private string? _tsBatchLabel;
 
     /// <summary>
     /// Diagnostic id for the current batched single-time scope, or 0 if no

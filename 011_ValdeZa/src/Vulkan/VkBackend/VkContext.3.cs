@@ -342,7 +342,6 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
 
     private readonly List<CommandBuffer> _frameCmdBuffersToFree = new();
     private readonly List<CommandBuffer> _prevFrameCmdBuffersToFree = new();
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, CallerRateBucket> _submitRateBuckets = new();
     private long _submitRateLastLogTicks = Stopwatch.GetTimestamp();
     private readonly object _renderSurfaceLock = new();
     private readonly object _imageViewEvictionLock = new();
@@ -350,7 +349,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     private readonly object _textureEvictionLock = new();
     private readonly List<System.Action<int>> _textureEvictionCallbacks = new();
     public readonly object QueueLock = new();
-    private readonly Dictionary<string, (nint, int, int)> _renderSurfaces = new();
+    private readonly Dictionary<string, (nint Handle, int Width, int Height)> _renderSurfaces = new();
 
     private DeferredBucket _pendingBucket = new();
     private DeferredBucket _readyBucket = new();
@@ -358,7 +357,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     private readonly object _drainLock = new();
     private readonly object _textDiagLock = new();
     private readonly Stopwatch _qwiStopwatch = new();
-    private readonly Dictionary<string, (int, double)> _qwiCallers = new();
+    private readonly Dictionary<string, (int Count, double TotalMs)> _qwiCallers = new();
     private readonly List<string> _frameCommandLog = new();
     private readonly string[] _gpuOpTrace = new string[256];
     private readonly object _gpuOpTraceLock = new();

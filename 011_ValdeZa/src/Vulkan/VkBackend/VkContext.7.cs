@@ -51,13 +51,6 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
             return InterlockedOld.CompareExchange(ref _pipelineWarmup, created, null) ?? created;
         }
     }
-    // Per-caller call count and blocking-time totals.
-    private sealed class CallerRateBucket
-    {
-        public long Count;
-        public long TotalWaitTicks;
-        public long MaxWaitTicks;
-    }
     // One second in Stopwatch ticks.
     private static readonly long _submitRateWindowTicks = Stopwatch.Frequency;
     /// <summary>

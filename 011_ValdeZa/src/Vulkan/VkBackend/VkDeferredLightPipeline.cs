@@ -13,7 +13,7 @@ namespace ValdeZa.Vulkan.VkBackend
     /// Пишет свет приборов, блик и AO точки G-буфера. Вариант дымки вместо этого пишет свет в дымке (задача №4906).
     /// При цели света в половину разрешения каждый тексель цели берёт пиксель G-буфера ×2.
     /// </summary>
-    internal sealed class VkDeferredLightPipeline : IDisposable
+    internal sealed partial class VkDeferredLightPipeline : IDisposable
     {
         /// <summary>
         /// Размер push-константы: блок PushConstants фрагментного шейдера (64 байта).

@@ -20,6 +20,7 @@ using PipelineStageFlags = Silk.NET.Vulkan.PipelineStageFlags;
 using Filter = Silk.NET.Vulkan.Filter;
 using Offset3D = Silk.NET.Vulkan.Offset3D;
 using Result = Silk.NET.Vulkan.Result;
+using TorveRia.Common.Enums;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading;
+using Silk.NET.Vulkan;
 using TorveRia.Common;
 using NLog;
 

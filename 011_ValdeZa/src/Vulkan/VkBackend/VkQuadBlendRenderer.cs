@@ -5,6 +5,7 @@ using Silk.NET.Vulkan;
 using System.Drawing;
 using TorveRia.Common.Interfaces.Graphics;
 using OpenTK.Mathematics;
+using Image = Silk.NET.Vulkan.Image;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

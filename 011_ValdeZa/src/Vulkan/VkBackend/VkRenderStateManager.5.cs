@@ -2,7 +2,6 @@ using TorveRia.Common.Debug;
 using TorveRia.Common.Interfaces.Graphics;
 using ValdeZa.Vulkan.Helpers;
 using OpenTK.Mathematics;
-using PixelFormat = TorveRia.Common.Interfaces.Graphics.PixelFormat;
 using Buffer = Silk.NET.Vulkan.Buffer;
 using Silk.NET.Vulkan;
 using System;

@@ -6,6 +6,7 @@ using System.Collections.Concurrent;
 using System;
 using System.Threading;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = TorveRia.Common.Enums.Graphics.PrimitiveTopology;
 
 
 namespace ValdeZa.Vulkan.VkBackend;

@@ -1,0 +1,113 @@
+using System.Buffers.Binary;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using NLog;
+using TorveRia.Triggers.Conditions;
+
+namespace TorveRia.Triggers;
+
+/// <summary>
+/// DMX in over Art-Net: listens for ArtDmx packets on UDP (6454 by default) and reports each channel whose level
+/// changed as an "ARTNET" event at "universe:U/ch:C" (<see cref="ArtNetAddress"/>), with the level 0–255 as an
+/// int. U is the packet's 15-bit port-address, C counts from 1. The first packet of a universe reports every
+/// channel it carries.
+/// </summary>
+public sealed class ArtNetTriggerSource : ITriggerSource
+{
+    private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+    public const int DefaultPort = 6454;
+    private const ushort OpDmx = 0x5000;
+    private const int DmxHeaderLength = 18;
+    private static readonly byte[] ArtNetId = "Art-Net\0"u8.ToArray();
+
+    private readonly IPEndPoint _endPoint;
+    private readonly Dictionary<int, byte[]> _levels = new();
+    private UdpClient? _udp;
+
+    /// <param name="port">The UDP port to listen on.</param>
+    /// <param name="listenAddress">The local address to bind; null listens on every interface.</param>
+    public ArtNetTriggerSource(int port = DefaultPort, IPAddress? listenAddress = null)
+    {
+        _endPoint = new IPEndPoint(listenAddress ?? IPAddress.Any, port);
+    }
+
+    public string SourceId => "ARTNET";
+
+    /// <summary>Binds the port when the stream starts (shared, so other Art-Net listeners on this machine keep
+    /// working) and closes it when the stream ends.</summary>
+    public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)
+    {
+        var udp = new UdpClient(_endPoint.AddressFamily);
+        udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+        udp.Client.Bind(_endPoint);
+        _udp = udp;
+        try
+        {
+            while (!ct.IsCancellationRequested)
+            {
+                UdpReceiveResult packet;
+                try
+                {
+                    packet = await udp.ReceiveAsync(ct).ConfigureAwait(false);
+                }
+                catch (OperationCanceledException)
+                {
+                    yield break;
+                }
+                catch (ObjectDisposedException)
+                {
+                    yield break;
+                }
+                catch (SocketException ex)
+                {
+                    // A reset reported by the stack for an earlier send; the socket goes on listening.
+                    Log.Debug(ex, "Art-Net receive");
+                    continue;
+                }
+
+                foreach (var ev in ReadDmx(packet.Buffer))
+                    yield return ev;
+            }
+        }
+        finally
+        {
+            udp.Dispose();
+            _udp = null;
+        }
+    }
+
+    /// <summary>The changed channels of one ArtDmx packet; any other packet gives none.</summary>
+    private List<ITriggerEvent> ReadDmx(byte[] buffer)
+    {
+        var events = new List<ITriggerEvent>();
+        if (buffer.Length < DmxHeaderLength || !buffer.AsSpan(0, ArtNetId.Length).SequenceEqual(ArtNetId)
+            || BinaryPrimitives.ReadUInt16LittleEndian(buffer.AsSpan(8)) != OpDmx)
+            return events;
+
+        int universe = ((buffer[15] & 0x7F) << 8) | buffer[14];
+        int length = Math.Min((int)BinaryPrimitives.ReadUInt16BigEndian(buffer.AsSpan(16)), 512);
+        length = Math.Min(length, buffer.Length - DmxHeaderLength);
+        bool first = !_levels.TryGetValue(universe, out var levels);
+        if (first)
+            _levels[universe] = levels = new byte[512];
+
+        var now = DateTime.UtcNow;
+        for (int i = 0; i < length; i++)
+        {
+            byte level = buffer[DmxHeaderLength + i];
+            if (!first && levels![i] == level)
+                continue;
+            levels![i] = level;
+            events.Add(new TriggerEvent(now, SourceId, new ArtNetAddress(universe, i + 1).Format(), (int)level));
+        }
+        return events;
+    }
+
+    public ValueTask DisposeAsync()
+    {
+        _udp?.Dispose();
+        return ValueTask.CompletedTask;
+    }
+}

@@ -1,0 +1,262 @@
+using System.Runtime.InteropServices;
+using System.Xml;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Prism.Events;
+using Prism.Ioc;
+using TorveRia.Common;
+using TorveRia.Common.Calendar;
+using TorveRia.Common.Enums;
+using TorveRia.Common.Interfaces;
+using TorveRia.Common.Interfaces.Diagnostics;
+using TorveRia.Common.Interfaces.Redundancy;
+using TorveRia.Common.Interfaces.Remote;
+using TorveRia.Common.Roles;
+using TorveRia.Common.Utils;
+using TorveRia.Services;
+using TorveRia.Services.Project;
+using TorveRia.Web.Serices;
+using TorveRia.Web.Services;
+
+namespace TorveRia;
+
+/// <summary>
+/// TorveRia's start, in place of the WPF shell: creates the container and registers the program's
+/// services and each part's, loads the settings and a project, sets going what the shell did (web
+/// server, MCP server, trigger runtime, scheduler, device diagnostics, foreign Art-Net watch,
+/// crash-report pass), then runs headless until Ctrl+C (or SIGTERM) and stops them.
+///
+/// Usage: TorveRia [project file] [--docs folder]
+/// </summary>
+public static class Program
+{
+    private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+
+    public static async Task<int> Main(string[] args)
+    {
+        string? projectFile = null;
+        string? docs = null;
+        for (int i = 0; i < args.Length; i++)
+        {
+            if (args[i] == "--docs" && i + 1 < args.Length) docs = args[++i];
+            else if (args[i] is "-h" or "--help")
+            {
+                Console.WriteLine("Usage: TorveRia [project file] [--docs folder]");
+                return 0;
+            }
+            else projectFile = args[i];
+        }
+
+        SettingsService settings = new(docs);
+        settings.Load();
+        ConfigureLogging(settings.PathProgrammDocs);
+        Log.Info("TorveRia {0} starting; documents folder {1}", typeof(Program).Assembly.GetName().Version, settings.PathProgrammDocs);
+
+        using CancellationTokenSource stopping = new();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            stopping.Cancel();
+        };
+        using PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context =>
+        {
+            context.Cancel = true;
+            stopping.Cancel();
+        });
+
+        IContainerExtension container = CreateContainer(settings);
+        try
+        {
+            await StartAsync(container, projectFile, stopping.Token);
+            Log.Info("TorveRia is running; press Ctrl+C to stop");
+            await Task.Delay(Timeout.Infinite, stopping.Token);
+        }
+        catch (OperationCanceledException) when (stopping.IsCancellationRequested)
+        {
+        }
+        catch (Exception ex)
+        {
+            Log.Fatal(ex, "TorveRia: start failed");
+            await StopAsync(container);
+            LogManager.Shutdown();
+            return 1;
+        }
+
+        Log.Info("TorveRia stopping");
+        await StopAsync(container);
+        Log.Info("TorveRia stopped");
+        LogManager.Shutdown();
+        return 0;
+    }
+
+    /// <summary>Console and the instance's log file (date|level|logger|message, as the log page reads it).</summary>
+    public static void ConfigureLogging(string docs)
+    {
+        const string layout = "${longdate}|${level:uppercase=true}|${logger}|${message}${onexception:${newline}${exception:format=tostring}}";
+        LoggingConfiguration config = new();
+        ConsoleTarget console = new("console") { Layout = layout };
+        FileTarget file = new("file") { FileName = AppLogFile.PathIn(docs), Layout = layout, KeepFileOpen = false };
+        config.AddRule(NLog.LogLevel.Info, NLog.LogLevel.Fatal, console);
+        config.AddRule(NLog.LogLevel.Debug, NLog.LogLevel.Fatal, file);
+        LogManager.Configuration = config;
+    }
+
+    /// <summary>
+    /// The container with the program's services and each part's registrations; it is set as
+    /// ContainerLocator's container.
+    /// </summary>
+    public static IContainerExtension CreateContainer(SettingsService settings)
+    {
+        ContainerExtension container = new();
+        ContainerLocator.SetContainerExtension(container);
+
+        container.RegisterInstance<SettingsService>(settings);
+        container.RegisterInstance<ISettingsService>(settings);
+        container.RegisterSingleton<IEventAggregator, EventAggregator>();
+        container.RegisterSingleton<IApplicationStatusService, ApplicationStatusService>();
+        container.RegisterSingleton<IProjectRoleService, ProjectRoleService>();
+
+        UiDispatcher dispatcher = new();
+        container.RegisterInstance<UiDispatcher>(dispatcher);
+        container.RegisterInstance<IUIDispatcher>(dispatcher);
+        container.RegisterInstance<IUIService>(dispatcher);
+        ProjectRoles.AttachUiDispatcher(dispatcher);
+
+        container.RegisterSingleton<ILicenseSnapshotProvider, LicenseSnapshotProvider>();
+        container.RegisterSingleton<IRuntimeEntitlements, RuntimeEntitlements>();
+        container.RegisterSingleton<ISystemInfoService, SystemInfoService>();
+        container.RegisterSingleton<ICurrentLsProjectService, CurrentLsProjectService>();
+        container.RegisterSingleton<ILastProjectManager, LastProjectManager>();
+        container.RegisterSingleton<IProjectIoService, ProjectIoService>();
+        container.RegisterSingleton<IArtNetEngine, ArtNetEngine>();
+        container.RegisterSingleton<IRemoteSettingsService, RemoteSettingsService>();
+        container.RegisterSingleton<IMediaPlayer, MediaPlayer>();
+        container.RegisterSingleton<IGroupPlaybackService, GroupPlaybackService>();
+        container.RegisterSingleton<ICompositionNamingService, CompositionNamingService>();
+        container.RegisterSingleton<ICalendarEventService, CalendarEventService>();
+        container.RegisterSingleton<IWebSceneViewService, WebSceneViewService>();
+        container.RegisterSingleton<IWebServerService, WebServerService>();
+        container.RegisterSingleton<RedundancyService>();
+        container.RegisterSingleton<IRedundancyService>(c => c.Resolve<RedundancyService>());
+
+        Support.ServiceRegistration.Register(container);
+        return container;
+    }
+
+    /// <summary>
+    /// Marks the program running, opens the project and sets going each part, logging what it
+    /// started and what stayed off.
+    /// </summary>
+    public static async Task StartAsync(IContainerProvider container, string? projectFile, CancellationToken ct)
+    {
+        ISettingsService settings = container.Resolve<ISettingsService>();
+        container.Resolve<IApplicationStatusService>().Status = ApplicationStatus.None;
+
+        await OpenProjectAsync(container, projectFile);
+
+        IArtNetEngine artNet = container.Resolve<IArtNetEngine>();
+        artNet.Init();
+        if (settings.EnableArtNetOnStartup) artNet.Start();
+
+        StartWebServer(container, settings);
+
+        ICalendarEventService calendar = container.Resolve<ICalendarEventService>();
+        calendar.StartManager();
+        if (settings.StartSchedulerOnStartup) calendar.CurrentRunState = CalendarRunState.Run;
+        Log.Info("Scheduler: started ({0})", calendar.CurrentRunState);
+
+        RedundancyService redundancy = container.Resolve<RedundancyService>();
+        redundancy.Start();
+        Log.Info("Redundancy: {0}", redundancy.Settings.Enabled ? "started" : "off (not enabled in its settings)");
+
+        container.Resolve<IDeviceDiagnosticsService>().Start();
+        Log.Info("Device diagnostics: started");
+
+        container.Resolve<IForeignArtNetSenderMonitor>().Start();
+        Log.Info("Foreign Art-Net sender watch: started");
+
+        IRemoteSupportService support = container.Resolve<IRemoteSupportService>();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await support.ProcessCrashReportsAtStartupAsync(ct);
+                Log.Info("Crash-report pass: done");
+            }
+            catch (OperationCanceledException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(ex, "Crash-report pass failed");
+            }
+        }, CancellationToken.None);
+        Log.Info("Crash-report pass: started");
+    }
+
+    /// <summary>The file given on the command line, else the settings' auto-load file, else a new empty project.</summary>
+    private static async Task OpenProjectAsync(IContainerProvider container, string? projectFile)
+    {
+        ISettingsService settings = container.Resolve<ISettingsService>();
+        string? file = projectFile;
+        if (file == null && settings.AutoLoadFile && !string.IsNullOrEmpty(settings.AutoLoadFileName))
+            file = settings.AutoLoadFileName;
+
+        if (file == null)
+        {
+            ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
+            current.BeginLoad(new LsProject());
+            current.EndLoad();
+            Log.Info("Project: new empty project");
+            return;
+        }
+
+        XmlDocument document = new();
+        document.Load(Path.GetFullPath(file));
+        await container.Resolve<IProjectIoService>().LoadAsync(document, Path.GetFullPath(file));
+    }
+
+    private static void StartWebServer(IContainerProvider container, ISettingsService settings)
+    {
+        IWebServerService web = container.Resolve<IWebServerService>();
+        try
+        {
+            RootCAHelper.GetOrCreate(settings.PathProgrammDocs);
+        }
+        catch (Exception ex)
+        {
+            Log.Warn(ex, "Web server: root certificate could not be created or trusted");
+        }
+        web.Start();
+        if (web.IsRunning) Log.Info("Web server: started on port {0}", web.Port);
+        else if (!container.Resolve<IRuntimeEntitlements>().IsWebServerAllowed()) Log.Warn("Web server: refused - no licence allows it; TorveRia runs on without it");
+        else Log.Warn("Web server: not started{0}", web.CertificateRequired ? " - root certificate not trusted" : "");
+    }
+
+    public static async Task StopAsync(IContainerProvider container)
+    {
+        void Try(string part, Action stop)
+        {
+            try
+            {
+                stop();
+                Log.Info("{0}: stopped", part);
+            }
+            catch (Exception ex)
+            {
+                Log.Warn(ex, "{0}: stop failed", part);
+            }
+        }
+
+        Try("Foreign Art-Net sender watch", () => container.Resolve<IForeignArtNetSenderMonitor>().Stop());
+        Try("Device diagnostics", () => container.Resolve<IDeviceDiagnosticsService>().Stop());
+        Try("Scheduler", () => container.Resolve<ICalendarEventService>().StopManager());
+        Try("Redundancy", () => container.Resolve<RedundancyService>().Stop());
+        Try("Web server", () => container.Resolve<IWebServerService>().Stop());
+        Try("Art-Net", () => container.Resolve<IArtNetEngine>().Stop());
+        Try("Player", () => container.Resolve<IMediaPlayer>().Stop());
+        container.Resolve<IApplicationStatusService>().Status = ApplicationStatus.Stopped;
+        await Task.CompletedTask;
+    }
+}

@@ -1,0 +1,111 @@
+using System.Xml;
+using TorveRia.Common;
+using TorveRia.Common.Interfaces;
+using TorveRia.Services.Project;
+
+namespace TorveRia.Services;
+
+/// <summary>
+/// Opens and saves whole projects: a load builds a new project root from the XML document and makes
+/// it current (through the loading guard), a save writes the current project; both move the file to
+/// the top of the recent list. The root element carries the version it was saved with and the demo flag.
+/// </summary>
+public sealed class ProjectIoService : IProjectIoService
+{
+    private static readonly NLog.Logger Log = NLog.LogManager.GetCurrentClassLogger();
+
+    private readonly ICurrentLsProjectService _current;
+    private readonly ILastProjectManager _lastProjects;
+    private readonly IPreviewRenderService _previews = new PreviewRenderService();
+    private int _operations;
+
+    public ProjectIoService(ICurrentLsProjectService current, ILastProjectManager lastProjects)
+    {
+        _current = current;
+        _lastProjects = lastProjects;
+    }
+
+    public event EventHandler? ProjectLoaded;
+    public event EventHandler? ProjectLoadCanceled;
+
+    public bool IsProjectOperationInProgress => Volatile.Read(ref _operations) > 0;
+
+    public bool IsDemo(XmlDocument document)
+    {
+        string flag = document.DocumentElement?.GetAttribute(LsProject.DemoAttribute) ?? "";
+        return flag == "1" || string.Equals(flag, "true", StringComparison.OrdinalIgnoreCase);
+    }
+
+    public Version LoadVersion(XmlDocument document) =>
+        Version.TryParse(document.DocumentElement?.GetAttribute(LsProject.VersionAttribute), out Version? version)
+            ? version
+            : new Version(0, 0);
+
+    public async Task LoadAsync(XmlDocument document, string filename)
+    {
+        Interlocked.Increment(ref _operations);
+        ILSProject? previous = _current.CurrentProject;
+        LsProject project = new();
+        try
+        {
+            _current.BeginLoad(project);
+            await project.LoadAsync(document, filename, new LoadProgressReporter(), _previews);
+        }
+        catch (OperationCanceledException)
+        {
+            _current.CurrentProject = previous;
+            _current.AbortLoad();
+            project.Dispose();
+            Interlocked.Decrement(ref _operations);
+            Log.Info("Project load canceled: {0}", filename);
+            ProjectLoadCanceled?.Invoke(this, EventArgs.Empty);
+            return;
+        }
+        catch
+        {
+            _current.CurrentProject = previous;
+            _current.AbortLoad();
+            project.Dispose();
+            Interlocked.Decrement(ref _operations);
+            throw;
+        }
+
+        if (previous != null && !ReferenceEquals(previous, project)) previous.Dispose();
+        _current.EndLoad();
+        Interlocked.Decrement(ref _operations);
+        if (!string.IsNullOrEmpty(filename)) _lastProjects.UpProject(filename);
+        Log.Info("Project opened: {0}", filename);
+        ProjectLoaded?.Invoke(this, EventArgs.Empty);
+    }
+
+    public async Task SaveAsync(string filename, SaveOptions options)
+    {
+        ILSProject project = _current.CurrentProject ?? throw new InvalidOperationException("No project is open.");
+        Interlocked.Increment(ref _operations);
+        try
+        {
+            await project.SaveAsync(filename, options);
+        }
+        finally
+        {
+            Interlocked.Decrement(ref _operations);
+        }
+        _lastProjects.UpProject(filename);
+        Log.Info("Project saved: {0}", filename);
+    }
+
+    /// <summary>Writes only the web controls' node of the current project into the file.</summary>
+    public Task SaveWebControlsAsync(string filename)
+    {
+        ILSProject project = _current.CurrentProject ?? throw new InvalidOperationException("No project is open.");
+        const string nodeName = "webcontrols";
+        XmlDocument file = new();
+        file.Load(filename);
+        XmlElement root = file.DocumentElement ?? throw new InvalidDataException("The project file has no root element.");
+        if (root.SelectSingleNode(nodeName) is XmlNode old) root.RemoveChild(old);
+        if (project.XmlDocument.DocumentElement?.SelectSingleNode(nodeName) is XmlNode current)
+            root.AppendChild(file.ImportNode(current, true));
+        file.Save(filename);
+        return Task.CompletedTask;
+    }
+}
