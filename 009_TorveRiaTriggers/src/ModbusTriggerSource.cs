@@ -35,6 +35,17 @@ public sealed class ModbusTriggerSource : ITriggerSource
 
     public string SourceId => "MODBUS";
 
+    /// <summary>
+    /// The registers that the enabled MODBUS triggers watch (addresses that are register numbers), all on one
+    /// slave at the configured host.
+    /// </summary>
+    public static IEnumerable<PollTarget> TargetsFor(IEnumerable<Trigger> triggers, string host, int port, byte slaveId) =>
+        triggers.Where(t => t.Enabled && t.Condition.SourceId == "MODBUS")
+            .Select(t => ushort.TryParse(t.Condition.Address, NumberStyles.Integer, CultureInfo.InvariantCulture, out var r) ? (int)r : -1)
+            .Where(r => r >= 0)
+            .Distinct()
+            .Select(r => new PollTarget(host, port, slaveId, (ushort)r, string.Empty));
+
     public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)
     {
         try

@@ -1,3 +1,4 @@
+using Prism.Ioc;
 using System.IO.Compression;
 using TorveRia.Common.Utils;
 using TorveRia.Support.Core;

@@ -1,3 +1,4 @@
+using Prism.Ioc;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;

@@ -25,7 +25,7 @@ public abstract class SupportTestBase : IDisposable
 
     protected string Docs { get; }
 
-    protected ContainerExtension Container { get; }
+    protected IContainerExtension Container { get; }
 
     protected static async Task Until(Func<bool> condition, int timeoutMs = 15000)
     {

@@ -49,7 +49,7 @@ public class SetPropertyTests
     }
 
     [Fact]
-    public async Task Toggle_flips_on_each_press_and_Pulse_falls_back_after_its_time()
+    public async Task Toggle_flips_on_each_press_Input_follows_press_and_release_and_Pulse_falls_back()
     {
         var toggle = Action(SetPropertyOutputType.Toggle);
         toggle.OnValue = "80";
@@ -57,6 +57,9 @@ public class SetPropertyTests
         Assert.Equal(80, Run(toggle, "true"));
         Assert.Equal(80, Run(toggle, "false"));
         Assert.Equal(10, Run(toggle, "true"));
+        toggle.OutputType = SetPropertyOutputType.Input;
+        Assert.Equal(80, Run(toggle, true));
+        Assert.Equal(10, Run(toggle, "false"));
 
         var pulse = Action(SetPropertyOutputType.Pulse);
         pulse.PulseMs = 200;

@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using TorveRia.Common.Interfaces;
-using TorveRia.Common.Modbus;
 using TorveRia.Triggers.Conditions;
 using TorveRia.Triggers.Weather;
 
@@ -97,9 +96,9 @@ public class SourceTests
         });
         try
         {
-            var target = new PollTarget("127.0.0.1", port, 1, 40, string.Empty);
-            var ev = await FireAsync(new ModbusTriggerSource(() => [target], TimeSpan.FromMilliseconds(50)),
-                new AnyCondition("MODBUS", "40"), () => { });
+            Trigger[] watched = [new(new AnyCondition("MODBUS", "40"), new RecordingAction()), new(new AnyCondition("MODBUS", "coil"), new RecordingAction())];
+            var source = new ModbusTriggerSource(() => ModbusTriggerSource.TargetsFor(watched, "127.0.0.1", port, 1), TimeSpan.FromMilliseconds(50));
+            var ev = await FireAsync(source, new AnyCondition("MODBUS", "40"), () => { });
             Assert.Equal(1234, ev.Value);
         }
         finally

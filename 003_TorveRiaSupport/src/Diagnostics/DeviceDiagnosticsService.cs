@@ -118,7 +118,8 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     {
         var engine = Engine();
         var outputMac = engine?.DefaultPhysicalAddress?.ToString() ?? "";
-        var lastSend = NorraNia.Devices.ArtNet.ArtNetSendHistory.Snapshot().LastOrDefault();
+        var history = NorraNia.Devices.ArtNet.ArtNetSendHistory.Snapshot();
+        NorraNia.Devices.ArtNet.ArtNetSendHistory.Sample? lastSend = history.Count > 0 ? history[^1] : null;
         var converters = Converters().ToList();
         var now = Environment.TickCount64;
         var list = new List<NicTrafficInfo>();
@@ -165,8 +166,8 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
                 engine?.SendViaOsRouting ?? false,
                 Math.Max(0, nic.Speed),
                 txBps, rxBps, txPps, rxPps,
-                isOutput && lastSend is not null ? lastSend.Bytes : 0,
-                isOutput && lastSend is not null ? lastSend.Universes : 0,
+                isOutput && lastSend is not null ? lastSend.Value.Bytes : 0,
+                isOutput && lastSend is not null ? lastSend.Value.Universes : 0,
                 onNic.Count, onNic.Sum(c => c.UniverseCount),
                 tx, rx, sample.History.ToArray()));
         }

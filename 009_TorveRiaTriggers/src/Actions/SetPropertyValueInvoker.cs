@@ -56,7 +56,11 @@ public sealed class SetPropertyValueInvoker
         switch (action.OutputType)
         {
             case SetPropertyOutputType.Input:
-                if (DynamicTextFormatter.TryParseDouble(ev.Value, out var input))
+                // A button's press or release ("true"/"false") writes the on or off value when the action has them.
+                if ((action.OnValue != null || action.OffValue != null)
+                    && (ev.Value is bool || bool.TryParse(DynamicTextFormatter.RawText(ev.Value), out _)))
+                    OnTarget(() => Write(target, action, IsOn(ev.Value) ? OnValue(action) : OffValue(action)));
+                else if (DynamicTextFormatter.TryParseDouble(ev.Value, out var input))
                     WriteNumber(target, action, input, ct);
                 else
                     OnTarget(() => Write(target, action, ev.Value));
@@ -157,8 +161,8 @@ public sealed class SetPropertyValueInvoker
         object? current = ReadNumber(target, action) is { } n ? n : target.Get();
         if (DynamicTextFormatter.TryParseDouble(current, out var c) && DynamicTextFormatter.TryParseDouble(on, out var o))
             return Math.Abs(c - o) < 1e-9;
-        if (current is bool cb && bool.TryParse(on, out var ob))
-            return cb == ob;
+        if (current is bool cb)
+            return cb == IsOn(on);
         return string.Equals(DynamicTextFormatter.RawText(current), on, StringComparison.OrdinalIgnoreCase);
     }
 

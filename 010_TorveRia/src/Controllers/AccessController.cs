@@ -102,7 +102,7 @@ public sealed class AccessController : ControllerBase
     public IActionResult CreateQr(CreateQrRequest request)
     {
         var lifetime = request.LifetimeMinutes ?? DefaultLifetimeMinutes();
-        var role = Enum.IsDefined(typeof(WebRole), request.Role) ? (WebRole)request.Role : WebRole.Operator;
+        var role = Enum.IsDefined(typeof(WebRole), request.Role) ? (WebRole)request.Role : WebRole.Admin;
         var value = QrLoginTokenStore.Generate(_settings.WebServerLogin,
                                                TimeSpan.FromMinutes(lifetime),
                                                QrTokenSource.WebQr,

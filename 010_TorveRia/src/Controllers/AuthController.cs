@@ -64,7 +64,7 @@ public class AuthController : ControllerBase
         await WebSessionAuth.SignInAsync(HttpContext, _settings, login, WebSessionOrigin.QrCode, info);
         // Only a Trigger role goes to the trigger page; a null info or any other role lands on the
         // root.
-        return Redirect(info?.Role == UserRole.Trigger ? "/trigger-ui" : "/");
+        return Redirect(info?.Role == (int)WebRole.Panel ? "/trigger-ui" : "/");
     }
 
     [HttpPost("logout")]

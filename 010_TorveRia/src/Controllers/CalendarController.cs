@@ -508,15 +508,15 @@ public class CalendarController : ControllerBase
         {
             parts.Add("count " + e.Count.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
-        if (e.FromTimeType is { } fromType && fromType != StartTimeType.Normal)
+        if (e.FromTimeType is { } fromType && fromType != StartTimeType.Time)
         {
             parts.Add(fromType.ToString().ToLowerInvariant());
         }
-        if (e.ToTimeType is { } toType && toType != StartTimeType.Normal)
+        if (e.ToTimeType is { } toType && toType != StartTimeType.Time)
         {
             parts.Add(toType.ToString().ToLowerInvariant());
         }
-        if (e.StartTimeType != StartTimeType.Normal)
+        if (e.StartTimeType != StartTimeType.Time)
         {
             parts.Add(e.StartTimeType.ToString().ToLowerInvariant());
         }

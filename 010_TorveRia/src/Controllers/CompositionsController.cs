@@ -71,7 +71,7 @@ public class CompositionsController : ControllerBase
 		// Playback goes through the default fade item, so a web start crossfades like the
 		// dashboard.
 		var fade = _player.DefaultFadeMediaItem(comp);
-		_player.PlayMedia(fade, PlaySource.Direct, DateTime.Now);
+		_player.PlayMedia(fade, PlaySource.MediaLibraryComposition, DateTime.Now);
 
 		return NoContent();
 	}
@@ -80,7 +80,7 @@ public class CompositionsController : ControllerBase
 	[HttpPost("stop")]
 	public IActionResult Stop()
 	{
-		_player.StopPlay(PlaySource.Internal, null);
+		_player.StopPlay(PlaySource.MediaLibraryComposition, null);
 		return NoContent();
 	}
 

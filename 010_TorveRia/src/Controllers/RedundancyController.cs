@@ -68,7 +68,7 @@ public class RedundancyController : ControllerBase
         RedundancySettings settings = new()
         {
             Enabled = dto.Enabled,
-            Role = dto.Role == 2 ? Common.Enums.RedundancyRole.Secondary : Common.Enums.RedundancyRole.Primary,
+            Role = dto.Role == 2 ? Common.Enums.RedundancyRole.Backup : Common.Enums.RedundancyRole.Primary,
             PeerAddress = dto.PeerAddress ?? string.Empty,
             Port = dto.Port,
             SharedKey = dto.SharedKey ?? string.Empty,

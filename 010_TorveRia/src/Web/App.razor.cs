@@ -27,7 +27,7 @@ namespace TorveRia.Web
             {
                 router.OpenComponent<Router>(2);
                 router.AddComponentParameter(3, "AppAssembly", typeof(App).Assembly);
-                router.AddAttribute(4, "Found", (RenderFragment<RouteData>)(routeData => guard =>
+                router.AddAttribute(4, "Found", (RenderFragment<Microsoft.AspNetCore.Components.RouteData>)(routeData => guard =>
                 {
                     // RoleRouteGuard wraps AuthorizeRouteView, so it gets each matched route
                     // before the page's own authorization is applied.

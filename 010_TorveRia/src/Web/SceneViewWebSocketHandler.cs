@@ -148,7 +148,7 @@ public sealed class SceneViewWebSocketHandler
                 // Codec config goes out first with the same frame number and the key flag set, so
                 // the client can set up its decoder before the data.
                 if (frame.Init is not null)
-                    await SendFrameAsync(socket, WebSceneFrameKind.CodecConfig, true, frame.Seq, frame.Init, ct);
+                    await SendFrameAsync(socket, WebSceneFrameKind.VideoInit, true, frame.Seq, frame.Init, ct);
 
                 await SendFrameAsync(socket, frame.Kind, frame.KeyFrame, frame.Seq, frame.Data, ct);
 
@@ -274,11 +274,11 @@ public sealed class SceneViewWebSocketHandler
                     break;
                 case "codec":
                     if (root.TryGetProperty("v", out JsonElement codecEl) && codecEl.ValueKind == JsonValueKind.String)
-                        session.SetCodec(codecEl.GetString() == "h264" ? WebSceneCodec.HardwareH264 : WebSceneCodec.Jpeg);
+                        session.SetCodec(codecEl.GetString() == "h264" ? WebSceneCodec.H264 : WebSceneCodec.Jpeg);
                     break;
                 case "source":
                     if (root.TryGetProperty("v", out JsonElement sourceEl) && sourceEl.ValueKind == JsonValueKind.String)
-                        session.SetSource(sourceEl.GetString() == "map" ? WebSceneSource.TopDownMap : WebSceneSource.CameraView);
+                        session.SetSource(sourceEl.GetString() == "map" ? WebSceneSource.Mapping : WebSceneSource.Scene);
                     break;
                 case "quality":
                     if (root.TryGetProperty("v", out JsonElement quality) && quality.ValueKind == JsonValueKind.String)
@@ -286,7 +286,7 @@ public sealed class SceneViewWebSocketHandler
                         {
                             "low" => WebSceneQuality.Low,
                             "high" => WebSceneQuality.High,
-                            _ => WebSceneQuality.Standard,
+                            _ => WebSceneQuality.Medium,
                         });
                     break;
                 case "orbit":

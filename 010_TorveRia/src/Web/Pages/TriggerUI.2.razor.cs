@@ -349,8 +349,8 @@ namespace TorveRia.Web.Pages
             ? 0 : (int)Math.Round(Math.Clamp(g.ElapsedSeconds / g.DurationSeconds * 100, 0, 100));
     // Proben-Helligkeit einer Gruppe 0-100 %: lokal gehaltener Wert hat Vorrang
     int GroupBrightnessPct(GroupTargetDto g) =>
-        groupBrightnessTouch.TryGetValue(g.Id, out var t) && (DateTime.UtcNow - t.touch).TotalSeconds < 2.0
-            ? t.value
+        groupBrightnessTouch.TryGetValue(g.Id, out var t) && (DateTime.UtcNow - t.Touch).TotalSeconds < 2.0
+            ? t.Value
             : (int)Math.Round(Math.Clamp(g.Brightness, 0f, 1f) * 100);
     string GroupMeta(GroupTargetDto g) => string.Format(L["GroupFixtures"].Value, g.FixtureCount);
     string AssignNameLabel(GroupTargetDto g) => !string.IsNullOrEmpty(g.ItemHeader) ? g.ItemHeader : L["GroupNotAssigned"].Value;

@@ -200,7 +200,7 @@ namespace TorveRia.Web.Pages
 
         private string ActionDescription(Tile t) => t.Action switch
         {
-            ActionKind.ReturnOutput => L["StopOutput"],
+            ActionKind.Stop => L["StopOutput"],
             _ => calendarRunning ? L["CalendarRunning"] : L["BackToSchedule"],
         };
 

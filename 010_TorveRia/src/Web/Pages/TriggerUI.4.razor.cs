@@ -484,7 +484,7 @@ namespace TorveRia.Web.Pages
 
                         // The tile body depends on its kind. Button tiles check the preset branch
                         // first, so a button with PresetText never shows the plain "Press" row.
-                        if (t.Kind == TileKind.Trigger)
+                        if (t.Kind == TileKind.Scene)
                         {
                             builder.OpenElement(234, "div");
                             builder.AddAttribute(235, "class", "tg-run");

@@ -211,7 +211,7 @@ namespace TorveRia.Web.Pages
                 {
                     outArr.Add(new MenuEntry(MenuRow.Command, "showall", string.Format(L["MenuShowHidden"], hidden), true, false, null, false));
                 }
-                outArr.Add(new MenuEntry(MenuRow.Separator));
+                outArr.Add(new MenuEntry(MenuRow.Separator, string.Empty, string.Empty));
                 outArr.Add(new MenuEntry(MenuRow.Command, "reset", L["ResetLayout"], true, true, null, false));
                 return outArr;
             }
@@ -225,23 +225,23 @@ namespace TorveRia.Web.Pages
             var actions = TileActions(t);
             if (actions.Count > 0)
             {
-                outArr.Add(new MenuEntry(MenuRow.Separator));
+                outArr.Add(new MenuEntry(MenuRow.Separator, string.Empty, string.Empty));
                 outArr.AddRange(actions);
             }
 
-            outArr.Add(new MenuEntry(MenuRow.Separator));
+            outArr.Add(new MenuEntry(MenuRow.Separator, string.Empty, string.Empty));
             var star = t.Group == "fav";
             outArr.Add(new MenuEntry(MenuRow.Command, "fav", star ? L["MenuUnfavorite"] : L["MenuFavorite"], true, false, null, star));
             outArr.Add(new MenuEntry(MenuRow.Command, "hide", t.Hidden ? L["MenuShowTile"] : L["MenuHideTile"]));
 
             // size steppers (group tiles keep a fixed height)
-            outArr.Add(new MenuEntry(MenuRow.Separator));
+            outArr.Add(new MenuEntry(MenuRow.Separator, string.Empty, string.Empty));
             outArr.Add(new MenuEntry(MenuRow.Stepper, "w", L["MenuWidth"], true, false, t.W.ToString()));
             if (t.Kind != TileKind.GroupTarget)
             {
                 outArr.Add(new MenuEntry(MenuRow.Stepper, "h", L["MenuHeight"], true, false, t.H.ToString()));
             }
-            outArr.Add(new MenuEntry(MenuRow.Separator));
+            outArr.Add(new MenuEntry(MenuRow.Separator, string.Empty, string.Empty));
             outArr.Add(new MenuEntry(MenuRow.Command, "edit", editMode ? L["Done"] : L["EditLayout"], true, false, null, editMode));
             return outArr;
         }

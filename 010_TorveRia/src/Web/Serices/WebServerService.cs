@@ -17,6 +17,7 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 using NLog;
+using Prism.Ioc;
 
 namespace TorveRia.Web.Serices;
 
@@ -116,19 +117,19 @@ public class WebServerService : IWebServerService
                 if (System.Windows.Application.Current != null)
                     logging.AddConsole();
                 logging
-                    .AddFilter("Microsoft.AspNetCore.SignalR", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Http.Connections", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Components.Server.Circuits", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Components.Server.BlazorPack", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Hosting.Diagnostics", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Routing", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Mvc", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Cors", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.Authentication", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.StaticFiles", LogLevel.Warning)
-                    .AddFilter("System.Net.Http.HttpClient", LogLevel.Warning)
-                    .AddFilter("Microsoft.Hosting.Lifetime", LogLevel.Warning)
-                    .AddFilter("Microsoft.AspNetCore.DataProtection", LogLevel.Warning);
+                    .AddFilter("Microsoft.AspNetCore.SignalR", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Http.Connections", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Components.Server.Circuits", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Components.Server.BlazorPack", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Hosting.Diagnostics", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Routing", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Mvc", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Cors", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.Authentication", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.StaticFiles", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("System.Net.Http.HttpClient", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.Hosting.Lifetime", Microsoft.Extensions.Logging.LogLevel.Warning)
+                    .AddFilter("Microsoft.AspNetCore.DataProtection", Microsoft.Extensions.Logging.LogLevel.Warning);
             })
             .ConfigureWebHostDefaults(web =>
             {

@@ -18,7 +18,7 @@ internal static class WebSessionAuth
 		WebSessionOrigin origin, QrTokenInfo? token)
 	{
 		// Role is decided once here and frozen into the session.
-		WebRole role = token?.Role ?? WebRole.Admin;
+		WebRole role = (WebRole?)token?.Role ?? WebRole.Admin;
 		string sessionId = WebSessionStore.Create(user, origin, token, AddressOf(http), UserAgentOf(http), role: role);
 
 		Claim[] claims =
