@@ -12,10 +12,14 @@ using TorveRia.Common.Interfaces;
 using TorveRia.Common.Interfaces.Diagnostics;
 using TorveRia.Common.Interfaces.Redundancy;
 using TorveRia.Common.Interfaces.Remote;
+using TorveRia.Common.PropertyValues;
 using TorveRia.Common.Roles;
 using TorveRia.Common.Utils;
 using TorveRia.Services;
 using TorveRia.Services.Project;
+using TorveRia.Triggers;
+using TorveRia.Triggers.Config;
+using TorveRia.Triggers.Weather;
 using TorveRia.Web.Serices;
 using TorveRia.Web.Services;
 
@@ -122,6 +126,7 @@ public static class Program
         container.RegisterInstance<IUIDispatcher>(dispatcher);
         container.RegisterInstance<IUIService>(dispatcher);
         ProjectRoles.AttachUiDispatcher(dispatcher);
+        GeolocationHelper.SettingsService = settings;
 
         container.RegisterSingleton<ILicenseSnapshotProvider, LicenseSnapshotProvider>();
         container.RegisterSingleton<IRuntimeEntitlements, RuntimeEntitlements>();
@@ -140,8 +145,35 @@ public static class Program
         container.RegisterSingleton<RedundancyService>();
         container.RegisterSingleton<IRedundancyService>(c => c.Resolve<RedundancyService>());
 
+        container.RegisterSingleton<IPropertyValueSearchService, PropertyValueSearchService>();
+
+        container.RegisterSingleton<ITriggerConfigurationService>(c => new TriggerConfigurationService(c.Resolve<ISettingsService>()));
+        container.RegisterSingleton<WebControlTriggerSource>();
+        container.RegisterSingleton<IWebControlTriggerSource>(c => c.Resolve<WebControlTriggerSource>());
+        container.RegisterSingleton<WebControlLayoutService>();
+        container.RegisterSingleton<IWebControlLayoutService>(c => c.Resolve<WebControlLayoutService>());
+        container.RegisterSingleton<ITriggerRuntime>(c => new TriggerRuntime(
+            TriggerSources(c, settings).ToList(),
+            c.Resolve<IPropertyValueSearchService>(),
+            Path.Combine(settings.PathProgrammDocs, "Logs", "triggers.log"),
+            null));
+
         Support.ServiceRegistration.Register(container);
         return container;
+    }
+
+    /// <summary>The trigger sources: web controls, Art-Net, OSC (when enabled), Modbus, weather, MIDI.</summary>
+    private static IEnumerable<ITriggerSource> TriggerSources(IContainerProvider c, SettingsService settings)
+    {
+        yield return c.Resolve<WebControlTriggerSource>();
+        yield return new ArtNetTriggerSource(ArtNetTriggerSource.DefaultPort);
+        OscOptions osc = c.Resolve<IRemoteSettingsService>().Read(false).Osc;
+        if (osc.Enabled) yield return new OscTriggerSource(osc.InputPort);
+        yield return new ModbusTriggerSource(() => ModbusTriggerSource.TargetsFor(
+            c.Resolve<ITriggerRuntime>().CurrentTriggers, settings.TriggerModbusHost, 502, 1));
+        yield return new WeatherTriggerSource(() => c.Resolve<ICurrentLsProjectService>().CurrentProject?.WeatherProjectData,
+            string.IsNullOrWhiteSpace(settings.WeatherProviderUrl) ? null : settings.WeatherProviderUrl);
+        yield return new MidiTriggerSource();
     }
 
     /// <summary>
@@ -158,6 +190,12 @@ public static class Program
         IArtNetEngine artNet = container.Resolve<IArtNetEngine>();
         artNet.Init();
         if (settings.EnableArtNetOnStartup) artNet.Start();
+
+        ITriggerRuntime triggers = container.Resolve<ITriggerRuntime>();
+        triggers.ReplaceTriggers(container.Resolve<ITriggerConfigurationService>().Load());
+        await triggers.StartAsync();
+        container.Resolve<IWebControlTriggerSource>().Configure(triggers.CurrentTriggers, container.Resolve<IPropertyValueSearchService>());
+        Log.Info("Trigger runtime: started ({0} triggers)", triggers.CurrentTriggers.Count);
 
         StartWebServer(container, settings);
 
@@ -256,7 +294,15 @@ public static class Program
         Try("Web server", () => container.Resolve<IWebServerService>().Stop());
         Try("Art-Net", () => container.Resolve<IArtNetEngine>().Stop());
         Try("Player", () => container.Resolve<IMediaPlayer>().Stop());
+        try
+        {
+            await container.Resolve<ITriggerRuntime>().DisposeAsync();
+            Log.Info("Trigger runtime: stopped");
+        }
+        catch (Exception ex)
+        {
+            Log.Warn(ex, "Trigger runtime: stop failed");
+        }
         container.Resolve<IApplicationStatusService>().Status = ApplicationStatus.Stopped;
-        await Task.CompletedTask;
     }
 }

@@ -189,6 +189,9 @@ namespace OpenTK.Mathematics
         public static Matrix4d CreateScale(double scale)
             => new(scale, 0d, 0d, 0d, 0d, scale, 0d, 0d, 0d, 0d, scale, 0d, 0d, 0d, 0d, 1d);
 
+        public static Matrix4d CreateScale(double x, double y, double z)
+            => new(x, 0d, 0d, 0d, 0d, y, 0d, 0d, 0d, 0d, z, 0d, 0d, 0d, 0d, 1d);
+
         /// <summary>Turns counter-clockwise (seen from +Z) by angle radians: UnitX * M = (cos, sin, 0).</summary>
         public static Matrix4d CreateRotationZ(double angle)
         {

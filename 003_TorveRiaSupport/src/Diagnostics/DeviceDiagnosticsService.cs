@@ -32,6 +32,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     private readonly List<DiagnosticsEvent> _events = new();
     private readonly Dictionary<Guid, (DevicePresence Presence, bool SendError, DateTime? OfflineSince)> _previous = new();
     private readonly HashSet<string> _foreignSeen = new();
+    private readonly HashSet<Guid> _seenOnce = new();
     private readonly Dictionary<string, NicSample> _nics = new();
     private Timer? _timer;
     private ArtNetListener? _listener;
@@ -274,11 +275,12 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
 
             var prev = _previous.TryGetValue(r.Uid, out var p) ? p : (Presence: DevicePresence.Unknown, SendError: false, OfflineSince: (DateTime?)null);
             DateTime? offlineSince = presence == DevicePresence.Offline ? prev.OfflineSince ?? now : null;
+            // A device is "first seen" once; after that it goes offline and comes back online.
             if (presence != prev.Presence)
             {
                 if (presence == DevicePresence.Online)
-                    AddEvent(prev.Presence == DevicePresence.Offline ? DiagnosticsEventKind.Online : DiagnosticsEventKind.FirstSeen, r.Uid, r.Name, r.Ip ?? "");
-                else if (presence == DevicePresence.Offline)
+                    AddEvent(_seenOnce.Add(r.Uid) ? DiagnosticsEventKind.FirstSeen : DiagnosticsEventKind.Online, r.Uid, r.Name, r.Ip ?? "");
+                else if (presence == DevicePresence.Offline && prev.Presence == DevicePresence.Online)
                     AddEvent(DiagnosticsEventKind.Offline, r.Uid, r.Name, r.Ip ?? "");
             }
             if (r.SendError != prev.SendError)

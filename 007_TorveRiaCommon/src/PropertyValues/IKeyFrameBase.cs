@@ -1,11 +1,13 @@
 using System;
+using TorveRia.Common.Interfaces;
 
 namespace TorveRia.Common.PropertyValues;
 
 /// <summary>
-/// One key frame of a spline: a time and the spline that owns it.
+/// One key frame of a spline: a time and the spline that owns it. A spline saves and loads its
+/// key frames through <see cref="ISaveLoadArchive"/>.
 /// </summary>
-public interface IKeyFrameBase : ICloneable
+public interface IKeyFrameBase : ICloneable, ISaveLoadArchive
 {
     TimeSpan Time { get; set; }
 

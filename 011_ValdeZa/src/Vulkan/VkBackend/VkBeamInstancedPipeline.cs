@@ -12,6 +12,8 @@ namespace ValdeZa.Vulkan.VkBackend
     using Silk.NET.Vulkan;
 
     using Buffer = Silk.NET.Vulkan.Buffer;
+    using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+    using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
     /// <summary>
     /// Instanced Vulkan pipeline for DMX visualization beams.

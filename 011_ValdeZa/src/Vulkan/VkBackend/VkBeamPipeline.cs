@@ -7,6 +7,8 @@ using System;
 using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

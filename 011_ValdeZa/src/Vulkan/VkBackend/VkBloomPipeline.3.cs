@@ -4,6 +4,8 @@ using TorveRia.Common.Enums.Graphics.Texture;
 using TorveRia.Common.Graphics;
 using TorveRia.Common.Interfaces.Graphics;
 using Silk.NET.Vulkan;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -8,6 +8,8 @@ using NLog;
 using OpenTK.Mathematics;
 
 using Silk.NET.Vulkan;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

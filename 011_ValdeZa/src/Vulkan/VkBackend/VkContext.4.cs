@@ -41,7 +41,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
                 // Already dumped once; emit a short note so the log records
                 // every subsequent lost-frame submission without re-printing
                 // the whole trace.
-                try { GpuLossRecovery.NoteDeviceLost(reason); }
+                try { GpuLossRecovery.NoteDeviceLost(reason, Array.Empty<string>()); }
                 catch (Exception ex) { Logger.Warn(ex, "VkContext: GpuLossRecovery repeat note threw"); }
                 return;
             }

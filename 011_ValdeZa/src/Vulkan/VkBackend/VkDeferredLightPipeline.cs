@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using TorveRia.Common.Enums.Graphics;
 using NLog;
 using Silk.NET.Vulkan;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

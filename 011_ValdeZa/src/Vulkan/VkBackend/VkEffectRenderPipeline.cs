@@ -6,6 +6,8 @@ using TorveRia.Common.Enums.Graphics;
 using ValdeZa.Common.Enums;
 using NLog;
 using SilkBuffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -20,6 +20,8 @@ using DescriptorPool = Silk.NET.Vulkan.DescriptorPool;
 using DescriptorPoolCreateInfo = Silk.NET.Vulkan.DescriptorPoolCreateInfo;
 using DescriptorType = Silk.NET.Vulkan.DescriptorType;
 using WriteDescriptorSet = Silk.NET.Vulkan.WriteDescriptorSet;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

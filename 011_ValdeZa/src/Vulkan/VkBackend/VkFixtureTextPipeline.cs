@@ -10,6 +10,8 @@ using Silk.NET.Vulkan;
 using VkBuffer = Silk.NET.Vulkan.Buffer;
 using VkDevice = Silk.NET.Vulkan.Device;
 using VkFormat = Silk.NET.Vulkan.Format;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -6,6 +6,7 @@ using TorveRia.Common.Enums.Graphics;
 using OpenTK.Mathematics;
 using Silk.NET.Vulkan;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -5,6 +5,7 @@ using TorveRia.Common.Enums.Graphics;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using NLog;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

@@ -6,6 +6,8 @@ using OpenTK.Mathematics;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

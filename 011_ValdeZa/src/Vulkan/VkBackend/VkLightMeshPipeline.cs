@@ -5,6 +5,8 @@ using OpenTK.Mathematics;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using NLog;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -7,6 +7,7 @@ using OpenTK.Mathematics;
 using Silk.NET.Vulkan;
 using NLog;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

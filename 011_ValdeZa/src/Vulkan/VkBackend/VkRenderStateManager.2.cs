@@ -19,7 +19,7 @@ using TorveRia.Common.Interfaces.Graphics;
 using TorveRia.Common.Structs;
 using TorveRia.Common.Utils;
 using PrimitiveTopology = TorveRia.Common.Enums.Graphics.PrimitiveTopology;
-using BlendFactor = TorveRia.Common.Enums.Graphics.BlendFactor;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

@@ -8,6 +8,7 @@ using Silk.NET.Core;
 using Silk.NET.Vulkan;
 
 using VkPipeline = Silk.NET.Vulkan.Pipeline;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 /// <summary>
 /// Глубина резкости сцены: один пайплайн — один из режимов фрагментного шейдера (плитки, сбор, сведение,

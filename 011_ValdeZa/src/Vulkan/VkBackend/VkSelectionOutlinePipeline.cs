@@ -6,6 +6,8 @@ using NLog;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using ShaderStage = TorveRia.Common.Enums.Graphics.ShaderStageType;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

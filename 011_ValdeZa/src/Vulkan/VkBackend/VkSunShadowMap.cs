@@ -8,6 +8,7 @@ using NLog;
 using OpenTK.Mathematics;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

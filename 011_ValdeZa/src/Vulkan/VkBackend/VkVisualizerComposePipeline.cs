@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using NLog;
 using Silk.NET.Vulkan;
 using TorveRia.Common.Enums.Graphics;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

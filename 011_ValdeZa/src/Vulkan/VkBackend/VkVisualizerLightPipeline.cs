@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using TorveRia.Common.Enums.Graphics;
 using Silk.NET.Vulkan;
 using NLog;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

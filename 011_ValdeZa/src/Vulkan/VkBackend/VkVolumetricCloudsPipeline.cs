@@ -5,6 +5,8 @@ using NLog;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using Bool32 = Silk.NET.Core.Bool32;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

@@ -4,6 +4,7 @@ using TorveRia.Common.Enums.Graphics;
 using OpenTK.Mathematics;
 using System;
 using System.Runtime.InteropServices;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend
 {

@@ -8,6 +8,7 @@ using OpenTK.Mathematics;
 using Silk.NET.Core;
 using Silk.NET.Vulkan;
 using Buffer = Silk.NET.Vulkan.Buffer;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend.Fsr3
 {

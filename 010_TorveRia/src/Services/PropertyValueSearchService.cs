@@ -1,0 +1,40 @@
+using TorveRia.Common.Interfaces;
+using TorveRia.Common.PropertyValues;
+
+namespace TorveRia.Services;
+
+/// <summary>
+/// Finds property values for triggers, the web board and the MCP tools: by GUID in the current
+/// project's compositions, and the global controls by name. The one global control is "brightness",
+/// the master level (0..1) of the output.
+/// </summary>
+public sealed class PropertyValueSearchService : IPropertyValueSearchService
+{
+    public const string BrightnessName = "brightness";
+
+    private readonly ICurrentLsProjectService _projects;
+
+    public PropertyValueSearchService(ICurrentLsProjectService projects)
+    {
+        _projects = projects;
+        Brightness = new DoublePropertyValue(BrightnessName, BrightnessName) { Minimum = 0, Maximum = 1 };
+        Brightness.Value = 1;
+    }
+
+    public DoublePropertyValue Brightness { get; }
+
+    public IPropertyValueBase? Find(Guid id)
+    {
+        if (Brightness.GUID == id) return Brightness;
+        IProjectMediaLibrary? library = _projects.CurrentProject?.ProjectMediaLibrary;
+        if (library == null) return null;
+        foreach (IMediaItemComposition composition in library.MediaItemCompositions)
+        {
+            if (composition?.FindPropertyValue(id) is { } found) return found;
+        }
+        return null;
+    }
+
+    public IPropertyValueBase? FindGlobalControl(string name) =>
+        string.Equals(name, BrightnessName, StringComparison.OrdinalIgnoreCase) ? Brightness : null;
+}
