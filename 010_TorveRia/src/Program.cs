@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Xml;
 using NLog;
+using NorraNia;
 using NLog.Config;
 using NLog.Targets;
 using Prism.Events;
@@ -147,6 +148,11 @@ public static class Program
 
         container.RegisterSingleton<IPropertyValueSearchService, PropertyValueSearchService>();
 
+        // The engine object the parts reach through LSEngine.Instance: filled by the start.
+        LSEngine engine = new();
+        container.RegisterInstance<LSEngine>(engine);
+        LSEngine.Instance = engine;
+
         container.RegisterSingleton<ITriggerConfigurationService>(c => new TriggerConfigurationService(c.Resolve<ISettingsService>()));
         container.RegisterSingleton<WebControlTriggerSource>();
         container.RegisterSingleton<IWebControlTriggerSource>(c => c.Resolve<WebControlTriggerSource>());
@@ -190,6 +196,10 @@ public static class Program
         IArtNetEngine artNet = container.Resolve<IArtNetEngine>();
         artNet.Init();
         if (settings.EnableArtNetOnStartup) artNet.Start();
+        LSEngine engine = container.Resolve<LSEngine>();
+        engine.ArtNetEngine = artNet;
+        engine.EngineRunningStatus = RunStatus.Running;
+        Log.Info("Art-Net engine: {0} (output stand-in)", artNet.Status);
 
         ITriggerRuntime triggers = container.Resolve<ITriggerRuntime>();
         triggers.ReplaceTriggers(container.Resolve<ITriggerConfigurationService>().Load());
@@ -241,18 +251,25 @@ public static class Program
         if (file == null && settings.AutoLoadFile && !string.IsNullOrEmpty(settings.AutoLoadFileName))
             file = settings.AutoLoadFileName;
 
-        if (file == null)
+        if (file != null)
         {
-            ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
-            current.BeginLoad(new LsProject());
-            current.EndLoad();
-            Log.Info("Project: new empty project");
-            return;
+            try
+            {
+                XmlDocument document = new();
+                document.Load(Path.GetFullPath(file));
+                await container.Resolve<IProjectIoService>().LoadAsync(document, Path.GetFullPath(file));
+                return;
+            }
+            catch (Exception ex) when (ex is IOException or XmlException or UnauthorizedAccessException)
+            {
+                Log.Error(ex, "Project: {0} could not be opened", file);
+            }
         }
 
-        XmlDocument document = new();
-        document.Load(Path.GetFullPath(file));
-        await container.Resolve<IProjectIoService>().LoadAsync(document, Path.GetFullPath(file));
+        ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
+        current.BeginLoad(new LsProject());
+        current.EndLoad();
+        Log.Info("Project: new empty project");
     }
 
     private static void StartWebServer(IContainerProvider container, ISettingsService settings)
@@ -294,6 +311,7 @@ public static class Program
         Try("Web server", () => container.Resolve<IWebServerService>().Stop());
         Try("Art-Net", () => container.Resolve<IArtNetEngine>().Stop());
         Try("Player", () => container.Resolve<IMediaPlayer>().Stop());
+        container.Resolve<LSEngine>().EngineRunningStatus = RunStatus.Stopped;
         try
         {
             await container.Resolve<ITriggerRuntime>().DisposeAsync();

@@ -186,6 +186,7 @@ public class WebStartup
             endpoints.MapFallbackToPage("/_Host");   // host page for any other non-controller url (eg / ...)
 
             endpoints.MapHub<TriggerHub>("/triggerHub");
+            endpoints.MapHub<PreviewHub>("/previewHub");
 
             // helpers for quick testing
             endpoints.MapGet("/__routes", (EndpointDataSource ds) => string.Join('\n', ds.Endpoints.Select(e => e.DisplayName)));

@@ -26,6 +26,7 @@ namespace OpenTK.Mathematics
     public static class MathHelper
     {
         public static float DegreesToRadians(float degrees) => degrees * (MathF.PI / 180f);
+        public static double DegreesToRadians(double degrees) => degrees * (Math.PI / 180d);
 
         public static float RadiansToDegrees(float radians) => radians * (180f / MathF.PI);
 

@@ -41,11 +41,16 @@ public sealed class SupportHubHost : IAsyncDisposable
         return host;
     }
 
-    /// <summary>Runs the hub as a program until it is stopped.</summary>
+    /// <summary>
+    /// Runs the hub as a program until it is stopped. It prints the address it listens on, so a parent
+    /// process that passed --urls http://127.0.0.1:0 learns the free port it got.
+    /// </summary>
     public static async Task RunAsync(string[] args)
     {
-        var host = Build(args, args.Contains("--urls") ? null : DefaultUrl);
-        await host._app.RunAsync();
+        var host = Build(args, args.Any(a => a.StartsWith("--urls", StringComparison.Ordinal)) ? null : DefaultUrl);
+        await host._app.StartAsync();
+        Console.WriteLine("SupportHub listening on " + host.BaseAddress);
+        await host._app.WaitForShutdownAsync();
     }
 
     public async ValueTask DisposeAsync()

@@ -84,6 +84,22 @@ public sealed class FileTests : IDisposable
         Assert.Equal("1", node.GetAttribute("id"));
         Assert.Equal(new byte[] { 1, 2, 3 }, Convert.FromBase64String(node.InnerText));
     }
+
+    [Fact]
+    public void Failed_write_leaves_the_project_and_folder_as_they_were()
+    {
+        string project = Path.Combine(_dir, "Show.sp5");
+        FileTools.ReplaceWithBackup(project, Doc("good"));
+        var doc = Doc("bad");
+        var media = doc.CreateElement("media");
+        doc.DocumentElement!.AppendChild(media);
+        var payloads = new XmlStreamedPayloads();
+        payloads.Add(media, _ => throw new IOException("disk full"));
+
+        Assert.Throws<IOException>(() => FileTools.ReplaceWithBackup(project, doc, payloads));
+        Assert.Equal("good", NameIn(project));
+        Assert.Equal(new[] { project }, Directory.GetFileSystemEntries(_dir));
+    }
 }
 
 internal static class TestExtensions

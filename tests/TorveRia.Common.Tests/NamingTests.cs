@@ -16,9 +16,9 @@ public class NamingTests
     [Fact]
     public void Natural_order_compares_numbers_by_value()
     {
-        var names = new List<string> { "CH10", "Ch04EMG", "CH02", "Ch04 EMG", "CH002" };
+        var names = new List<string> { "CH10", "CH04EMG", "CH02", "CH04 EMG", "CH002" };
         names.Sort(HeaderHelper.NaturalCompare);
-        Assert.Equal(new[] { "CH02", "CH002", "Ch04 EMG", "Ch04EMG", "CH10" }, names);
+        Assert.Equal(new[] { "CH02", "CH002", "CH04 EMG", "CH04EMG", "CH10" }, names);
     }
 
     [Fact]

@@ -75,7 +75,9 @@ public sealed class CrashReportTests : SupportTestBase
     [Fact]
     public async Task Report_archive_without_a_hub_holds_the_sections_and_the_crash_files()
     {
-        var svc = (RemoteSupportService)Container.Resolve<TorveRia.Common.Interfaces.Remote.IRemoteSupportService>();
+        // Without artnet.listen, which would hold the Art-Net port for 10 s.
+        using var svc = new RemoteSupportService(new RemoteToolRegistry(RemoteToolRegistry.CreateDefault().All.Where(t => t.Name != "artnet.listen")),
+            Container.Resolve<HubClient>(), Container);
         var path = await svc.BuildReportArchiveAsync(new TorveRia.Common.Interfaces.Remote.SupportReportRequest { Note = "offline" }, null, CancellationToken.None);
 
         Assert.StartsWith(Path.Combine(Docs, "logs", SupportReport.ArchivePrefix), path);

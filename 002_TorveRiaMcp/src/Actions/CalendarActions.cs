@@ -4,7 +4,7 @@ using System.Linq;
 using TorveRia.Common;
 using TorveRia.Common.Calendar;
 using TorveRia.Common.Enums;
-using TorveRia.Common.GlobalCommands;
+using static TorveRia.Common.GlobalCommands;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
 using NorraNia.Commands;
@@ -129,7 +129,7 @@ public sealed class CalendarActions : ICalendarActions
             // Legacy field — populated with fixed defaults. FromTime/Type are the canonical values.
             StartTimeType = StartTimeType.Time,
             StartTime = "00:00",
-            Freq = ParseFreq(spec.Freq) ?? Frequency.Daily,
+            Freq = ParseFreq(spec.Freq) ?? Frequency.DAILY,
             Interval = spec.Interval ?? 1,
             StartDate = spec.StartDate ?? throw new McpToolException("spec.StartDate is required (yyyy-MM-dd)", "spec"),
             UntilDate = spec.UntilDate ?? spec.StartDate,

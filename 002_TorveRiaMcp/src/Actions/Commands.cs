@@ -130,17 +130,17 @@ namespace TorveRia.Mcp.Actions
 
         protected override void ExecuteOverride(object parameter)
         {
-            // A null function clears the driver and switches the property back to Manual mode,
+            // A null function clears the driver and switches the property back to Normal mode,
             // rather than leaving Function mode with no function.
             if (_newFunction != null)
             {
                 _prop.FunctionValue = _newFunction;
-                _prop.Mode = PropertyValueMode.Function;
+                _prop.Mode = PropertyValueMode.IsFunction;
             }
             else
             {
                 _prop.FunctionValue = null;
-                _prop.Mode = PropertyValueMode.Manual;
+                _prop.Mode = PropertyValueMode.Normal;
             }
         }
 

@@ -11,7 +11,6 @@ using NorraNia.Enums;
 using NorraNia.Factories;
 using NorraNia.Models;
 using NorraNia.Property;
-using NorraNia.Tools;
 using NorraNia.LightStream.MediaItems;
 using LightStreamWPFControls.Commands;
 using LightStreamWPFControls.ViewModel;
@@ -103,7 +102,7 @@ namespace TorveRia.Mcp.Actions
 
                 var ms = (MediaItemComposition)_mediaItemFactory.CreateMediaItemComposition();
                 ms.Composition = ProjectMediaLibrary.GetDefaultComposition(
-                    TorveRia.Common.Enums.ResampleMode.Default , ms.TimeManagerContainer.TimeState );
+                    TorveRia.Common.Enums.ResampleMode.Automatic , ms.TimeManagerContainer.TimeState );
 
                 var baseName = string.IsNullOrWhiteSpace(name) ? "Composition" : name;
                 // The name is made unique among the existing compositions, so a taken name gets a
@@ -1164,7 +1163,7 @@ namespace TorveRia.Mcp.Actions
                 return new
                 {
                     compositionId ,
-                    layers = ms.Elements.Select( CompositionActions.Layer ).ToList()
+                    layers = ms.Elements.OfType<TimelineEffectItem>().Select( item => DescribeLayer( item , comp ) ).ToList()
                 };
             } );
         }

@@ -8,7 +8,7 @@ using Prism.Events;
 using Prism.Ioc;
 using OpenTK.Mathematics;
 using TorveRia.Common;
-using TorveRia.Common.GlobalCommands;
+
 using TorveRia.Common.Interfaces;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
@@ -17,7 +17,7 @@ using NorraNia;
 using NorraNia.Fixtures;
 using NorraNia.Patch;
 using NorraNia.UniverseLight.Patch;
-using NorraNia.Web;
+using NorraNia.Factories;
 using TorveRiaWPFControls.Commands;
 using TorveRiaWPFControls.Controls.Progress;
 using TorveRiaWPFControls.ControlsOpengl.Tools;
@@ -190,7 +190,7 @@ namespace TorveRia.Mcp.Actions
                     data.s.Report(StageAdd);
                     // All elements go in through one command, so the whole import is one undo
                     // step.
-                    CommandsManager.Execute(_commandFactory.CreateAddRangeFixtures(elements));
+                    GlobalCommands.CommandsManager.Execute(_commandFactory.CreateAddRangeFixtures(elements));
                     var splines = elements.Count(e => e is FixturePatchSpline);
                     data.s.Succeed(
                         $"DXF imported: {elements.Count - splines} fixture(s), {splines} spline(s)");
@@ -325,7 +325,7 @@ namespace TorveRia.Mcp.Actions
                         proj.Scene, Path.GetFileNameWithoutExtension(file), read, unitsPerMeter, factory);
 
                     // One undo step through ImportSceneObjectsCommand.
-                    CommandsManager.Execute(new ImportSceneObjectsCommand(proj.Scene, folder, _events) { CommandName = "mcp: import DIALux" });
+                    GlobalCommands.CommandsManager.Execute(new ImportSceneObjectsCommand(proj.Scene, folder, _events) { CommandName = "mcp: import DIALux" });
 
                     return new
                     {

@@ -7,6 +7,7 @@ using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Rules;
 using TorveRiaWPFControls.ViewModel;
+using LightStreamWPFControls.ViewModel;
 using TorveRiaWPFControls.ViewModel.Composition;
 
 namespace TorveRia.Mcp.Actions

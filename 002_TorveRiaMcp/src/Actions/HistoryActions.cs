@@ -41,16 +41,16 @@ namespace TorveRia.Mcp.Actions
                 var window = entries.Skip(from).Take(lim)
                                     .Select((e, i) => new
                                     {
-                                        position = from + i - current,
+                                        steps_from_current = from + i - current,
                                         title = e.Title,
-                                        is_current = e.IsCurrent,
-                                        is_undone = e.IsUndone
+                                        current = e.IsCurrent,
+                                        undone = e.IsUndone
                                     }).ToList();
                 return new
                 {
-                    undo_depth = cm.UndoStack.Count,
-                    redo_depth = cm.RedoStack.Count,
-                    is_dirty = cm.IsDirty,
+                    undo_available = cm.UndoStack.Count,
+                    redo_available = cm.RedoStack.Count,
+                    unsaved_changes = cm.IsDirty,
                     history_count = entries.Count,
                     truncated = entries.Count > window.Count,
                     history_window = window

@@ -6,7 +6,6 @@ using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Rules;
 using NorraNia;
 using NorraNia.Manager;
-using NorraNia.Mcp;
 using NorraNia.MediaItems;
 using NorraNia.Models;
 using NorraNia.Devices.ArtNet;
@@ -79,8 +78,8 @@ namespace TorveRia.Mcp.Actions
                 var item = project.ProjectMediaLibrary.FindMediaItem(sceneId.Value)
                     ?? throw new McpToolException($"Scene {sceneId.Value} not found");
                 // The item is wrapped through the player's default fade before playing;
-                // PlaySource.None is passed here, while the playlist path uses PlaySource.Player.
-                _player.PlayMedia(_player.DefaultFadeMediaItem(item), PlaySource.None, DateTime.Now);
+                // PlaySource.MediaLibraryComposition is passed here, while the playlist path uses PlaySource.PlaylistManager.
+                _player.PlayMedia(_player.DefaultFadeMediaItem(item), PlaySource.MediaLibraryComposition, DateTime.Now);
                 return new
                 {
                     kind = "scene", item_id = item.ID, header = item.Header,
@@ -96,7 +95,7 @@ namespace TorveRia.Mcp.Actions
             // TimeStart is set to the same moment passed to PlayMedia, so the playlist's timing
             // starts from the call.
             var fadePlaylist = new FadePlaylist(playlist, (Fade)_player.DefaultFade) { TimeStart = DateTime.Now };
-            _player.PlayMedia(fadePlaylist, PlaySource.Player, DateTime.Now);
+            _player.PlayMedia(fadePlaylist, PlaySource.PlaylistManager, DateTime.Now);
             return new
             {
                 kind = "playlist", item_id = playlist.ID, header = playlist.Header,
@@ -107,7 +106,7 @@ namespace TorveRia.Mcp.Actions
         /// <summary>Stops the Player drive output - not the group channel.</summary>
         public object Stop() => _dispatcher.Invoke(() =>
         {
-            _player.StopPlay(PlaySource.Player, null);
+            _player.StopPlay(PlaySource.PlaylistManager, null);
             return new { stopped = true, blackout = _player.IsBlackout };
         });
 
@@ -119,7 +118,7 @@ namespace TorveRia.Mcp.Actions
             var engine = NorraNia.LSEngine.Instance.ArtNetEngine;
             // The state is read before any change so the result can report whether this call
             // actually changed the output.
-            var wasRunning = engine.Status == RunStatus.Started;
+            var wasRunning = engine.Status == RunStatus.Running;
             bool running;
             if (enabled)
             {
@@ -127,7 +126,7 @@ namespace TorveRia.Mcp.Actions
                     engine.Start();
                 // Start is not trusted to succeed; the status is read again, and a stopped engine
                 // becomes an error naming the blocking rule.
-                running = engine.Status == RunStatus.Started;
+                running = engine.Status == RunStatus.Running;
                 if (!running)
                 {
                     var block = ArtNetStartRules.Current();
@@ -141,7 +140,7 @@ namespace TorveRia.Mcp.Actions
                     engine.Stop();
                 // Status is re-read after Stop rather than assumed, so art_net_running reflects
                 // what the engine reports.
-                running = engine.Status == RunStatus.Started;
+                running = engine.Status == RunStatus.Running;
             }
 
             return new
@@ -178,7 +177,7 @@ namespace TorveRia.Mcp.Actions
         /// <summary>play/pause/toggle/stop one group's playback, line up a scene
         /// or playlist, or set the group's brightness 0-100.</summary>
         public object GroupControl(string groupId, string action, string assignKind,
-            int? itemId, double? brightnessPercent) => _dispatcher.Invoke(() =>
+            int? itemId, double? brightnessPercent) => _dispatcher.Invoke<object>(() =>
         {
             // Null becomes an empty action, and "Set-Brightness " normalizes to "set_brightness";
             // an empty action falls through to the default error.

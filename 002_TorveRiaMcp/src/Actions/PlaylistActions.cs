@@ -1,6 +1,5 @@
 using TorveRia.Common;
 using TorveRia.Common.Calendar;
-using TorveRia.Common.GlobalCommands;
 using TorveRia.Common.Interfaces;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
@@ -9,7 +8,7 @@ using NorraNia.Manager;
 using NorraNia.MediaItems;
 using LightStreamWPFControls.Commands;
 using LightStreamWPFControls.ViewModel;
-using LightStreamWPFControls.ViewModel.Calendar;
+using NorraNia.Factories;
 
 namespace TorveRia.Mcp.Actions;
 
@@ -77,7 +76,7 @@ public sealed class PlaylistActions : IPlaylistActions
     {
         var playlist = new Playlist { Header = string.IsNullOrWhiteSpace(name) ? "Playlist" : name! };
         var command = new AddPlaylistCommand(playlist, _playlistService);
-        CommandsManager.Execute(command);
+        GlobalCommands.CommandsManager.Execute(command);
         return (object)new { playlistId = playlist.ID, name = playlist.Header };
     });
 
@@ -97,7 +96,7 @@ public sealed class PlaylistActions : IPlaylistActions
         // undo step.
         if (playlistViewModels.Count == 0) return new { deleted = 0 };
         DeletePlaylistsCommand command = _commandFactory.CreateDeletePlaylistsCommand(playlistViewModels);
-        CommandsManager.Execute(command);
+        GlobalCommands.CommandsManager.Execute(command);
         // The count is of playlists actually found, not of ids passed; for ids {1, 1, 99} with
         // only playlist 1 present it is 1.
         return new { deleted = playlistViewModels.Count };
@@ -131,7 +130,7 @@ public sealed class PlaylistActions : IPlaylistActions
         // The insert position is the current item count, so new items are appended at the end.
         var command = new AddMediaItemsToPlaylistCommand(mediaItems, playlistViewModel,
             playlistViewModel.PlaylistItems.Count);
-        CommandsManager.Execute(command);
+        GlobalCommands.CommandsManager.Execute(command);
         return new { added = mediaItems.Count };
     });
 
@@ -158,7 +157,7 @@ public sealed class PlaylistActions : IPlaylistActions
         }
         if (itemsToRemove.Count == 0) return new { removed = 0 };
         var command = new DeletePlaylistItemsCommand(itemsToRemove, playlistViewModel);
-        CommandsManager.Execute(command);
+        GlobalCommands.CommandsManager.Execute(command);
         // The count reflects only valid indexes; for [0, 0, 7] on a three-item playlist it is 1.
         return new { removed = itemsToRemove.Count };
     });
@@ -170,7 +169,7 @@ public sealed class PlaylistActions : IPlaylistActions
             throw new McpToolException("newName is required", "newName");
         var playlist = FindPlaylist(playlistId);
         var command = new SetNameCommand(playlist, newName);
-        CommandsManager.Execute(command);
+        GlobalCommands.CommandsManager.Execute(command);
         // The name is read back from the playlist after the command, so the reply shows the stored
         // value.
         return (object)new { playlistId = playlist.ID, name = playlist.Header };

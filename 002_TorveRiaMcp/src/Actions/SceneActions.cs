@@ -17,10 +17,11 @@ using NorraNia.Services.WebSceneView;
 using NorraNia.Splines;
 using NorraNia.UniverseLight.Patch;
 using NorraNia.UniverseLight.Spline;
-using NorraNia.Web;
+using NorraNia.Factories;
 using TorveRiaWPFControls.Commands;
 using TorveRiaWPFControls.PropertyView;
 using TorveRiaWPFControls.ViewModel;
+using LightStreamWPFControls.ViewModel;
 using OpenTK.Mathematics;
 using Prism.Events;
 

@@ -38,12 +38,12 @@ namespace TorveRia.Mcp.Actions
             // The snapshot is read outside the dispatcher. Only the Settings.Default and web
             // server values are read inside it, so the two groups can come from slightly different
             // moments.
-            var snap = _remote.Read(includePasswordHash: true);
+            var snap = _remote.Read();
             return _dispatcher.Invoke(() =>
             {
                 var s = Settings.Default;
-                // The password hash is requested, but only login and token lifetime are copied
-                // into access, so it is never part of the result.
+                // Only login and token lifetime are copied
+                // into access; the snapshot carries no password.
                 return new
                 {
                     startup = DescribeStartup(snap.Startup),

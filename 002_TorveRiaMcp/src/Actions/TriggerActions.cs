@@ -1,5 +1,5 @@
 using System.Globalization;
-using TorveRia.Common.GlobalCommands;
+using static TorveRia.Common.GlobalCommands;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.PropertyValues;
 using TorveRia.Mcp.Hosting;
@@ -162,7 +162,7 @@ public sealed class TriggerActions : ITriggerActions {
 					// output_type was given - never overrule one.
 					if ((a.OutMin != null || a.OutMax != null || a.InMin != null || a.InMax != null)
 						&& a.OutputType == null) {
-						p.OutputType = SetPropertyOutputType.Range;
+						p.OutputType = SetPropertyOutputType.MapRange;
 					}
 
 					if (a.Scale != null)
@@ -265,7 +265,7 @@ public sealed class TriggerActions : ITriggerActions {
 		try {
 			// The web control source is refreshed after the runtime replacement so it is
 			// configured from the reloaded triggers, not the unsaved list.
-			var source = Prism.Ioc.ContainerLocator.Container.Resolve<TorveRia.Web.Services.WebControlTriggerSource>();
+			var source = Prism.Ioc.ContainerLocator.Container.Resolve<IWebControlTriggerSource>();
 			source.Configure(_runtime.CurrentTriggers, _finder);
 		} catch (Exception) {
 			// ignored - the web source may not be registered in every host

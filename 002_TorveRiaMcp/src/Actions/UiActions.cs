@@ -5,6 +5,7 @@ using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Rules;
 using NorraNia;
 using NorraNia.Patch;
+using NorraNia.LightStream.MediaItems;
 using LightStreamWPFControls.Services.UiAutomation;
 
 namespace TorveRia.Mcp.Actions;

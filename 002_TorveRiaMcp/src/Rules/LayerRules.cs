@@ -123,10 +123,10 @@ namespace TorveRia.Mcp.Rules
 
         private static readonly (string Name, PropertyFunctionType Value)[] Functions =
         {
-            ("sin",   PropertyFunctionType.sin),
-            ("line",  PropertyFunctionType.line),
-            ("pulse", PropertyFunctionType.pulse),
-            ("noise", PropertyFunctionType.noise),
+            ("sin",   PropertyFunctionType.Sin),
+            ("line",  PropertyFunctionType.Line),
+            ("pulse", PropertyFunctionType.Pulse),
+            ("noise", PropertyFunctionType.Noise),
         };
 
         /// <summary>

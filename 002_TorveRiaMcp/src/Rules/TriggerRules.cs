@@ -37,7 +37,7 @@ public static class TriggerRules
         ("play", GroupTransportVerb.Play),
         ("pause", GroupTransportVerb.Pause),
         ("stop", GroupTransportVerb.Stop),
-        ("toggle", GroupTransportVerb.Toggle),
+        ("toggle", GroupTransportVerb.TogglePlay),
         ("play_while_on", GroupTransportVerb.PlayWhileOn),
     ];
 

@@ -51,7 +51,7 @@ public sealed class DrawingImportTools
     }
 
     [McpServerTool(Name = "scene_import_dxf_underlay")]
-    [System.ComponentModel.Description("Imports a DXF drawing as a DRAWING UNDERLAY in the 3D scene (not fixtures): thin lines on the floor, one locked object per layer in the folder 'DXF — <file name>', texts as scene texts. Units come from the drawing ($INSUNITS, millimetres when absent); a drawing far from the origin is moved to it. ASCII DXF only. One undo step. To see it: scene_camera_set +verify_screenshot '3d'.")]
+    [System.ComponentModel.Description("Imports a DXF drawing as a DRAWING UNDERLAY in the 3D scene (not fixtures): thin lines on the floor, one locked object per layer in the folder 'DXF — <file name>', texts as scene texts. Units come from the drawing ($INSUNITS, millimetres when absent); a drawing far from the origin is moved to it. ASCII DXF only. One undo step. To see it: scene_camera_set +verify_screenshot 'scene'.")]
     public async Task<object> ImportDxfUnderlay(
         [System.ComponentModel.Description("Full path to the .dxf file on the TorveRia PC.")] string path,
         [System.ComponentModel.Description("Layer names to import (see import_dxf_layers target 'underlay'); omit or [] for every layer.")] string[] layers = null)

@@ -183,6 +183,7 @@ public sealed class HubClient : IDisposable
         try
         {
             addresses = IPAddress.TryParse(host, out var ip) ? [ip] : await Dns.GetHostAddressesAsync(host, ct);
+            if (addresses.Length == 0) throw new ArgumentException("имя не разрешилось ни в один адрес");
         }
         catch (Exception e) when (e is SocketException or ArgumentException)
         {

@@ -28,5 +28,17 @@ namespace NorraNia
         public event EventHandler PatchAndSceneUpdated;
 
         public void UpdatePatchAndScene() => PatchAndSceneUpdated?.Invoke(this, EventArgs.Empty);
+
+        /// <summary>
+        /// How the host makes a new empty project current (the engine's reset); the argument says
+        /// whether the devices of the old project are kept.
+        /// </summary>
+        public Action<bool> NewProject { get; set; }
+
+        /// <summary>Resets the engine to a new empty project.</summary>
+        public void StartNew(bool keepDevices) => NewProject?.Invoke(keepDevices);
+
+        /// <summary>Completes once the first previews of a new project are drawn (no previews are drawn here).</summary>
+        public Task WaitForInitialPreviewBatchAsync() => Task.CompletedTask;
     }
 }

@@ -46,7 +46,7 @@ public class CompositionsController : ControllerBase
 
 		var list = library.MediaItemCompositions
 			.Where(m => m != null)
-			.Select(m => new { id = m.ID, name = m.Header })
+			.Select(m => new { id = m.ID, header = m.Header })
 			.ToList();
 
 		return Ok(list);
@@ -128,7 +128,7 @@ public class CompositionsController : ControllerBase
 		{
 			// Same shape as a playing item, with zeros and an empty name, so the dashboard needs
 			// no null handling.
-			return Ok(new { id = 0, name = "", durationSeconds = 0.0, elapsedSeconds = 0.0 });
+			return Ok(new { id = 0, header = "", duration = 0.0, elapsed = 0.0 });
 		}
 
 		// Duration and elapsed fall back to 0 when the item has no time manager.
@@ -136,9 +136,9 @@ public class CompositionsController : ControllerBase
 		return Ok(new
 		{
 			id = item.ID,
-			name = item.Header,
-			durationSeconds = tm?.Duration.TotalSeconds ?? 0,
-			elapsedSeconds = tm?.Elapsed.TotalSeconds ?? 0
+			header = item.Header,
+			duration = tm?.Duration.TotalSeconds ?? 0,
+			elapsed = tm?.Elapsed.TotalSeconds ?? 0
 		});
 	}
 }

@@ -199,7 +199,7 @@ public class SystemController : ControllerBase
             // skipped.
             return string.Join(", ", values);
         }
-        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is ManagementException or COMException or UnauthorizedAccessException or PlatformNotSupportedException)
         {
             return string.Empty;
         }

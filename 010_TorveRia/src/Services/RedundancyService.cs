@@ -202,7 +202,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
             {
                 _state = state;
                 _stateSinceUtc = DateTime.UtcNow;
-                AddEvent("state", $"{state} ({reason})");
+                AddEvent("state", $"{state.ToString().ToLowerInvariant()}:{reason}");
             }
             _reason = reason;
         }

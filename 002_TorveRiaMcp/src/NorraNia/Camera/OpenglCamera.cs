@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Xml;
 using NorraNia.Splines;
 using OpenTK.Mathematics;
+using TorveRia.Common;
 using TorveRia.Common.Interfaces;
 
 namespace NorraNia.Camera

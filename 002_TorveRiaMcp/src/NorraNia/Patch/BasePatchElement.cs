@@ -115,7 +115,7 @@ namespace NorraNia.Patch
         /// <summary>DMX channels the element takes.</summary>
         public abstract int Footprint { get; }
 
-        public AddressUniverse LastAddress => new AddressUniverse(StartAddress, StartUniverse) + Math.Max(0, Footprint - 1);
+        public virtual AddressUniverse LastAddress => new AddressUniverse(StartAddress, StartUniverse) + Math.Max(0, Footprint - 1);
 
         public string AddressInfo => Port == null ? "-" : $"U{StartUniverse}.{StartAddress}";
 

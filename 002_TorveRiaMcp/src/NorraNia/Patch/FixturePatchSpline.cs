@@ -62,6 +62,8 @@ namespace NorraNia.Patch
             }
         }
 
+        public override TorveRia.Common.AddressUniverse LastAddress => FixturePatches.Count > 0 ? FixturePatches[^1].LastAddress : base.LastAddress;
+
         public override int Footprint => FixturePatches.Count * (Fixture?.ChannelCount ?? 3);
 
         public override void SetFixture(Fixture fixture, bool pinManual = false)
@@ -131,6 +133,8 @@ namespace NorraNia.Patch
                 pixel.StartAddress = next.Address;
                 pixel.Port = Port;
                 next += channels;
+                // A pixel does not straddle two universes.
+                if (channels <= 512 && next.Address + channels - 1 > 512) next = new TorveRia.Common.AddressUniverse(1, next.Universe + 1);
             }
         }
 

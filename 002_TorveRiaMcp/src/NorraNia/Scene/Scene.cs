@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using System.Xml;
+using NorraNia.UniverseLight.Patch;
 using NorraNia.Patch;
 using NorraNia.Splines;
 using NorraNia.UniverseLight.Spline;
@@ -240,10 +241,7 @@ namespace NorraNia
                     var spline = e.GetAttribute("Kind") == "spline" ? new SceneSplineItem(type)
                         : new SceneSplineCustom { PreferredPixelCount = int.TryParse(e.GetAttribute("Pixels"), out var px) ? px : null };
                     if (e.HasAttribute("Points"))
-                    {
                         spline.Spline = new NorraNia.Splines.Spline(Vecs(e.GetAttribute("Points")));
-                        spline.Spline.Transform.SetParent(spline.Transform);
-                    }
                     item = spline;
                     break;
                 case "model":

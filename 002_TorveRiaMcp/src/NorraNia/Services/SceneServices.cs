@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using NorraNia.UniverseLight.Patch;
 using NorraNia.Fixtures;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
@@ -63,25 +64,5 @@ namespace NorraNia.Services
             foreach (var node in _selected) node.IsSelected = false;
             _selected = new List<Node>();
         }
-    }
-
-    /// <summary>Makes the scene objects that importers place.</summary>
-    public interface ISceneItemFactory
-    {
-        SceneFixtureLight CreateFixtureLight(string header, Fixture fixture);
-
-        SceneItem CreateMesh(SceneObjectType type, string header);
-    }
-
-    public class SceneItemFactory : ISceneItemFactory
-    {
-        public SceneFixtureLight CreateFixtureLight(string header, Fixture fixture)
-        {
-            var light = new SceneFixtureLight { Header = header, Fixture = fixture };
-            if (fixture?.BeamSettings is { } beam) light.SetBeamSettings(beam);
-            return light;
-        }
-
-        public SceneItem CreateMesh(SceneObjectType type, string header) => new SceneMeshItem(type) { Header = header };
     }
 }

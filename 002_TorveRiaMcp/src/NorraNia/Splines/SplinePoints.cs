@@ -110,7 +110,10 @@ namespace NorraNia.Splines
         public Transform Transform { get; } = new Transform();
     }
 
-    /// <summary>A handle on a spline point that the editor moves; ControlObject is the point it drives.</summary>
+    /// <summary>
+    /// A handle on a spline point that the editor moves; ControlObject is the point it drives. Its
+    /// Transform is the scene item's (ControlPoint.Scene.cs).
+    /// </summary>
     public partial class ControlPoint
     {
         public ControlPoint(SPoint point)
@@ -118,8 +121,6 @@ namespace NorraNia.Splines
             ControlObject = point;
             Transform.WorldPosition = point.Transform.WorldPosition;
         }
-
-        public Transform Transform { get; } = new Transform();
 
         public object ControlObject { get; }
     }

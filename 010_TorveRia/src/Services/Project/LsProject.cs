@@ -19,6 +19,8 @@ public sealed class LsProject : ILSProject
     public const string RootName = "project";
     public const string VersionAttribute = "version";
     public const string DemoAttribute = "demo";
+    private const string FixtureLibraryNode = "fixtureLibrary";
+    private const string GroupsNode = "groups";
 
     public LsProject()
     {
@@ -68,7 +70,11 @@ public sealed class LsProject : ILSProject
         CalendarEventStorage?.SaveToXml(doc);
         SaveGamma(root);
         Grid?.SaveToXML(doc);
+        if (ProjectFixtureLibrary != null) ProjectFixtureLibrary.SaveToXml(doc, ReplaceNode(doc, FixtureLibraryNode));
+        Patch?.SaveToXml(doc);
+        if (GroupFixturesManager != null) GroupFixturesManager.SaveToXml(doc, ReplaceNode(doc, GroupsNode), options);
         ProjectMediaLibrary?.SaveToXml(doc, options);
+        Scene?.SaveToXml(doc, options);
         VideoStorage?.SaveToXml(doc);
         DmxUsbStorage?.SaveToXml(doc);
         ArtNetProjectData?.SaveToXml(doc);
@@ -98,7 +104,13 @@ public sealed class LsProject : ILSProject
         LoadGamma(doc.DocumentElement);
         reporter.ThrowIfCancellationRequested();
         Grid?.LoadFromFile(doc);
+        if (ProjectFixtureLibrary != null && doc.DocumentElement?.SelectSingleNode(FixtureLibraryNode) is XmlNode library)
+            ProjectFixtureLibrary.LoadFromXml(doc, library);
+        Patch?.LoadFromXml(doc, reporter);
+        if (GroupFixturesManager != null && doc.DocumentElement?.SelectSingleNode(GroupsNode) is XmlNode groups)
+            GroupFixturesManager.LoadFromXml(doc, groups);
         ProjectMediaLibrary?.LoadFromXml(doc, reporter);
+        Scene?.LoadFromXml(doc, reporter);
         reporter.ThrowIfCancellationRequested();
         VideoStorage?.LoadFromFile(doc);
         DmxUsbStorage?.LoadFromXml(doc);

@@ -449,7 +449,7 @@ namespace TorveRia.Web.Pages
         int pct = (int)Math.Round(Math.Clamp(v, 0, 100));
         // This local value takes priority in GroupBrightnessPct for 2 seconds.
         groupBrightnessTouch[g.Id] = (pct, DateTime.UtcNow);   // Griff bleibt, bis der Poll es bestätigt
-        try { await Http.PostAsJsonAsync($"api/groups/brightness/{g.Id}", new { pct }); }
+        try { await Http.PostAsJsonAsync($"api/groups/brightness/{g.Id}", new { value = pct }); }
         catch (Exception ex) { Logger?.LogError(ex, "Failed to set group brightness"); }
     }
 

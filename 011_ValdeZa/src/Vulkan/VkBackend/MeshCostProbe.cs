@@ -104,6 +104,17 @@ internal sealed class MeshCostProbeSeries
         if (list.Count > MaxSamples) list.RemoveAt(0);
     }
 
+    /// <summary>Frames measured so far, baseline and dropped.</summary>
+    public int SampleCount => _baseline.Count + _dropped.Values.Sum(l => l.Count);
+
+    /// <summary>"part: median ms" for every part with samples, or null when there is none.</summary>
+    public string? FormatSummary()
+    {
+        var parts = MeshCostProbe.Parts.Select(p => (p, cost: MedianCost(p))).Where(x => !double.IsNaN(x.cost))
+            .Select(x => $"{x.p}: {x.cost:F2} ms").ToList();
+        return parts.Count == 0 ? null : string.Join(", ", parts);
+    }
+
     public double MeanBaseline(MeshCostPart part) => _baseline.Count == 0 ? double.NaN : _baseline.Average();
 
     /// <summary>The median saving of dropping <paramref name="part"/> against the baseline mean; NaN without samples.</summary>

@@ -58,7 +58,7 @@ void main()
     {
         Destroy();
         var compile = _ctx.ShaderCompiler.Compile(ComputeShaderSource, ShaderStageType.Compute, Array.Empty<string>(),
-            version: "vulkan1.3", name: "color_buffer_compute");
+            "vulkan1.3", "color_buffer_compute");
         if (!compile.Success)
         {
             Logger.Error("VkColorBufferComputePipeline: shader compile failed: {Error}", compile.Error);

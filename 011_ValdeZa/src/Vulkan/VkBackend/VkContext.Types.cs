@@ -45,7 +45,7 @@ public sealed partial class VkContext
     private struct GzRecord
     {
         public string? Label;
-        public int Slot;
+        public uint Slot;
         public bool Dedicated;
     }
 
@@ -69,7 +69,7 @@ public sealed partial class VkContext
     private unsafe delegate void PfnCmdSetCheckpointNV(CommandBuffer commandBuffer, void* checkpointMarker);
 
     [UnmanagedFunctionPointer(CallingConvention.Winapi)]
-    private unsafe delegate void PfnGetQueueCheckpointDataNV(Queue queue, uint* checkpointDataCount, CheckpointDataNV* checkpointData);
+    private unsafe delegate void PfnGetQueueCheckpointDataNV(Queue queue, uint* checkpointDataCount, void* checkpointData);
 }
 
 /// <summary>The outcome of discarding the pipeline cache file after a device loss.</summary>

@@ -681,7 +681,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         // If the one-shot command buffer cannot be begun, the mips are silently left ungenerated.
         if (cmd.Handle == 0) return;
         RecordGenerateMipmaps2D(cmd, image, width, height, mipLevels, mip0CurrentLayout, 0);
-        EndSingleTimeCommands(cmd, "GenerateMipmaps2D", waitIdle: true);
+        EndSingleTimeCommands(cmd, "GenerateMipmaps2D", hasSelfBarrier: true);
     }
 
     /// <summary>

@@ -51,7 +51,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 : TextureFilter.Linear;
             var desc = new TextureDesc(
                 size.Width, size.Height,
-                filterMin: filter, filterMag: filter,
+                minFilter: filter, magFilter: filter,
                 wrapS: TextureWrap.ClampToEdge,
                 wrapT: TextureWrap.ClampToEdge);
 

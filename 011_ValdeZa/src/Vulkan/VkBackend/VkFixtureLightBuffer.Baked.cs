@@ -69,7 +69,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer
     {
         // When the baked pass is switched off, the data counts as absent, and the data version of
         // 0 still feeds the change check.
-        var data = SceneFrameSwitches.IsOn(SceneFramePass.BakedFixtureLightBit)
+        var data = SceneFrameSwitches.IsOn(SceneFramePass.BakedFixtureLight)
             ? Baked : null;
         int dataVersion = data?.Version ?? 0;
         int switchVersion = SceneFrameSwitches.Version;

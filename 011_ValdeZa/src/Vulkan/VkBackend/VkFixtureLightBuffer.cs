@@ -274,7 +274,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
 
     ulong WantedAoHalfView => _ctx.ScreenAoHalfIfCreated?.View.Handle ?? 0;
 
-    internal static bool SsrRayFallbackOn => SceneFrameSwitches.IsOn(SceneFramePass.SsrRayFallback);
+    internal static bool SsrRayFallbackOn => SceneFrameSwitches.IsOn(SceneFramePass.SlotRayFallback);
 
     internal static bool GlassScreenFirstOn => SceneFrameSwitches.IsOn(SceneFramePass.GlassScreenFirst);
 
@@ -512,7 +512,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
         // this frame.
         _gridSlotFrame[_gridSlot] = frame;
 
-        bool lightsActive = MeshCostProbe.Drop(MeshCostPart.FixtureLights,
+        bool lightsActive = MeshCostProbe.Drop(MeshCostPart.FixtureLight,
             enabled && lightTexture is not null && count > 0 && _grid.CellCount > 0);
         var header = FixtureLightInstance.Header(sources, intensity, Math.Clamp(legacyMix, 0f, 1f), lightsActive);
         // The header packs grid data into the light struct: the grid minimum plus the index base,
@@ -1543,7 +1543,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
         // describes an image the set does not hold.
         bool on = FixtureShadowMapOn && atlas is not null && atlas.HasContent && atlas.Resolution > 0
             && _setAtlasView == atlas.AtlasView.Handle
-            && MeshCostProbe.Drop(MeshCostPart.FixtureShadows, true);
+            && MeshCostProbe.Drop(MeshCostPart.Shadows, true);
 
         int tiles = 0;
         Vector4* hash = table + ShadowHashBase;
@@ -1594,10 +1594,10 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
                 FillShadowHash(hash, lights);
         }
 
-        bool lobes = SceneFrameSwitches.IsOn(SceneFramePass.IesLobes);
+        bool lobes = SceneFrameSwitches.IsOn(SceneFramePass.IesLobeBounds);
         if (lobes)
             WriteLobeTable(slot, table + LobeBase);
-        bool soft = tiles > 0 && SceneFrameSwitches.IsOn(SceneFramePass.FixtureShadowSoft);
+        bool soft = tiles > 0 && SceneFrameSwitches.IsOn(SceneFramePass.FixtureShadowSoftness);
         bool linear = tiles > 0 && atlas!.LinearPcf;
         // Header: W holds the flag bits 1 = lobes, 2 = soft, 4 = linear PCF.
         table[0] = new Vector4(tiles, invResolution, tileTexels,

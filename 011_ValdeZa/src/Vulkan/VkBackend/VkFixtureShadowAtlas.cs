@@ -552,7 +552,7 @@ internal sealed class VkFixtureShadowAtlas : IDisposable
         {
             uint res = (uint)resolution;
             (_image, _memory) = _ctx.CreateImage(res, res, _format, ImageTiling.Optimal,
-                ImageUsageFlags.DepthStencilAttachmentBit | ImageUsageFlags.SampledBit);
+                ImageUsageFlags.DepthStencilAttachmentBit | ImageUsageFlags.SampledBit, MemoryPropertyFlags.DeviceLocalBit);
             _view = _ctx.CreateImageView(_image, _format, ImageAspectFlags.DepthBit);
 
             ImageView att = _view;

@@ -13,7 +13,7 @@ namespace ValdeZa.Vulkan.VkBackend;
 /// Пайплайн накопления кадров: полноэкранный треугольник, читающий кадр из sampled-образа
 /// и пишущий его с весом в текущий цветовой attachment.
 /// </summary>
-internal sealed class VkFrameAccumulatePipeline : IDisposable
+internal sealed partial class VkFrameAccumulatePipeline : IDisposable
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 

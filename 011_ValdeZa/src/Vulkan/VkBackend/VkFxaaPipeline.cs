@@ -15,7 +15,7 @@ namespace ValdeZa.Vulkan.VkBackend;
 ///
 /// Альфа — маска свечения: берётся из центральной выборки и с соседями не смешивается.
 /// </summary>
-internal sealed class VkFxaaPipeline : IDisposable
+internal sealed partial class VkFxaaPipeline : IDisposable
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
@@ -503,7 +503,7 @@ internal sealed class VkFxaaPipeline : IDisposable
         var shaderCompiler = _ctx.ShaderCompiler;
 
         var vertResult = shaderCompiler.Compile(VertexShaderSource, ShaderStageType.Vertex,
-            Array.Empty<string>(), targetEnv: "vulkan1.3", inputFileName: "fxaa_vert");
+            Array.Empty<string>(), "vulkan1.3", "fxaa_vert");
         if (!vertResult.Success)
         {
             Logger.Error("VkFxaaPipeline: vertex shader compile failed: {Error}", vertResult.Error);
@@ -513,7 +513,7 @@ internal sealed class VkFxaaPipeline : IDisposable
         }
 
         var fragResult = shaderCompiler.Compile(FragmentShaderSource, ShaderStageType.Fragment,
-            Array.Empty<string>(), targetEnv: "vulkan1.3", inputFileName: "fxaa_frag");
+            Array.Empty<string>(), "vulkan1.3", "fxaa_frag");
         if (!fragResult.Success)
         {
             Logger.Error("VkFxaaPipeline: fragment shader compile failed: {Error}", fragResult.Error);

@@ -491,7 +491,7 @@ namespace ValdeZa.Vulkan.VkBackend
             // RenderTarget ColorTexture (which happens — Render_RootEffect
             // output texture is in both pools) needs the per-texture
             // layout state coherent across the two pools.
-            _ctx.EndSingleTimeCommands(cmd, "BlitToTarget", trackCacheUsage: true);
+            _ctx.EndSingleTimeCommands(cmd, "BlitToTarget", hasSelfBarrier: true);
 
             // Update tracked layouts
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
@@ -613,7 +613,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
             // See above — track so cross-pool cache slots don't
             // re-insert a TextureStorage entry with a stale layout guess.
-            _ctx.EndSingleTimeCommands(cmd, "TryBlitTextureToTarget", trackCacheUsage: true);
+            _ctx.EndSingleTimeCommands(cmd, "TryBlitTextureToTarget", hasSelfBarrier: true);
 
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
             dstTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
@@ -729,7 +729,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 PipelineStageFlags.FragmentShaderBit | PipelineStageFlags.ComputeShaderBit,
                 DependencyFlags.None, 0, null, 0, null, 1, &dstBarrier);
 
-            _ctx.EndSingleTimeCommands(cmd, "BlitTextures", trackCacheUsage: true);
+            _ctx.EndSingleTimeCommands(cmd, "BlitTextures", hasSelfBarrier: true);
 
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
             dstTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
@@ -820,7 +820,7 @@ namespace ValdeZa.Vulkan.VkBackend
             // CacheEntry.Dispose races with vkDestroyImage → device-lost.
             // trackCacheUsage: true routes the single-op submit through the same
             // cache writer and triggers handoff if a sampler currently queues it.
-            _ctx.EndSingleTimeCommands(cmd, "CopyTextureRegion", trackCacheUsage: true);
+            _ctx.EndSingleTimeCommands(cmd, "CopyTextureRegion", hasSelfBarrier: true);
 
             // Transition both to SHADER_READ_ONLY_OPTIMAL
             _ctx.TransitionImageLayout(srcTex.VkImage, VkEnumMapping.ToVkFormat(srcTex.Format),

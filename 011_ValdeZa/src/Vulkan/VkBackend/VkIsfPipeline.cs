@@ -280,7 +280,7 @@ internal sealed class VkIsfPipeline : IDisposable
                     // On framebuffer failure the command buffer is closed without submitting. The
                     // input transitions recorded above never run, even though CurrentLayout was
                     // already updated for the render targets.
-                    _ctx.EndSingleTimeCommands(cmd, "Draw", submit: false);
+                    _ctx.EndSingleTimeCommands(cmd, "Draw", hasSelfBarrier: false);
                     return;
                 }
                 _framebufferCache[fbKey] = framebuffer;
@@ -382,7 +382,7 @@ internal sealed class VkIsfPipeline : IDisposable
 
             // Submit the command buffer — BeginSingleTimeCommands registered it with Device
             // so the DeviceLifetimeScope can track and dispose it
-            _ctx.EndSingleTimeCommands(cmd, "Draw", submit: true);
+            _ctx.EndSingleTimeCommands(cmd, "Draw", hasSelfBarrier: true);
 
             // Mark render target as having content
             renderTarget.HasContent = true;
@@ -817,7 +817,7 @@ internal sealed class VkIsfPipeline : IDisposable
         // no samplers.
         maxSamplerArraySize = Math.Max(maxSamplerArraySize, 1);
 
-        cached.DescriptorAllocator = new VkDescriptorAllocator(_ctx, maxSets: MaxDescriptorSets, new[]
+        cached.DescriptorAllocator = new VkDescriptorAllocator(_ctx, maxSetsPerPool: MaxDescriptorSets, new[]
         {
             new DescriptorPoolSize
             {

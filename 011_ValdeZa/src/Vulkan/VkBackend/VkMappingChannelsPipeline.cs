@@ -4,7 +4,7 @@ using Silk.NET.Vulkan;
 
 namespace ValdeZa.Vulkan.VkBackend;
 
-internal sealed class VkMappingChannelsPipeline : IDisposable
+internal sealed partial class VkMappingChannelsPipeline : IDisposable
 {
     private readonly VkContext _ctx;
 

@@ -31,8 +31,8 @@ public sealed class VkMsaaTarget : IMsaaTarget
             TextureFormat.Rgba8,
             TextureFilter.Linear,
             TextureFilter.Linear,
-            TextureWrap.Clamp,
-            TextureWrap.Clamp,
+            TextureWrap.ClampToEdge,
+            TextureWrap.ClampToEdge,
             1);
         _msaaTexture = new VkTexture(ctx, desc, "VkMsaaTarget._msaaTexture");
     }

@@ -206,8 +206,7 @@ void main()
             ComputeShaderSource,
             ShaderStageType.Compute,
             Array.Empty<string>(),
-            version: "vulkan1.3",
-            name: "projection_combine_compute");
+            "vulkan1.3", "projection_combine_compute");
         // A compile failure is logged, not thrown, and leaves the pipeline null, so IsValid stays
         // false and RecordCombine records nothing. Failures in the Vulkan create calls below throw
         // instead.

@@ -725,7 +725,7 @@ namespace ValdeZa.Vulkan.VkBackend
             }
 
             // Submit and wait for completion.
-            _ctx.EndSingleTimeCommands(cmd, "BlendPassDualWithTransitions", waitForCompletion: true);
+            _ctx.EndSingleTimeCommands(cmd, "BlendPassDualWithTransitions", hasSelfBarrier: true);
         }
     }
 }

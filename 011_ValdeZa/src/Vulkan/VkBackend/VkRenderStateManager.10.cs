@@ -716,7 +716,7 @@ public sealed partial class VkRenderStateManager : IRenderStateManager
         {
             int cookie = i < count ? items[i].TextureHandle : 0;
             // Image-sourced projectors and zero handles leave the slot empty.
-            _windowProjectorTextures[i] = cookie != 0 && items[i].Source != WindowProjectorSource.Image
+            _windowProjectorTextures[i] = cookie != 0 && items[i].Source != WindowProjectorSource.Picture
                 ? _graphicsDevice?.ResolveTexture(cookie) : null;
             // The room texture is resolved only when the projector has packed room tiles.
             int tilesCookie = i < count && items[i].PackedRoomTiles(true) > 0 ? items[i].RoomsTextureHandle : 0;

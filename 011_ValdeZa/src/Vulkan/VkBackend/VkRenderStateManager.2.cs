@@ -375,7 +375,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			}
 			// A dedicated offscreen variant exists only for a single Color32 attachment with no
 			// depth and no MSAA. Every other target gets no pipeline.
-			if (offscreen.ColorFormat == TextureFormat.Color32
+			if (offscreen.ColorFormat == TextureFormat.Rgba8
 				&& !offscreen.HasDepthAttachment
 				&& !offscreen.IsMultisampled
 				&& offscreen.SecondColorTexture == null)

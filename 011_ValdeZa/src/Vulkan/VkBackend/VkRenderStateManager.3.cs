@@ -418,7 +418,7 @@ public sealed partial class VkRenderStateManager : IRenderStateManager
         _objectMotionStagingUsed = 0;
         // Collection is armed only for a Vulkan target while the background scene pass is on;
         // otherwise the tracker is reset so no stale history carries over.
-        if (sceneTarget is VkRenderTarget target && SceneFrameSwitches.IsOn(SceneFramePass.BackgroundScene))
+        if (sceneTarget is VkRenderTarget target && SceneFrameSwitches.IsOn(SceneFramePass.ObjectMotionVectors))
         {
             _objectMotionTarget = target;
             _objectMotionArmedFrame = _ctx.FrameCounter;

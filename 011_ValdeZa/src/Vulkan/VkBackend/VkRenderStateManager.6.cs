@@ -129,7 +129,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
             // The call waits on the fence, so by the time it returns the staging memory already
             // holds this dispatch's results and can be read from the host.
-            _ctx.EndSingleTimeCommands(cmd, "ComputeColorBufferAsync", waitFence: true);
+            _ctx.EndSingleTimeCommands(cmd, "ComputeColorBufferAsync", hasSelfBarrier: true);
 
             double recordMs = sw.Elapsed.TotalMilliseconds;
 
@@ -336,9 +336,9 @@ namespace ValdeZa.Vulkan.VkBackend
 
             // Lazy-create the SSBO view shells on first request.
             if (_computeColorsView == null)
-                _computeColorsView = new VkExternalStorageBuffer<Vector4>(bindingPoint: 0);
+                _computeColorsView = new VkExternalStorageBuffer<Vector4>(bindingIndex: 0);
             if (_computeWwwView == null)
-                _computeWwwView = new VkExternalStorageBuffer<Vector4>(bindingPoint: 1);
+                _computeWwwView = new VkExternalStorageBuffer<Vector4>(bindingIndex: 1);
             _computeColorsView.Refresh(_computeColorsBuffer, _computeColorsSize);
             _computeWwwView.Refresh(_computeWwwBuffer, _computeWwwSize);
 
@@ -729,16 +729,16 @@ namespace ValdeZa.Vulkan.VkBackend
             VkTexture interior = null, normal = null, orm = null, emission = null;
             if (glass.HasInterior &&
                 (interior = _graphicsDevice?.ResolveTexture(glass.InteriorTextureId)) == null)
-                glass.InteriorTextureId = 0;
+                glass = glass with { InteriorTextureId = 0 };
             if (glass.HasNormalMap &&
                 (normal = _graphicsDevice?.ResolveTexture(glass.NormalTextureId)) == null)
-                glass.NormalTextureId = 0;
+                glass = glass with { NormalTextureId = 0 };
             if (glass.HasOrmMap &&
                 (orm = _graphicsDevice?.ResolveTexture(glass.OrmTextureId)) == null)
-                glass.OrmTextureId = 0;
+                glass = glass with { OrmTextureId = 0 };
             if (glass.HasEmissionMap &&
                 (emission = _graphicsDevice?.ResolveTexture(glass.EmissionTextureId)) == null)
-                glass.EmissionTextureId = 0;
+                glass = glass with { EmissionTextureId = 0 };
             return new VkMeshMaterialMaps(interior, normal, orm, emission);
         }
 

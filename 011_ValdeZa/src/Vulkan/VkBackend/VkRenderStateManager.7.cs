@@ -174,9 +174,9 @@ public sealed unsafe partial class VkRenderStateManager : IRenderStateManager
                 tex.DebugId, tex.VkImageView, tex.VkSampler, addColor, LightMeshBrightnessThreshold, slot, flatColor,
                 MinLightPixelScreenSize, MinLightPixelBrightness, DistantFixtureFadeGrow,
                 FixtureBaseColor, DistantPixelGrowthExponent,
-                mergeFactor: (slot == 0 && !flatColor) ? PixelStripMergeFactor : 0f,
-                pointCount: pointCount, pixelsIgnoreFocalLength: PixelsIgnoreFocalLength,
-                pixelPointsTransparent: PixelPointsTransparent);
+                pixelStripMergeFactor: (slot == 0 && !flatColor) ? PixelStripMergeFactor : 0f,
+                pointCount: pointCount, ignoreFocalLength: PixelsIgnoreFocalLength,
+                pointsTransparent: PixelPointsTransparent);
         }
         catch (Exception ex) { Logger.Error(ex, "VkRSM.RenderNativeLightMeshInstanced failed"); }
     }

@@ -14,7 +14,7 @@ namespace ValdeZa.Vulkan.VkBackend
     {
 		#region Scene depth-of-field
 
-        internal void DisposeSceneDof()
+        internal unsafe void DisposeSceneDof()
         {
 			lock (_dofLock)
 			{
@@ -190,7 +190,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
 			// Depth moves to a read-only layout for sampling by every pass and is moved back at
 			// the end, so the caller's depth attachment comes back in the layout it had.
-			var depthBarrier = DepthBarrier(d.DepthRt.DepthImage,
+			var depthBarrier = DepthBarrier(d.DepthRt.DepthImage, _ctx.DepthAspectFlags,
 				ImageLayout.DepthStencilAttachmentOptimal, ImageLayout.DepthStencilReadOnlyOptimal,
 				AccessFlags.DepthStencilAttachmentReadBit | AccessFlags.DepthStencilAttachmentWriteBit,
 				AccessFlags.ShaderReadBit);
@@ -250,7 +250,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			ok &= DofPass(cmd, d.Dst, d.PCombine, d.Width, d.Height, push, ok,
 				new[] { slotFullLin, slotDepth, slotGather, slotFlareSrc, slotCoc, slotFull });
 
-			var depthBarrierBack = DepthBarrier(d.DepthRt.DepthImage,
+			var depthBarrierBack = DepthBarrier(d.DepthRt.DepthImage, _ctx.DepthAspectFlags,
 				ImageLayout.DepthStencilReadOnlyOptimal, ImageLayout.DepthStencilAttachmentOptimal,
 				AccessFlags.ShaderReadBit,
 				AccessFlags.DepthStencilAttachmentReadBit | AccessFlags.DepthStencilAttachmentWriteBit);

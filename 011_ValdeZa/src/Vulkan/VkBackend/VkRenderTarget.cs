@@ -274,7 +274,7 @@ public sealed partial class VkRenderTarget : IRenderTarget
             _colorFormat, ImageTiling.Optimal,
             usage,
             MemoryPropertyFlags.DeviceLocalBit,
-            numSamples: sampleCount);
+            samples: sampleCount);
         image = img;
         memory = mem;
 
@@ -310,7 +310,7 @@ public sealed partial class VkRenderTarget : IRenderTarget
             ImageTiling.Optimal,
             usage,
             MemoryPropertyFlags.DeviceLocalBit,
-            numSamples: depthSamples);
+            samples: depthSamples);
         _depthImage  = img;
         _depthMemory = mem;
 

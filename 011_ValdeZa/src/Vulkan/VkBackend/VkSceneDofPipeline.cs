@@ -18,7 +18,7 @@ using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 /// Общая часть шейдеров (привязки, параметры, перевод «sRGB ↔ линейный свет», атлас грубых уровней) стоит в
 /// <see cref="CommonGlsl"/> и вставлена в начало шейдера каждого режима.
 /// </remarks>
-internal sealed class VkSceneDofPipeline : IDisposable
+internal sealed partial class VkSceneDofPipeline : IDisposable
 {
     /// <summary>Режим — плитки максимума кружка (полный кадр ÷ <see cref="TileSize"/> px).</summary>
     internal const int ModeTiles = 0;

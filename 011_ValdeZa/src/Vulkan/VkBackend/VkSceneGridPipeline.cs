@@ -16,7 +16,7 @@ namespace ValdeZa.Vulkan.VkBackend
     ///
     /// Grid drawing is done per renderPass via Draw() with push constants.
     /// </summary>
-    internal sealed class VkSceneGridPipeline : IDisposable
+    internal sealed partial class VkSceneGridPipeline : IDisposable
     {
         /// <summary>
         /// Shared by every instance of this class.

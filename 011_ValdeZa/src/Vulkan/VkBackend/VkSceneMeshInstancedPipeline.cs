@@ -514,7 +514,7 @@ internal sealed unsafe partial class VkSceneMeshInstancedPipeline : IDisposable
 		var dummyDesc = new TextureDesc(
 			1,
 			1,
-			TextureFormat.Rgba8888,
+			TextureFormat.Rgba8,
 			TextureFilter.Nearest,
 			TextureFilter.Nearest,
 			TextureWrap.ClampToEdge,

@@ -146,7 +146,7 @@ namespace ValdeZa.Vulkan.VkBackend
         sceneRayTracing.FixtureBlurMargin = effectiveBlur;
       // The trace flag goes through MeshCostProbe.Drop, so the value written to index 32 can
       // differ from the raw condition passed in.
-      bool traceReflections = MeshCostProbe.Drop(MeshCostPart.Reflection, settings.RayTraced && sceneRayTracing != null && sceneRayTracing.TlasReady);
+      bool traceReflections = MeshCostProbe.Drop(MeshCostPart.RayReflections, settings.RayTraced && sceneRayTracing != null && sceneRayTracing.TlasReady);
       // The blur written earlier is capped here by the margin the ray-tracing structure was
       // actually built with, while the requested blur has already been handed over as the margin
       // for the next build.
@@ -205,7 +205,7 @@ namespace ValdeZa.Vulkan.VkBackend
     {
       if (_dummy != null && !_dummy.IsDisposed)
         return _dummy;
-      _dummy = new VkTexture(_ctx, new TextureDesc(1, 1, TextureFormat.Bgra8, TextureFilter.Linear, TextureFilter.Linear, TextureWrap.ClampEdge, TextureWrap.ClampEdge, 1), "VkSceneReflection.dummy");
+      _dummy = new VkTexture(_ctx, new TextureDesc(1, 1, TextureFormat.Bgra8, TextureFilter.Linear, TextureFilter.Linear, TextureWrap.ClampToEdge, TextureWrap.ClampToEdge, 1), "VkSceneReflection.dummy");
       _dummy.Upload([0, 0, 0, byte.MaxValue]);
       return _dummy;
     }

@@ -1180,7 +1180,7 @@ namespace ValdeZa.Vulkan.VkBackend
             var liteKey = LiteMeshWarmupKey(warmKey);
             // The lite companion is requested only while the wanted variant is unknown or still
             // building, since it only serves as a fallback during that time.
-            if (liteKey != null && pipelineWarmup.StateOf(warmKey) is VkWarmupState.Unknown or VkWarmupState.Running)
+            if (liteKey != null && pipelineWarmup.StateOf(warmKey) is VkWarmupState.None or VkWarmupState.Running)
             {
                 pipelineWarmup.Request(liteKey, "облегчённый конвейер мешей сцены (без трассировки)", recipe, pass =>
                 {
@@ -1234,14 +1234,14 @@ namespace ValdeZa.Vulkan.VkBackend
             var pipelineWarmup = _ctx.PipelineWarmup;
             // Any known state means this HDR key was already requested, so prewarm runs at most
             // once per key.
-            if (pipelineWarmup.StateOf(key) != VkWarmupState.Unknown)
+            if (pipelineWarmup.StateOf(key) != VkWarmupState.None)
             {
                 return; // already queued or built
             }
 
             var ctx = _ctx;
             var liteKey = LiteMeshWarmupKey(key);
-            if (liteKey != null && pipelineWarmup.StateOf(liteKey) == VkWarmupState.Unknown)
+            if (liteKey != null && pipelineWarmup.StateOf(liteKey) == VkWarmupState.None)
             {
                 pipelineWarmup.Request(liteKey, "облегчённый конвейер мешей сцены под HDR-цель (заранее)", hdrRecipe, pass =>
                 {
@@ -1682,7 +1682,7 @@ namespace ValdeZa.Vulkan.VkBackend
             var state = _ctx.PipelineWarmup.StateOf(warmKey);
             // The no-trace warmup is requested here but not waited for. This call keeps the
             // current pipeline, and a later call can switch once the warmup is Ready.
-            if (state == VkWarmupState.Unknown)
+            if (state == VkWarmupState.None)
             {
                 // Not requested yet: request the no-trace warmup so a later tick can use it.
                 MeshPipelineMayBuildInFrame(renderPass, warmKey, trace: false);

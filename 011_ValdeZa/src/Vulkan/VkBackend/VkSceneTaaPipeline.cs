@@ -4,7 +4,7 @@ using Silk.NET.Vulkan;
 
 namespace ValdeZa.Vulkan.VkBackend;
 
-internal sealed class VkSceneTaaPipeline : IDisposable
+internal sealed partial class VkSceneTaaPipeline : IDisposable
 {
     private readonly VkContext _ctx;
 

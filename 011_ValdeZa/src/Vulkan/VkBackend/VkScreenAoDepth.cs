@@ -244,7 +244,7 @@ namespace ValdeZa.Vulkan.VkBackend
             {
                 EnsureLayout();
                 var source = ShaderSource(multisampled);
-                var compile = _ctx.ShaderCompiler.Compile(source, ShaderStageType.Comp,
+                var compile = _ctx.ShaderCompiler.Compile(source, ShaderStageType.Compute,
                     Array.Empty<string>(), "vulkan1.3", multisampled ? "screen_ao_depth_ms" : "screen_ao_depth");
                 if (!compile.Success)
                     throw new InvalidOperationException("shader compile failed: " + compile.Error);

@@ -534,7 +534,7 @@ public sealed partial class VkSwapchainManager
             try
             {
                 data.LinePipeline = new VkLinePipeline(_ctx);
-                data.LinePipeline.Create(data.RenderPass, loadExisting: true);
+                data.LinePipeline.Create(data.RenderPass, hasDepth: true);
                 if (!data.LinePipeline.IsValid)
                     Logger.Warn("VkSwapchainManager: Per-swapchain line pipeline invalid for '{Key}'", key);
                 _swapchains[key] = data;
@@ -1748,7 +1748,7 @@ public sealed partial class VkSwapchainManager
         try
         {
             _linePipeline = new VkLinePipeline(_ctx);
-            _linePipeline.Create(renderPass, loadExisting: true);
+            _linePipeline.Create(renderPass, hasDepth: true);
             if (!_linePipeline.IsValid)
                 Logger.Warn("VkSwapchainManager: Line pipeline invalid");
         }

@@ -94,7 +94,7 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
             VkEnumMapping.ToVkFilter(desc.MagFilter),
             VkEnumMapping.ToVkAddressMode(desc.WrapS),
             VkEnumMapping.ToVkAddressMode(desc.WrapT),
-            mipCount: (uint)MipLevels);
+            mipLevels: (uint)MipLevels);
         // Starts as Undefined. Colour images are cleared and moved to ShaderReadOnlyOptimal below,
         // while depth images stay Undefined until first use.
         CurrentLayout = ImageLayout.Undefined;
@@ -229,7 +229,7 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
             VkEnumMapping.ToVkFilter(TextureFilter.Linear),
             VkEnumMapping.ToVkAddressMode(s),
             VkEnumMapping.ToVkAddressMode(t),
-            mipCount: (uint)MipLevels);
+            mipLevels: (uint)MipLevels);
     }
 
     public void SetFilter(TextureFilter min, TextureFilter mag)
@@ -245,7 +245,7 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
             VkEnumMapping.ToVkFilter(mag),
             SamplerAddressMode.Repeat,
             SamplerAddressMode.Repeat,
-            mipCount: (uint)MipLevels);
+            mipLevels: (uint)MipLevels);
     }
 
     /// <summary>

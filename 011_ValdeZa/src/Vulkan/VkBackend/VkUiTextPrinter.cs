@@ -4,7 +4,7 @@ using System.Drawing;
 
 namespace ValdeZa.Vulkan.VkBackend;
 
-internal sealed class VkUiTextPrinter : IDisposable
+internal sealed partial class VkUiTextPrinter : IDisposable
 {
     private readonly VkContext _ctx;
 

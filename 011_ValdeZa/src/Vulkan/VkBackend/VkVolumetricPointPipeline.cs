@@ -450,8 +450,8 @@ namespace ValdeZa.Vulkan.VkBackend
 
         private unsafe void CreatePipeline(VkShaderProgram shader)
         {
-            ShaderModule vertModule = shader.GetModule(ShaderStageType.ShaderStVertex);
-            ShaderModule fragModule = shader.GetModule(ShaderStageType.ShaderStFragment);
+            ShaderModule vertModule = shader.GetModule(ShaderStageType.Vertex);
+            ShaderModule fragModule = shader.GetModule(ShaderStageType.Fragment);
             if (vertModule.Handle == 0 || fragModule.Handle == 0)
                 throw new InvalidOperationException($"VkVolumetricPointPipeline: shader '{shader.Name}' missing stages");
 

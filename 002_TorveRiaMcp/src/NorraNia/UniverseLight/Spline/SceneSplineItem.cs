@@ -22,7 +22,7 @@ namespace NorraNia.UniverseLight.Spline
 
         public override SceneObjectType SceneObjectType => _type;
 
-        /// <summary>The points, in scene units; their transform hangs under this item's transform.</summary>
+        /// <summary>The points, in scene units, local to this item (its WorldModelMatrix places them).</summary>
         public NorraNia.Splines.Spline Spline { get; set; }
 
         public FixturePatchSpline PatchPointObject { get; set; }

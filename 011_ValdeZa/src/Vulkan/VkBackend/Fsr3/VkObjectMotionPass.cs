@@ -283,7 +283,7 @@ namespace ValdeZa.Vulkan.VkBackend.Fsr3
                 // Vertex offset is already applied through the bound buffer offset, so
                 // vertexOffset and firstIndex stay zero here.
                 vk.CmdDrawIndexed(cmd, d.IndexCount, 1, 0, 0, 0);
-                _ctx.TrackDrawCall((int)d.IndexCount);
+                _ctx.TrackDrawCall((int)d.IndexCount, 1);
                 drawn++;
             }
 

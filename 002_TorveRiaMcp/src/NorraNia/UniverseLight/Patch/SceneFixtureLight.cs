@@ -1,7 +1,7 @@
 using NorraNia.Fixtures;
 using NorraNia.Patch;
 
-namespace NorraNia
+namespace NorraNia.UniverseLight.Patch
 {
     /// <summary>
     /// A fixture of the 3D scene. Linked to its patch element through <see cref="FixturePatch"/>; without

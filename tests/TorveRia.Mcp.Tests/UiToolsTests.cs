@@ -1,0 +1,40 @@
+using System.Text.Json;
+using NorraNia;
+using TorveRia.Common;
+using TorveRia.Mcp.Permissions;
+using TorveRia.Mcp.Tools;
+using Xunit;
+
+namespace TorveRia.Mcp.Tests;
+
+[Collection("McpContainer")]
+public class UiToolsTests
+{
+    private static JsonElement Json(object o) => JsonSerializer.SerializeToElement(o);
+
+    [Fact]
+    public void Panel_layout_tool_and_selection_round_trip_through_ui_state()
+    {
+        var (_, scene) = SceneTestHost.Start();
+        var tools = new UiTools();
+        scene.Add(new Node { Tag = new Group("Truss") });
+        var id = Json(new SceneTools().ListObjects()).GetProperty("objects")[0].GetProperty("scene_id").GetString()!;
+
+        tools.Panel("History", true, true);
+        tools.Layout("save", "mine");
+        tools.Panel("history", false, false);
+        tools.Layout("apply", "mine");
+        tools.SetTool(null, "add_spline", "rotate");
+        tools.Select("scene_objects", new[] { id });
+
+        var state = Json(tools.State());
+        var history = state.GetProperty("panels").EnumerateArray().Single(p => p.GetProperty("id").GetString() == "history");
+        Assert.True(history.GetProperty("visible").GetBoolean());
+        Assert.Equal("add_spline", state.GetProperty("mapping").GetProperty("tool").GetString());
+        Assert.Equal("rotate", state.GetProperty("scene").GetProperty("tool").GetString());
+        Assert.Equal(id, state.GetProperty("selection").GetProperty("sceneObjectIds")[0].GetString());
+
+        Assert.Throws<McpToolException>(() => tools.Panel("nope", true, false));
+        Assert.Throws<McpToolException>(() => tools.Select("scene_objects", new[] { "missing" }));
+    }
+}
