@@ -5,7 +5,7 @@ using Prism.Ioc;
 
 namespace TorveRia.Mcp;
 
-public static class ServiceRegistration
+public static partial class ServiceRegistration
 {
     /// <summary>
     /// Every action service is a singleton, so the static tool classes resolve the same instance on
@@ -38,5 +38,16 @@ public static class ServiceRegistration
         container.RegisterSingleton<IExportActions, ExportActions>();
         container.RegisterSingleton<IPlayerActions, PlayerActions>();
         container.RegisterSingleton<IUiActions, UiActions>();
+
+        // The model services the actions call; each area registers its own.
+        RegisterModel(container);
+        RegisterMcp2(container);
+        RegisterMcp3(container);
     }
+
+    static partial void RegisterModel(IContainerRegistry container);
+
+    static partial void RegisterMcp2(IContainerRegistry container);
+
+    static partial void RegisterMcp3(IContainerRegistry container);
 }

@@ -9,6 +9,7 @@ using Prism.Ioc;
 using TorveRia.Common;
 using TorveRia.Common.Calendar;
 using TorveRia.Common.Enums;
+using TorveRia.Common.Events;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Interfaces.Diagnostics;
 using TorveRia.Common.Interfaces.Redundancy;
@@ -165,6 +166,7 @@ public static class Program
             null));
 
         Support.ServiceRegistration.Register(container);
+        Mcp.ServiceRegistration.Register(container);
         return container;
     }
 
@@ -198,6 +200,13 @@ public static class Program
         if (settings.EnableArtNetOnStartup) artNet.Start();
         LSEngine engine = container.Resolve<LSEngine>();
         engine.ArtNetEngine = artNet;
+        engine.DmxUsbService = container.Resolve<ICurrentLsProjectService>().CurrentProject?.DmxUsbStorage;
+        engine.Grid = container.Resolve<ICurrentLsProjectService>().CurrentProject?.Grid;
+        container.Resolve<IEventAggregator>().GetEvent<ProjectLoadedEvent>().Subscribe(project =>
+        {
+            engine.Grid = project.Grid;
+            engine.DmxUsbService = project.DmxUsbStorage;
+        });
         engine.EngineRunningStatus = RunStatus.Running;
         Log.Info("Art-Net engine: {0} (output stand-in)", artNet.Status);
 
@@ -208,6 +217,12 @@ public static class Program
         Log.Info("Trigger runtime: started ({0} triggers)", triggers.CurrentTriggers.Count);
 
         StartWebServer(container, settings);
+
+        IMcpServerService mcp = container.Resolve<IMcpServerService>();
+        mcp.Start();
+        if (mcp.IsRunning) Log.Info("MCP server: started on 127.0.0.1:{0}", mcp.Port);
+        else if (!container.Resolve<IRuntimeEntitlements>().IsMcpAllowed()) Log.Warn("MCP server: refused - no licence allows it; TorveRia runs on without it");
+        else Log.Warn("MCP server: not started");
 
         ICalendarEventService calendar = container.Resolve<ICalendarEventService>();
         calendar.StartManager();
@@ -267,7 +282,9 @@ public static class Program
         }
 
         ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
-        current.BeginLoad(new LsProject());
+        LsProject project = new();
+        project.ProjectMediaLibrary.CreateNewProject();
+        current.BeginLoad(project);
         current.EndLoad();
         Log.Info("Project: new empty project");
     }
@@ -308,6 +325,7 @@ public static class Program
         Try("Device diagnostics", () => container.Resolve<IDeviceDiagnosticsService>().Stop());
         Try("Scheduler", () => container.Resolve<ICalendarEventService>().StopManager());
         Try("Redundancy", () => container.Resolve<RedundancyService>().Stop());
+        Try("MCP server", () => container.Resolve<IMcpServerService>().Stop());
         Try("Web server", () => container.Resolve<IWebServerService>().Stop());
         Try("Art-Net", () => container.Resolve<IArtNetEngine>().Stop());
         Try("Player", () => container.Resolve<IMediaPlayer>().Stop());

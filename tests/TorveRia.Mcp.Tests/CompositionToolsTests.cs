@@ -114,4 +114,41 @@ public class CompositionToolsTests
         tools.RemoveEffect(b);
         Assert.Equal(2, Json(tools.Get(id)).GetProperty("effects").GetProperty("count").GetInt32());
     }
+
+    [Fact]
+    public void Library_and_playlists_load_back_from_the_project_file()
+    {
+        var host = Start();
+        var tools = new CompositionTools();
+        int id = Json(tools.Add("Show")).GetProperty("id").GetInt32();
+        string strobe = Json(tools.AddEffect(id, "Strobe")).GetProperty("effectId").GetString()!;
+        string gradient = Json(tools.AddEffect(id, "Gradient")).GetProperty("effectId").GetString()!;
+        tools.AddKeyframe(strobe, "frequency", 1.5, 7.0);
+        tools.SetEffectParam(gradient, "gradient", "FF0000,0000FF@0.8");
+        tools.SetTrackMatte(strobe, gradient, "luma");
+        tools.SetLayer(gradient, new LayerSpec { BlendMode = "screen", TimeEndSec = 30 });
+        int playlist = Json(new PlaylistTools().Create("Loop")).GetProperty("playlistId").GetInt32();
+        new PlaylistTools().AddItems(playlist, new[] { id });
+
+        var doc = new System.Xml.XmlDocument();
+        doc.AppendChild(doc.CreateElement("project"));
+        host.Library.SaveToXml(doc, new TorveRia.Common.SaveOptions());
+        host.Playlists.SaveToXml(doc);
+        var library = new ProjectMediaLibrary();
+        library.LoadFromXml(doc, null!);
+        var playlists = new NorraNia.Manager.PlaylistService();
+        playlists.LoadFromXml(doc, library);
+
+        var layers = ((Composition)library.FindMediaItem("Show")!.Composition).GetAllTimelineEffects().ToList();
+        Assert.Equal(new[] { strobe, gradient }, layers.Select(l => l.Effect!.Id));
+        var frequency = (DoublePropertyValue)layers[0].Effect!.PropertyManager.Get("frequency")!;
+        Assert.Equal(PropertyValueMode.IsSpline, frequency.Mode);
+        Assert.Equal(TimeSpan.FromSeconds(1.5), frequency.SplineBase!.KeyFrames.Single().Time);
+        Assert.Same(layers[1].Effect, layers[0].TrackMatteSource);
+        Assert.Equal(NorraNia.Enums.MatteMode.Luma, layers[0].TrackMatteMode);
+        Assert.Equal(TorveRia.Common.BlendModes.Screen, layers[1].BlendMode);
+        Assert.Equal(TimeSpan.FromSeconds(30), layers[1].TimeEnd);
+        Assert.Equal(0.8, layers[1].Effect!.Gradients.Single().Stops[1].Pos);
+        Assert.Same(library.FindMediaItem(id), playlists.Playlists.Single(p => p.ID == playlist).PlayListItems.Single().MediaItem);
+    }
 }

@@ -37,7 +37,7 @@ public class DrawingImportToolsTests
     public async Task Dxf_layers_mapping_import_and_underlay()
     {
         var (patch, scene) = SceneTestHost.Start();
-        LSEngine.Instance = new LSEngine { Grid = GridProxy.Create(100, 50) };
+        LSEngine.Instance = new LSEngine { Grid = new Grid { SizeXY = new System.Drawing.Size(100, 50) } };
         var file = WriteDxf();
         try
         {
@@ -77,20 +77,5 @@ public class DrawingImportToolsTests
             File.Delete(file);
             LSEngine.Instance = null;
         }
-    }
-
-    public class GridProxy : System.Reflection.DispatchProxy
-    {
-        private OpenTK.Mathematics.Vector2d _size;
-
-        public static IGrid Create(double width, double height)
-        {
-            var grid = Create<IGrid, GridProxy>();
-            ((GridProxy)(object)grid)._size = new OpenTK.Mathematics.Vector2d(width, height);
-            return grid;
-        }
-
-        protected override object? Invoke(System.Reflection.MethodInfo? method, object?[]? args) =>
-            method!.Name == "get_Size" ? _size : null;
     }
 }

@@ -98,10 +98,12 @@ public class SceneToolsTests
     }
 
     [Fact]
-    public void Environment_set_changes_only_the_given_fields_and_saves_with_the_scene()
+    public void Environment_set_changes_only_the_given_fields_and_the_scene_saves_and_loads_linked()
     {
-        var (_, scene) = SceneTestHost.Start();
+        var (patch, scene) = WithPatch();
         var tools = new SceneTools();
+        tools.TransferFromMapping(null, null, null, null, null);
+        tools.CreateFolder("Truss", Ids(tools, "spline").ToArray(), null);
 
         tools.SetEnvironment(new SceneEnvironmentSpec { BackgroundColor = "#102030", Bloom = false });
         var env = Json(tools.GetEnvironment());
@@ -112,8 +114,11 @@ public class SceneToolsTests
         var doc = new System.Xml.XmlDocument();
         doc.AppendChild(doc.CreateElement("Project"));
         scene.SaveToXml(doc, new SaveOptions());
-        var loaded = new Scene();
+        var loaded = new Scene(patch);
         loaded.LoadFromXml(doc);
+        var strip = (SceneSplineItem)loaded.TreeViewManager.Root.Nodes.Single(n => n.Tag is Group).Nodes.Single().Tag!;
+        Assert.Same(patch.TreeViewManager.Root.Nodes.Select(n => n.Tag).OfType<FixturePatchSpline>().Single(), strip.PatchPointObject);
+        Assert.Equal(2, strip.Spline.SplinePointsList.Count);
         Assert.False(loaded.EnvironmentSettings.BloomEnable);
         Assert.Equal(System.Drawing.Color.FromArgb(255, 0x10, 0x20, 0x30), loaded.EnvironmentSettings.SceneBackgroundOverride);
     }

@@ -20,21 +20,22 @@ public class UiToolsTests
         scene.Add(new Node { Tag = new Group("Truss") });
         var id = Json(new SceneTools().ListObjects()).GetProperty("objects")[0].GetProperty("scene_id").GetString()!;
 
-        tools.Panel("History", true, true);
+        tools.Panel("Calendar", true, true);
         tools.Layout("save", "mine");
-        tools.Panel("history", false, false);
+        tools.Panel("calendar", false, false);
         tools.Layout("apply", "mine");
-        tools.SetTool(null, "add_spline", "rotate");
+        tools.SetTool(null, "add_spline", "orbit");
         tools.Select("scene_objects", new[] { id });
 
         var state = Json(tools.State());
-        var history = state.GetProperty("panels").EnumerateArray().Single(p => p.GetProperty("id").GetString() == "history");
-        Assert.True(history.GetProperty("visible").GetBoolean());
+        var calendar = state.GetProperty("panels").EnumerateArray().Single(p => p.GetProperty("id").GetString() == "calendar");
+        Assert.True(calendar.GetProperty("visible").GetBoolean());
         Assert.Equal("add_spline", state.GetProperty("mapping").GetProperty("tool").GetString());
-        Assert.Equal("rotate", state.GetProperty("scene").GetProperty("tool").GetString());
+        Assert.Equal("orbit", state.GetProperty("scene").GetProperty("tool").GetString());
         Assert.Equal(id, state.GetProperty("selection").GetProperty("sceneObjectIds")[0].GetString());
 
-        Assert.Throws<McpToolException>(() => tools.Panel("nope", true, false));
+        Assert.Throws<McpToolException>(() => tools.Panel("effects", true, false, floating: true));
+        Assert.Throws<McpToolException>(() => tools.SetTool("effects", "add_spline"));
         Assert.Throws<McpToolException>(() => tools.Select("scene_objects", new[] { "missing" }));
     }
 }

@@ -3,8 +3,12 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Prism.Ioc;
 using TorveRia.Common;
+using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Interfaces.Redundancy;
+using TorveRia.Common.Redundancy;
 using TorveRia.Common.Utils;
+using TorveRia.Services;
 using TorveRia.Services.Project;
 
 namespace TorveRia.Tests;
@@ -163,19 +167,39 @@ public sealed class ControllerTests
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("api/system/history?metric=9")).StatusCode);
     }
 
+    private static async Task<JsonElement> RedundancyStatusAsync(HttpClient client, Func<JsonElement, bool> until)
+    {
+        JsonElement status = default;
+        for (int i = 0; i < 100; i++, await Task.Delay(100))
+            if (until(status = await Json(await client.GetAsync("api/redundancy/status")))) return status;
+        Assert.Fail("redundancy status never reached: " + status);
+        return status;
+    }
+
+    private static int State(JsonElement node) => node.ValueKind == JsonValueKind.Object ? node.GetProperty("state").GetInt32() : -1;
+
     [Fact]
-    public async Task Redundancy_settings_apply_on_loopback_and_report_the_pair()
+    public async Task Redundancy_pairs_with_a_backup_on_loopback_and_hands_the_air_over()
     {
         (HttpClient client, _) = await _web.SignedInAsync();
+        int port = WebHostFixture.FreePort();
+        ((RedundancyService)_web.Container.Resolve<IRedundancyService>()).LocalAddress = IPAddress.Loopback;
+        using RedundancyService backup = new(new SettingsService(Path.Combine(_web.Docs, "backup")),
+            _web.Container.Resolve<ICurrentLsProjectService>(), (IArtNetEngine)_web.Container.Resolve(typeof(ArtNetEngine)))
+        { LocalAddress = IPAddress.Parse("127.0.0.2") };
+        Assert.Null(backup.Apply(new RedundancySettings
+        { Enabled = true, Role = RedundancyRole.Backup, PeerAddress = "127.0.0.1", Port = port, SharedKey = "k", HeartbeatMs = 100, FailoverMs = 1000 }));
+        object primary = new { enabled = true, role = 1, peerAddress = "127.0.0.2", port, sharedKey = "k", heartbeatMs = 100, failoverMs = 1000 };
 
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/redundancy/settings", new { enabled = true, role = 1, peerAddress = "" })).StatusCode);
-        JsonElement saved = await Json(await client.PostAsJsonAsync("api/redundancy/settings",
-            new { enabled = true, role = 1, peerAddress = "127.0.0.1", port = 0, sharedKey = "k", heartbeatMs = 200, failoverMs = 1000 }));
-        Assert.Equal("127.0.0.1", saved.GetProperty("peerAddress").GetString());
-        JsonElement status = await Json(await client.GetAsync("api/redundancy/status"));
-        Assert.True(status.GetProperty("settings").GetProperty("enabled").GetBoolean());
+        Assert.Equal("127.0.0.2", (await Json(await client.PostAsJsonAsync("api/redundancy/settings", primary))).GetProperty("peerAddress").GetString());
+        await RedundancyStatusAsync(client, s => s.GetProperty("peerOnline").GetBoolean() && State(s.GetProperty("local")) == 2 && State(s.GetProperty("peer")) == 3);
 
-        await Json(await client.PostAsJsonAsync("api/redundancy/settings", new { enabled = false, role = 1, peerAddress = "127.0.0.1" }));
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/redundancy/release", null)).StatusCode);
+        JsonElement released = await RedundancyStatusAsync(client, s => State(s.GetProperty("local")) == 3 && State(s.GetProperty("peer")) == 2);
+        Assert.Contains(released.GetProperty("events").EnumerateArray(), e => e.GetProperty("detail").GetString() == "standby:released-manually");
+
+        await Json(await client.PostAsJsonAsync("api/redundancy/settings", new { enabled = false, role = 1, peerAddress = "127.0.0.2" }));
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("api/redundancy/takeover", null)).StatusCode);
     }
 }

@@ -43,6 +43,9 @@ public sealed class StartTests : IDisposable
             typeof(IRedundancyService), typeof(IPropertyValueSearchService), typeof(ITriggerConfigurationService),
             typeof(WebControlTriggerSource), typeof(IWebControlTriggerSource), typeof(WebControlLayoutService), typeof(ITriggerRuntime),
             typeof(IDeviceDiagnosticsService), typeof(IForeignArtNetSenderMonitor), typeof(IRemoteSupportService),
+            typeof(IMcpServerService), typeof(NorraNia.LSEngine), typeof(Mcp.Actions.IProjectActions), typeof(Mcp.Actions.IPlaybackActions),
+            typeof(Mcp.Actions.ICalendarActions), typeof(Mcp.Actions.ITriggerActions), typeof(Mcp.Actions.ISettingsActions),
+            typeof(Mcp.Actions.ICompositionActions), typeof(Mcp.Actions.IGroupActions), typeof(Mcp.Actions.ISceneActions),
         ];
         foreach (Type type in asked)
             Assert.True(c.Resolve(type) != null, type.Name);
@@ -105,19 +108,22 @@ public sealed class StartTests : IDisposable
     }
 
     [Fact]
-    public void Without_a_licence_the_web_server_stays_off()
+    public void Without_a_licence_the_web_and_MCP_servers_stay_off()
     {
         IContainerExtension c = Container();
         IRuntimeEntitlements entitlements = c.Resolve<IRuntimeEntitlements>();
         IWebServerService web = c.Resolve<IWebServerService>();
+        IMcpServerService mcp = c.Resolve<IMcpServerService>();
 
         web.Start();
+        mcp.Start();
 
         Assert.False(entitlements.HasLicense);
         Assert.False(entitlements.IsWebServerAllowed());
         Assert.False(entitlements.IsMcpAllowed());
         Assert.True(entitlements.IsOverDmxQuota(1));
         Assert.False(web.IsRunning);
+        Assert.False(mcp.IsRunning);
     }
 
     [Fact]

@@ -67,7 +67,21 @@ public sealed class WebHostFixture : IAsyncLifetime
     public HttpClient Client(out CookieContainer cookies)
     {
         cookies = new CookieContainer();
-        return new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false }) { BaseAddress = BaseAddress };
+        return new HttpClient(new HttpClientHandler
+        {
+            CookieContainer = cookies, AllowAutoRedirect = false,
+            ServerCertificateCustomValidationCallback = (_, cert, _, _) => Trusted(cert),
+        }) { BaseAddress = BaseAddress };
+    }
+
+    /// <summary>Issued by this host's root (other roots of the same name may sit in the machine's store).</summary>
+    public bool Trusted(X509Certificate? certificate)
+    {
+        using X509Chain chain = new();
+        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.ChainPolicy.CustomTrustStore.Add(_root!);
+        return certificate != null && chain.Build(new X509Certificate2(certificate));
     }
 
     public async Task<(HttpClient Client, CookieContainer Cookies)> SignedInAsync()
@@ -80,7 +94,7 @@ public sealed class WebHostFixture : IAsyncLifetime
 
     public string CookieHeader(CookieContainer cookies) => cookies.GetCookieHeader(BaseAddress);
 
-    private static int FreePort()
+    public static int FreePort()
     {
         using TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
@@ -110,11 +124,11 @@ public sealed class WebHostTests
     }
 
     [Theory]
-    [InlineData("login", "ls-login")]
+    [InlineData("login", "Sign in")]
     [InlineData("invalid-qr", "/login")]
     [InlineData("trigger-ui", "tg-page")]
     [InlineData("projects", "ls-page")]
-    [InlineData("settings", "settings-tabs")]
+    [InlineData("settings", ">General<")]
     [InlineData("access", "settings-tabs")]
     [InlineData("system", "system-monitor")]
     [InlineData("redundancy", "ls-page")]
@@ -153,7 +167,12 @@ public sealed class WebHostTests
     {
         (_, CookieContainer cookies) = await _web.SignedInAsync();
         await using HubConnection hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(_web.BaseAddress, "triggerHub"), o => o.Headers.Add("Cookie", _web.CookieHeader(cookies)))
+            .WithUrl(new Uri(_web.BaseAddress, "triggerHub"), o =>
+            {
+                o.Headers.Add("Cookie", _web.CookieHeader(cookies));
+                o.HttpMessageHandlerFactory = _ => new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, cert, _, _) => _web.Trusted(cert) };
+                o.WebSocketConfiguration = w => w.RemoteCertificateValidationCallback = (_, cert, _, _) => _web.Trusted(cert);
+            })
             .Build();
         TaskCompletionSource<string> initial = new();
         hub.On<System.Text.Json.JsonElement>("ReceiveInitial", controls => initial.TrySetResult(controls.ValueKind.ToString()));
@@ -170,20 +189,27 @@ public sealed class WebHostTests
         (_, CookieContainer cookies) = await _web.SignedInAsync();
         Uri ws = new(_web.BaseAddress.ToString().Replace("https", "wss"));
 
-        using ClientWebSocket scene = new();
+        using ClientWebSocket scene = Socket();
         scene.Options.SetRequestHeader("Cookie", _web.CookieHeader(cookies));
         await scene.ConnectAsync(new Uri(ws, "ws/scene"), CancellationToken.None);
         byte[] buffer = new byte[4096];
         WebSocketReceiveResult first = await scene.ReceiveAsync(buffer, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Matches("\"t\":\"(hello|unavailable)\"", Encoding.UTF8.GetString(buffer, 0, first.Count));
 
-        using ClientWebSocket preview = new();
+        using ClientWebSocket preview = Socket();
         preview.Options.SetRequestHeader("Cookie", _web.CookieHeader(cookies));
         await preview.ConnectAsync(new Uri(ws, "ws/preview"), CancellationToken.None);
         Assert.Equal(WebSocketState.Open, preview.State);
 
-        using ClientWebSocket anonymous = new();
+        using ClientWebSocket anonymous = Socket();
         await Assert.ThrowsAnyAsync<WebSocketException>(() => anonymous.ConnectAsync(new Uri(ws, "ws/scene"), CancellationToken.None));
+    }
+
+    private ClientWebSocket Socket()
+    {
+        ClientWebSocket socket = new();
+        socket.Options.RemoteCertificateValidationCallback = (_, cert, _, _) => _web.Trusted(cert);
+        return socket;
     }
 
     [Fact]

@@ -17,10 +17,10 @@ using NorraNia.Devices.ArtNet;
 using NorraNia.Devices.DMX_USB;
 using NorraNia.Factories;
 using NorraNia.IO;
-using LightStreamWPFControls;
+using TorveRiaWPFControls;
 using LightStreamWPFControls.Commands;
-using LightStreamWPFControls.ViewModel;
-using LightStreamWPFControls.ViewModel.ArtNet;
+using TorveRiaWPFControls.ViewModel;
+using TorveRiaWPFControls.ViewModel.ArtNet;
 using Prism.Ioc;
 
 namespace TorveRia.Mcp.Actions;
@@ -44,7 +44,7 @@ public sealed class DeviceActions : IDeviceActions
     {
         var project = PatchLookup.Project(_projectSvc);
 
-        var players = project.ArtNetProjectData.LightStreamPlayerCollection
+        var players = project.ArtNetProjectData.TorveRiaPlayerCollection
             .Select((player, di) => new
             {
                 id = PatchLookup.PlayerId(player),
@@ -93,7 +93,7 @@ public sealed class DeviceActions : IDeviceActions
         };
     });
 
-    private static object DescribeConverter(IArtNetConverter c, IBaseLightStreamPlayer? owner, int ownerIndex)
+    private static object DescribeConverter(IArtNetConverter c, IBaseTorveRiaPlayer? owner, int ownerIndex)
     {
         bool internalConverter = c is ArtNetConverterInternal;
 
@@ -169,7 +169,7 @@ public sealed class DeviceActions : IDeviceActions
 
             // resolve the model and the port count BEFORE creating anything: the factory
             // sizes the PortList at creation
-            var model = ParseModel(spec.Model) ?? LightStreamConverterModel.CUSTOM;
+            var model = ParseModel(spec.Model) ?? TorveRiaConverterModel.Custom;
             // Fixed models dictate their own port count; only other models take the requested
             // count, clamped to 1..256 with 1 as the default.
             int portCount = NorraNia.Devices.ArtNet.ConverterModelDetection.HasFixedPortCount(model)
@@ -194,11 +194,11 @@ public sealed class DeviceActions : IDeviceActions
 
             // Only non-custom models get the manufacturer code; custom converters keep the factory
             // default.
-            if (model != LightStreamConverterModel.CUSTOM)
+            if (model != TorveRiaConverterModel.Custom)
                 converter.EstaManufacturerCode = DeviceVisualsEsta;
 
-            IBaseLightStreamPlayer? player = null;
-            LightStreamPlayerViewModel? playerVm = null;
+            IBaseTorveRiaPlayer? player = null;
+            TorveRiaPlayerViewModel? playerVm = null;
             // An empty id or "root" creates a standalone converter; anything else must resolve to
             // a player and its view model or the call throws.
             if (!string.IsNullOrWhiteSpace(playerId) && !playerId.Equals("root", StringComparison.OrdinalIgnoreCase))
@@ -212,7 +212,7 @@ public sealed class DeviceActions : IDeviceActions
             var existing = playerVm != null
                 ? playerVm.Items.OfType<INamedObject>().ToList()
                 : patchVm.Items.OfType<BaseArtNetConverterViewModel>()
-                    .Where(c => c.LightStreamPlayerViewModel == null)
+                    .Where(c => c.TorveRiaPlayerViewModel == null)
                     .Cast<INamedObject>()
                     .ToList();
 
@@ -259,7 +259,7 @@ public sealed class DeviceActions : IDeviceActions
             }
 
             // The owner index feeds the legacy port ids; -1 marks a standalone converter.
-            var ownerOfConverter = player != null ? project.ArtNetProjectData.LightStreamPlayerCollection.ToList().IndexOf(player) : -1;
+            var ownerOfConverter = player != null ? project.ArtNetProjectData.TorveRiaPlayerCollection.ToList().IndexOf(player) : -1;
             return new { created = true, converter = DescribeConverter(converter, player, ownerOfConverter) };
         });
     }
@@ -284,7 +284,7 @@ public sealed class DeviceActions : IDeviceActions
             bool portCountChange = spec.PortCount is > 0;
             // The check uses the incoming model when one is given, so switching to custom and
             // resizing in one call is allowed.
-            if (portCountChange && (modelChange ?? converter.ConverterModel) != LightStreamConverterModel.CUSTOM)
+            if (portCountChange && (modelChange ?? converter.ConverterModel) != TorveRiaConverterModel.Custom)
                 throw new McpToolException("port_count can be changed on the 'custom' model only; fixed models set it themselves.");
             if (portCountChange && spec.PortCount is int pc && (pc < 1 || pc > 256))
                 throw new McpToolException("port_count must be 1..256");
@@ -319,7 +319,7 @@ public sealed class DeviceActions : IDeviceActions
             }
 
             var owner = PatchLookup.OwnerOf(project, converter);
-            var ownerIndex = owner != null ? project.ArtNetProjectData.LightStreamPlayerCollection.ToList().IndexOf(owner) : -1;
+            var ownerIndex = owner != null ? project.ArtNetProjectData.TorveRiaPlayerCollection.ToList().IndexOf(owner) : -1;
             return new { updated = true, converter = DescribeConverter(converter, owner, ownerIndex) };
         });
     }
@@ -341,7 +341,7 @@ public sealed class DeviceActions : IDeviceActions
 
             // Converters inside a player and standalone ones are removed through different
             // commands.
-            var command = vm.LightStreamPlayerViewModel != null
+            var command = vm.TorveRiaPlayerViewModel != null
                 ? _commandFactory.CreateDeleteArtNetController(vm)
                 : _commandFactory.CreateDeleteStandaloneConverter(vm);
 
@@ -366,13 +366,13 @@ public sealed class DeviceActions : IDeviceActions
 
             var patchVm = PatchLookup.PatchVm;
             var vm = PatchLookup.RequireAnyConverterVm(converter);
-            IBaseLightStreamPlayerViewModel? targetPlayer = null;
+            TorveRiaPlayerViewModel? targetPlayer = null;
             if (!target.Equals("root", StringComparison.OrdinalIgnoreCase))
             {
                 targetPlayer = PatchLookup.RequirePlayerVm(PatchLookup.RequirePlayer(project, target));
             }
 
-            var sourcePlayer = vm.LightStreamPlayerViewModel;
+            var sourcePlayer = vm.TorveRiaPlayerViewModel;
             int sourceIndex = sourcePlayer != null ? sourcePlayer.Items.IndexOf(vm) : patchVm.Items.IndexOf(vm);
             int targetCount = targetPlayer != null ? targetPlayer.Items.Count : patchVm.Items.Count;
             // An index past the end means append; a negative one clamps to 0, so the move always
@@ -391,7 +391,7 @@ public sealed class DeviceActions : IDeviceActions
             var move = _commandFactory.CreateMoveConverter(converter, vm, sourcePlayer, sourceIndex, targetPlayer, targetIndex);
             GlobalCommands.CommandsManager.Execute(move);
 
-            return (object)new { moved = true, converterId, playerId = targetPlayer != null ? PatchLookup.PlayerId(targetPlayer.LightStreamPlayer) : null, index = targetIndex };
+            return (object)new { moved = true, converterId, playerId = targetPlayer != null ? PatchLookup.PlayerId(targetPlayer.TorveRiaPlayer) : null, index = targetIndex };
         });
     }
 
@@ -429,7 +429,7 @@ public sealed class DeviceActions : IDeviceActions
             try
             {
                 // switching a port to RS unlinks its fixtures first
-                if (mode == PhysicalPortMode.RS &&
+                if (mode == PhysicalPortMode.Rs485 &&
                     portVm.Fixtures?.Count > 0)
                 {
                     var items = portVm.Fixtures.ToList();
@@ -576,7 +576,7 @@ public sealed class DeviceActions : IDeviceActions
         }
     }
 
-    internal static LightStreamConverterModel? ParseModel(string? text)
+    internal static TorveRiaConverterModel? ParseModel(string? text)
     {
         if (string.IsNullOrWhiteSpace(text)) return null;
 
@@ -584,19 +584,19 @@ public sealed class DeviceActions : IDeviceActions
         // "converter8lite".
         return text.Trim().ToLowerInvariant().Replace(" ", "").Replace("_", "").Replace("-", "") switch
         {
-            "custom" or "customconverter" => LightStreamConverterModel.CUSTOM,
-            "converter2" or "2" => LightStreamConverterModel.CONVERTER_2,
-            "converter6" or "6" => LightStreamConverterModel.CONVERTER_6,
-            "converter8" or "converter8lite" or "8lite" or "8" => LightStreamConverterModel.CONVERTER_8,
+            "custom" or "customconverter" => TorveRiaConverterModel.Custom,
+            "converter2" or "2" => TorveRiaConverterModel.Converter2,
+            "converter6" or "6" => TorveRiaConverterModel.Converter6,
+            "converter8" or "converter8lite" or "8lite" or "8" => TorveRiaConverterModel.Converter8Lite,
             _ => throw new McpToolException($"model '{text}' is unknown: use converter2 | converter6 | converter8lite | custom")
         };
     }
 
-    internal static string ModelName(LightStreamConverterModel model) => model switch
+    internal static string ModelName(TorveRiaConverterModel model) => model switch
     {
-        LightStreamConverterModel.CONVERTER_2 => "converter2",
-        LightStreamConverterModel.CONVERTER_6 => "converter6",
-        LightStreamConverterModel.CONVERTER_8 => "converter8lite",
+        TorveRiaConverterModel.Converter2 => "converter2",
+        TorveRiaConverterModel.Converter6 => "converter6",
+        TorveRiaConverterModel.Converter8Lite => "converter8lite",
         _ => "custom"
     };
 
@@ -604,7 +604,7 @@ public sealed class DeviceActions : IDeviceActions
         text.Trim().ToLowerInvariant() switch
         {
             "unicast" => ArtNetInSendReciveType.Unicast,
-            "broadcast" => ArtNetInSendReciveType.broadcast,
+            "broadcast" => ArtNetInSendReciveType.Broadcast,
             _ => throw new McpToolException($"send_mode '{text}' is unknown: use unicast | broadcast")
         };
 
@@ -625,18 +625,18 @@ public sealed class DeviceActions : IDeviceActions
     internal static PhysicalPortMode ParsePortMode(string text) =>
         text.Trim().ToLowerInvariant() switch
         {
-            "dmx" => PhysicalPortMode.DMX,
-            "rs485" or "rs-485" => PhysicalPortMode.RS,
+            "dmx" => PhysicalPortMode.Dmx,
+            "rs485" or "rs-485" => PhysicalPortMode.Rs485,
             _ => throw new McpToolException($"mode '{text}' is unknown: use dmx | rs485")
         };
 
     internal static string PortModeName(PhysicalPortMode mode) =>
-        mode == PhysicalPortMode.RS ? "rs485" : "dmx";
+        mode == PhysicalPortMode.Rs485 ? "rs485" : "dmx";
 
-    internal static string PlayerModelName(LightStreamPlayerVersion v) => v switch
+    internal static string PlayerModelName(TorveRiaPlayerVersion v) => v switch
     {
-        LightStreamPlayerVersion.PlayerV1 => "playerv1",
-        LightStreamPlayerVersion.PlayerV2 => "playerv2",
+        TorveRiaPlayerVersion.V1 => "playerv1",
+        TorveRiaPlayerVersion.V2 => "playerv2",
         _ => v.ToString().ToLowerInvariant()
     };
 }

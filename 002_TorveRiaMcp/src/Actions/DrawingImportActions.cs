@@ -8,7 +8,6 @@ using Prism.Events;
 using Prism.Ioc;
 using OpenTK.Mathematics;
 using TorveRia.Common;
-
 using TorveRia.Common.Interfaces;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;

@@ -9,12 +9,10 @@ using TorveRia.Mcp.Rules;
 using NorraNia;
 using NorraNia.Fixtures;
 using NorraNia.Fixtures.Gdtf;
+using TorveRiaWPFControls.Windows;
 using NorraNia.Infrastructure;
 using NorraNia.Infrastructure.Events;
-using NorraNia.ObjLoad;
-using NorraNia.Web;
 using TorveRiaWPFControls.Services;
-using TorveRiaWPFControls.Windows;
 using Prism.Events;
 using ManufacturerModel = NorraNia.Fixtures.Manufacturer;
 

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using TorveRia.Common;
-using TorveRia.Common.GlobalCommands;
 using TorveRia.Common.Interfaces;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Rules;
-using TorveRia.Mcp.Validation;
 using NorraNia;
 using NorraNia.Commands;
 using NorraNia.Devices.DMX_USB;
@@ -16,10 +14,10 @@ using NorraNia.Factories;
 using NorraNia.Fixtures;
 using NorraNia.Models;
 using NorraNia.Patch;
-using NorraNia.Web;
 using TorveRiaWPFControls;
 using TorveRiaWPFControls.Commands;
 using TorveRiaWPFControls.ViewModel;
+using LightStreamWPFControls.ViewModel;
 using NorraNia.ArtNet;
 using TorveRiaWPFControls.ViewModel.ArtNet;
 using OpenTK.Mathematics;
@@ -33,10 +31,10 @@ namespace TorveRia.Mcp.Actions
     /// 
     /// Capabilities split:
     /// • GetFixtureLibrary: offline library read → list of fixture types
-    /// • AddSpline: construct spline → CommandsManager.Execute(AddSingleFixtureCommand)
-    /// • AddSingleFixture: construct single → CommandsManager.Execute(AddSingleFixtureCommand)
+    /// • AddSpline: construct spline → GlobalCommands.CommandsManager.Execute(AddSingleFixtureCommand)
+    /// • AddSingleFixture: construct single → GlobalCommands.CommandsManager.Execute(AddSingleFixtureCommand)
     /// • ListFixtures: walk ILSProject.Patch.TreeViewManager
-    /// • DeleteFixtures: resolve nodes → CommandsManager.Execute(DeleteFixturesCommand)
+    /// • DeleteFixtures: resolve nodes → GlobalCommands.CommandsManager.Execute(DeleteFixturesCommand)
     /// </summary>
     public sealed class MappingActions : IMappingActions
     {
@@ -140,7 +138,7 @@ namespace TorveRia.Mcp.Actions
                 // Splines and single fixtures go through the same add command, so both are
                 // undoable the same way.
                 var cmd = _commandFactory.CreateAddSingleFixture(spline, updateListValues: true); // WPF command accepts BaseFixturePatchElement
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new
                 {
@@ -168,7 +166,7 @@ namespace TorveRia.Mcp.Actions
                 single.Header = fixture.Header ?? "Fixture";
 
                 var cmd = _commandFactory.CreateAddSingleFixture(single, updateListValues: true);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new
                 {
@@ -329,7 +327,7 @@ namespace TorveRia.Mcp.Actions
                 if (nodes.Count == 0) return new { deleted = 0 };
 
                 var cmd = _commandFactory.CreateDeleteFixtures(nodes); // takes IEnumerable<Node>
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 // deleted reports resolved nodes, which can be fewer than the ids passed.
                 return new { deleted = nodes.Count };
@@ -340,7 +338,7 @@ namespace TorveRia.Mcp.Actions
         {
             return _dispatcher.InvokeMapping(() =>
             {
-                if (elementGuids == null || elementGuids.Length == 0) return new { rebound = 0 };
+                if (elementGuids == null || elementGuids.Length == 0) return (object)new { rebound = 0 };
                 if (elementGuids.Length > 500)
                     throw new McpToolException("max 500 ids per call", "elementGuids");
 
@@ -361,7 +359,7 @@ namespace TorveRia.Mcp.Actions
 
                 // The project's fixture library is passed along with the new type.
                 var cmd = new SetFixtureTypeCommand(elements, fixture, project.ProjectFixtureLibrary);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new { rebound = elements.Count, fixtureRef };
             });
@@ -389,7 +387,7 @@ namespace TorveRia.Mcp.Actions
                     throw new McpToolException($"Fixture '{elementGuid}' is not renameable (concrete type {element.GetType().Name})");
 
                 var cmd = new SetNameCommand(named, newName);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 // The returned header is read back from the object after the command, not echoed
                 // from newName.
@@ -470,7 +468,7 @@ namespace TorveRia.Mcp.Actions
         {
             return _dispatcher.InvokeMapping(() =>
             {
-                if (elementGuids == null || elementGuids.Length == 0) return new { assigned = 0 };
+                if (elementGuids == null || elementGuids.Length == 0) return (object)new { assigned = 0 };
                 if (elementGuids.Length > 500)
                     throw new McpToolException("max 500 ids per call", "elementGuids");
                 if (string.IsNullOrWhiteSpace(portId))
@@ -505,7 +503,7 @@ namespace TorveRia.Mcp.Actions
                 // fixtures go after the existing ones.
                 int beforeCount = portVm.Fixtures?.Count ?? 0;
                 var cmd = _commandFactory.CreateDragDropFixturesToPort(ids, beforeCount, portVm);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new { assigned = ids.Count, portId };
             });
@@ -529,7 +527,7 @@ namespace TorveRia.Mcp.Actions
                 // An empty name falls back to the preference default, and GetUniqueName resolves
                 // collisions with existing player headers.
                 var desired = string.IsNullOrWhiteSpace(name)
-                    ? Global.Preferences.TorveRiaPlayerName
+                    ? NorraNia.Global.Preferences.TorveRiaPlayerName
                     : name;
                 ((INamedObject)newPlayer).Header = HeaderHelper.GetUniqueName(existing, desired);
 
@@ -545,7 +543,7 @@ namespace TorveRia.Mcp.Actions
 
                 var playerVm = viewModelFactory.CreateTorveRiaPlayerViewModel(newPlayer);
                 var cmd = new AddTorveRiaPlayerCommand(playerVm, project.ArtNetProjectData);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 // Open and select the new player.
                 playerVm.IsOpen = true;
@@ -598,7 +596,7 @@ namespace TorveRia.Mcp.Actions
                 }
 
                 var cmd = new NorraNia.Commands.UpdateTorveRiaPlayerSettingsCommand(player, cmdSpec);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new
                 {
@@ -637,7 +635,7 @@ namespace TorveRia.Mcp.Actions
                     ?? throw new McpToolException($"PlayerViewModel for '{deviceId}' not found in FixturePatchViewModel.Items");
 
                 var cmd = _commandFactory.CreateDeleteTorveRiaPlayer(playerVm);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 return new { deleted = true, deviceId = deviceId, name = (player as INamedObject)?.Header ?? string.Empty };
             });
@@ -672,7 +670,7 @@ namespace TorveRia.Mcp.Actions
                 var converterVm = viewModelFactory.CreateBaseArtNetConverterViewModel(playerVm, converter);
 
                 var cmd = new AddArtNetControllerCommand(playerVm, converterVm);
-                CommandsManager.Execute(cmd);
+                GlobalCommands.CommandsManager.Execute(cmd);
 
                 var allPorts = EnumerateArtnetPorts(player).ToList();
                 // The new converter's ports are taken to be the last portsCount entries of the

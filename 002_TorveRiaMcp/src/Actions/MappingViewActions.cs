@@ -5,11 +5,13 @@ using TorveRia.Common.Interfaces;
 using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Rules;
+using TorveRia.Mcp.Tools;
 using NorraNia;
 using LightStreamWPFControls.Commands;
 using Prism.Ioc;
 using GridArea = TorveRia.Common.Interfaces.IGrid;
 using LightStreamWPFControls.ViewModel;
+using LightStreamWPFControls.Services;
 
 namespace TorveRia.Mcp.Actions
 {
@@ -35,8 +37,8 @@ namespace TorveRia.Mcp.Actions
 
         [McpServerTool(Name = MappingTools.SetFieldSize), Description("Resize the mapping field without opening the dialog: the same guarded path the MDI 'Adjust field size' cell uses (it confirms when shrinking would cut fixtures off, asks whether to move them back into the field on growth, and is refused on a read-only server project). Factor resizing ('x2' / 'x0.5') stays on the dialog.")]
         public object SetFieldSize(
-            [Description("Field width in meters (see MAPPING_FIELD_RULES.md §3.1).")] int width,
-            [Description("Field height in meters (see MAPPING_FIELD_RULES.md §3.1).")] int height)
+            [Description("Field width in cells (1..16384).")] int width,
+            [Description("Field height in cells (1..16384).")] int height)
         {
             return _dispatcher.InvokeMapping<object>(() =>
             {
@@ -51,7 +53,7 @@ namespace TorveRia.Mcp.Actions
                 System.Drawing.Size target = new System.Drawing.Size(width, height);
                 // An identical size returns early with changed = false, so no confirmation dialogs
                 // appear and nothing reaches the resize command.
-                if (before == target) return new { widthM = width, heightM = height, changed = false };
+                if (before == target) return new { width = width, height = height, changed = false };
 
                 // Reuses the exact command the dialog uses (confirmations, growth handling, the
                 // server's read-only guard).
@@ -68,9 +70,9 @@ namespace TorveRia.Mcp.Actions
 
                 return new
                 {
-                    widthM = after.Width,
-                    heightM = after.Height,
-                    previous = new { widthM = before.Width, heightM = before.Height },
+                    width = after.Width,
+                    height = after.Height,
+                    previous = new { width = before.Width, height = before.Height },
                     changed = true,
                     note = "Fixtures keep their coordinates: after shrinking the field run verify_mapping to find the ones left outside."
                 };
@@ -142,7 +144,7 @@ namespace TorveRia.Mcp.Actions
             GridArea area = _projectSvc.CurrentProject == null ? null : LSEngine.Instance.Grid;
             return new
             {
-                field = area == null ? null : new { widthM = area.SizeXY.Width, heightM = area.SizeXY.Height },
+                field = area == null ? null : new { width = area.SizeXY.Width, height = area.SizeXY.Height },
                 showFixtures = view.MappingRenderFixtures,
                 showEffects = view.MappingRenderEffects,
                 effectsOnFixturesOnly = view.ShowEffectsOnFixturesOnly,

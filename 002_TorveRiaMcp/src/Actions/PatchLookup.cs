@@ -13,6 +13,7 @@ using NorraNia.Devices.DMX_USB;
 using NorraNia.Patch;
 using TorveRiaWPFControls;
 using TorveRiaWPFControls.ViewModel;
+using LightStreamWPFControls.ViewModel;
 using TorveRiaWPFControls.ViewModel.ArtNet;
 
 namespace TorveRia.Mcp.Actions

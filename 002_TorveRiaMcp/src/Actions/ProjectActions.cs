@@ -3,8 +3,7 @@ using System.Windows;
 using System.Xml;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
-using TorveRia.Common.GlobalCommands;
-using TorveRia.Common.Model;
+using NorraNia.IO;
 using TorveRia.Common.Utils;
 using LightStreamWPFControls.ViewModel;
 using LightStreamWPFControls.Windows;
@@ -67,7 +66,7 @@ public sealed class ProjectActions : IProjectActions
                 : string.IsNullOrEmpty(project.Filename) ? "(unsaved)"
                 : Path.GetFileNameWithoutExtension(project.Filename),
             isLoading = loading,
-            hasUnsavedChanges = project is not null && CommandsManager.IsDirty,
+            hasUnsavedChanges = project is not null && GlobalCommands.CommandsManager.IsDirty,
             lightStreamVersion = Preferences.CurrentVersion?.ToString()
         };
     });
@@ -82,7 +81,7 @@ public sealed class ProjectActions : IProjectActions
             {
                 ILSProject current = _projects.CurrentProject
                     ?? throw new McpToolException("no project is loaded");
-                return (current.Filename, CommandsManager.IsDirty);
+                return (current.Filename, GlobalCommands.CommandsManager.IsDirty);
             });
             // Checked after the UI read and inside the gate, so a load or save started from the UI
             // also blocks this call.
@@ -103,7 +102,7 @@ public sealed class ProjectActions : IProjectActions
             object? savePoint = null;
             if (saveAs)
             {
-                savePoint = _dispatcher.Invoke(() => (object)CommandsManager.CaptureSavePoint());
+                savePoint = _dispatcher.Invoke(() => (object)GlobalCommands.CommandsManager.CaptureSavePoint());
             }
 
             await OnUi(() => _io.SaveAsync(target, new SaveOptions { CollectProject = false }))
@@ -127,7 +126,7 @@ public sealed class ProjectActions : IProjectActions
                     Preferences.CurrentFileName = target;
                     if (savePoint != null)
                     {
-                        CommandsManager.MarkSaved(savePoint);
+                        GlobalCommands.CommandsManager.MarkSaved(savePoint);
                     }
                 });
             }
@@ -348,7 +347,7 @@ public sealed class ProjectActions : IProjectActions
     {
         if (force) return;
         // With no project loaded there is nothing to lose, so it never counts as dirty.
-        bool dirty = _dispatcher.Invoke(() => _projects.CurrentProject is not null && CommandsManager.IsDirty);
+        bool dirty = _dispatcher.Invoke(() => _projects.CurrentProject is not null && GlobalCommands.CommandsManager.IsDirty);
         if (dirty)
         {
             throw new McpToolException(

@@ -150,7 +150,7 @@ namespace TorveRia.Mcp.Actions
                         string portId = DeviceIdScheme.ConverterPort(convv.Uid, i + 1);
 
                         // RS485 ports collect a fixtures list but do not emit DMX.
-                        if (port.PortMode == PhysicalPortMode.RS485)
+                        if (port.PortMode == PhysicalPortMode.Rs485)
                         {
                             // Checking Count > 0 on a null list gives false, so a null fixtures
                             // list raises no finding.
@@ -366,7 +366,7 @@ namespace TorveRia.Mcp.Actions
                 var hist = ArtNetSendHistory.Snapshot();
                 // An empty history gives last_send = null. Otherwise the newest sample is the last
                 // element.
-                var last = hist.Length == 0 ? (ArtNetSendHistory.Sample?)null : hist[^1];
+                var last = hist.Count == 0 ? (ArtNetSendHistory.Sample?)null : hist[^1];
                 var quota = UniverseQuota.Current;
                 var nic = ArtNetNicCheck.Current();
 

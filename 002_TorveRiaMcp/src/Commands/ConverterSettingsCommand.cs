@@ -108,7 +108,7 @@ namespace TorveRia.Mcp.Commands
 			if (s.Protocol is EthernetProtocol protocol && protocol != artNode.EthernetProtocol)
 				_vm.EthernetProtocol = protocol;
 			if (s.SendMode is ArtNetInSendReciveType mode && mode != artNode.BroadcastMode)
-				_vm.BroadcastMode = mode == ArtNetInSendReciveType.Bradcast;
+				_vm.BroadcastMode = mode == ArtNetInSendReciveType.Broadcast;
 			if (s.Ip != null && !Equals(s.Ip, artNode.IPUnicast))
 				_vm.IpUnicast = s.Ip;
 			if (s.Port is int port && port != artNode.Port)

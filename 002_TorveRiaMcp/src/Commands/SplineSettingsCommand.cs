@@ -3,8 +3,7 @@ namespace TorveRia.Mcp.Commands
     using System;
     using System.Collections.Generic;
     using TorveRia.Common;
-    using TorveRia.Common.GlobalCommands;
-    using NorraNia;
+        using NorraNia;
     using NorraNia.Patch;
 
     /// <summary>

@@ -124,6 +124,12 @@ namespace TorveRia.Mcp.Hosting
 				return;
 			}
 
+			StartHost();
+		}
+
+		/// <summary>Builds and starts the web host; called once the licence check has passed.</summary>
+		internal void StartHost()
+		{
 			// Options are loaded on every start, so a token replaced by RotateToken takes effect
 			// on the next start.
 			var opts = McpServerOptions.LoadOrCreate();

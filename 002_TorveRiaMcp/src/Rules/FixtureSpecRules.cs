@@ -2,7 +2,6 @@ using TorveRia.Mcp.Actions;
 using TorveRia.Mcp.Permissions;
 using NorraNia;
 using NorraNia.Fixtures;
-using NorraNia.ObjLoad;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -125,7 +124,7 @@ namespace TorveRia.Mcp.Rules
 
                 if (!ChannelTypeNames.TryParse(c.Type, out var type))
                 {
-                    type = NorraNia.Enums.ChannelType.other;
+                    type = NorraNia.Enums.ChannelType.Other;
                     warnings.Add($"mode '{mode.Title}' channel {i + 1}: unknown type '{c.Type}' -> 'other'");
                 }
 

@@ -15,6 +15,9 @@ namespace TorveRia.Mcp.Tools;
 [McpServerToolType]
 public sealed class MappingTools
 {
+    /// <summary>Names of the field tools (MappingViewTools).</summary>
+    public const string SetFieldSize = "mapping_set_field_size", GetView = "mapping_view_get", SetView = "mapping_view_set";
+
     /// <summary>
     /// Resolved from the Prism container on every access rather than cached, so each tool call gets
     /// whatever IMappingActions registration is current; the container must be initialised before

@@ -1,5 +1,7 @@
 using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
+using NorraNia.Models;
+using NorraNia.Patch;
 
 namespace TorveRia.Services;
 
@@ -12,7 +14,7 @@ namespace TorveRia.Services;
 public sealed class GroupPlaybackService : IGroupPlaybackService
 {
     /// <summary>The target that stands for the fixtures in no group.</summary>
-    public static readonly Guid UngroupedId = Guid.Empty;
+    public static readonly Guid UngroupedId = GroupFixturesManager.UngroupedId;
 
     private readonly ICurrentLsProjectService _current;
     private readonly object _gate = new();
@@ -57,7 +59,13 @@ public sealed class GroupPlaybackService : IGroupPlaybackService
     /// <summary>The project's groups as (id, name, colour, fixture count); the ungrouped target comes first.</summary>
     private IEnumerable<(Guid Id, string Name, string ColorHex, int FixtureCount, bool Ungrouped)> Targets()
     {
-        yield return (UngroupedId, "Ungrouped", "#808080", 0, true);
+        ILSProject? project = _current.CurrentProject;
+        List<GroupFixture> groups = project?.GroupFixturesManager?.Groups.OfType<GroupFixture>().ToList() ?? new();
+        int grouped = groups.SelectMany(g => g.Fixtures).Distinct().Count();
+        int all = project?.Patch is PatchManager patch ? patch.Elements.Count() : grouped;
+        yield return (UngroupedId, "Ungrouped", "#808080", Math.Max(0, all - grouped), true);
+        foreach (GroupFixture group in groups)
+            yield return (group.Id, group.Header, group.ColorHex, group.Fixtures.Count, false);
     }
 
     private TargetState State(Guid id)

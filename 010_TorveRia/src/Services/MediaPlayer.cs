@@ -1,8 +1,8 @@
 using System.Drawing;
-using System.Xml;
 using TorveRia.Common.Enums;
 using TorveRia.Common.Events;
 using TorveRia.Common.Interfaces;
+using NorraNia.MediaItems;
 
 namespace TorveRia.Services;
 
@@ -137,32 +137,6 @@ public sealed class MediaPlayer : IMediaPlayer
     public void Resize(Size size, ResampleMode automatic) { }
 
     public void Dispose() => Clear();
-
-    /// <summary>Fade times (seconds) of a transition.</summary>
-    public sealed class Fade : IFade
-    {
-        public decimal FadeIn { get; set; }
-        public decimal FadeOut { get; set; }
-        public decimal TransitionTime { get; set; }
-
-        public object Clone() => MemberwiseClone();
-
-        public void SaveToXml(XmlDocument document, XmlNode node)
-        {
-            XmlElement e = (XmlElement)node;
-            e.SetAttribute("fadeIn", FadeIn.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            e.SetAttribute("fadeOut", FadeOut.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            e.SetAttribute("transition", TransitionTime.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        }
-
-        public void LoadFromXml(XmlDocument document, XmlNode node)
-        {
-            XmlElement e = (XmlElement)node;
-            FadeIn = decimal.TryParse(e.GetAttribute("fadeIn"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal v) ? v : FadeIn;
-            FadeOut = decimal.TryParse(e.GetAttribute("fadeOut"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : FadeOut;
-            TransitionTime = decimal.TryParse(e.GetAttribute("transition"), System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out v) ? v : TransitionTime;
-        }
-    }
 
     /// <summary>One composition played with a fade; the mix itself is the renderer's (always fully on here).</summary>
     public sealed class FadeItem(IMediaItemComposition mediaItem, IFade fade) : IFadeItem

@@ -2,12 +2,14 @@ using System.Xml;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
 using TorveRia.Services.Project;
+using NorraNia.Manager;
 
 namespace TorveRia.Services;
 
 /// <summary>
 /// Opens and saves whole projects: a load builds a new project root from the XML document and makes
-/// it current (through the loading guard), a save writes the current project; both move the file to
+/// it current (through the loading guard) and reads the playlists, a save writes the current project with
+/// the playlists; both move the file to
 /// the top of the recent list. The root element carries the version it was saved with and the demo flag.
 /// </summary>
 public sealed class ProjectIoService : IProjectIoService
@@ -16,13 +18,15 @@ public sealed class ProjectIoService : IProjectIoService
 
     private readonly ICurrentLsProjectService _current;
     private readonly ILastProjectManager _lastProjects;
+    private readonly IPlaylistService _playlists;
     private readonly IPreviewRenderService _previews = new PreviewRenderService();
     private int _operations;
 
-    public ProjectIoService(ICurrentLsProjectService current, ILastProjectManager lastProjects)
+    public ProjectIoService(ICurrentLsProjectService current, ILastProjectManager lastProjects, IPlaylistService playlists)
     {
         _current = current;
         _lastProjects = lastProjects;
+        _playlists = playlists;
     }
 
     public event EventHandler? ProjectLoaded;
@@ -50,6 +54,7 @@ public sealed class ProjectIoService : IProjectIoService
         {
             _current.BeginLoad(project);
             await project.LoadAsync(document, filename, new LoadProgressReporter(), _previews);
+            _playlists.LoadFromXml(document, project.ProjectMediaLibrary);
         }
         catch (OperationCanceledException)
         {
@@ -84,6 +89,7 @@ public sealed class ProjectIoService : IProjectIoService
         Interlocked.Increment(ref _operations);
         try
         {
+            _playlists.SaveToXml(project.XmlDocument);
             await project.SaveAsync(filename, options);
         }
         finally

@@ -38,6 +38,7 @@ namespace NorraNia.Enums
         OpenClosed,
         Gobo,
         GoboRot,
+        Gobo2,
         Prism,
         PrismRot,
         Focus,

@@ -38,7 +38,7 @@ namespace NorraNia.Fixtures
         {
             ["fixtures"] = new JArray(fixtures.OfType<Fixture>().Select(f => JObject.FromObject(f))),
             ["manufacturers"] = new JArray(manufacturers.OfType<Manufacturer>().Select(m => JObject.FromObject(m))),
-        }.ToString(Formatting.Indented);
+        }.ToString(Newtonsoft.Json.Formatting.Indented);
 
         public static FixtureLibrary FromJson(string json)
         {
@@ -185,7 +185,7 @@ namespace NorraNia.Fixtures
         {
             Directory.CreateDirectory(Folder);
             File.WriteAllText(Path.Combine(Folder, "user.json"), UserFixtureLibrary.ToJson());
-            File.WriteAllText(Path.Combine(Folder, "user.tree.json"), JsonConvert.SerializeObject(UserFolders, Formatting.Indented));
+            File.WriteAllText(Path.Combine(Folder, "user.tree.json"), JsonConvert.SerializeObject(UserFolders, Newtonsoft.Json.Formatting.Indented));
         }
 
         private static string Read(string name)

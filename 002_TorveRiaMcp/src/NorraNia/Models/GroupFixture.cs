@@ -88,6 +88,7 @@ namespace NorraNia.Models
 
         public void SaveToXml(XmlDocument document, XmlNode node, SaveOptions options = null)
         {
+            if (node.SelectSingleNode(NodeName) is XmlNode old) node.RemoveChild(old);
             XmlElement groups = document.CreateElement(NodeName);
             foreach (GroupFixture g in Groups.OfType<GroupFixture>())
             {

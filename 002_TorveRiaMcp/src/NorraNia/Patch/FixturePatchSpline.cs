@@ -149,12 +149,25 @@ namespace NorraNia.Patch
             (minX, minY, maxX, maxY) = _bounds.Value;
         }
 
+        /// <summary>The pixels' cells, or the points' box while the spline has no pixels.</summary>
         private (double, double, double, double) ComputeBounds()
         {
-            IEnumerable<Vector3d> pts = Spline.WorldPoints().Concat(FixturePatches.Select(p => p.Transform.WorldPosition));
-            Vector3d[] all = pts.ToArray();
-            if (all.Length == 0) return (0, 0, 0, 0);
-            return (all.Min(p => p.X), all.Min(p => p.Y), all.Max(p => p.X), all.Max(p => p.Y));
+            if (FixturePatches.Count == 0)
+            {
+                Vector3d[] pts = Spline.WorldPoints();
+                if (pts.Length == 0) return (0, 0, 0, 0);
+                return (pts.Min(p => p.X), pts.Min(p => p.Y), pts.Max(p => p.X), pts.Max(p => p.Y));
+            }
+            double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
+            foreach (FixturePatch pixel in FixturePatches)
+            {
+                pixel.GetWorldBoundsXY(out double x0, out double y0, out double x1, out double y1);
+                minX = Math.Min(minX, x0);
+                minY = Math.Min(minY, y0);
+                maxX = Math.Max(maxX, x1);
+                maxY = Math.Max(maxY, y1);
+            }
+            return (minX, minY, maxX, maxY);
         }
 
         public override IEnumerable<IPatchPoint> CreatePatchPointsList() => FixturePatches.SelectMany(p => p.CreatePatchPointsList());

@@ -1,28 +1,25 @@
+// PatchCacheGate stands in for the engine's patch cache (the engine here keeps none); PositionFixtureBackup is real.
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
-using NorraNia.Properties;
 using OpenTK.Mathematics;
 
 namespace NorraNia.Patch
 {
     /// <summary>
-    /// Counts patch edits that move fixtures since the engine last rebuilt its patch cache; a big
-    /// patch (over Settings.MappingPatchCacheThreshold fixtures) is rebuilt once the edits stop.
-    /// The engine is a stand-in here, so a rebuild is only noted: Pending says whether one waits.
+    /// The engine's patch cache: a big patch (over Settings.MappingPatchCacheThreshold fixtures) is
+    /// precomputed again once move edits stop, and Pending says a rebuild still waits. The engine is
+    /// a stand-in here that keeps no such cache, so nothing is ever pending.
     /// </summary>
     public sealed class PatchCacheGate
     {
         public static PatchCacheGate Instance { get; } = new PatchCacheGate();
 
-        private int _pendingEdits;
+        public bool Pending => false;
 
-        public bool Pending => Volatile.Read(ref _pendingEdits) > 0;
-
-        public void NoteMoveEdit() => Interlocked.Increment(ref _pendingEdits);
-
-        /// <summary>The engine rebuilt its cache.</summary>
-        public void Rebuilt() => Interlocked.Exchange(ref _pendingEdits, 0);
+        /// <summary>A move edit happened (the engine would schedule a rebuild).</summary>
+        public void NoteMoveEdit()
+        {
+        }
     }
 
     /// <summary>The positions of a spline's points, control points and pixels, to put them back.</summary>

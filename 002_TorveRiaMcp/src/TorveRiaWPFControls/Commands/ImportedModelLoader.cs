@@ -128,10 +128,7 @@ namespace TorveRiaWPFControls.Commands
     /// <summary>Turns the splines and lights of a loaded file into scene objects; the loader finds none here.</summary>
     public static class ImportedModelExtrasHeadless
     {
-        public static List<ModelExtrasGroupInfo> Groups(ImportedModelLoader.LoadResult result) =>
-            result?.Extras.Splines.Count > 0 || result?.Extras.Lights.Count > 0
-                ? throw new NotSupportedException(ImportedModelLoader.NoLoader)
-                : new List<ModelExtrasGroupInfo>();
+        public static List<ModelExtrasGroupInfo> Groups(ImportedModelLoader.LoadResult result) => new List<ModelExtrasGroupInfo>();
 
         public static ModelExtrasImportResult Import(IScene scene, IEventAggregator events, SceneImportedModel model,
             string importRoot, ImportedModelLoader.LoadResult result, ModelExtrasOptions options) => new ModelExtrasImportResult();

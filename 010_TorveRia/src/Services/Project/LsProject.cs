@@ -4,15 +4,22 @@ using System.Xml;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Modbus;
+using NorraNia;
+using NorraNia.ArtNet;
+using NorraNia.Devices.DMX_USB;
+using NorraNia.Fixtures;
+using NorraNia.LightStream.MediaItems;
+using NorraNia.Models;
+using NorraNia.Patch;
 
 namespace TorveRia.Services.Project;
 
 /// <summary>
 /// The project root: one project XML document and the stores read from and written to it. Each
 /// store keeps its own node under the root element; nodes no store claims (such as the web
-/// controls' layout) stay in the document as they were read. Stores whose model is not part of this
-/// program's code (patch, scene, media library, devices, ...) are set by the parts that hold it;
-/// while one is null it is neither read nor written.
+/// controls' layout) stay in the document as they were read. The model stores (patch, groups, media
+/// library, scene, devices) are the NorraNia classes of TorveRia.Mcp; a store left null (video cache,
+/// screens, Modbus, weather) is neither read nor written.
 /// </summary>
 public sealed class LsProject : ILSProject
 {
@@ -25,6 +32,14 @@ public sealed class LsProject : ILSProject
     public LsProject()
     {
         XmlDocument = NewDocument();
+        Grid = new Grid();
+        ProjectFixtureLibrary = new FixtureLibrary();
+        Patch = new PatchManager();
+        GroupFixturesManager = new GroupFixturesManager();
+        ProjectMediaLibrary = new ProjectMediaLibrary();
+        Scene = new Scene(Patch);
+        ArtNetProjectData = new ArtNetProjectData();
+        DmxUsbStorage = new DmxUsbStorage();
     }
 
     public static XmlDocument NewDocument()

@@ -496,6 +496,9 @@ public static class LeafCertFactory
             sanBuilder.AddDnsName(Environment.MachineName);
 
         request.CertificateExtensions.Add(sanBuilder.Build(false));
+        // Names the issuing root by its key, so a chain is built to this root even when an older root
+        // of the same name is still in the trusted store.
+        request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(rootCa, true, false));
         request.CertificateExtensions.Add(
             new X509KeyUsageExtension(
                 X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment,

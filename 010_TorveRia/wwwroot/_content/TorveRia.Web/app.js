@@ -184,13 +184,24 @@
     }
 
     // Scene view: client of /ws/scene. JPEG frames are drawn on the canvas; each frame is acknowledged.
-    const sv = { ws: null, canvas: null, status: null, stats: null, source: 'map', quality: null, bytes: 0, frames: 0, timer: null };
+    const sv = { ws: null, canvas: null, status: null, stats: null, presets: null, presetList: [], source: 'map', quality: null, bytes: 0, frames: 0, timer: null };
     function svEl(id) { return id ? document.getElementById(id) : null; }
     function svSend(msg) { if (sv.ws && sv.ws.readyState === 1) sv.ws.send(JSON.stringify(msg)); }
     function svStatus(text) {
         if (!sv.status) return;
         sv.status.hidden = !text;
         sv.status.textContent = text || '';
+    }
+    // The 3D view's camera presets (from the server's hello) as buttons in the given container.
+    function svPresets() {
+        if (!sv.presets) return;
+        sv.presets.replaceChildren();
+        sv.presetList.forEach(function (p) {
+            const b = document.createElement('button');
+            b.type = 'button'; b.className = 'ls-btn'; b.textContent = p.title;
+            b.onclick = function () { svSend({ t: 'preset', id: p.id }); };
+            sv.presets.appendChild(b);
+        });
     }
     function svHost() { return sv.canvas && sv.canvas.closest('[data-connecting]'); }
     function svSize() {
@@ -211,16 +222,25 @@
         canvas.oncontextmenu = function (e) { e.preventDefault(); };
         canvas.onwheel = function (e) { e.preventDefault(); svSend({ t: 'zoom', f: e.deltaY > 0 ? 1.1 : 1 / 1.1 }); };
     }
+    // Keys in the 3D view: W/S forward, A/D right, Q/E up (fly), 1-9 the camera presets.
+    const svFly = { w: [1, 0, 0], s: [-1, 0, 0], d: [0, 1, 0], a: [0, -1, 0], e: [0, 0, 1], q: [0, 0, -1] };
+    document.addEventListener('keydown', function (e) {
+        if (!sv.ws || !sv.canvas || !sv.canvas.isConnected || e.target.closest('input, textarea, select')) return;
+        const fly = svFly[e.key.toLowerCase()];
+        if (fly) svSend({ t: 'fly', f: fly[0], r: fly[1], u: fly[2], dt: 0.05 });
+        else if (e.key >= '1' && e.key <= '9' && sv.presetList[e.key - 1]) svSend({ t: 'preset', id: sv.presetList[e.key - 1].id });
+    });
+
     window.sceneView = {
         savedMode: function () { return localStorage.getItem('sv.mode') || 'map'; },
         savedCollapsed: function () { return localStorage.getItem('sv.collapsed') === '1'; },
         savedQuality: function () { return localStorage.getItem('sv.quality') || 'medium'; },
         rememberCollapsed: function (on) { localStorage.setItem('sv.collapsed', on ? '1' : '0'); },
-        start: function (canvasId, unused, statusId, statsId, source) {
+        start: function (canvasId, presetsId, statusId, statsId, source) {
             window.sceneView.stop();
             sv.source = source || 'map';
             localStorage.setItem('sv.mode', sv.source);
-            window.sceneView.attach(canvasId, unused, statusId, statsId);
+            window.sceneView.attach(canvasId, presetsId, statusId, statsId);
             const host = svHost();
             svStatus(host ? host.dataset.connecting : '');
             const ws = new WebSocket((location.protocol === 'https:' ? 'wss://' : 'ws://') + location.host + '/ws/scene');
@@ -235,6 +255,7 @@
             ws.onmessage = function (m) {
                 if (typeof m.data === 'string') {
                     const msg = JSON.parse(m.data);
+                    if (msg.t === 'hello') { sv.presetList = msg.presets || []; svPresets(); }
                     if (msg.t === 'unavailable') { const h = svHost(); svStatus(h ? h.dataset.unavailable : 'Unavailable'); }
                     return;
                 }
@@ -262,8 +283,9 @@
                 sv.bytes = 0; sv.frames = 0;
             }, 1000);
         },
-        attach: function (canvasId, unused, statusId, statsId) {
-            sv.canvas = svEl(canvasId); sv.status = svEl(statusId); sv.stats = svEl(statsId);
+        attach: function (canvasId, presetsId, statusId, statsId) {
+            sv.canvas = svEl(canvasId); sv.presets = svEl(presetsId); sv.status = svEl(statusId); sv.stats = svEl(statsId);
+            svPresets();
             if (sv.canvas) svBind(sv.canvas);
             svSize();
         },

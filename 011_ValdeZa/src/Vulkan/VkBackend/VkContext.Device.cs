@@ -16,6 +16,9 @@ namespace ValdeZa.Vulkan.VkBackend;
 /// </summary>
 public sealed partial class VkContext
 {
+    /// <summary>The largest point size the device rasterises.</summary>
+    internal unsafe float MaxPointSize => _deviceProperties.Limits.PointSizeRange[1];
+
     private const string ValidationLayerName = "VK_LAYER_KHRONOS_validation";
     private const string NvCheckpointsExtensionName = "VK_NV_device_diagnostic_checkpoints";
 
@@ -365,8 +368,9 @@ public sealed partial class VkContext
     }
 
     /// <summary>
-    /// Device-local memory in use and the budget for it, summed over the device-local heaps, from
-    /// VK_EXT_memory_budget; false where the driver does not report them.
+    /// Memory in use and the budget for it over the heaps VideoMemoryBudgetRule counts (device-local
+    /// ones, every heap on an integrated GPU), from VK_EXT_memory_budget; false where the driver does
+    /// not report them.
     /// </summary>
     internal unsafe bool TryGetDeviceLocalMemory(out long usedBytes, out long budgetBytes)
     {
@@ -375,12 +379,17 @@ public sealed partial class VkContext
         var budget = new PhysicalDeviceMemoryBudgetPropertiesEXT { SType = StructureType.PhysicalDeviceMemoryBudgetPropertiesExt };
         var props2 = new PhysicalDeviceMemoryProperties2 { SType = StructureType.PhysicalDeviceMemoryProperties2, PNext = &budget };
         _vk.GetPhysicalDeviceMemoryProperties2(_physicalDevice, &props2);
-        for (int i = 0; i < props2.MemoryProperties.MemoryHeapCount; i++)
+        int heaps = (int)props2.MemoryProperties.MemoryHeapCount;
+        var deviceLocal = new bool[heaps];
+        var usage = new ulong[heaps];
+        var budgets = new ulong[heaps];
+        for (int i = 0; i < heaps; i++)
         {
-            if ((props2.MemoryProperties.MemoryHeaps[i].Flags & MemoryHeapFlags.DeviceLocalBit) == 0) continue;
-            usedBytes += (long)budget.HeapUsage[i];
-            budgetBytes += (long)budget.HeapBudget[i];
+            deviceLocal[i] = (props2.MemoryProperties.MemoryHeaps[i].Flags & MemoryHeapFlags.DeviceLocalBit) != 0;
+            usage[i] = budget.HeapUsage[i];
+            budgets[i] = budget.HeapBudget[i];
         }
+        VideoMemoryBudgetRule.Sum(deviceLocal, usage, budgets, IsIntegratedGpu, out usedBytes, out budgetBytes);
         return budgetBytes > 0;
     }
 }

@@ -996,7 +996,7 @@ namespace ValdeZa.Vulkan.VkBackend
         public IReadOnlyList<DeviceMemoryOriginStat> GetDeviceMemoryOriginStats()
         {
             return _ctx.GetLiveMemoryByOrigin()
-                .Select(t => new DeviceMemoryOriginStat(t.Origin, t.Count, t.TotalBytes))
+                .Select(t => new DeviceMemoryOriginStat(t.origin, t.count, t.bytes))
                 .ToList();
         }
 

@@ -11,7 +11,7 @@ using BlendFactor = Silk.NET.Vulkan.BlendFactor;
 
 namespace ValdeZa.Vulkan.VkBackend;
 
-internal sealed partial class VkLightMeshInstancedPipeline : IDisposable
+internal sealed unsafe partial class VkLightMeshInstancedPipeline : IDisposable
 {
     private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
     private static readonly bool _fogDisabledByEnv = Environment.GetEnvironmentVariable("LS_DISABLE_FIXTURE_FOG") == "1";

@@ -73,7 +73,7 @@ internal sealed partial class VkSceneTaaPipeline
     public void Draw(CommandBuffer cmd, float texelX, float texelY, float blend, float[]? reprojection,
         int currentId, ImageView currentView, Sampler currentSampler, int historyId, ImageView historyView, Sampler historySampler,
         long depthGeneration, ImageView depthCurrentView, ImageView depthPreviousView, Sampler depthSampler,
-        bool noisy, bool crispFixtures, bool depthRejection, Vector4 changedRegion, bool allowFixturePolish) { }
+        bool noisy, bool crispFixtures, bool depthRejection, float[]? changedRegion, bool allowFixturePolish) { }
 
     public void EvictDepth(long generation) { }
 }
@@ -89,12 +89,6 @@ internal sealed partial class VkSceneDofPipeline
 {
     /// <summary>Stand-in: the pass's descriptor writing is lost, so no depth-of-field pass is drawn (false: the frame stays sharp).</summary>
     public unsafe bool Draw(CommandBuffer cmd, int width, int height, ReadOnlySpan<Slot> slots, float* push) => false;
-}
-
-internal sealed partial class VkFrameAccumulatePipeline
-{
-    /// <summary>Stand-in: the accumulation pipeline's builder is lost; it stays invalid and capture accumulation reports false.</summary>
-    public void Create(RenderPass renderPass) { }
 }
 
 internal sealed partial class VkSceneGridPipeline
@@ -130,10 +124,10 @@ internal sealed partial class VkSceneMeshPipeline
     private void DestroyLibraryParts() { }
 
     /// <summary>Draws the geometry's indices: the whole given span, or each listed sub-range of it.</summary>
-    private void CmdDrawRange(CommandBuffer cmd, in MeshIndexRange range, int geometryFirstIndex, int vertexOffset, int firstIndex, int indexCount)
+    private void CmdDrawRange(CommandBuffer cmd, in MeshIndexRange range, uint geometryFirstIndex, int vertexOffset, int firstIndex, int indexCount)
     {
         if (indexCount <= 0) return;
-        _ctx.Api.CmdDrawIndexed(cmd, (uint)indexCount, 1, (uint)(geometryFirstIndex + firstIndex), vertexOffset, 0);
+        _ctx.Api.CmdDrawIndexed(cmd, (uint)indexCount, 1, geometryFirstIndex + (uint)firstIndex, vertexOffset, 0);
         _ctx.TrackDrawCall(indexCount, 1);
     }
 }
@@ -302,9 +296,3 @@ public sealed partial class VkPixelReader
     }
 }
 
-public sealed partial class VkSwapchainManager
-{
-    /// <summary>Stand-in: the Win32 surface and swapchain creation is lost (and has no surface off Windows); no swapchain is made.</summary>
-    private SwapchainData CreateSwapchainData(string key, IntPtr hwnd, int width, int height) =>
-        throw new NotSupportedException("Swapchain creation is not available in this build; render offscreen instead.");
-}

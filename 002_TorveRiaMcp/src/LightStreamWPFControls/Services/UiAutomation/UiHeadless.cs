@@ -10,6 +10,7 @@ using Prism.Ioc;
 using TorveRia.Common;
 using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Roles;
 
 namespace LightStreamWPFControls.Services.UiAutomation
 {
@@ -32,21 +33,37 @@ namespace LightStreamWPFControls.Services.UiAutomation
 
         private static readonly (string Id, string Title, bool Visible)[] DefaultPanels =
         {
-            ("mapping", "Mapping", true), ("scene", "3D scene", true), ("timeline", "Timeline", true),
-            ("properties", "Properties", true), ("library", "Effects library", true), ("scenes", "Scenes", true),
-            ("patch", "Patch", true), ("groups", "Groups", false), ("playlists", "Playlists", false),
-            ("calendar", "Calendar", false), ("environment", "Environment", false), ("history", "History", false)
+            ("scenes", "Scenes", true), ("fixtures", "Fixtures", true), ("objects", "Objects", true), ("screens", "Screens", false),
+            ("properties", "Properties", true), ("mapping", "Mapping", true), ("scene_3d", "3D view", true),
+            ("timeline", "Timeline", true), ("export", "Export", false), ("calendar", "Calendar", false),
+            ("playlists", "Playlists", false), ("effects", "Effects", true)
         };
+
+        /// <summary>The effect library is fixed in its place: it can be shown or hidden only.</summary>
+        private const string FixedPanel = "effects";
 
         public static IReadOnlyList<string> PanelIds { get; } = DefaultPanels.Select(p => p.Id).ToList();
 
-        public static IReadOnlyList<string> WindowKeys { get; } = new[] { "settings", "welcome", "fixture_library", "export", "about" };
+        public static IReadOnlyList<string> WindowKeys { get; } = new[]
+        {
+            "settings", "layouts", "fixture_library", "fixture_groups", "triggers", "undo_history", "effect_editor",
+            "fixture_mask_export", "tube_grid", "welcome", "device_manager", "network_scan", "player_sync", "hotkeys", "log",
+            "audio_sources", "license", "updates", "project_statistics", "status", "support", "lumi_chat", "gamma", "consoles",
+            "artnet_monitor", "control_console", "converter_test", "pixel_addressing", "site_import", "import_project"
+        };
 
-        public static IReadOnlyList<string> MappingToolNames { get; } = new[] { "select", "move", "add_fixture", "add_spline", "pan", "zoom" };
+        /// <summary>Windows only the admin role opens.</summary>
+        private static readonly string[] AdminWindows = { "player_sync" };
 
-        public static IReadOnlyList<string> SceneToolNames { get; } = new[] { "select", "move", "rotate", "scale", "add_spline", "orbit" };
+        private static readonly string[] FixtureTools = { "select_fixtures", "pan", "edit_spline", "add_fixture", "add_spline", "clone_fixture" };
 
-        private static readonly string[] MappingModes = { "patch", "effects" };
+        private static readonly string[] EffectTools = { "select_effects", "pen", "pan" };
+
+        public static IReadOnlyList<string> MappingToolNames { get; } = FixtureTools.Concat(EffectTools).Distinct().ToList();
+
+        public static IReadOnlyList<string> SceneToolNames { get; } = new[] { "select", "pan", "orbit" };
+
+        private static readonly string[] MappingModes = { "fixtures", "effects" };
 
         private static readonly string[] WorkspaceModes = { "mapping", "scheduler" };
 
@@ -54,8 +71,8 @@ namespace LightStreamWPFControls.Services.UiAutomation
         private static string _activePanel = "mapping";
         private static readonly Dictionary<string, List<Panel>> SavedLayouts = new(StringComparer.OrdinalIgnoreCase);
         private static string _workspace = "mapping";
-        private static string _mappingMode = "patch";
-        private static string _mappingTool = "select";
+        private static string _mappingMode = "fixtures";
+        private static string _mappingTool = "select_fixtures";
         private static string _sceneTool = "select";
         private static int? _openComposition;
         private static readonly List<string> OpenWindows = new();
@@ -106,6 +123,8 @@ namespace LightStreamWPFControls.Services.UiAutomation
             {
                 var p = _panels.FirstOrDefault(x => x.Id == key);
                 if (p is null) return $"unknown panel '{panel}'; panels: {string.Join(", ", PanelIds)}";
+                if (key == FixedPanel && (floating is not null || bounds is not null && bounds.Any(b => b is not null)))
+                    return "the effect library can only be shown or hidden";
                 p.Visible = visible;
                 if (floating is { } f) p.Floating = f;
                 if (bounds is not null && bounds.Any(b => b is not null)) { p.Bounds = bounds; p.Floating = true; }
@@ -155,6 +174,8 @@ namespace LightStreamWPFControls.Services.UiAutomation
         {
             var key = Key(window);
             if (!WindowKeys.Contains(key)) return $"unknown window '{window}'; windows: {string.Join(", ", WindowKeys)}";
+            if (AdminWindows.Contains(key) && ProjectRoles.Service.CurrentRole != ProjectRole.Admin)
+                return $"'{key}' opens in admin mode only; the current project role is {ProjectRoles.Service.CurrentRole}";
             lock (Sync) if (!OpenWindows.Contains(key)) OpenWindows.Add(key);
             return null;
         }
@@ -171,7 +192,13 @@ namespace LightStreamWPFControls.Services.UiAutomation
         {
             var key = Key(mode);
             if (!MappingModes.Contains(key)) return $"mapping_mode must be one of: {string.Join(", ", MappingModes)}";
-            if (key != _mappingMode) _fixtures = Select(_fixtures, new List<Node>(), false);
+            if (key != _mappingMode)
+            {
+                // As the toolbar does: the other mode's selection is cleared and the mode's select tool armed.
+                if (key == "effects") _fixtures = Select(_fixtures, new List<Node>(), false);
+                else _layers = new List<ICompositionElement>();
+                _mappingTool = key == "effects" ? "select_effects" : "select_fixtures";
+            }
             _mappingMode = key;
             return null;
         }
@@ -180,6 +207,10 @@ namespace LightStreamWPFControls.Services.UiAutomation
         {
             var key = Key(tool);
             if (!MappingToolNames.Contains(key)) return $"mapping_tool must be one of: {string.Join(", ", MappingToolNames)}";
+            var tools = _mappingMode == "effects" ? EffectTools : FixtureTools;
+            if (!tools.Contains(key)) return $"'{key}' is not a tool of the '{_mappingMode}' mode ({string.Join(", ", tools)})";
+            if (key == "edit_spline" && !_fixtures.Any(n => n.Tag is NorraNia.Patch.FixturePatchSpline))
+                return "edit_spline needs a selected spline (ui_select kind 'fixtures')";
             _mappingTool = key;
             return null;
         }
@@ -194,11 +225,13 @@ namespace LightStreamWPFControls.Services.UiAutomation
 
         // ---------------------------------------------------------------- composition on the timeline
 
-        public static int? OpenCompositionId() => _openComposition;
+        /// <summary>The scene open on the timeline; none while the scheduler workspace has the timeline closed.</summary>
+        public static int? OpenCompositionId() => _workspace == "mapping" ? _openComposition : null;
 
         /// <summary>Opens the scene on the timeline and, as a click on its tile does, plays it from the start.</summary>
         public static string OpenComposition(int compositionId)
         {
+            if (_workspace != "mapping") return "the timeline is closed in the 'scheduler' workspace; switch to 'mapping' first";
             var container = ContainerLocator.Container;
             var project = container.Resolve<ICurrentLsProjectService>().CurrentProject;
             var composition = project?.ProjectMediaLibrary.MediaItemCompositions.FirstOrDefault(c => c.ID == compositionId);

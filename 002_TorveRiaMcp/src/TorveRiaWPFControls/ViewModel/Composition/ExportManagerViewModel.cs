@@ -27,11 +27,10 @@ namespace TorveRiaWPFControls.ViewModel.Composition
                 start.ErrorCode = "no_project";
                 start.Error = "No project is loaded.";
             }
-            else if (request.CompositionIds.FirstOrDefault(id => library.FindMediaItem(id) == null) is var missing
-                     && request.CompositionIds.Contains(missing) && library.FindMediaItem(missing) == null)
+            else if (request.CompositionIds.Where(id => library.FindMediaItem(id) == null).ToList() is { Count: > 0 } missing)
             {
                 start.ErrorCode = "unknown_composition";
-                start.Error = $"Composition {missing} not found.";
+                start.Error = "Composition(s) not found: " + string.Join(", ", missing) + ".";
             }
             else
             {

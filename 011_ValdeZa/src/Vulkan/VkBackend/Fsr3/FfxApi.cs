@@ -9,7 +9,7 @@ namespace ValdeZa.Vulkan.VkBackend.Fsr3;
 /// Магические числа соответствуют <c>ffx_api.h/ffx_upscale.h/ffx_api_types.h</c>
 /// поставляемой библиотеки версии 1.1.1.8.
 /// </summary>
-internal static partial class FfxApi
+internal static unsafe partial class FfxApi
 {
     // --- процедуры библиотеки (единственные) ---
 

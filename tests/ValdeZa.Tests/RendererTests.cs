@@ -1,0 +1,124 @@
+using System.Drawing;
+using OpenTK.Mathematics;
+using TorveRia.Common.Enums.Graphics;
+using TorveRia.Common.Interfaces.Graphics;
+using ValdeZa.Vulkan.VkBackend;
+
+namespace ValdeZa.Tests;
+
+public class RendererTests : IClassFixture<VulkanDeviceFixture>
+{
+    private const int W = 64, H = 32;
+    private readonly VulkanDeviceFixture _gpu;
+
+    public RendererTests(VulkanDeviceFixture gpu) => _gpu = gpu;
+
+    private static Matrix4 Pixels => Matrix4.CreateOrthographicOffCenter(0, W, 0, H, -1, 1);
+
+    private static byte[] Pixel(byte[] rgba, int x, int y) => rgba.AsSpan((y * W + x) * 4, 4).ToArray();
+
+    [Fact]
+    public void ContextAndDeviceComeUpWithoutAWindow()
+    {
+        Assert.NotEqual(0UL, (ulong)_gpu.Context.Device.Handle);
+        Assert.False(string.IsNullOrEmpty(_gpu.Context.DeviceName));
+        // No Win32 surface here: the swapchain is refused, offscreen rendering is what remains.
+        _gpu.Context.SwapchainManager.EnsureSwapchain("Scene", 1, 10, 10);
+    }
+
+    [Fact]
+    public void ColourQuadDrawnOffscreenReadsBack()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 1f, 1f);
+        using var quads = new VkColorQuadPipeline(_gpu.Context);
+        quads.Create(target.VkRenderPass);
+        Assert.True(quads.IsValid);
+
+        _gpu.DrawInto(target, quads, null, () =>
+            _gpu.Rsm.DrawColorQuad(Matrix4.CreateTranslation(8, 4, 0) * Pixels, new Vector2(16, 8), Color.FromArgb(255, 255, 0, 0)));
+
+        var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(rgba, 10, 6));
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 40, 20));
+        target.Dispose();
+    }
+
+    [Fact]
+    public void TexturedQuadDrawnOffscreenReadsBack()
+    {
+        var texture = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        texture.Upload(new byte[] { 0, 255, 0, 255, 255, 255, 0, 255 });
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 0f, 1f);
+        using var textured = new VkTexturedQuadPipeline(_gpu.Context);
+        textured.Create(target.VkRenderPass);
+
+        // A full-target quad: the left half of the frame samples the green texel, the right half the yellow one.
+        _gpu.DrawInto(target, null, textured, () =>
+            _gpu.Rsm.DrawFullScreenQuad((int)texture.NativeHandle, Matrix4.Identity,
+                new[] { new Vector2(0, 1), new Vector2(1, 1), new Vector2(1, 1), new Vector2(0, 1) }));
+
+        var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+        Assert.Equal(new byte[] { 0, 255, 0 }, Pixel(rgba, 5, 16)[..3]);
+        Assert.Equal(new byte[] { 255, 255, 0 }, Pixel(rgba, 60, 16)[..3]);
+        target.Dispose();
+        texture.Dispose();
+    }
+
+    [Fact]
+    public void ComputeDispatchFillsAStorageBuffer()
+    {
+        const string source = """
+            #version 450
+            layout(local_size_x = 64) in;
+            layout(std430, binding = 0) buffer Data { int values[]; };
+            void main() { uint i = gl_GlobalInvocationID.x; values[i] = int(i) * 2 + 1; }
+            """;
+        using var pipeline = _gpu.Device.CompileComputePipeline(source);
+        using var buffer = _gpu.Device.CreateStorageBuffer<int>(128, 0);
+        buffer.Update(new int[128]);
+        pipeline.Bind();
+        pipeline.SetStorageBuffer(0, buffer);
+        pipeline.Dispatch(2, 1, 1);
+        pipeline.MemoryBarrier();
+        pipeline.DrainAsyncDispatch();
+        _gpu.Device.WaitIdle();
+
+        var values = new int[128];
+        buffer.Read(values);
+        Assert.Equal(Enumerable.Range(0, 128).Select(i => i * 2 + 1), values);
+    }
+
+    [Fact]
+    public void ColourBufferReadbackSamplesEachMappedPoint()
+    {
+        var rgb = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        rgb.Upload(new byte[] { 255, 0, 0, 255, 0, 0, 255, 255 });
+        var white = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        white.Upload(new byte[] { 0, 0, 0, 0, 255, 255, 255, 255 });
+        var uvs = new[] { new Vector4(0.25f, 0.5f, 0, 0), new Vector4(0.75f, 0.5f, 0, 0) };
+        var colours = new Vector4[2];
+        var whites = new Vector4[2];
+
+        Assert.True(_gpu.Rsm.ComputeColorBuffer((int)rgb.NativeHandle, (int)white.NativeHandle, uvs, 2, colours, whites));
+
+        Assert.Equal(new Vector4(1, 0, 0, 1), colours[0]);
+        Assert.Equal(new Vector4(0, 0, 1, 1), colours[1]);
+        Assert.Equal(Vector4.Zero, whites[0]);
+        Assert.Equal(new Vector4(1, 1, 1, 1), whites[1]);
+        rgb.Dispose();
+        white.Dispose();
+    }
+
+    [Fact]
+    public void DeviceLocalBufferOfNoBytesIsRefused()
+    {
+        Assert.False(_gpu.Context.TryCreateDeviceLocalBuffer(0, Silk.NET.Vulkan.BufferUsageFlags.StorageBufferBit, out _, out _));
+        Assert.True(_gpu.Context.TryCreateDeviceLocalBuffer(256, Silk.NET.Vulkan.BufferUsageFlags.StorageBufferBit, out var buffer, out var memory));
+        _gpu.Context.DeferDestroyBuffer(buffer, memory);
+    }
+}
