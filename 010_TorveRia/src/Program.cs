@@ -56,6 +56,7 @@ public static class Program
 
         SettingsService settings = new(docs);
         settings.Load();
+        if (!File.Exists(settings.FilePath)) settings.Save();
         ConfigureLogging(settings.PathProgrammDocs);
         Log.Info("TorveRia {0} starting; documents folder {1}", typeof(Program).Assembly.GetName().Version, settings.PathProgrammDocs);
 
@@ -162,7 +163,7 @@ public static class Program
         container.RegisterSingleton<ITriggerRuntime>(c => new TriggerRuntime(
             TriggerSources(c, settings).ToList(),
             c.Resolve<IPropertyValueSearchService>(),
-            Path.Combine(settings.PathProgrammDocs, "Logs", "triggers.log"),
+            Path.Combine(settings.PathProgrammDocs, "logs", "triggers.log"),
             null));
 
         Support.ServiceRegistration.Register(container);

@@ -50,7 +50,9 @@ public class FixtureLibraryToolsTests
                 </DMXChannels></DMXMode></DMXModes></FixtureType></GDTF>
                 """);
         var tools = new FixtureLibraryTools();
+        tools.CreateManufacturer("Acme");
         var first = Json(tools.ImportGdtf(path)).GetProperty("fixture");
+        Assert.Equal("Acme", first.GetProperty("manufacturer").GetProperty("title").GetString());
         var channels = first.GetProperty("modes")[0].GetProperty("channels");
         Assert.Equal(new[] { "dimmer", "pan", "pan_fine" }, channels.EnumerateArray().Select(c => c.GetProperty("type").GetString()));
         Assert.True(first.GetProperty("has_gdtf").GetBoolean());

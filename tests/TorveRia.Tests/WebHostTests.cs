@@ -29,13 +29,15 @@ public sealed class WebHostFixture : IAsyncLifetime
     public IContainerExtension Container { get; private set; } = null!;
     public Uri BaseAddress { get; private set; } = null!;
     private IHost? _host;
-    private X509Certificate2? _root;
+    private X509Certificate2? _root, _oldRoot;
 
     public async Task InitializeAsync()
     {
         int port = FreePort();
         SettingsService settings = new(Docs) { WebServerLogin = Login, WebServerPassword = Password, WebServerPort = port };
         Container = Program.CreateContainer(settings);
+        // an older root of the same name stays trusted, as after a reinstall: chains must still find this host's root
+        _oldRoot = RootCAHelper.GetOrCreate(Path.Combine(Docs, "old"));
         _root = RootCAHelper.GetOrCreate(Docs);
         LeafCertProvider leaf = new(_root, Docs);
         _host = Host.CreateDefaultBuilder()
@@ -54,11 +56,11 @@ public sealed class WebHostFixture : IAsyncLifetime
     {
         if (_host != null) await _host.StopAsync();
         _host?.Dispose();
-        if (_root != null)
+        using (X509Store store = new(StoreName.Root, StoreLocation.CurrentUser))
         {
-            using X509Store store = new(StoreName.Root, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            store.Remove(_root);
+            if (_root != null) store.Remove(_root);
+            if (_oldRoot != null) store.Remove(_oldRoot);
         }
         try { Directory.Delete(Docs, true); } catch (IOException) { }
     }
@@ -67,21 +69,7 @@ public sealed class WebHostFixture : IAsyncLifetime
     public HttpClient Client(out CookieContainer cookies)
     {
         cookies = new CookieContainer();
-        return new HttpClient(new HttpClientHandler
-        {
-            CookieContainer = cookies, AllowAutoRedirect = false,
-            ServerCertificateCustomValidationCallback = (_, cert, _, _) => Trusted(cert),
-        }) { BaseAddress = BaseAddress };
-    }
-
-    /// <summary>Issued by this host's root (other roots of the same name may sit in the machine's store).</summary>
-    public bool Trusted(X509Certificate? certificate)
-    {
-        using X509Chain chain = new();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        chain.ChainPolicy.CustomTrustStore.Add(_root!);
-        return certificate != null && chain.Build(new X509Certificate2(certificate));
+        return new HttpClient(new HttpClientHandler { CookieContainer = cookies, AllowAutoRedirect = false }) { BaseAddress = BaseAddress };
     }
 
     public async Task<(HttpClient Client, CookieContainer Cookies)> SignedInAsync()
@@ -147,6 +135,9 @@ public sealed class WebHostTests
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains("_framework/blazor.server.js", html);
         Assert.Contains(marker, html);
+        // the page's own calls to the API (prerendered on the server) got their data
+        Assert.DoesNotContain("Request failed", html);
+        Assert.DoesNotContain(">Unavailable<", html);
     }
 
     [Fact]
@@ -167,12 +158,7 @@ public sealed class WebHostTests
     {
         (_, CookieContainer cookies) = await _web.SignedInAsync();
         await using HubConnection hub = new HubConnectionBuilder()
-            .WithUrl(new Uri(_web.BaseAddress, "triggerHub"), o =>
-            {
-                o.Headers.Add("Cookie", _web.CookieHeader(cookies));
-                o.HttpMessageHandlerFactory = _ => new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, cert, _, _) => _web.Trusted(cert) };
-                o.WebSocketConfiguration = w => w.RemoteCertificateValidationCallback = (_, cert, _, _) => _web.Trusted(cert);
-            })
+            .WithUrl(new Uri(_web.BaseAddress, "triggerHub"), o => o.Headers.Add("Cookie", _web.CookieHeader(cookies)))
             .Build();
         TaskCompletionSource<string> initial = new();
         hub.On<System.Text.Json.JsonElement>("ReceiveInitial", controls => initial.TrySetResult(controls.ValueKind.ToString()));
@@ -189,27 +175,20 @@ public sealed class WebHostTests
         (_, CookieContainer cookies) = await _web.SignedInAsync();
         Uri ws = new(_web.BaseAddress.ToString().Replace("https", "wss"));
 
-        using ClientWebSocket scene = Socket();
+        using ClientWebSocket scene = new();
         scene.Options.SetRequestHeader("Cookie", _web.CookieHeader(cookies));
         await scene.ConnectAsync(new Uri(ws, "ws/scene"), CancellationToken.None);
         byte[] buffer = new byte[4096];
         WebSocketReceiveResult first = await scene.ReceiveAsync(buffer, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Matches("\"t\":\"(hello|unavailable)\"", Encoding.UTF8.GetString(buffer, 0, first.Count));
 
-        using ClientWebSocket preview = Socket();
+        using ClientWebSocket preview = new();
         preview.Options.SetRequestHeader("Cookie", _web.CookieHeader(cookies));
         await preview.ConnectAsync(new Uri(ws, "ws/preview"), CancellationToken.None);
         Assert.Equal(WebSocketState.Open, preview.State);
 
-        using ClientWebSocket anonymous = Socket();
+        using ClientWebSocket anonymous = new();
         await Assert.ThrowsAnyAsync<WebSocketException>(() => anonymous.ConnectAsync(new Uri(ws, "ws/scene"), CancellationToken.None));
-    }
-
-    private ClientWebSocket Socket()
-    {
-        ClientWebSocket socket = new();
-        socket.Options.RemoteCertificateValidationCallback = (_, cert, _, _) => _web.Trusted(cert);
-        return socket;
     }
 
     [Fact]

@@ -115,6 +115,30 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void AccumulatedCaptureFramesAverageByTheirWeights()
+    {
+        var red = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        red.Clear(1f, 0f, 0f, 1f);
+        var blue = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        blue.Clear(0f, 0f, 1f, 1f);
+        var sum = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+
+        // Mode 2 copies as is: the first frame replaces the cleared sum, the second is averaged in at half weight.
+        Assert.True(_gpu.Rsm.AccumulateOffscreenFrame(red, sum, new Size(W, H), 1f, 2, clearFirst: true));
+        Assert.True(_gpu.Rsm.AccumulateOffscreenFrame(blue, sum, new Size(W, H), 0.5f, 2, clearFirst: false));
+        Assert.False(_gpu.Rsm.AccumulateOffscreenFrame(sum, sum, new Size(W, H), 1f, 2, clearFirst: false));
+
+        var rgba = _gpu.Rsm.DownloadTextureData((int)sum.ColorTexture.NativeHandle);
+        var p = Pixel(rgba, 30, 15);
+        Assert.InRange(p[0], 126, 129);
+        Assert.Equal(0, p[1]);
+        Assert.InRange(p[2], 126, 129);
+        red.Dispose();
+        blue.Dispose();
+        sum.Dispose();
+    }
+
+    [Fact]
     public void DeviceLocalBufferOfNoBytesIsRefused()
     {
         Assert.False(_gpu.Context.TryCreateDeviceLocalBuffer(0, Silk.NET.Vulkan.BufferUsageFlags.StorageBufferBit, out _, out _));

@@ -1,5 +1,7 @@
 using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
+using NorraNia.Manager;
+using NorraNia.MediaItems;
 using NorraNia.Models;
 using NorraNia.Patch;
 
@@ -17,15 +19,17 @@ public sealed class GroupPlaybackService : IGroupPlaybackService
     public static readonly Guid UngroupedId = GroupFixturesManager.UngroupedId;
 
     private readonly ICurrentLsProjectService _current;
+    private readonly IPlaylistService _playlists;
     private readonly object _gate = new();
     private readonly Dictionary<Guid, TargetState> _states = new();
     private int _stamp;
     private bool _isGroupsMode;
     private bool _blackout;
 
-    public GroupPlaybackService(ICurrentLsProjectService current)
+    public GroupPlaybackService(ICurrentLsProjectService current, IPlaylistService playlists)
     {
         _current = current;
+        _playlists = playlists;
     }
 
     public int Stamp => Volatile.Read(ref _stamp);
@@ -86,11 +90,12 @@ public sealed class GroupPlaybackService : IGroupPlaybackService
             {
                 TargetState s = State(target.Id);
                 IMediaItemComposition? item = s.Kind == GroupPlaybackKind.Scene ? Composition(s.ItemId) : null;
-                TimeSpan duration = item?.TimeManagerContainer?.Duration ?? TimeSpan.Zero;
+                Playlist? playlist = s.Kind == GroupPlaybackKind.Playlist ? _playlists.Playlists.FirstOrDefault(p => p.ID == s.ItemId) : null;
+                TimeSpan duration = item?.TimeManagerContainer?.Duration ?? playlist?.TotalDuration ?? TimeSpan.Zero;
                 TimeSpan elapsed = s.IsPaused ? s.PausedElapsed : s.IsPlaying ? DateTime.UtcNow - s.StartedAt : TimeSpan.Zero;
                 list.Add(new GroupPlaybackSnapshot(
                     target.Id, s.Name ?? target.Name, target.ColorHex, target.Ungrouped, target.FixtureCount,
-                    s.Kind, s.ItemId, item?.Header ?? "", s.IsPlaying, s.IsPaused,
+                    s.Kind, s.ItemId, item?.Header ?? playlist?.Header ?? "", s.IsPlaying, s.IsPaused,
                     elapsed.TotalSeconds, duration.TotalSeconds, s.Kind == GroupPlaybackKind.Color, s.Brightness));
             }
             return list;
@@ -100,11 +105,12 @@ public sealed class GroupPlaybackService : IGroupPlaybackService
     public IReadOnlyList<GroupPlaybackOption> Options()
     {
         IProjectMediaLibrary? library = _current.CurrentProject?.ProjectMediaLibrary;
-        if (library == null) return Array.Empty<GroupPlaybackOption>();
-        return library.MediaItemCompositions
+        IEnumerable<GroupPlaybackOption> scenes = library?.MediaItemCompositions
             .Where(c => c != null)
-            .Select(c => new GroupPlaybackOption(GroupPlaybackKind.Scene, c.ID, c.Header, c.TimeManagerContainer?.Duration.TotalSeconds ?? 0))
-            .ToList();
+            .Select(c => new GroupPlaybackOption(GroupPlaybackKind.Scene, c.ID, c.Header, c.TimeManagerContainer?.Duration.TotalSeconds ?? 0)) ?? [];
+        IEnumerable<GroupPlaybackOption> playlists = _playlists.Playlists
+            .Select(p => new GroupPlaybackOption(GroupPlaybackKind.Playlist, p.ID, p.Header, p.TotalDuration.TotalSeconds, p.PlayListItems.Count));
+        return scenes.Concat(playlists).ToList();
     }
 
     public void Play(Guid targetId)

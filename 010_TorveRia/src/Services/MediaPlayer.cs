@@ -30,7 +30,10 @@ public sealed class MediaPlayer : IMediaPlayer
 
     public PlaySource? CurrentSource { get; private set; }
 
-    public string PlaylistHeader => "";
+    public string PlaylistHeader
+    {
+        get { lock (_gate) return _current is FadePlaylist playlist ? playlist.Playlist.Header : ""; }
+    }
 
     public string Status
     {

@@ -76,6 +76,9 @@ public sealed class ProjectIoService : IProjectIoService
         }
 
         if (previous != null && !ReferenceEquals(previous, project)) previous.Dispose();
+        // The undo history belongs to the project that was open; the loaded one starts clean.
+        GlobalCommands.Clear();
+        GlobalCommands.CommandsManager.MarkSaved();
         _current.EndLoad();
         Interlocked.Decrement(ref _operations);
         if (!string.IsNullOrEmpty(filename)) _lastProjects.UpProject(filename);

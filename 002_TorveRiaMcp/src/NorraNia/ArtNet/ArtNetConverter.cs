@@ -111,7 +111,10 @@ namespace NorraNia.ArtNet
         {
         }
 
-        /// <summary>An ArtDmx packet: "Art-Net" id, OpDmx, protocol 14, sequence, universe, length and the data.</summary>
+        /// <summary>
+        /// An ArtDmx packet of the converter's first universe: "Art-Net" id, OpDmx, protocol 14, sequence,
+        /// universe, length and the data (artNetPort is the UDP port it goes to, not part of the packet).
+        /// </summary>
         public byte[] GetArtNetPacket(byte[] universeData, int artNetPort, byte sequence, int universeCount)
         {
             int length = Math.Min(512, universeData?.Length ?? 0);
@@ -121,8 +124,8 @@ namespace NorraNia.ArtNet
             packet[9] = 0x50;
             packet[11] = 14;
             packet[12] = sequence;
-            packet[14] = (byte)(artNetPort & 0xFF);
-            packet[15] = (byte)((artNetPort >> 8) & 0x7F);
+            packet[14] = (byte)(StartUniverse & 0xFF);
+            packet[15] = (byte)((StartUniverse >> 8) & 0x7F);
             packet[16] = (byte)(length >> 8);
             packet[17] = (byte)length;
             if (length > 0) Array.Copy(universeData, 0, packet, 18, length);

@@ -192,6 +192,9 @@ namespace NorraNia.ArtNet
                 c.LoadFromXml(document, ce);
                 _standalone.Add(c);
             }
+            // A patch read before the devices is put on its ports now.
+            ILSProject project = (Prism.Ioc.ContainerLocator.Container?.Resolve(typeof(ICurrentLsProjectService)) as ICurrentLsProjectService)?.CurrentProject;
+            if (ReferenceEquals(project?.ArtNetProjectData, this) && project.Patch is Patch.PatchManager patch) patch.LinkPorts(document, this);
         }
 
         public void Dispose()

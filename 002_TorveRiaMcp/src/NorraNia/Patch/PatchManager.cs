@@ -44,9 +44,14 @@ namespace NorraNia.Patch
             foreach (IFixture f in fixtures) SetNewFixture(f, updateBeamSettings);
         }
 
+        /// <summary>Empties the patch; its fixtures leave their ports.</summary>
         public void Clear()
         {
-            lock (LockObject) TreeViewManager.Clear();
+            lock (LockObject)
+            {
+                foreach (BaseFixturePatchElement el in Elements) el.Port?.FixturesList.Remove(el);
+                TreeViewManager.Clear();
+            }
         }
 
         public IEnumerable<BasePatchElementInfoHelper> GetAllFixturesInfo()

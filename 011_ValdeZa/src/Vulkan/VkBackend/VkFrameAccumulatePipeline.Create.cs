@@ -1,6 +1,8 @@
 using System.Runtime.InteropServices;
 using Silk.NET.Vulkan;
 using TorveRia.Common.Enums.Graphics;
+using BlendFactor = Silk.NET.Vulkan.BlendFactor;
+using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 
 namespace ValdeZa.Vulkan.VkBackend;
 

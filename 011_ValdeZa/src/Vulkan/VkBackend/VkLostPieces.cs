@@ -85,18 +85,6 @@ internal sealed partial class VkMappingChannelsPipeline
         float desaturate, float dim, bool linearBlend) { }
 }
 
-internal sealed partial class VkSceneDofPipeline
-{
-    /// <summary>Stand-in: the pass's descriptor writing is lost, so no depth-of-field pass is drawn (false: the frame stays sharp).</summary>
-    public unsafe bool Draw(CommandBuffer cmd, int width, int height, ReadOnlySpan<Slot> slots, float* push) => false;
-}
-
-internal sealed partial class VkSceneGridPipeline
-{
-    /// <summary>Stand-in: the scene grid's builder is lost; it stays invalid and the grid is not drawn.</summary>
-    public void Create(RenderPass renderPass, int subpass, bool alphaBlend) { }
-}
-
 internal sealed partial class VkSceneMeshPipeline
 {
     /// <summary>Stand-in: the scene mesh pipeline's builder and draw are lost; it stays invalid and meshes are not drawn.</summary>
@@ -130,23 +118,6 @@ internal sealed partial class VkSceneMeshPipeline
         _ctx.Api.CmdDrawIndexed(cmd, (uint)indexCount, 1, geometryFirstIndex + (uint)firstIndex, vertexOffset, 0);
         _ctx.TrackDrawCall(indexCount, 1);
     }
-}
-
-internal sealed partial class VkSunShadowMap
-{
-    [Flags]
-    private enum InstanceFlags : uint
-    {
-        None = 0,
-        NotImplemented = 1u << 0,
-        MediaDynamic = 1u << 1,
-    }
-
-    /// <summary>A hash of the casters that cast shadows (content, placement) and the view.</summary>
-    private static ulong Hash(ReadOnlySpan<RayTracedInstance> casters, in TorveRia.Common.Graphics.SunShadowMapView view, VkSceneMeshBufferCache cache, long frame) => 0;
-
-    /// <summary>Stand-in: the shadow-map draw is lost, so no map is rendered (the scene draws without sun shadows).</summary>
-    private bool Render(CommandBuffer cmd, ReadOnlySpan<RayTracedInstance> casters, in TorveRia.Common.Graphics.SunShadowMapView view, VkSceneMeshBufferCache cache) => false;
 }
 
 internal sealed unsafe partial class VkSceneReflection

@@ -93,11 +93,21 @@ namespace NorraNia.Fixtures.Gdtf
 
     public sealed class GdtfFixtureMapper : IGdtfFixtureMapper
     {
+        private readonly IOfflineLibrary _library;
+
+        public GdtfFixtureMapper(IOfflineLibrary library)
+        {
+            _library = library;
+        }
+
+        /// <summary>The fixture type; its maker is the library's manufacturer of the same name, when there is one.</summary>
         public Fixture ToFixture(GdtfFixture gdtf, string path)
         {
             Fixture fixture = new Fixture
             {
                 guid = gdtf.guid,
+                manufacturer = (_library as OfflineLibrary)?.AllLibraries.SelectMany(l => l.manufacturers).OfType<Manufacturer>()
+                    .FirstOrDefault(m => string.Equals(m.title?.Trim(), gdtf.ManufacturerName?.Trim(), StringComparison.OrdinalIgnoreCase))?.id,
                 title = string.IsNullOrWhiteSpace(gdtf.Header) ? Path.GetFileNameWithoutExtension(path) : gdtf.Header,
                 datetime = DateTime.Now,
                 BeamSettings = new BeamSettings { RenderObjectType = RenderObjectType2.Gdtf },
