@@ -285,6 +285,7 @@ public static class Program
         ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
         LsProject project = new();
         project.ProjectMediaLibrary.CreateNewProject();
+        container.Resolve<IProjectRoleService>().ResetForNewProject();
         current.BeginLoad(project);
         current.EndLoad();
         Log.Info("Project: new empty project");

@@ -9,6 +9,7 @@ using TorveRia.Common.Interfaces.Diagnostics;
 using TorveRia.Common.Interfaces.Redundancy;
 using TorveRia.Common.Interfaces.Remote;
 using TorveRia.Common.PropertyValues;
+using TorveRia.Common.Roles;
 using TorveRia.Services;
 using TorveRia.Services.Project;
 using TorveRia.Triggers;
@@ -87,7 +88,10 @@ public sealed class StartTests : IDisposable
             WhatPlaying = new WhatPlaying { EntityType = EntityType.Composition, EntityId = 3 },
         };
         project.CalendarEventStorage.AddEvent(evening);
+        IProjectRoleService roles = c.Resolve<IProjectRoleService>();
+        roles.SetPassword(ProjectRole.Engineer, "secret");
         await io.SaveAsync(file, new SaveOptions());
+        roles.ResetForNewProject();
 
         XmlDocument doc = new();
         doc.Load(file);
@@ -99,6 +103,7 @@ public sealed class StartTests : IDisposable
         Assert.Equal("/exports", loaded.Preferences.LastExportFolder);
         Assert.Equal(640, loaded.Preferences.FixturesMaskExportProperties.MaskExportTextureWidth);
         Assert.Equal(evening, Assert.Single(loaded.CalendarEventStorage.Events));
+        Assert.True(roles.HasPassword(ProjectRole.Engineer));
         Assert.Equal(typeof(LsProject).Assembly.GetName().Version, io.LoadVersion(doc));
         Assert.Equal(file, c.Resolve<ILastProjectManager>().LastProjectsList.First().Filename);
 

@@ -1,6 +1,7 @@
 using System.Xml;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Roles;
 using TorveRia.Services.Project;
 using NorraNia.Manager;
 
@@ -9,7 +10,7 @@ namespace TorveRia.Services;
 /// <summary>
 /// Opens and saves whole projects: a load builds a new project root from the XML document and makes
 /// it current (through the loading guard) and reads the playlists, a save writes the current project with
-/// the playlists; both move the file to
+/// the playlists and the project roles; both move the file to
 /// the top of the recent list. The root element carries the version it was saved with and the demo flag.
 /// </summary>
 public sealed class ProjectIoService : IProjectIoService
@@ -19,14 +20,17 @@ public sealed class ProjectIoService : IProjectIoService
     private readonly ICurrentLsProjectService _current;
     private readonly ILastProjectManager _lastProjects;
     private readonly IPlaylistService _playlists;
+    private readonly IProjectRoleService _roles;
     private readonly IPreviewRenderService _previews = new PreviewRenderService();
     private int _operations;
 
-    public ProjectIoService(ICurrentLsProjectService current, ILastProjectManager lastProjects, IPlaylistService playlists)
+    public ProjectIoService(ICurrentLsProjectService current, ILastProjectManager lastProjects, IPlaylistService playlists,
+        IProjectRoleService roles)
     {
         _current = current;
         _lastProjects = lastProjects;
         _playlists = playlists;
+        _roles = roles;
     }
 
     public event EventHandler? ProjectLoaded;
@@ -55,6 +59,7 @@ public sealed class ProjectIoService : IProjectIoService
             _current.BeginLoad(project);
             await project.LoadAsync(document, filename, new LoadProgressReporter(), _previews);
             _playlists.LoadFromXml(document, project.ProjectMediaLibrary);
+            LoadRoles(document);
         }
         catch (OperationCanceledException)
         {
@@ -93,6 +98,7 @@ public sealed class ProjectIoService : IProjectIoService
         try
         {
             _playlists.SaveToXml(project.XmlDocument);
+            SaveRoles(project.XmlDocument);
             await project.SaveAsync(filename, options);
         }
         finally
@@ -101,6 +107,40 @@ public sealed class ProjectIoService : IProjectIoService
         }
         _lastProjects.UpProject(filename);
         Log.Info("Project saved: {0}", filename);
+    }
+
+    private const string RolesNode = "roles";
+
+    /// <summary>The project's current role and the role passwords (salt and hash only).</summary>
+    private void SaveRoles(XmlDocument document)
+    {
+        XmlElement node = LsProject.ReplaceNode(document, RolesNode);
+        node.SetAttribute("current", _roles.CurrentRole.ToString());
+        foreach (RolePasswordRecord record in _roles.ExportPasswords())
+        {
+            XmlElement password = document.CreateElement("password");
+            password.SetAttribute("role", record.Role.ToString());
+            password.SetAttribute("salt", record.SaltBase64);
+            password.SetAttribute("hash", record.HashBase64);
+            node.AppendChild(password);
+        }
+    }
+
+    private void LoadRoles(XmlDocument document)
+    {
+        if (document.DocumentElement?.SelectSingleNode(RolesNode) is not XmlElement node
+            || !Enum.TryParse(node.GetAttribute("current"), out ProjectRole current))
+        {
+            _roles.ResetForNewProject();
+            return;
+        }
+        List<RolePasswordRecord> passwords = new();
+        foreach (XmlElement password in node.SelectNodes("password")!.OfType<XmlElement>())
+        {
+            if (Enum.TryParse(password.GetAttribute("role"), out ProjectRole role))
+                passwords.Add(new RolePasswordRecord { Role = role, SaltBase64 = password.GetAttribute("salt"), HashBase64 = password.GetAttribute("hash") });
+        }
+        _roles.ApplyLoadedState(current, passwords);
     }
 
     /// <summary>Writes only the web controls' node of the current project into the file.</summary>

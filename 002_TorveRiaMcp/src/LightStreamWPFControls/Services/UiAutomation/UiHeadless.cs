@@ -11,6 +11,7 @@ using TorveRia.Common;
 using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Roles;
+using LightStreamWPFControls.ViewModel;
 
 namespace LightStreamWPFControls.Services.UiAutomation
 {
@@ -74,7 +75,6 @@ namespace LightStreamWPFControls.Services.UiAutomation
         private static string _mappingMode = "fixtures";
         private static string _mappingTool = "select_fixtures";
         private static string _sceneTool = "select";
-        private static int? _openComposition;
         private static readonly List<string> OpenWindows = new();
         private static List<Node> _fixtures = new();
         private static List<Node> _sceneObjects = new();
@@ -226,7 +226,7 @@ namespace LightStreamWPFControls.Services.UiAutomation
         // ---------------------------------------------------------------- composition on the timeline
 
         /// <summary>The scene open on the timeline; none while the scheduler workspace has the timeline closed.</summary>
-        public static int? OpenCompositionId() => _workspace == "mapping" ? _openComposition : null;
+        public static int? OpenCompositionId() => _workspace == "mapping" ? MainWindowViewModel.Instance?.SelectedComposition?.ID : null;
 
         /// <summary>Opens the scene on the timeline and, as a click on its tile does, plays it from the start.</summary>
         public static string OpenComposition(int compositionId)
@@ -236,7 +236,7 @@ namespace LightStreamWPFControls.Services.UiAutomation
             var project = container.Resolve<ICurrentLsProjectService>().CurrentProject;
             var composition = project?.ProjectMediaLibrary.MediaItemCompositions.FirstOrDefault(c => c.ID == compositionId);
             if (composition is null) return $"no scene with id {compositionId} (composition_list)";
-            _openComposition = compositionId;
+            MainWindowViewModel.Instance.SelectedComposition = composition;
             _layers = new List<ICompositionElement>();
             if (composition is IFadeItem fadeItem && container.IsRegistered<IMediaPlayer>())
                 container.Resolve<IMediaPlayer>().PlayMedia(fadeItem, PlaySource.MediaLibraryComposition, DateTime.Now);
