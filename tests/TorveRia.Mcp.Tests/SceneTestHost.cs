@@ -30,7 +30,10 @@ internal static class SceneTestHost
         var patch = new PatchManager();
         var scene = new Scene(patch);
         var project = DispatchProxy.Create<ILSProject, ProjectProxy>();
-        ((ProjectProxy)(object)project).Values = new() { ["Patch"] = patch, ["Scene"] = scene };
+        ((ProjectProxy)(object)project).Values = new()
+        {
+            ["Patch"] = patch, ["Scene"] = scene, ["ProjectMediaLibrary"] = new NorraNia.LightStream.MediaItems.ProjectMediaLibrary()
+        };
         container.RegisterInstance<ICurrentLsProjectService>(new ProjectService { CurrentProject = project });
         ServiceRegistration.Register(container);
         return (patch, scene);

@@ -1,5 +1,7 @@
 using System.Text.Json;
 using NorraNia;
+using Prism.Ioc;
+using TorveRia.Common.Interfaces;
 using TorveRia.Common;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Tools;
@@ -33,6 +35,15 @@ public class UiToolsTests
         Assert.Equal("add_spline", state.GetProperty("mapping").GetProperty("tool").GetString());
         Assert.Equal("orbit", state.GetProperty("scene").GetProperty("tool").GetString());
         Assert.Equal(id, state.GetProperty("selection").GetProperty("sceneObjectIds")[0].GetString());
+
+        var library = ContainerLocator.Container.Resolve<ICurrentLsProjectService>().CurrentProject!.ProjectMediaLibrary;
+        var intro = library.AddMediaItemComposition("Intro");
+        tools.OpenComposition(intro.ID);
+        Assert.Equal(intro.ID, Json(tools.State()).GetProperty("openComposition").GetInt32());
+        tools.SetWorkspaceMode("scheduler");
+        Assert.Equal(JsonValueKind.Null, Json(tools.State()).GetProperty("openComposition").ValueKind);
+        Assert.Throws<McpToolException>(() => tools.OpenComposition(intro.ID));
+        tools.SetWorkspaceMode("mapping");
 
         Assert.Throws<McpToolException>(() => tools.Panel("effects", true, false, floating: true));
         Assert.Throws<McpToolException>(() => tools.SetTool("effects", "add_spline"));
