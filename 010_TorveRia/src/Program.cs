@@ -203,6 +203,7 @@ public static class Program
         engine.ArtNetEngine = artNet;
         engine.DmxUsbService = container.Resolve<ICurrentLsProjectService>().CurrentProject?.DmxUsbStorage;
         engine.Grid = container.Resolve<ICurrentLsProjectService>().CurrentProject?.Grid;
+        engine.NewProject = _ => OpenNewProject(container);
         container.Resolve<IEventAggregator>().GetEvent<ProjectLoadedEvent>().Subscribe(project =>
         {
             engine.Grid = project.Grid;
@@ -282,13 +283,19 @@ public static class Program
             }
         }
 
+        OpenNewProject(container);
+        Log.Info("Project: new empty project");
+    }
+
+    /// <summary>A new empty project becomes the current one (the start without a file, and the engine's StartNew).</summary>
+    private static void OpenNewProject(IContainerProvider container)
+    {
         ICurrentLsProjectService current = container.Resolve<ICurrentLsProjectService>();
         LsProject project = new();
         project.ProjectMediaLibrary.CreateNewProject();
         container.Resolve<IProjectRoleService>().ResetForNewProject();
         current.BeginLoad(project);
         current.EndLoad();
-        Log.Info("Project: new empty project");
     }
 
     private static void StartWebServer(IContainerProvider container, ISettingsService settings)
