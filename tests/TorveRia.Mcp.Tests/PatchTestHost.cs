@@ -16,7 +16,7 @@ namespace TorveRia.Mcp.Tests;
 /// <summary>
 /// The container as the program sets it up for the mapping, patch, group, device, fixture-library and verify
 /// tools: 002's registrations, the UI thread as the calling thread, the engine holder, a project holding a patch,
-/// groups, devices and a mapping field, and a fixture library (one RGB pixel type) in a temp folder.
+/// groups, devices and a mapping field, and a fixture library in a temp folder.
 /// </summary>
 internal sealed class PatchTestHost
 {
@@ -41,10 +41,8 @@ internal sealed class PatchTestHost
         s.McpAllowRead = s.McpAllowContent = s.McpAllowInfra = true;
         GlobalCommands.Clear();
 
+        // The fixture library lives in the temp folder; without files it holds the public RGB pixel.
         OfflineLibrary.Folder = host.Folder;
-        var library = new OfflineLibrary();
-        library.UserFixtureLibrary.Add(host.Pixel);
-        library.SaveUser();
 
         var container = new ContainerExtension();
         ContainerLocator.SetContainerExtension(container);

@@ -6,8 +6,13 @@ namespace ValdeZa.Tests;
 /// <summary>One Vulkan context, device and state manager on the machine's Vulkan driver (lavapipe here), shared by a test class.</summary>
 public sealed class VulkanDeviceFixture : IDisposable
 {
+    // The pipeline cache goes under the local application data folder: here a temp folder, not the user's profile.
+    private readonly string _localData = Path.Combine(Path.GetTempPath(), "valdeza-tests-" + Guid.NewGuid().ToString("N"));
+
     public VulkanDeviceFixture()
     {
+        Directory.CreateDirectory(_localData);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", _localData);
         Context = new VkContext();
         Device = new VkGraphicsDevice(Context);
         Rsm = new VkRenderStateManager(Context, Device);
@@ -35,5 +40,6 @@ public sealed class VulkanDeviceFixture : IDisposable
     {
         Device.Dispose();
         Context.Dispose();
+        if (Directory.Exists(_localData)) Directory.Delete(_localData, true);
     }
 }

@@ -21,6 +21,8 @@ namespace LightStreamWPFControls.ViewModel
 
         /// <summary>Opens a project document as the File menu does (the io service loads it and makes it current).</summary>
         public void OpenFile(System.Xml.XmlDocument document, string file)
-            => _ = ContainerLocator.Container.Resolve<IProjectIoService>().LoadAsync(document, file);
+            => ContainerLocator.Container.Resolve<IProjectIoService>().LoadAsync(document, file).ContinueWith(
+                t => NLog.LogManager.GetCurrentClassLogger().Error(t.Exception, "Project {0} could not be opened", file),
+                System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
     }
 }

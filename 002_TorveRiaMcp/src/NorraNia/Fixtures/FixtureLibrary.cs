@@ -175,6 +175,8 @@ namespace NorraNia.Fixtures
             OfflineLibrary lib = new OfflineLibrary();
             lib.UserFixtureLibrary = FixtureLibrary.FromJson(Read("user.json"));
             lib.PublicFixtureLibrary = FixtureLibrary.FromJson(Read("public.json"));
+            // Without the public library's file the RGB pixel is the one type there, so a patch can always be made.
+            if (lib.PublicFixtureLibrary.fixtures.Count == 0) lib.PublicFixtureLibrary.Add(Fixture.CreateRgbPixel());
             lib.LedFixtureLibrary = FixtureLibrary.FromJson(Read("led.json"));
             lib.UserFolders = JsonConvert.DeserializeObject<LibraryTree>(Read("user.tree.json") ?? "") ?? new LibraryTree();
             return lib;

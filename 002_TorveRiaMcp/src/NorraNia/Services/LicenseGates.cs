@@ -1,3 +1,5 @@
+// UniverseQuota and ScreenshotLicenseGate are the licence checks (in force); ProjectSnapshotCapture is a stand-in for the
+// renderer's screenshot capture (no renderer here: no picture).
 using System;
 using Prism.Ioc;
 using TorveRia.Common.Interfaces;
