@@ -28,10 +28,10 @@ public class WebControlController : ControllerBase
     [HttpGet]
     public IActionResult Get() => Ok(_svc.Controls);
 
-    public record SetValueDto(Guid PropertyId, string Value);
+    public record SetValueDto(Guid PropertyId, string Value, string? Type = null);
     [HttpPost("set")]
     public IActionResult Set(SetValueDto dto)
-    { _svc.SetValue(dto.PropertyId, dto.Value, null); return NoContent(); }
+    { _svc.SetValue(dto.PropertyId, dto.Value, dto.Type); return NoContent(); }
 
     public record MasterDto(double Value);
 
