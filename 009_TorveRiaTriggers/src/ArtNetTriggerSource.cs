@@ -45,28 +45,8 @@ public sealed class ArtNetTriggerSource : ITriggerSource
         _udp = udp;
         try
         {
-            while (!ct.IsCancellationRequested)
+            await foreach (var packet in UdpReceiveLoop.ReceiveAllAsync(udp, Log, "Art-Net", ct).ConfigureAwait(false))
             {
-                UdpReceiveResult packet;
-                try
-                {
-                    packet = await udp.ReceiveAsync(ct).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    yield break;
-                }
-                catch (ObjectDisposedException)
-                {
-                    yield break;
-                }
-                catch (SocketException ex)
-                {
-                    // A reset reported by the stack for an earlier send; the socket goes on listening.
-                    Log.Debug(ex, "Art-Net receive");
-                    continue;
-                }
-
                 foreach (var ev in ReadDmx(packet.Buffer))
                     yield return ev;
             }

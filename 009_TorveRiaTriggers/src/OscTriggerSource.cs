@@ -37,27 +37,8 @@ public sealed class OscTriggerSource : ITriggerSource
         _udp = udp;
         try
         {
-            while (!ct.IsCancellationRequested)
+            await foreach (var packet in UdpReceiveLoop.ReceiveAllAsync(udp, Log, "OSC", ct).ConfigureAwait(false))
             {
-                UdpReceiveResult packet;
-                try
-                {
-                    packet = await udp.ReceiveAsync(ct).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    yield break;
-                }
-                catch (ObjectDisposedException)
-                {
-                    yield break;
-                }
-                catch (SocketException ex)
-                {
-                    Log.Debug(ex, "OSC receive");
-                    continue;
-                }
-
                 var events = new List<ITriggerEvent>();
                 try
                 {

@@ -26,34 +26,53 @@ internal static class VkBlendPass
             ctx.TransitionImageLayoutInCmd(cmd, source.VkImage, source.CurrentLayout, ImageLayout.ShaderReadOnlyOptimal);
             source.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
         }
+        BeginPass(ctx, cmd, renderPass, fb, target, width, height, 1);
+        draw(cmd);
+        EndPass(ctx, cmd, tag);
+        ctx.TransitionImageLayoutInCmd(cmd, target.VkImage, ImageLayout.ColorAttachmentOptimal, ImageLayout.ShaderReadOnlyOptimal);
+        target.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
+        ctx.EndSingleTimeCommands(cmd, tag, hasSelfBarrier: true);
+    }
+
+    /// <summary>
+    /// Moves the target to COLOR_ATTACHMENT and begins the pass over width × height, viewport and
+    /// scissor included, with one transparent clear value for each of the <paramref name="attachments"/>.
+    /// </summary>
+    public static unsafe void BeginPass(VkContext ctx, CommandBuffer cmd, RenderPass renderPass, Framebuffer fb,
+        VkTexture target, int width, int height, int attachments)
+    {
         if (target.CurrentLayout != ImageLayout.ColorAttachmentOptimal)
         {
             ctx.TransitionImageLayoutInCmd(cmd, target.VkImage, target.CurrentLayout, ImageLayout.ColorAttachmentOptimal);
             target.CurrentLayout = ImageLayout.ColorAttachmentOptimal;
         }
-        var clear = new ClearValue { Color = new ClearColorValue(0f, 0f, 0f, 0f) };
+        var clears = stackalloc ClearValue[attachments];
+        for (int i = 0; i < attachments; i++)
+            clears[i] = new ClearValue { Color = new ClearColorValue(0f, 0f, 0f, 0f) };
+        var extent = new Extent2D((uint)width, (uint)height);
         var begin = new RenderPassBeginInfo
         {
             SType = StructureType.RenderPassBeginInfo,
             RenderPass = renderPass,
             Framebuffer = fb,
-            RenderArea = new Rect2D { Offset = new Offset2D(0, 0), Extent = new Extent2D((uint)width, (uint)height) },
-            ClearValueCount = 1,
-            PClearValues = &clear
+            RenderArea = new Rect2D { Offset = new Offset2D(0, 0), Extent = extent },
+            ClearValueCount = (uint)attachments,
+            PClearValues = clears
         };
         ctx.NotifyRenderPassBegin(cmd);
         ctx.Api.CmdBeginRenderPass(cmd, &begin, SubpassContents.Inline);
         var viewport = new Viewport { X = 0, Y = 0, Width = width, Height = height, MinDepth = 0f, MaxDepth = 1f };
         ctx.Api.CmdSetViewport(cmd, 0, 1, &viewport);
-        var scissor = new Rect2D { Offset = new Offset2D(0, 0), Extent = new Extent2D((uint)width, (uint)height) };
+        var scissor = new Rect2D { Offset = new Offset2D(0, 0), Extent = extent };
         ctx.Api.CmdSetScissor(cmd, 0, 1, &scissor);
-        draw(cmd);
+    }
+
+    /// <summary>Ends the pass that <see cref="BeginPass"/> began.</summary>
+    public static void EndPass(VkContext ctx, CommandBuffer cmd, string tag)
+    {
         ctx.Api.CmdEndRenderPass(cmd);
         ctx.NotifyRenderPassEnd(cmd);
         ctx.InsertDiagRenderPassBarrier(cmd, tag);
-        ctx.TransitionImageLayoutInCmd(cmd, target.VkImage, ImageLayout.ColorAttachmentOptimal, ImageLayout.ShaderReadOnlyOptimal);
-        target.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
-        ctx.EndSingleTimeCommands(cmd, tag, hasSelfBarrier: true);
     }
 }
 

@@ -230,7 +230,7 @@ public sealed partial class VkRenderStateManager
             _ctx.TransitionImageLayoutInCmd(cmd, source.VkImage, source.CurrentLayout, ImageLayout.ShaderReadOnlyOptimal);
             source.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
         }
-        BeginOffscreenQuadPass(cmd, _offscreenQuadRenderPass, fb, dest);
+        VkBlendPass.BeginPass(_ctx, cmd, _offscreenQuadRenderPass, fb, dest, dest.Width, dest.Height, 1);
         pipe.Draw(cmd, mvp, size, 1f, source.DebugId, source.VkImageView, source.VkSampler, uvW, uvH, uvX, uvY, tag: tag);
         EndOffscreenQuadPass(cmd, tag);
         _ctx.EndSingleTimeCommands(cmd, tag, true);
@@ -258,7 +258,7 @@ public sealed partial class VkRenderStateManager
             _ctx.TransitionImageLayoutInCmd(cmd, targetW.VkImage, targetW.CurrentLayout, ImageLayout.ColorAttachmentOptimal);
             targetW.CurrentLayout = ImageLayout.ColorAttachmentOptimal;
         }
-        BeginOffscreenQuadPass(cmd, _offscreenQuadRenderPassDual, fb, targetRgb);
+        VkBlendPass.BeginPass(_ctx, cmd, _offscreenQuadRenderPassDual, fb, targetRgb, targetRgb.Width, targetRgb.Height, 2);
         pipe.Draw(cmd, mvp, Vector2.One, 1f, srcRgb.DebugId, srcRgb.VkImageView, srcRgb.VkSampler,
             srcW.DebugId, srcW.VkImageView, srcW.VkSampler, uvScale.X, uvScale.Y, uvOffset.X, uvOffset.Y, tag: tag);
         EndOffscreenQuadPass(cmd, tag);
@@ -267,40 +267,9 @@ public sealed partial class VkRenderStateManager
         targetW.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
     }
 
-    /// <summary>Moves the target to an attachment layout and begins the pass over all of it, viewport and scissor included.</summary>
-    private unsafe void BeginOffscreenQuadPass(CommandBuffer cmd, RenderPass pass, Framebuffer fb, VkTexture target)
-    {
-        if (target.CurrentLayout != ImageLayout.ColorAttachmentOptimal)
-        {
-            _ctx.TransitionImageLayoutInCmd(cmd, target.VkImage, target.CurrentLayout, ImageLayout.ColorAttachmentOptimal);
-            target.CurrentLayout = ImageLayout.ColorAttachmentOptimal;
-        }
-        var clears = stackalloc ClearValue[2];
-        clears[0] = new ClearValue { Color = new ClearColorValue(0f, 0f, 0f, 0f) };
-        clears[1] = clears[0];
-        var extent = new Extent2D((uint)target.Width, (uint)target.Height);
-        var begin = new RenderPassBeginInfo
-        {
-            SType = StructureType.RenderPassBeginInfo,
-            RenderPass = pass,
-            Framebuffer = fb,
-            RenderArea = new Rect2D { Offset = new Offset2D(0, 0), Extent = extent },
-            ClearValueCount = 2,
-            PClearValues = clears
-        };
-        _ctx.NotifyRenderPassBegin(cmd);
-        _ctx.Api.CmdBeginRenderPass(cmd, &begin, SubpassContents.Inline);
-        var vp = new Viewport { X = 0, Y = 0, Width = target.Width, Height = target.Height, MinDepth = 0, MaxDepth = 1 };
-        _ctx.Api.CmdSetViewport(cmd, 0, 1, &vp);
-        var scissor = new Rect2D { Offset = new Offset2D(0, 0), Extent = extent };
-        _ctx.Api.CmdSetScissor(cmd, 0, 1, &scissor);
-    }
-
     private void EndOffscreenQuadPass(CommandBuffer cmd, string tag)
     {
-        _ctx.Api.CmdEndRenderPass(cmd);
-        _ctx.NotifyRenderPassEnd(cmd);
-        _ctx.InsertDiagRenderPassBarrier(cmd, tag);
+        VkBlendPass.EndPass(_ctx, cmd, tag);
         _ctx.RecordGpuOp(tag);
     }
 }
