@@ -43,7 +43,7 @@ namespace TorveRia.Common.Calendar
         };
 
         /// <summary>
-        /// Only SetList becomes a playlist; every other entity type plays as a scene.
+        /// Only Playlist becomes a playlist; every other entity type plays as a scene.
         /// </summary>
         public static CalendarGroupPlay From(WhatPlaying whatPlaying) => whatPlaying.EntityType switch
         {

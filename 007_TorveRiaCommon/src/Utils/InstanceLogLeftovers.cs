@@ -9,7 +9,7 @@ using System.Text.RegularExpressions;
 namespace TorveRia.Common.Utils
 {
     /// <summary>
-    /// Sweeps per-pid log files left by LightStream.exe processes that are gone:
+    /// Sweeps per-pid log files left by TorveRia.exe processes that are gone:
     /// non-empty ones are moved into an "archives" subfolder, empty ones deleted,
     /// and only the newest archives are kept.
     /// </summary>
@@ -73,7 +73,7 @@ namespace TorveRia.Common.Utils
 
         /// <summary>
         /// Sweeps <paramref name="logsDir"/>, treating a pid as alive while a
-        /// LightStream process runs under it. Returns the number of files handled.
+        /// TorveRia process runs under it. Returns the number of files handled.
         /// </summary>
         public static int Collect(string logsDir)
         {

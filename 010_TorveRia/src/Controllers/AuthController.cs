@@ -62,7 +62,7 @@ public class AuthController : ControllerBase
             return Redirect("/invalid-qr");
 
         await WebSessionAuth.SignInAsync(HttpContext, _settings, login, WebSessionOrigin.QrCode, info);
-        // Only a Trigger role goes to the trigger page; a null info or any other role lands on the
+        // Only a Panel role goes to the trigger page; a null info or any other role lands on the
         // root.
         return Redirect(info?.Role == (int)WebRole.Panel ? "/trigger-ui" : "/");
     }
