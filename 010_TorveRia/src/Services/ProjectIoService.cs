@@ -77,6 +77,8 @@ public sealed class ProjectIoService : IProjectIoService
             _current.AbortLoad();
             project.Dispose();
             Interlocked.Decrement(ref _operations);
+            // A failed load ends like a canceled one for those who wait on it (002's project_open).
+            ProjectLoadCanceled?.Invoke(this, EventArgs.Empty);
             throw;
         }
 
