@@ -62,7 +62,7 @@ internal sealed class PatchTestHost
         return host;
     }
 
-    private sealed class CallingThread : IUIDispatcher
+    internal sealed class CallingThread : IUIDispatcher
     {
         public void Invoke(Action action) => action();
         public void BeginInvoke(Action action) => action();
@@ -70,7 +70,7 @@ internal sealed class PatchTestHost
         public void PumpMessages() { }
     }
 
-    private sealed class ProjectService : ICurrentLsProjectService
+    internal sealed class ProjectService : ICurrentLsProjectService
     {
         public ILSProject? CurrentProject { get; set; }
         public bool IsLoading => false;

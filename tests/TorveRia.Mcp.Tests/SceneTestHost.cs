@@ -26,7 +26,7 @@ internal static class SceneTestHost
         var container = new ContainerExtension();
         ContainerLocator.SetContainerExtension(container);
         container.RegisterSingleton<IEventAggregator, EventAggregator>();
-        container.RegisterInstance<IUIDispatcher>(new CallingThread());
+        container.RegisterInstance<IUIDispatcher>(new PatchTestHost.CallingThread());
         var patch = new PatchManager();
         var scene = new Scene(patch);
         var project = DispatchProxy.Create<ILSProject, ProjectProxy>();
@@ -34,26 +34,9 @@ internal static class SceneTestHost
         {
             ["Patch"] = patch, ["Scene"] = scene, ["ProjectMediaLibrary"] = new NorraNia.LightStream.MediaItems.ProjectMediaLibrary()
         };
-        container.RegisterInstance<ICurrentLsProjectService>(new ProjectService { CurrentProject = project });
+        container.RegisterInstance<ICurrentLsProjectService>(new PatchTestHost.ProjectService { CurrentProject = project });
         ServiceRegistration.Register(container);
         return (patch, scene);
-    }
-
-    private sealed class CallingThread : IUIDispatcher
-    {
-        public void Invoke(Action action) => action();
-        public void BeginInvoke(Action action) => action();
-        public bool CheckAccess() => true;
-        public void PumpMessages() { }
-    }
-
-    private sealed class ProjectService : ICurrentLsProjectService
-    {
-        public ILSProject? CurrentProject { get; set; }
-        public bool IsLoading => false;
-        public void BeginLoad(ILSProject project) { }
-        public void EndLoad() { }
-        public void AbortLoad() { }
     }
 
     /// <summary>A project with only the stores these tools use; the others read null.</summary>
