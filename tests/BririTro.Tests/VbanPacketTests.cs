@@ -76,9 +76,10 @@ public class VbanPacketTests
         // 179 stereo Float32 frames are 1432 bytes; 180 are 1440, over the 1436-byte limit.
         Assert.Equal(VbanPacket.HeaderSize + 1432, VbanPacket.WriteFloat32(dest, 48000, samples, 179, 2, "", 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => VbanPacket.WriteFloat32(dest, 48000, samples, 180, 2, "", 0));
-        // Int16: 256 frames of 2 channels fit (1024 bytes), 4 channels (2048 bytes) do not.
-        Assert.Equal(VbanPacket.HeaderSize + 1024, VbanPacket.WriteInt16(dest, 48000, samples, 256, 2, "", 0));
-        Assert.Throws<ArgumentOutOfRangeException>(() => VbanPacket.WriteInt16(dest, 48000, samples, 256, 4, "", 0));
+        // Int16 has no data-size limit of its own: 256 frames of 4 channels (2048 bytes) are written whole;
+        // only the destination's length bounds them.
+        Assert.Equal(VbanPacket.HeaderSize + 2048, VbanPacket.WriteInt16(dest, 48000, samples, 256, 4, "", 0));
+        Assert.Throws<ArgumentException>(() => VbanPacket.WriteInt16(new byte[VbanPacket.HeaderSize + 2047], 48000, samples, 256, 4, "", 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => VbanPacket.WriteInt16(dest, 48000, samples, 257, 1, "", 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => VbanPacket.WriteInt16(dest, 44000, samples, 1, 1, "", 0));
     }

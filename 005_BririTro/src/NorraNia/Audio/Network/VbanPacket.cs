@@ -210,8 +210,6 @@ public static class VbanPacket
     {
         if (frames < 1 || frames > 256) throw new ArgumentOutOfRangeException(nameof(frames), "VBAN: 1…256 кадров на пакет");
         if (channels < 1 || channels > 256) throw new ArgumentOutOfRangeException(nameof(channels));
-        if (frames * channels * 2 > MaxDataSize)
-            throw new ArgumentOutOfRangeException(nameof(frames), "VBAN: данные пакета больше 1436 байт");
         // The index in the table is the value sent on the wire, so the table order must not
         // change; an unlisted rate such as 44000 throws.
         int srIndex = Array.IndexOf(SampleRates, sampleRate);
