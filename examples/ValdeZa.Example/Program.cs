@@ -1,5 +1,5 @@
 // Draws two colour quads into a render target on the Vulkan device, reads the pixels back and
-// writes them to a PNG: dotnet run --project examples/ValdeZa.Example [output.png]
+// writes them to a PNG, then precompiles the built-in shaders: dotnet run --project examples/ValdeZa.Example [output.png]
 using System.Drawing;
 using System.Windows.Media.Imaging;
 using OpenTK.Mathematics;
@@ -49,6 +49,11 @@ encoder.Frames.Add(BitmapFrame.Create(bitmap));
 using (var file = File.Create(output))
     encoder.Save(file);
 Console.WriteLine($"Wrote {Width}x{Height} picture to {Path.GetFullPath(output)}");
+
+// Then the built-in shader stages are compiled ahead of time into a temp cache: the log counts them and
+// names each stage that failed; only the first line of each message is printed, not the compiler's output.
+VkShaderPrecompiler.PrecompileAll(Directory.CreateTempSubdirectory("valdeza-shaders").FullName,
+    line => Console.WriteLine(line.Split('\n')[0].TrimEnd()));
 
 quads.Dispose();
 target.Dispose();

@@ -277,9 +277,9 @@ internal sealed class VkIsfPipeline : IDisposable
                 if (framebufferResult != Result.Success)
                 {
                     Logger.Warn("VkIsfPipeline.Draw: failed to create framebuffer: {Result}", framebufferResult);
-                    // On framebuffer failure the command buffer is closed without submitting. The
-                    // input transitions recorded above never run, even though CurrentLayout was
-                    // already updated for the render targets.
+                    // On framebuffer failure the command buffer is ended and submitted as recorded
+                    // (with the frame or batch when it belongs to one): the layout transitions above
+                    // run, so CurrentLayout holds, and nothing is drawn.
                     _ctx.EndSingleTimeCommands(cmd, "Draw", hasSelfBarrier: false);
                     return;
                 }
