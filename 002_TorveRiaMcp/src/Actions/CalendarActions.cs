@@ -131,16 +131,16 @@ public sealed class CalendarActions : ICalendarActions
             StartTime = "00:00",
             Freq = ParseFreq(spec.Freq) ?? Frequency.DAILY,
             Interval = spec.Interval ?? 1,
-            StartDate = spec.StartDate ?? throw new McpToolException("spec.StartDate is required (yyyy-MM-dd)", "spec"),
+            StartDate = spec.StartDate ?? throw new McpToolException("spec.start_date is required (yyyy-MM-dd)", "spec"),
             UntilDate = spec.UntilDate ?? spec.StartDate,
         };
         // Either what-playing field alone is rejected; both or neither must be given.
         if (!string.IsNullOrWhiteSpace(spec.WhatPlayingType) || spec.WhatPlayingId is not null)
         {
             if (string.IsNullOrWhiteSpace(spec.WhatPlayingType))
-                throw new McpToolException("WhatPlayingType required when WhatPlayingId is set ('playlist' or 'cue')", "spec");
+                throw new McpToolException("what_playing_type required when what_playing_id is set ('playlist' or 'cue')", "spec");
             if (spec.WhatPlayingId is null)
-                throw new McpToolException("WhatPlayingId required when WhatPlayingType is set", "spec");
+                throw new McpToolException("what_playing_id required when what_playing_type is set", "spec");
             ev.WhatPlaying = new WhatPlaying
             {
                 EntityType = ParseEntityType(spec.WhatPlayingType),

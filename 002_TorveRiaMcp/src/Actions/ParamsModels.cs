@@ -8,41 +8,53 @@ namespace TorveRia.Mcp.Actions
     /// <summary>Event metadata edit — omitted fields are skipped.</summary>
     public sealed class EventSpec
     {
+        [JsonPropertyName("title")]
         public string Title { get; set; }
 
         /// <summary>What the event plays, e.g. "Scene" | "Sequence".</summary>
+        [JsonPropertyName("what_playing_type")]
         public string WhatPlayingType { get; set; }
 
+        [JsonPropertyName("what_playing_id")]
         public int? WhatPlayingId { get; set; }
 
         /// <summary>
         /// Not nullable, so an omitted priority arrives as 0 rather than as "unchanged".
         /// </summary>
+        [JsonPropertyName("priority")]
         public int Priority { get; set; }
 
         /// <summary>"Once" | "Day" | "Week" | "Month" | "Year".</summary>
+        [JsonPropertyName("freq")]
         public string Freq { get; set; }
 
+        [JsonPropertyName("interval")]
         public int? Interval { get; set; }
 
         /// <summary>yyyy-MM-dd.</summary>
+        [JsonPropertyName("start_date")]
         public string StartDate { get; set; }
 
         /// <summary>yyyy-MM-dd.</summary>
+        [JsonPropertyName("until_date")]
         public string UntilDate { get; set; }
 
         /// <summary>HH:mm:ss.</summary>
+        [JsonPropertyName("from_time")]
         public string FromTime { get; set; }
 
         /// <summary>HH:mm:ss.</summary>
+        [JsonPropertyName("to_time")]
         public string ToTime { get; set; }
 
         /// <summary>"Absolute" | "Relative".</summary>
+        [JsonPropertyName("from_time_type")]
         public string FromTimeType { get; set; }
 
         /// <summary>
         /// Takes the same values as FromTimeType.
         /// </summary>
+        [JsonPropertyName("to_time_type")]
         public string ToTimeType { get; set; }
     }
 

@@ -232,9 +232,9 @@ namespace NorraNia.Patch
             {
                 FixturePatch single = new FixturePatch();
                 single.SetFixture(fixture, pinned);
-                single.Transform.Position = new Vector3d(P(e, "x"), P(e, "y"), P(e, "z"));
                 el = single;
             }
+            el.Transform.Position = new Vector3d(P(e, "x"), P(e, "y"), P(e, "z"));
             if (Guid.TryParse(e.GetAttribute("guid"), out Guid guid)) el.ElementGuid = guid;
             el.Header = e.GetAttribute("header");
             el.StartUniverse = int.TryParse(e.GetAttribute("universe"), out int u) ? u : 1;

@@ -238,8 +238,8 @@ namespace LightStreamWPFControls.Services.UiAutomation
             if (composition is null) return $"no scene with id {compositionId} (composition_list)";
             MainWindowViewModel.Instance.SelectedComposition = composition;
             _layers = new List<ICompositionElement>();
-            if (composition is IFadeItem fadeItem && container.IsRegistered<IMediaPlayer>())
-                container.Resolve<IMediaPlayer>().PlayMedia(fadeItem, PlaySource.MediaLibraryComposition, DateTime.Now);
+            if (container.IsRegistered<IMediaPlayer>() && container.Resolve<IMediaPlayer>() is { } player)
+                player.PlayMedia(player.DefaultFadeMediaItem(composition), PlaySource.MediaLibraryComposition, DateTime.Now);
             return null;
         }
 

@@ -5,7 +5,7 @@ namespace TorveRiaWPFControls.Services.Sync
     public static class PlayerSyncHeadless
     {
         /// <summary>The sections a transfer can write.</summary>
-        public static IReadOnlyList<string> AllSections { get; } = new[] { "settings", "network", "patch", "schedule" };
+        public static IReadOnlyList<string> AllSections { get; } = new[] { "universes_and_devices", "fixtures_and_groups", "playlists", "calendar" };
 
         public static Task<PlayerSyncCheck> CheckAsync(TorveRiaPlayerViewModel player)
             => Task.FromResult(new PlayerSyncCheck
