@@ -18,7 +18,7 @@ public class ProjectToolsTests
         string port = converter.GetProperty("ports")[1].GetProperty("id").GetString()!;
         var items = new[]
         {
-            new PatchItemSpec { Kind = "spline", Points = new[] { new[] { 0d, 0 }, new[] { 4d, 4 }, new[] { 8d, 0 } }, FixtureRef = host.Pixel.guid.ToString(), PixelCount = 7 },
+            new PatchItemSpec { Kind = "spline", Points = new[] { new[] { 2d, 1 }, new[] { 4d, 4 }, new[] { 8d, 0 } }, FixtureRef = host.Pixel.guid.ToString(), PixelCount = 7 },
             new PatchItemSpec { Xy = new[] { 9d, 9 }, FixtureRef = host.Pixel.guid.ToString(), Name = "Spot" },
         };
         new PatchTools().AddBatch(items, port, null, "Front");
@@ -31,7 +31,7 @@ public class ProjectToolsTests
         host.Devices.SaveToXml(doc);
         host.Patch.SaveToXml(doc);
         host.Groups.SaveToXml(doc, doc.DocumentElement!);
-        var before = host.Elements.Select(e => (e.ElementGuid, e.Header, e.StartUniverse, e.StartAddress, e.Transform.Position.X)).ToList();
+        var before = host.Elements.Select(e => (e.ElementGuid, e.Header, e.StartUniverse, e.StartAddress, e.Transform.Position)).ToList();
 
         // Load in the project's order: field, devices, patch (linked to the ports), groups (members by guid).
         host.Grid.Default();
@@ -41,7 +41,7 @@ public class ProjectToolsTests
         host.Groups.LoadFromXml(doc, doc.DocumentElement!);
 
         Assert.Equal(new System.Drawing.Size(40, 20), host.Grid.SizeXY);
-        Assert.Equal(before, host.Elements.Select(e => (e.ElementGuid, e.Header, e.StartUniverse, e.StartAddress, e.Transform.Position.X)).ToList());
+        Assert.Equal(before, host.Elements.Select(e => (e.ElementGuid, e.Header, e.StartUniverse, e.StartAddress, e.Transform.Position)).ToList());
         var spline = Assert.IsType<FixturePatchSpline>(host.Elements[0]);
         Assert.True(spline.Spline.Reverse);
         Assert.Equal(7, spline.FixturePatches.Count);

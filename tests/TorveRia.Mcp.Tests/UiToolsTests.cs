@@ -3,6 +3,7 @@ using NorraNia;
 using Prism.Ioc;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common;
+using TorveRia.Common.Enums;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Tools;
 using Xunit;
@@ -48,5 +49,23 @@ public class UiToolsTests
         Assert.Throws<McpToolException>(() => tools.Panel("effects", true, false, floating: true));
         Assert.Throws<McpToolException>(() => tools.SetTool("effects", "add_spline"));
         Assert.Throws<McpToolException>(() => tools.Select("scene_objects", new[] { "missing" }));
+    }
+
+    [Fact]
+    public void Opening_a_scene_plays_it_through_the_players_default_fade()
+    {
+        SceneTestHost.Start();
+        var played = new List<(IFadeItem Item, PlaySource Source)>();
+        ((IContainerRegistry)ContainerLocator.Container).RegisterInstance(MediaTestHost.Fake<IMediaPlayer>.Create(new()
+        {
+            ["DefaultFadeMediaItem"] = a => MediaTestHost.Fake<IFadeItem>.Create(new() { ["get_MediaItem"] = _ => a[0] }),
+            ["PlayMedia"] = a => { played.Add(((IFadeItem)a[0]!, (PlaySource)a[1]!)); return null; },
+        }));
+        var intro = ContainerLocator.Container.Resolve<ICurrentLsProjectService>().CurrentProject!.ProjectMediaLibrary.AddMediaItemComposition("Intro");
+
+        new UiTools().OpenComposition(intro.ID);
+        var (item, source) = Assert.Single(played);
+        Assert.Same(intro, item.MediaItem);
+        Assert.Equal(PlaySource.MediaLibraryComposition, source);
     }
 }
