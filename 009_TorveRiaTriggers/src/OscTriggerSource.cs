@@ -19,44 +19,80 @@ public sealed class OscTriggerSource : ITriggerSource
     public const int DefaultPort = 8000;
     private static readonly byte[] BundleTag = "#bundle\0"u8.ToArray();
 
-    private readonly IPEndPoint _endPoint;
+    private readonly IPAddress _address;
+    private readonly object _gate = new();
+    private readonly SemaphoreSlim _changed = new(0);
+    private int? _port;
     private UdpClient? _udp;
 
-    /// <param name="port">The UDP port to listen on (the OSC input port of the settings).</param>
+    /// <param name="port">The UDP port to listen on (the OSC input port of the settings); null listens on none
+    /// until <see cref="Listen"/> gives one.</param>
     /// <param name="listenAddress">The local address to bind; null listens on every interface.</param>
-    public OscTriggerSource(int port = DefaultPort, IPAddress? listenAddress = null)
+    public OscTriggerSource(int? port = DefaultPort, IPAddress? listenAddress = null)
     {
-        _endPoint = new IPEndPoint(listenAddress ?? IPAddress.Any, port);
+        _address = listenAddress ?? IPAddress.Any;
+        _port = port;
     }
 
     public string SourceId => "OSC";
 
+    /// <summary>True while a socket is bound to the input port.</summary>
+    public bool IsListening => Volatile.Read(ref _udp) != null;
+
+    /// <summary>Closes the socket and binds <paramref name="port"/> at once (null: stops listening); a running
+    /// stream goes on with the new socket. A port that cannot be bound is logged and leaves the input off.</summary>
+    public void Listen(int? port)
+    {
+        lock (_gate)
+        {
+            _port = port;
+            Interlocked.Exchange(ref _udp, null)?.Dispose();
+            try
+            {
+                if (port is int p) _udp = new UdpClient(new IPEndPoint(_address, p));
+            }
+            catch (SocketException ex)
+            {
+                Log.Warn("OSC input: port {0} not bound ({1})", port, ex.Message);
+            }
+        }
+        _changed.Release();
+    }
+
     public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)
     {
-        var udp = new UdpClient(_endPoint);
-        _udp = udp;
+        if (_udp == null && _port != null) Listen(_port);
         try
         {
-            await foreach (var packet in UdpReceiveLoop.ReceiveAllAsync(udp, Log, "OSC", ct).ConfigureAwait(false))
+            while (!ct.IsCancellationRequested)
             {
-                var events = new List<ITriggerEvent>();
-                try
+                var udp = Volatile.Read(ref _udp);
+                if (udp == null)
                 {
-                    Read(packet.Buffer, DateTime.UtcNow, events);
+                    try { await _changed.WaitAsync(ct).ConfigureAwait(false); }
+                    catch (OperationCanceledException) { }
+                    continue;
                 }
-                catch (Exception ex) when (ex is ArgumentOutOfRangeException or FormatException)
+                await foreach (var packet in UdpReceiveLoop.ReceiveAllAsync(udp, Log, "OSC", ct).ConfigureAwait(false))
                 {
-                    // A truncated or malformed packet is dropped; the messages read before it still count.
-                    Log.Debug(ex, "OSC packet from {0} not readable", packet.RemoteEndPoint);
+                    var events = new List<ITriggerEvent>();
+                    try
+                    {
+                        Read(packet.Buffer, DateTime.UtcNow, events);
+                    }
+                    catch (Exception ex) when (ex is ArgumentOutOfRangeException or FormatException)
+                    {
+                        // A truncated or malformed packet is dropped; the messages read before it still count.
+                        Log.Debug(ex, "OSC packet from {0} not readable", packet.RemoteEndPoint);
+                    }
+                    foreach (var ev in events)
+                        yield return ev;
                 }
-                foreach (var ev in events)
-                    yield return ev;
             }
         }
         finally
         {
-            udp.Dispose();
-            _udp = null;
+            Interlocked.Exchange(ref _udp, null)?.Dispose();
         }
     }
 

@@ -158,6 +158,7 @@ public static class Program
         container.RegisterSingleton<ITriggerConfigurationService>(c => new TriggerConfigurationService(c.Resolve<ISettingsService>()));
         container.RegisterSingleton<WebControlTriggerSource>();
         container.RegisterSingleton<IWebControlTriggerSource>(c => c.Resolve<WebControlTriggerSource>());
+        container.RegisterSingleton<OscTriggerSource>(_ => new OscTriggerSource(settings.Remote.Osc.Enabled ? settings.Remote.Osc.InputPort : null));
         container.RegisterSingleton<WebControlLayoutService>();
         container.RegisterSingleton<IWebControlLayoutService>(c => c.Resolve<WebControlLayoutService>());
         container.RegisterSingleton<ITriggerRuntime>(c => new TriggerRuntime(
@@ -171,13 +172,12 @@ public static class Program
         return container;
     }
 
-    /// <summary>The trigger sources: web controls, Art-Net, OSC (when enabled), Modbus, weather, MIDI.</summary>
+    /// <summary>The trigger sources: web controls, Art-Net, OSC (listening while enabled), Modbus, weather, MIDI.</summary>
     private static IEnumerable<ITriggerSource> TriggerSources(IContainerProvider c, SettingsService settings)
     {
         yield return c.Resolve<WebControlTriggerSource>();
         yield return new ArtNetTriggerSource(ArtNetTriggerSource.DefaultPort);
-        OscOptions osc = c.Resolve<IRemoteSettingsService>().Read(false).Osc;
-        if (osc.Enabled) yield return new OscTriggerSource(osc.InputPort);
+        yield return c.Resolve<OscTriggerSource>();
         yield return new ModbusTriggerSource(() => ModbusTriggerSource.TargetsFor(
             c.Resolve<ITriggerRuntime>().CurrentTriggers, settings.TriggerModbusHost, 502, 1));
         yield return new WeatherTriggerSource(() => c.Resolve<ICurrentLsProjectService>().CurrentProject?.WeatherProjectData,
@@ -309,9 +309,11 @@ public static class Program
         {
             Log.Warn(ex, "Web server: root certificate could not be created or trusted");
         }
-        web.Start();
+        bool enabled = NorraNia.Properties.Settings.Default.WebServerEnable;
+        if (enabled) web.Start();
         if (web.IsRunning) Log.Info("Web server: started on port {0}", web.Port);
         else if (!container.Resolve<IRuntimeEntitlements>().IsWebServerAllowed()) Log.Warn("Web server: refused - no licence allows it; TorveRia runs on without it");
+        else if (!enabled) Log.Info("Web server: off (WebServerEnable is off in {0})", NorraNia.Properties.Settings.FilePath);
         else Log.Warn("Web server: not started{0}", web.CertificateRequired ? " - root certificate not trusted" : "");
     }
 

@@ -10,7 +10,7 @@ namespace TorveRia.Common.Utils;
 public static class LsAppFolders
 {
     /// <summary>Подпуть проектной папки (LocalApplicationData и ApplicationData).</summary>
-    public const string AppSubPath = @"Light Stream Apps\Light Stream 4";
+    public static readonly string AppSubPath = Path.Combine("Light Stream Apps", "Light Stream 4");
 
     /// <summary>Имя подпапки системного temp.</summary>
     public const string TempSubPath = @"Light Stream Apps";
@@ -19,10 +19,11 @@ public static class LsAppFolders
     public const string MediaCacheName = "MediaCache";
 
     /// <summary>
-    /// Both paths are read again on each access; nothing is cached.
+    /// Both paths are read again on each access; nothing is cached. DoNotVerify: a folder that does not exist
+    /// yet (~/.local/share, ~/.config on a fresh Linux machine) is still named, not answered as "".
     /// </summary>
-    private static string Local => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-    private static string Roaming => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+    private static string Local => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify);
+    private static string Roaming => Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.DoNotVerify);
 
     /// <summary>Локальная проектная папка — корень кэшей, дампов, сессий.</summary>
     public static string LocalRoot => Path.Combine(Local, AppSubPath);

@@ -3,23 +3,28 @@ using System.Net.NetworkInformation;
 using System.Text.Json;
 using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Utils;
+using TorveRia.Triggers;
 
 namespace TorveRia.Services;
 
 /// <summary>
 /// The machine settings as the remote (web, MCP) settings pages read and change them: blocks that
-/// have a field in the program settings go there, the rest is stored beside them in settings.json.
+/// have a field in the program settings go there (the Art-Net rate to the engine settings, user.settings.json),
+/// the rest is stored beside them in settings.json.
 /// An Apply returns null when done, or an error code the client localises.
 /// </summary>
 public sealed class RemoteSettingsService : IRemoteSettingsService
 {
     private readonly SettingsService _settings;
     private readonly IArtNetEngine _artNet;
+    private readonly OscTriggerSource _osc;
 
-    public RemoteSettingsService(SettingsService settings, IArtNetEngine artNet)
+    public RemoteSettingsService(SettingsService settings, IArtNetEngine artNet, OscTriggerSource osc)
     {
         _settings = settings;
         _artNet = artNet;
+        _osc = osc;
     }
 
     private RemoteSettingsSnapshot Stored => _settings.Remote;
@@ -39,9 +44,16 @@ public sealed class RemoteSettingsService : IRemoteSettingsService
 
         s.ArtNet.Enabled = _artNet.Status == RunStatus.Running;
         s.ArtNet.PhysicalAddress = _artNet.DefaultPhysicalAddress.ToString();
+        s.ArtNet.Fps = NorraNia.Properties.Settings.Default.ArtNetFps;
 
         s.Location.Latitude = ParseCoordinate(_settings.LocationLatitude);
         s.Location.Longitude = ParseCoordinate(_settings.LocationLongitude);
+        // Today's times at the location, in the machine's time zone, as the scheduler applies them.
+        s.Location.Sunrise = GeolocationHelper.GetSunrise(0, DateTime.Today).ToString("HH:mm", CultureInfo.InvariantCulture);
+        s.Location.Sunset = GeolocationHelper.GetSunset(0, DateTime.Today).ToString("HH:mm", CultureInfo.InvariantCulture);
+        s.Location.TimeZone = TimeZoneInfo.Local.Id;
+
+        s.Osc.Running = _osc.IsListening;
 
         if (string.IsNullOrEmpty(s.Cache.Folder)) s.Cache.Folder = Path.Combine(_settings.PathProgrammDocs, "Cache");
         s.Cache.UsedBytes = 0;
@@ -87,6 +99,8 @@ public sealed class RemoteSettingsService : IRemoteSettingsService
         }
         if (options.Enabled && _artNet.Status != RunStatus.Running) _artNet.Start();
         else if (!options.Enabled && _artNet.Status == RunStatus.Running) _artNet.Stop();
+        NorraNia.Properties.Settings.Default.ArtNetFps = options.Fps;
+        NorraNia.Properties.Settings.Default.Save();
         return Store(s => s.ArtNet = Copy(options))!;
     }
 
@@ -99,7 +113,11 @@ public sealed class RemoteSettingsService : IRemoteSettingsService
 
     public string Apply(CacheOptions options) => Store(s => s.Cache = Copy(options))!;
 
-    public string Apply(OscOptions options) => Store(s => s.Osc = Copy(options))!;
+    public string Apply(OscOptions options)
+    {
+        _osc.Listen(options.Enabled ? options.InputPort : null);
+        return Store(s => s.Osc = Copy(options))!;
+    }
 
     public string Apply(TimecodeOptions options) => Store(s => s.Timecode = Copy(options))!;
 

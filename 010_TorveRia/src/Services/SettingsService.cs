@@ -69,6 +69,14 @@ public sealed class SettingsService : ISettingsService
         Save();
     }
 
+    private static NorraNia.Properties.Settings Engine => NorraNia.Properties.Settings.Default;
+
+    private static void SetEngine(Action<NorraNia.Properties.Settings> write)
+    {
+        write(Engine);
+        Engine.Save();
+    }
+
     public string LocationLatitude { get => Get(d => d.LocationLatitude); set => Set(d => d.LocationLatitude = value); }
     public string LocationLongitude { get => Get(d => d.LocationLongitude); set => Set(d => d.LocationLongitude = value); }
     public bool RunOnWindowsStart { get => Get(d => d.RunOnWindowsStart); set => Set(d => d.RunOnWindowsStart = value); }
@@ -80,10 +88,11 @@ public sealed class SettingsService : ISettingsService
     public bool ShowFPS { get => Get(d => d.ShowFPS); set => Set(d => d.ShowFPS = value); }
     public bool DarkTheme { get => Get(d => d.DarkTheme); set => Set(d => d.DarkTheme = value); }
     public string Language { get => Get(d => d.Language); set => Set(d => d.Language = value); }
-    public int WebServerPort { get => Get(d => d.WebServerPort); set => Set(d => d.WebServerPort = value); }
+    /// <summary>Kept, with WebServerEnable, in the engine settings (user.settings.json) that settings_update_web_server writes.</summary>
+    public int WebServerPort { get => Engine.WebServerPort; set => SetEngine(e => e.WebServerPort = value); }
     public string WebServerLogin { get => Get(d => d.WebServerLogin); set => Set(d => d.WebServerLogin = value); }
     public string WebServerPassword { get => Get(d => d.WebServerPassword); set => Set(d => d.WebServerPassword = value); }
-    public bool WebServerAllowHttp { get => Get(d => d.WebServerAllowHttp); set => Set(d => d.WebServerAllowHttp = value); }
+    public bool WebServerAllowHttp { get => Engine.WebServerAllowHttp; set => SetEngine(e => e.WebServerAllowHttp = value); }
     public string WebServerAddress { get => Get(d => d.WebServerAddress); set => Set(d => d.WebServerAddress = value); }
 
     /// <summary>Host of the Modbus TCP device that MODBUS triggers poll.</summary>
@@ -106,10 +115,8 @@ public sealed class SettingsService : ISettingsService
         public bool ShowFPS { get; set; }
         public bool DarkTheme { get; set; } = true;
         public string Language { get; set; } = "en";
-        public int WebServerPort { get; set; } = 8443;
         public string WebServerLogin { get; set; } = "admin";
         public string WebServerPassword { get; set; } = "admin";
-        public bool WebServerAllowHttp { get; set; }
         public string WebServerAddress { get; set; } = "";
         public string TriggerModbusHost { get; set; } = "127.0.0.1";
         public string WeatherProviderUrl { get; set; } = "";
