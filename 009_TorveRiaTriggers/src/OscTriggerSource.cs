@@ -40,9 +40,10 @@ public sealed class OscTriggerSource : ITriggerSource
     public bool IsListening => Volatile.Read(ref _udp) != null;
 
     /// <summary>Closes the socket and binds <paramref name="port"/> at once (null: stops listening); a running
-    /// stream goes on with the new socket. A port that cannot be bound is logged and leaves the input off.</summary>
-    public void Listen(int? port)
+    /// stream goes on with the new socket. A port that cannot be bound is logged, leaves the input off and gives false.</summary>
+    public bool Listen(int? port)
     {
+        bool bound = true;
         lock (_gate)
         {
             _port = port;
@@ -54,9 +55,11 @@ public sealed class OscTriggerSource : ITriggerSource
             catch (SocketException ex)
             {
                 Log.Warn("OSC input: port {0} not bound ({1})", port, ex.Message);
+                bound = false;
             }
         }
         _changed.Release();
+        return bound;
     }
 
     public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)

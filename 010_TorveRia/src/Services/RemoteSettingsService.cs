@@ -113,10 +113,12 @@ public sealed class RemoteSettingsService : IRemoteSettingsService
 
     public string Apply(CacheOptions options) => Store(s => s.Cache = Copy(options))!;
 
+    /// <summary>Starts, stops or re-binds the OSC input at once; a port that does not open keeps the previous values.</summary>
     public string Apply(OscOptions options)
     {
-        _osc.Listen(options.Enabled ? options.InputPort : null);
-        return Store(s => s.Osc = Copy(options))!;
+        if (_osc.Listen(options.Enabled ? options.InputPort : null)) return Store(s => s.Osc = Copy(options))!;
+        _osc.Listen(Stored.Osc.Enabled ? Stored.Osc.InputPort : null);
+        return "OscStartFailed";
     }
 
     public string Apply(TimecodeOptions options) => Store(s => s.Timecode = Copy(options))!;
