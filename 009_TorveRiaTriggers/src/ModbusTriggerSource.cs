@@ -25,7 +25,7 @@ public sealed class ModbusTriggerSource : ITriggerSource
     private readonly Dictionary<string, int> _last = new();
     private ushort _transaction;
 
-    /// <param name="targets">The registers to poll, read again at every poll so edits take effect.</param>
+    /// <param name="targets">The registers to poll (the project's), read again at every poll so edits take effect.</param>
     /// <param name="interval">Time between polls; half a second when null.</param>
     public ModbusTriggerSource(Func<IEnumerable<PollTarget>> targets, TimeSpan? interval = null)
     {
@@ -34,17 +34,6 @@ public sealed class ModbusTriggerSource : ITriggerSource
     }
 
     public string SourceId => "MODBUS";
-
-    /// <summary>
-    /// The registers that the enabled MODBUS triggers watch (addresses that are register numbers), all on one
-    /// slave at the configured host.
-    /// </summary>
-    public static IEnumerable<PollTarget> TargetsFor(IEnumerable<Trigger> triggers, string host, int port, byte slaveId) =>
-        triggers.Where(t => t.Enabled && t.Condition.SourceId == "MODBUS")
-            .Select(t => ushort.TryParse(t.Condition.Address, NumberStyles.Integer, CultureInfo.InvariantCulture, out var r) ? (int)r : -1)
-            .Where(r => r >= 0)
-            .Distinct()
-            .Select(r => new PollTarget(host, port, slaveId, (ushort)r, string.Empty));
 
     public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)
     {

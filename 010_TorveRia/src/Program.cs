@@ -155,7 +155,7 @@ public static class Program
         container.RegisterInstance<LSEngine>(engine);
         LSEngine.Instance = engine;
 
-        container.RegisterSingleton<ITriggerConfigurationService>(c => new TriggerConfigurationService(c.Resolve<ISettingsService>()));
+        container.RegisterSingleton<ITriggerConfigurationService>(c => new TriggerConfigurationService(() => c.Resolve<ICurrentLsProjectService>().CurrentProject));
         container.RegisterSingleton<WebControlTriggerSource>();
         container.RegisterSingleton<IWebControlTriggerSource>(c => c.Resolve<WebControlTriggerSource>());
         container.RegisterSingleton<WebControlLayoutService>();
@@ -165,6 +165,9 @@ public static class Program
             c.Resolve<IPropertyValueSearchService>(),
             Path.Combine(settings.PathProgrammDocs, "logs", "triggers.log"),
             null));
+        // A project that loads brings its triggers to the runtime.
+        container.Resolve<IEventAggregator>().GetEvent<ProjectLoadedEvent>().Subscribe(_ =>
+            container.Resolve<ITriggerRuntime>().ReplaceTriggers(container.Resolve<ITriggerConfigurationService>().Load()));
 
         Support.ServiceRegistration.Register(container);
         Mcp.ServiceRegistration.Register(container);
@@ -178,10 +181,8 @@ public static class Program
         yield return new ArtNetTriggerSource(ArtNetTriggerSource.DefaultPort);
         OscOptions osc = c.Resolve<IRemoteSettingsService>().Read(false).Osc;
         if (osc.Enabled) yield return new OscTriggerSource(osc.InputPort);
-        yield return new ModbusTriggerSource(() => ModbusTriggerSource.TargetsFor(
-            c.Resolve<ITriggerRuntime>().CurrentTriggers, settings.TriggerModbusHost, 502, 1));
-        yield return new WeatherTriggerSource(() => c.Resolve<ICurrentLsProjectService>().CurrentProject?.WeatherProjectData,
-            string.IsNullOrWhiteSpace(settings.WeatherProviderUrl) ? null : settings.WeatherProviderUrl);
+        yield return new ModbusTriggerSource(() => c.Resolve<ICurrentLsProjectService>().CurrentProject?.ModBusProjectData.PollTargets ?? []);
+        yield return new WeatherTriggerSource(() => c.Resolve<ICurrentLsProjectService>().CurrentProject?.WeatherProjectData);
         yield return new MidiTriggerSource();
     }
 
@@ -213,7 +214,6 @@ public static class Program
         Log.Info("Art-Net engine: {0} (output stand-in)", artNet.Status);
 
         ITriggerRuntime triggers = container.Resolve<ITriggerRuntime>();
-        triggers.ReplaceTriggers(container.Resolve<ITriggerConfigurationService>().Load());
         await triggers.StartAsync();
         container.Resolve<IWebControlTriggerSource>().Configure(triggers.CurrentTriggers, container.Resolve<IPropertyValueSearchService>());
         Log.Info("Trigger runtime: started ({0} triggers)", triggers.CurrentTriggers.Count);

@@ -15,15 +15,15 @@ namespace TorveRia.Mcp.Tests;
 /// <summary>
 /// The container as the program sets it up for the composition, playlist, playback, calendar, trigger and
 /// history tools: 002's registrations, the UI thread as the calling thread, a project holding a media library,
-/// 009's trigger runtime and configuration file in a temp folder. The program's player, group playback and
-/// schedule services are small recorders (<see cref="Fake{T}"/>).
+/// 009's trigger runtime and configuration (the triggers kept in the project, its file in a temp folder). The
+/// program's player, group playback and schedule services are small recorders (<see cref="Fake{T}"/>).
 /// </summary>
 internal sealed class MediaTestHost
 {
     public ProjectMediaLibrary Library { get; } = new();
     public IPlaylistService Playlists { get; private set; } = null!;
     public TriggerRuntime Runtime { get; private set; } = null!;
-    public string TriggerFile { get; } = Path.Combine(Path.GetTempPath(), "mcp2-" + Guid.NewGuid().ToString("N") + ".xml");
+    public string ProjectFile { get; } = Path.Combine(Path.GetTempPath(), "mcp2-" + Guid.NewGuid().ToString("N") + ".ls");
     public List<TorveRia.Common.Calendar.MyCalendarJsonEvent> Events { get; } = new();
     public DoublePropertyValue Brightness { get; } = new("Brightness", "brightness") { Minimum = 0, Maximum = 1 };
 
@@ -46,7 +46,13 @@ internal sealed class MediaTestHost
             ["Invoke"] = a => { ((Action)a[0]!)(); return null; },
             ["CheckAccess"] = _ => true,
         }));
-        var project = Fake<ILSProject>.Create(new() { ["get_ProjectMediaLibrary"] = _ => host.Library });
+        var document = new System.Xml.XmlDocument();
+        document.LoadXml("<project/>");
+        document.Save(host.ProjectFile);
+        var project = Fake<ILSProject>.Create(new()
+        {
+            ["get_ProjectMediaLibrary"] = _ => host.Library, ["get_XmlDocument"] = _ => document, ["get_Filename"] = _ => host.ProjectFile,
+        });
         container.RegisterInstance<ICurrentLsProjectService>(Fake<ICurrentLsProjectService>.Create(new() { ["get_CurrentProject"] = _ => project }));
         container.RegisterInstance<IPropertyValueSearchService>(Fake<IPropertyValueSearchService>.Create(new()
         {
@@ -66,7 +72,7 @@ internal sealed class MediaTestHost
         host.Playlists = container.Resolve<IPlaylistService>();
         host.Runtime = new TriggerRuntime(Array.Empty<ITriggerSource>(), container.Resolve<IPropertyValueSearchService>());
         container.RegisterInstance<ITriggerRuntime>(host.Runtime);
-        container.RegisterInstance<ITriggerConfigurationService>(new TriggerConfigurationService(host.TriggerFile));
+        container.RegisterInstance<ITriggerConfigurationService>(new TriggerConfigurationService(() => project));
         return host;
     }
 

@@ -12,7 +12,7 @@ namespace TorveRia.Mcp.Tests;
 public class TriggerToolsTests
 {
     [Fact]
-    public void Triggers_reach_the_runtime_and_its_configuration_file()
+    public void Triggers_reach_the_runtime_and_the_project_file()
     {
         var host = Start();
         int scene = Json(new CompositionTools().Add("Intro")).GetProperty("id").GetInt32();
@@ -36,7 +36,7 @@ public class TriggerToolsTests
         Assert.False(host.Runtime.CurrentTriggers[0].Enabled);
         Assert.Equal(GroupTransportVerb.TogglePlay, ((NorraNia.Triggers.Actions.GroupTransportAction)host.Runtime.CurrentTriggers[0].Action).Verb);
         var file = new XmlDocument();
-        file.Load(host.TriggerFile);
+        file.Load(host.ProjectFile);
         Assert.Equal(2, file.GetElementsByTagName("Action").Count);
 
         Assert.Equal(1, Json(tools.Delete(new[] { 0 })).GetProperty("count").GetInt32());

@@ -5,16 +5,13 @@ using TorveRia.Triggers.Config;
 
 namespace TorveRia.Triggers.Tests;
 
-public sealed class ConfigurationTests : IDisposable
+public sealed class ConfigurationTests
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("triggers-cfg").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     [Fact]
     public void Saved_triggers_load_back_with_their_conditions_flags_and_action_settings()
     {
-        var cfg = new TriggerConfigurationService(Path.Combine(_dir, TriggerConfigurationService.FileName));
+        var project = ProjectDouble.Create();
+        var cfg = new TriggerConfigurationService(() => project);
         var set = new SetPropertyValueActionPlaceholder(Guid.NewGuid())
         {
             OutputType = SetPropertyOutputType.MapRange, InMin = 0, InMax = 255, OutMax = 0.5,
@@ -43,10 +40,10 @@ public sealed class ConfigurationTests : IDisposable
     }
 
     [Fact]
-    public void Missing_file_loads_empty_and_an_unreadable_trigger_is_left_out()
+    public void A_project_without_triggers_loads_none_and_an_unreadable_trigger_is_left_out()
     {
-        var file = Path.Combine(_dir, "sub", TriggerConfigurationService.FileName);
-        var cfg = new TriggerConfigurationService(file);
+        var project = ProjectDouble.Create();
+        var cfg = new TriggerConfigurationService(() => project);
         Assert.Empty(cfg.Load());
 
         cfg.Save([

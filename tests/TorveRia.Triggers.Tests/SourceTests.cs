@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Modbus;
 using TorveRia.Triggers.Conditions;
 using TorveRia.Triggers.Weather;
 
@@ -96,8 +97,7 @@ public class SourceTests
         });
         try
         {
-            Trigger[] watched = [new(new AnyCondition("MODBUS", "40"), new RecordingAction()), new(new AnyCondition("MODBUS", "coil"), new RecordingAction())];
-            var source = new ModbusTriggerSource(() => ModbusTriggerSource.TargetsFor(watched, "127.0.0.1", port, 1), TimeSpan.FromMilliseconds(50));
+            var source = new ModbusTriggerSource(() => [new PollTarget("127.0.0.1", port, 1, 40, "")], TimeSpan.FromMilliseconds(50));
             var ev = await FireAsync(source, new AnyCondition("MODBUS", "40"), () => { });
             Assert.Equal(1234, ev.Value);
         }
@@ -125,8 +125,11 @@ public class SourceTests
             await ctx.Response.OutputStream.WriteAsync(body);
             ctx.Response.Close();
         });
-        var data = new WeatherData { City = "Riga", ApiKey = "key", PollingEnabled = true, PollIntervalMinutes = 10 };
-        var ev = await FireAsync(new WeatherTriggerSource(() => data, $"http://127.0.0.1:{port}/data/2.5/weather"),
+        var data = new WeatherData
+        {
+            City = "Riga", ApiKey = "key", PollingEnabled = true, PollIntervalMinutes = 10, Provider = $"http://127.0.0.1:{port}/data/2.5/weather"
+        };
+        var ev = await FireAsync(new WeatherTriggerSource(() => data),
             new RangeCondition("WEATHER", WeatherFields.Temperature, -10, 0), () => { });
         Assert.Equal(-3.5, ev.Value);
     }

@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Channels;
+using System.Xml;
+using TorveRia.Common.Interfaces;
 using TorveRia.Common.PropertyValues;
 using TorveRia.Triggers;
 using TorveRia.Triggers.Actions;
@@ -12,6 +15,22 @@ internal sealed class ListFinder(params IPropertyValueBase[] properties) : IProp
 {
     public IPropertyValueBase? Find(Guid id) => properties.FirstOrDefault(p => p.GUID == id);
     public IPropertyValueBase? FindGlobalControl(string name) => null;
+}
+
+/// <summary>A project with only its XML document (root "project") and no file, where the trigger configuration keeps the triggers.</summary>
+public class ProjectDouble : DispatchProxy
+{
+    private readonly XmlDocument _document = new();
+
+    public static ILSProject Create()
+    {
+        var project = Create<ILSProject, ProjectDouble>();
+        ((ProjectDouble)(object)project)._document.LoadXml("<project/>");
+        return project;
+    }
+
+    protected override object? Invoke(MethodInfo? method, object?[]? args) =>
+        method!.Name == "get_XmlDocument" ? _document : null;
 }
 
 /// <summary>Records the events it ran for; throws instead when told to.</summary>

@@ -21,9 +21,6 @@ namespace TorveRia.Common.Interfaces
     /// <summary>A light mesh of the 3D scene.</summary>
     public interface ILightMesh { }
 
-    /// <summary>The Modbus settings of a project.</summary>
-    public interface IModBusProjectData { }
-
     /// <summary>The data of a physical output port.</summary>
     public interface IPortData { }
 

@@ -11,47 +11,41 @@ using TorveRia.Triggers.Conditions;
 namespace TorveRia.Triggers.Config;
 
 /// <summary>
-/// Keeps the triggers in one XML file in the program's documents folder: each trigger's flags, its condition
-/// as <see cref="ConditionFactory"/> writes it, and its action as the action's type and settings.
+/// Keeps the triggers in the current project: the "triggers" node of its XML document holds each trigger's flags,
+/// its condition as <see cref="ConditionFactory"/> writes it, and its action as the action's type and settings.
+/// A save also writes the node into the project's file at once when the project has one, the rest of the file
+/// as it was.
 /// </summary>
 /// <remarks>
 /// An action is stored as its type name and the values of its public properties of plain types (numbers, text,
 /// flags, ids, enums), plus its text map rules. It is read back through the constructor whose parameters all have
 /// a stored value, and the remaining settable properties. A trigger that cannot be read back is left out and
-/// logged; a file that is not XML throws.
+/// logged.
 /// </remarks>
 public sealed class TriggerConfigurationService : ITriggerConfigurationService
 {
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-    public const string FileName = "Triggers.xml";
+    public const string NodeName = "triggers";
 
-    private readonly Func<string> _location;
+    private readonly Func<ILSProject?> _project;
 
-    /// <summary>Stores <see cref="FileName"/> in <see cref="ISettingsService.PathProgrammDocs"/>.</summary>
-    public TriggerConfigurationService(ISettingsService settings)
+    /// <summary>Keeps the triggers in the project the function returns (the current one).</summary>
+    public TriggerConfigurationService(Func<ILSProject?> project)
     {
-        _location = () => Path.Combine(settings.PathProgrammDocs, FileName);
+        _project = project;
     }
 
-    /// <summary>Stores the triggers in the given file.</summary>
-    public TriggerConfigurationService(string location)
-    {
-        _location = () => location;
-    }
-
-    public string Location => _location();
+    /// <summary>The current project's file; empty while it has none.</summary>
+    public string Location => _project()?.Filename ?? string.Empty;
 
     public IReadOnlyList<Trigger> Load()
     {
-        var file = Location;
-        if (!File.Exists(file))
+        if (_project()?.XmlDocument?.DocumentElement?.SelectSingleNode(NodeName) is not XmlElement triggers)
             return Array.Empty<Trigger>();
 
-        var doc = new XmlDocument();
-        doc.Load(file);
         var list = new List<Trigger>();
-        foreach (XmlElement node in doc.DocumentElement!.GetElementsByTagName("Trigger"))
+        foreach (XmlElement node in triggers.SelectNodes("Trigger")!)
         {
             try
             {
@@ -62,7 +56,7 @@ public sealed class TriggerConfigurationService : ITriggerConfigurationService
             }
             catch (Exception ex)
             {
-                Log.Warn(ex, "Trigger {0} in {1} could not be read and is left out", list.Count, file);
+                Log.Warn(ex, "Trigger {0} of the project {1} could not be read and is left out", list.Count, Location);
             }
         }
         return list;
@@ -70,10 +64,11 @@ public sealed class TriggerConfigurationService : ITriggerConfigurationService
 
     public void Save(IEnumerable<Trigger> triggers)
     {
-        var doc = new XmlDocument();
-        doc.AppendChild(doc.CreateXmlDeclaration("1.0", "utf-8", null));
-        var root = doc.CreateElement("Triggers");
-        doc.AppendChild(root);
+        var project = _project() ?? throw new InvalidOperationException("No project is open.");
+        var doc = project.XmlDocument;
+        if (doc.DocumentElement!.SelectSingleNode(NodeName) is XmlNode old)
+            doc.DocumentElement.RemoveChild(old);
+        var root = (XmlElement)doc.DocumentElement.AppendChild(doc.CreateElement(NodeName))!;
         foreach (var trigger in triggers)
         {
             var node = doc.CreateElement("Trigger");
@@ -86,12 +81,17 @@ public sealed class TriggerConfigurationService : ITriggerConfigurationService
             root.AppendChild(node);
         }
 
+        if (!File.Exists(project.Filename))
+            return;
+        var file = new XmlDocument();
+        file.Load(project.Filename);
+        if (file.DocumentElement!.SelectSingleNode(NodeName) is XmlNode stored)
+            file.DocumentElement.RemoveChild(stored);
+        file.DocumentElement.AppendChild(file.ImportNode(root, true));
         // Written beside the file and moved over it, so a failed save leaves the last good file.
-        var file = Location;
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
-        var temp = file + ".tmp";
-        doc.Save(temp);
-        File.Move(temp, file, overwrite: true);
+        var temp = project.Filename + ".tmp";
+        file.Save(temp);
+        File.Move(temp, project.Filename, overwrite: true);
     }
 
     private static XmlElement WriteAction(IAction action, XmlDocument doc)

@@ -7,7 +7,8 @@ using TorveRia.Common.Interfaces;
 namespace TorveRia.Triggers.Weather;
 
 /// <summary>
-/// Weather in: polls the project's weather provider every PollIntervalMinutes while PollingEnabled, and reports
+/// Weather in: polls the project's weather provider (its Provider when that is a URL, else <see cref="DefaultProviderUrl"/>)
+/// or its CustomUrl every PollIntervalMinutes while PollingEnabled, and reports
 /// each field whose value changed as a "WEATHER" event. With the provider, the addresses are those of
 /// <see cref="WeatherFields"/> (numbers as double, metric units; sunrise and sunset as local "HH:mm"). With a
 /// CustomUrl, the addresses and values come from CustomFields: the value at each Path, numbers times Scale plus
@@ -17,7 +18,7 @@ public sealed class WeatherTriggerSource : ITriggerSource
 {
     private static readonly Logger Log = LogManager.GetCurrentClassLogger();
 
-    /// <summary>The provider's current-weather endpoint, unless the program's setting names another.</summary>
+    /// <summary>The provider's current-weather endpoint, unless the project's Provider names another.</summary>
     public const string DefaultProviderUrl = "https://api.openweathermap.org/data/2.5/weather";
 
     /// <summary>How often the project is looked at again while polling is off.</summary>
@@ -43,18 +44,15 @@ public sealed class WeatherTriggerSource : ITriggerSource
     ];
 
     private readonly Func<IWeatherProjectData?> _data;
-    private readonly string _providerUrl;
     private readonly HttpClient _http;
     private readonly bool _ownsHttp;
     private readonly Dictionary<string, object> _last = new(StringComparer.OrdinalIgnoreCase);
 
     /// <param name="data">The weather settings of the current project; null while no project is loaded.</param>
-    /// <param name="providerUrl">The provider's current-weather endpoint; <see cref="DefaultProviderUrl"/> when null.</param>
     /// <param name="http">The client to use; a new one when null.</param>
-    public WeatherTriggerSource(Func<IWeatherProjectData?> data, string? providerUrl = null, HttpClient? http = null)
+    public WeatherTriggerSource(Func<IWeatherProjectData?> data, HttpClient? http = null)
     {
         _data = data ?? throw new ArgumentNullException(nameof(data));
-        _providerUrl = string.IsNullOrWhiteSpace(providerUrl) ? DefaultProviderUrl : providerUrl;
         _ownsHttp = http == null;
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
     }
@@ -147,8 +145,9 @@ public sealed class WeatherTriggerSource : ITriggerSource
         var place = data.Latitude != 0 || data.Longitude != 0
             ? string.Create(CultureInfo.InvariantCulture, $"lat={data.Latitude}&lon={data.Longitude}")
             : "q=" + Uri.EscapeDataString(data.City ?? string.Empty);
-        var separator = _providerUrl.Contains('?') ? "&" : "?";
-        return $"{_providerUrl}{separator}{place}&appid={Uri.EscapeDataString(data.ApiKey ?? string.Empty)}&units=metric";
+        var provider = Uri.IsWellFormedUriString(data.Provider, UriKind.Absolute) ? data.Provider : DefaultProviderUrl;
+        var separator = provider.Contains('?') ? "&" : "?";
+        return $"{provider}{separator}{place}&appid={Uri.EscapeDataString(data.ApiKey ?? string.Empty)}&units=metric";
     }
 
     /// <summary>One "Name: value" header a line.</summary>

@@ -6,11 +6,12 @@ namespace TorveRia.Services;
 /// <summary>
 /// Finds property values for triggers, the web board and the MCP tools: by GUID in the current
 /// project's compositions, and the global controls by name. The one global control is "brightness",
-/// the master level (0..1) of the output.
+/// the master level (0..1) of the output; its id is the same at every start, so triggers bound to it stay bound.
 /// </summary>
 public sealed class PropertyValueSearchService : IPropertyValueSearchService
 {
     public const string BrightnessName = "brightness";
+    public static readonly Guid BrightnessId = new("6f1c2b0e-4d7a-4b8e-9a51-b1a5e0c7d201");
 
     private readonly ICurrentLsProjectService _projects;
 
@@ -19,6 +20,7 @@ public sealed class PropertyValueSearchService : IPropertyValueSearchService
         _projects = projects;
         Brightness = new DoublePropertyValue(BrightnessName, BrightnessName) { Minimum = 0, Maximum = 1 };
         Brightness.Value = 1;
+        Brightness.AssignGuid(BrightnessId);
     }
 
     public DoublePropertyValue Brightness { get; }

@@ -86,12 +86,6 @@ public sealed class SettingsService : ISettingsService
     public bool WebServerAllowHttp { get => Get(d => d.WebServerAllowHttp); set => Set(d => d.WebServerAllowHttp = value); }
     public string WebServerAddress { get => Get(d => d.WebServerAddress); set => Set(d => d.WebServerAddress = value); }
 
-    /// <summary>Host of the Modbus TCP device that MODBUS triggers poll.</summary>
-    public string TriggerModbusHost { get => Get(d => d.TriggerModbusHost); set => Set(d => d.TriggerModbusHost = value); }
-
-    /// <summary>Current-weather endpoint of WEATHER triggers; empty means the provider's public endpoint.</summary>
-    public string WeatherProviderUrl { get => Get(d => d.WeatherProviderUrl); set => Set(d => d.WeatherProviderUrl = value); }
-
     /// <summary>The stored form; property names are the file's keys.</summary>
     public sealed class SettingsData
     {
@@ -111,8 +105,6 @@ public sealed class SettingsService : ISettingsService
         public string WebServerPassword { get; set; } = "admin";
         public bool WebServerAllowHttp { get; set; }
         public string WebServerAddress { get; set; } = "";
-        public string TriggerModbusHost { get; set; } = "127.0.0.1";
-        public string WeatherProviderUrl { get; set; } = "";
         public RemoteSettingsSnapshot Remote { get; set; } = new();
     }
 }

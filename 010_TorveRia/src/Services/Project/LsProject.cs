@@ -17,9 +17,9 @@ namespace TorveRia.Services.Project;
 /// <summary>
 /// The project root: one project XML document and the stores read from and written to it. Each
 /// store keeps its own node under the root element; nodes no store claims (such as the web
-/// controls' layout) stay in the document as they were read. The model stores (patch, groups, media
+/// controls' layout and the triggers) stay in the document as they were read. The model stores (patch, groups, media
 /// library, scene, devices) are the NorraNia classes of TorveRia.Mcp; a store left null (video cache,
-/// screens, Modbus, weather) is neither read nor written.
+/// screens) is neither read nor written.
 /// </summary>
 public sealed class LsProject : ILSProject
 {
@@ -40,6 +40,8 @@ public sealed class LsProject : ILSProject
         Scene = new Scene(Patch);
         ArtNetProjectData = new ArtNetProjectData();
         DmxUsbStorage = new DmxUsbStorage();
+        ModBusProjectData = new ModBusProjectData();
+        WeatherProjectData = new WeatherProjectData();
     }
 
     public static XmlDocument NewDocument()
@@ -93,6 +95,7 @@ public sealed class LsProject : ILSProject
         VideoStorage?.SaveToXml(doc);
         DmxUsbStorage?.SaveToXml(doc);
         ArtNetProjectData?.SaveToXml(doc);
+        ModBusProjectData?.SaveToXml(doc);
         WeatherProjectData?.SaveToXml(doc);
 
         string? folder = Path.GetDirectoryName(Path.GetFullPath(filename));
@@ -130,6 +133,7 @@ public sealed class LsProject : ILSProject
         VideoStorage?.LoadFromFile(doc);
         DmxUsbStorage?.LoadFromXml(doc);
         ArtNetProjectData?.LoadFromXml(doc);
+        ModBusProjectData?.LoadFromXml(doc);
         WeatherProjectData?.LoadFromXml(doc);
         reporter.Progress = 100;
         return Task.CompletedTask;
