@@ -2,7 +2,9 @@ using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 using NLog;
+using TorveRia.Common.Utils;
 using TorveRia.Triggers.Conditions;
 
 namespace TorveRia.Triggers;
@@ -24,7 +26,7 @@ public sealed class ArtNetTriggerSource : ITriggerSource
 
     private readonly IPEndPoint _endPoint;
     private readonly Dictionary<int, byte[]> _levels = new();
-    private UdpClient? _udp;
+    private SharedUdpPort.Membership? _udp;
 
     /// <param name="port">The UDP port to listen on.</param>
     /// <param name="listenAddress">The local address to bind; null listens on every interface.</param>
@@ -35,19 +37,23 @@ public sealed class ArtNetTriggerSource : ITriggerSource
 
     public string SourceId => "ARTNET";
 
-    /// <summary>Binds the port when the stream starts (shared, so other Art-Net listeners on this machine keep
-    /// working) and closes it when the stream ends.</summary>
+    /// <summary>Joins the port's socket in this process when the stream starts (shared, so the program's other
+    /// Art-Net listeners and other programs on this machine keep working; see <see cref="SharedUdpPort"/>) and
+    /// leaves it when the stream ends.</summary>
     public async IAsyncEnumerable<ITriggerEvent> ListenAsync([EnumeratorCancellation] CancellationToken ct)
     {
-        var udp = new UdpClient(_endPoint.AddressFamily);
-        udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        udp.Client.Bind(_endPoint);
+        var packets = Channel.CreateUnbounded<byte[]>(new UnboundedChannelOptions { SingleReader = true });
+        var udp = SharedUdpPort.Join(_endPoint, true, r => packets.Writer.TryWrite(r.Buffer));
         _udp = udp;
         try
         {
-            await foreach (var packet in UdpReceiveLoop.ReceiveAllAsync(udp, Log, "Art-Net", ct).ConfigureAwait(false))
+            while (true)
             {
-                foreach (var ev in ReadDmx(packet.Buffer))
+                byte[] packet;
+                try { packet = await packets.Reader.ReadAsync(ct).ConfigureAwait(false); }
+                catch (OperationCanceledException) { yield break; }
+                catch (ChannelClosedException) { yield break; }
+                foreach (var ev in ReadDmx(packet))
                     yield return ev;
             }
         }

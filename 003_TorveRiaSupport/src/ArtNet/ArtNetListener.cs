@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Text;
+using TorveRia.Common.Utils;
 
 namespace TorveRia.Support.ArtNet;
 
@@ -26,9 +27,7 @@ public sealed class ArtNetListener : IDisposable
     private readonly bool _shared;
     private readonly Dictionary<string, Sender> _senders = new();
     private readonly HashSet<string> _self;
-    private UdpClient? _udp;
-    private CancellationTokenSource? _cts;
-    private Task? _loop;
+    private SharedUdpPort.Membership? _udp;
 
     public ArtNetListener(int port) : this(port, null, false) { }
 
@@ -45,35 +44,18 @@ public sealed class ArtNetListener : IDisposable
 
     public int Port { get; }
 
+    /// <summary>Присоединяется к сокету порта в процессе (<see cref="SharedUdpPort"/>): все приёмники программы видят каждый пакет.</summary>
     public void Start()
     {
         if (_udp is not null) return;
-        var udp = new UdpClient(AddressFamily.InterNetwork);
-        try
-        {
-            if (_shared) udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-            udp.EnableBroadcast = true;
-            udp.Client.Bind(new IPEndPoint(_bind, Port));
-        }
-        catch
-        {
-            udp.Dispose();
-            throw;
-        }
-        _udp = udp;
-        _cts = new CancellationTokenSource();
-        _loop = Task.Run(() => ReceiveLoopAsync(udp, _cts.Token));
+        _udp = SharedUdpPort.Join(new IPEndPoint(_bind, Port), _shared,
+            r => Observe(r.RemoteEndPoint.Address.ToString(), r.Buffer, DateTime.Now, Environment.TickCount64));
     }
 
     public void Stop()
     {
-        _cts?.Cancel();
         _udp?.Dispose();
         _udp = null;
-        try { _loop?.Wait(TimeSpan.FromSeconds(1)); } catch (Exception) { }
-        _loop = null;
-        _cts?.Dispose();
-        _cts = null;
     }
 
     public void Dispose() => Stop();
@@ -124,19 +106,6 @@ public sealed class ArtNetListener : IDisposable
     public IEnumerable<Sender> Snapshot()
     {
         lock (_senders) return _senders.Values.ToArray();
-    }
-
-    private async Task ReceiveLoopAsync(UdpClient udp, CancellationToken ct)
-    {
-        while (!ct.IsCancellationRequested)
-        {
-            UdpReceiveResult r;
-            try { r = await udp.ReceiveAsync(ct); }
-            catch (OperationCanceledException) { return; }
-            catch (ObjectDisposedException) { return; }
-            catch (SocketException) { if (ct.IsCancellationRequested) return; continue; }
-            Observe(r.RemoteEndPoint.Address.ToString(), r.Buffer, DateTime.Now, Environment.TickCount64);
-        }
     }
 
     /// <summary>Учитывает один датаграм от <paramref name="address"/>.</summary>

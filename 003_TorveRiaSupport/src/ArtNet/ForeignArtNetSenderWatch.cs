@@ -39,6 +39,9 @@ public sealed class ForeignArtNetSenderWatch : IForeignArtNetSenderMonitor, IDis
         _disabled = System.Environment.GetEnvironmentVariable("LS_DISABLE_FOREIGN_ARTNET_WATCH") == "1";
     }
 
+    /// <summary>The Art-Net UDP port watched.</summary>
+    public int Port { get; init; } = ArtNetListener.DefaultPort;
+
     public void Start()
     {
         // Calling Start twice is harmless, since an existing timer is kept and no second one is
@@ -66,7 +69,7 @@ public sealed class ForeignArtNetSenderWatch : IForeignArtNetSenderMonitor, IDis
                 {
                     // The listener is created on every tick while the engine runs and the port is
                     // unavailable, so a busy port retries every two seconds and logs each failure.
-                    var l = new ArtNetListener(6454, null, true);
+                    var l = new ArtNetListener(Port, null, true);
                     try { l.Start(); _listener = l; }
                     catch (System.Exception ex) { Log.Info("Foreign Art-Net watch: port not available ({0})", ex.Message); l.Dispose(); }
                 }
