@@ -11,12 +11,15 @@ public sealed class RemoteToolRegistry
         All = tools.ToArray();
     }
 
-    /// <summary>Инструменты программы: сведения, состояние, эфир Art-Net, система, пакет диагностики.</summary>
+    /// <summary>Инструменты программы: сведения, состояние, проект, настройки, эфир Art-Net, плееры, система, пакет диагностики.</summary>
     public static RemoteToolRegistry CreateDefault() => new(
     [
         new AppInfoTool(),
         new AppStateTool(),
+        new ProjectSummaryTool(),
+        new SettingsReadTool(),
         new ArtNetListenTool(),
+        new PlayersStatusTool(),
         new SystemQueryTool(),
         new DiagnosticsBundleTool(),
     ]);
