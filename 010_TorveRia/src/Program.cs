@@ -55,10 +55,10 @@ public static class Program
         }
 
         SettingsService settings = new(docs);
-        settings.Load();
-        if (!File.Exists(settings.FilePath)) settings.Save();
         ConfigureLogging(settings.PathProgrammDocs);
         Log.Info("TorveRia {0} starting; documents folder {1}", typeof(Program).Assembly.GetName().Version, settings.PathProgrammDocs);
+        settings.Load();
+        if (!File.Exists(settings.FilePath)) settings.Save();
 
         using CancellationTokenSource stopping = new();
         Console.CancelKeyPress += (_, e) =>
@@ -228,12 +228,16 @@ public static class Program
 
         ICalendarEventService calendar = container.Resolve<ICalendarEventService>();
         calendar.StartManager();
+        if (calendar is CalendarEventService scheduler) scheduler.LoadCalendarState();
         if (settings.StartSchedulerOnStartup) calendar.CurrentRunState = CalendarRunState.Run;
         Log.Info("Scheduler: started ({0})", calendar.CurrentRunState);
 
         RedundancyService redundancy = container.Resolve<RedundancyService>();
         redundancy.Start();
-        Log.Info("Redundancy: {0}", redundancy.Settings.Enabled ? "started" : "off (not enabled in its settings)");
+        string socketError = redundancy.Status().SocketError;
+        if (!redundancy.Settings.Enabled) Log.Info("Redundancy: off (not enabled in its settings)");
+        else if (socketError.Length > 0) Log.Warn("Redundancy: not started - port {0} cannot be opened ({1}); TorveRia runs on without it", redundancy.Settings.Port, socketError);
+        else Log.Info("Redundancy: started");
 
         container.Resolve<IDeviceDiagnosticsService>().Start();
         Log.Info("Device diagnostics: started");
@@ -277,7 +281,7 @@ public static class Program
                 await container.Resolve<IProjectIoService>().LoadAsync(document, Path.GetFullPath(file));
                 return;
             }
-            catch (Exception ex) when (ex is IOException or XmlException or UnauthorizedAccessException)
+            catch (Exception ex)
             {
                 Log.Error(ex, "Project: {0} could not be opened", file);
             }
@@ -332,7 +336,12 @@ public static class Program
 
         Try("Foreign Art-Net sender watch", () => container.Resolve<IForeignArtNetSenderMonitor>().Stop());
         Try("Device diagnostics", () => container.Resolve<IDeviceDiagnosticsService>().Stop());
-        Try("Scheduler", () => container.Resolve<ICalendarEventService>().StopManager());
+        Try("Scheduler", () =>
+        {
+            ICalendarEventService calendar = container.Resolve<ICalendarEventService>();
+            calendar.SaveCalendarState();
+            calendar.StopManager();
+        });
         Try("Redundancy", () => container.Resolve<RedundancyService>().Stop());
         Try("MCP server", () => container.Resolve<IMcpServerService>().Stop());
         Try("Web server", () => container.Resolve<IWebServerService>().Stop());

@@ -149,4 +149,50 @@ public sealed class StartTests : IDisposable
             (new DateTime(2026, 1, 9, 22, 0, 0), new DateTime(2026, 1, 10, 2, 0, 0)),
         ], spans);
     }
+
+    // The start and the stop as Program runs them: a project that does not open, the scheduler's state.
+
+    [Fact]
+    public async Task A_project_with_a_bad_value_opens_as_an_empty_project()
+    {
+        IContainerExtension c = Container();
+        Directory.CreateDirectory(_docs);
+        string file = Path.Combine(_docs, "bad.ls");
+        File.WriteAllText(file, """<project version="1.0" demo="0"><mediaLibrary><composition id="first" header="Intro" /></mediaLibrary></project>""");
+        try
+        {
+            await Program.StartAsync(c, file, CancellationToken.None);
+            ILSProject project = c.Resolve<ICurrentLsProjectService>().CurrentProject!;
+            Assert.Equal((string.Empty, 5), (project.Filename, project.ProjectMediaLibrary.MediaItemCompositions.Count));
+            Assert.DoesNotContain(project.ProjectMediaLibrary.MediaItemCompositions, m => m.Header == "Intro");
+        }
+        finally
+        {
+            await Program.StopAsync(c);
+        }
+    }
+
+    [Fact]
+    public async Task The_scheduler_run_state_and_fade_come_back_after_a_restart()
+    {
+        IContainerExtension first = Container();
+        await Program.StartAsync(first, null, CancellationToken.None);
+        ICalendarEventService calendar = first.Resolve<ICalendarEventService>();
+        calendar.CurrentRunState = CalendarRunState.Run;
+        calendar.EventFadeEnabled = false;
+        calendar.EventFadeSeconds = 4;
+        await Program.StopAsync(first);
+
+        IContainerExtension second = Container();
+        try
+        {
+            await Program.StartAsync(second, null, CancellationToken.None);
+            ICalendarEventService again = second.Resolve<ICalendarEventService>();
+            Assert.Equal((CalendarRunState.Run, false, 4), (again.CurrentRunState, again.EventFadeEnabled, again.EventFadeSeconds));
+        }
+        finally
+        {
+            await Program.StopAsync(second);
+        }
+    }
 }
