@@ -4,7 +4,7 @@ using NLog;
 
 namespace TorveRia.Triggers;
 
-/// <summary>The receive loop the UDP trigger sources (ARTNET, OSC) share.</summary>
+/// <summary>The receive loop of the OSC trigger source.</summary>
 internal static class UdpReceiveLoop
 {
     /// <summary>The datagrams that reach <paramref name="udp"/> until <paramref name="ct"/> is cancelled or the
