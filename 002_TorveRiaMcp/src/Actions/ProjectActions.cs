@@ -40,18 +40,20 @@ public sealed class ProjectActions : IProjectActions
     private readonly ICurrentLsProjectService _projects;
     private readonly IProjectIoService _io;
     private readonly NorraNia.LSEngine _engine;
+    private readonly ILastProjectManager _lastProjects;
     /// <summary>
     /// Serialises save, open, new and collect made through this class so two of them never overlap.
     /// </summary>
     private readonly SemaphoreSlim _gate = new(1, 1);
 
     public ProjectActions(IMcpDispatcher dispatcher, ICurrentLsProjectService projects, IProjectIoService io,
-        NorraNia.LSEngine engine)
+        NorraNia.LSEngine engine, ILastProjectManager lastProjects)
     {
         _dispatcher = dispatcher;
         _projects = projects;
         _io = io;
         _engine = engine;
+        _lastProjects = lastProjects;
     }
 
     public object Status() => _dispatcher.Invoke(() =>
@@ -124,6 +126,8 @@ public sealed class ProjectActions : IProjectActions
                     // Only Save As moves the current file name; a plain save keeps the existing
                     // one.
                     Preferences.CurrentFileName = target;
+                    _projects.CurrentProject!.Filename = target;
+                    _lastProjects.UpProject(target);
                     if (savePoint != null)
                     {
                         GlobalCommands.CommandsManager.MarkSaved(savePoint);

@@ -10,8 +10,8 @@ namespace TorveRia.Services;
 /// <summary>
 /// Opens and saves whole projects: a load builds a new project root from the XML document and makes
 /// it current (through the loading guard) and reads the playlists, a save writes the current project with
-/// the playlists and the project roles; both move the file to
-/// the top of the recent list. The root element carries the version it was saved with and the demo flag.
+/// the playlists and the project roles. A load, and a save into the project's own file, move the file
+/// to the top of the recent list; a save of a copy (backup, package, transfer) leaves it alone. The root element carries the version it was saved with and the demo flag.
 /// </summary>
 public sealed class ProjectIoService : IProjectIoService
 {
@@ -107,7 +107,7 @@ public sealed class ProjectIoService : IProjectIoService
         {
             Interlocked.Decrement(ref _operations);
         }
-        _lastProjects.UpProject(filename);
+        if (filename == project.Filename) _lastProjects.UpProject(filename);
         Log.Info("Project saved: {0}", filename);
     }
 

@@ -98,7 +98,6 @@ public sealed class LsProject : ILSProject
         string? folder = Path.GetDirectoryName(Path.GetFullPath(filename));
         if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
         doc.Save(filename);
-        Filename = filename;
     }
 
     public Task SaveAsync(string outFilename, SaveOptions options)
