@@ -138,7 +138,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
             catch (Exception) { continue; }
 
             long tx = stats.BytesSent, rx = stats.BytesReceived;
-            long txp = stats.UnicastPacketsSent + stats.NonUnicastPacketsSent;
+            long txp = stats.UnicastPacketsSent + (OperatingSystem.IsLinux() ? 0 : stats.NonUnicastPacketsSent); // Linux does not count it
             long rxp = stats.UnicastPacketsReceived + stats.NonUnicastPacketsReceived;
             double txBps = 0, rxBps = 0, txPps = 0, rxPps = 0;
             NicSample sample;
@@ -303,7 +303,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
         var engine = Engine();
         var info = new DiagnosticsEngineInfo(
             engine?.Status == RunStatus.Running,
-            null,
+            SuppressedReason(),
             engine?.IsSendOverloaded ?? false,
             engine?.SendActualTicksPerSecond ?? 0,
             NorraNia.Properties.Settings.Default.ArtNetFps,
@@ -314,8 +314,8 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
             OfflineAfterSeconds,
             _lastPoll,
             _polls,
-            _pollError,
-            _listenerError);
+            _pollError ?? "",
+            _listenerError ?? "");
 
         _snapshot = new DeviceDiagnosticsSnapshot(info, devices, _events.ToArray(),
             devices.Count(d => DevicePresenceRules.CountsAsProblem(d.Issues)),
@@ -333,6 +333,17 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     {
         try { return _services.Resolve<IForeignArtNetSenderMonitor>()?.Snapshot() ?? []; }
         catch (Exception) { return []; }
+    }
+
+    /// <summary>Why the output is held back: the redundancy reason while this node may not send, else "".</summary>
+    private string SuppressedReason()
+    {
+        try
+        {
+            var redundancy = _services.Resolve<TorveRia.Common.Interfaces.Redundancy.IRedundancyService>();
+            return redundancy is not null && redundancy.Settings.Enabled && redundancy.Status() is { OutputSuppressed: true } s ? s.Reason : "";
+        }
+        catch (Exception) { return ""; }
     }
 
     private ILSProject? Project()
