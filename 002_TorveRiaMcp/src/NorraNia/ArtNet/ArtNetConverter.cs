@@ -88,7 +88,28 @@ namespace NorraNia.ArtNet
             set => SetProperty(ref _visible, value);
         }
 
-        public string SubnetWarning => string.Empty;
+        /// <summary>
+        /// Non-empty when <see cref="IPUnicast"/> is outside the IPv4 subnet of the card the converter sends on:
+        /// its own card when it has one, else the engine's.
+        /// </summary>
+        public string SubnetWarning
+        {
+            get
+            {
+                PhysicalAddress mac = UseCustomNetworkInterface ? PhysicalAddress : LSEngine.Instance?.ArtNetEngine?.DefaultPhysicalAddress;
+                if (mac == null || IPUnicast == null || IPUnicast.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || IPUnicast.Equals(IPAddress.Any))
+                    return string.Empty;
+                NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetPhysicalAddress().Equals(mac));
+                UnicastIPAddressInformation card = nic?.GetIPProperties().UnicastAddresses
+                    .FirstOrDefault(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
+                if (card == null) return string.Empty;
+                byte[] ip = IPUnicast.GetAddressBytes(), own = card.Address.GetAddressBytes();
+                for (int bit = 0; bit < card.PrefixLength; bit++)
+                    if (((ip[bit / 8] ^ own[bit / 8]) & (0x80 >> (bit % 8))) != 0)
+                        return $"{IPUnicast} is outside the subnet of {nic.Name} ({card.Address}/{card.PrefixLength})";
+                return string.Empty;
+            }
+        }
 
         /// <summary>Gives the converter the given number of ports (new ones at the end, removed ones from the end).</summary>
         public void SetPortCount(int count)
