@@ -7,6 +7,8 @@ using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Interfaces.Redundancy;
 using TorveRia.Common.Redundancy;
+using TorveRia.Web.Services;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace TorveRia.Services;
 
@@ -15,8 +17,9 @@ namespace TorveRia.Services;
 /// datagrams of RedundancyProtocol, on the settings' port), reads the peer's, and lets
 /// RedundancyRules decide whether it holds the air (Active) or stands by; it starts or stops the
 /// Art-Net output to match. Takeover asks the peer to yield, release puts this node in manual
-/// standby and asks the peer to take over. A project transfer sends the current project file over
-/// TCP on the same port; the receiver stores it under Redundancy/Received in the documents folder.
+/// standby and asks the peer to take over. A project transfer sends the current project file (with media:
+/// the package the web download collects) over TCP on the same port; the receiver stores it under
+/// Redundancy/Received in the documents folder.
 /// </summary>
 public sealed class RedundancyService : IRedundancyService, IDisposable
 {
@@ -384,7 +387,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
         return null;
     }
 
-    /// <summary>Sends the current project file to the peer; the media flag is not supported by this transfer.</summary>
+    /// <summary>Sends the current project file to the peer; with media, first packs it with its media as the web download does.</summary>
     public string? StartProjectTransfer(bool includeMedia)
     {
         RedundancySettings settings = Settings;
@@ -395,19 +398,52 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
         lock (_gate)
         {
             if (_transfer.Phase is RedundancyTransferPhase.Packing or RedundancyTransferPhase.Sending) return "busy";
-            _transfer.Phase = RedundancyTransferPhase.Sending;
+            _transfer.Phase = includeMedia ? RedundancyTransferPhase.Packing : RedundancyTransferPhase.Sending;
             _transfer.FileName = Path.GetFileName(file);
             _transfer.BytesSent = 0;
-            _transfer.BytesTotal = new FileInfo(file).Length;
+            _transfer.BytesTotal = includeMedia ? 0 : new FileInfo(file).Length;
             _transfer.StartedUtc = DateTime.UtcNow;
             _transfer.FinishedUtc = null;
             _transfer.Error = string.Empty;
         }
-        _ = Task.Run(() => SendProjectAsync(peer, settings, file));
+        _ = Task.Run(() => includeMedia ? PackAndSendAsync(peer, settings) : SendProjectAsync(peer, settings, file, Path.GetFileName(file)));
         return null;
     }
 
-    private async Task SendProjectAsync(IPAddress peer, RedundancySettings settings, string file)
+    /// <summary>Collects the project with its media into a package (ProjectPackageService) and sends that.</summary>
+    private async Task PackAndSendAsync(IPAddress peer, RedundancySettings settings)
+    {
+        ProjectPackageService packages = new(NullLogger<ProjectPackageService>.Instance);
+        string token = packages.StartPack(collect: true);
+        ProjectPackageService.PackageStatus? status;
+        while ((status = packages.Status(token))?.State == ProjectPackageService.PackageState.Pending) await Task.Delay(100);
+        if (!packages.TryTake(token, out string package, out string name, out _))
+        {
+            lock (_gate)
+            {
+                _transfer.Phase = RedundancyTransferPhase.Failed;
+                _transfer.Error = status?.ErrorCode ?? "pack-failed";
+                _transfer.FinishedUtc = DateTime.UtcNow;
+            }
+            return;
+        }
+        try
+        {
+            lock (_gate)
+            {
+                _transfer.Phase = RedundancyTransferPhase.Sending;
+                _transfer.FileName = name;
+                _transfer.BytesTotal = new FileInfo(package).Length;
+            }
+            await SendProjectAsync(peer, settings, package, name);
+        }
+        finally
+        {
+            File.Delete(package);
+        }
+    }
+
+    private async Task SendProjectAsync(IPAddress peer, RedundancySettings settings, string file, string name)
     {
         try
         {
@@ -415,7 +451,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
             await client.ConnectAsync(peer, settings.Port);
             await using NetworkStream stream = client.GetStream();
             JsonObject header = RedundancyProtocol.CommandBody(RedundancyProtocol.OpProject, _instanceId, DateTime.UtcNow);
-            header["name"] = Path.GetFileName(file);
+            header["name"] = name;
             header["size"] = new FileInfo(file).Length;
             header["hash"] = FileHash(file);
             byte[] head = RedundancyProtocol.Encode(header, settings.SharedKey);
