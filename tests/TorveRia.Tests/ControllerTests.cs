@@ -1,5 +1,8 @@
+using System.IO.Compression;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Http.Json;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 using Prism.Ioc;
 using TorveRia.Common;
@@ -90,13 +93,16 @@ public sealed class ControllerTests
         string backup = (await Json(await client.PostAsync("api/projects/backup", null))).GetProperty("filename").GetString()!;
         Assert.True(File.Exists(backup) && ProjectBackups.IsBackupFile(backup));
 
-        string token = (await Json(await client.PostAsJsonAsync("api/projects/package", new { collect = false }))).GetProperty("token").GetString()!;
+        string token = (await Json(await client.PostAsJsonAsync("api/projects/package", new { collect = true }))).GetProperty("token").GetString()!;
         string state = "pending";
         for (int i = 0; i < 100 && state == "pending"; i++, await Task.Delay(100))
             state = (await Json(await client.GetAsync($"api/projects/package/{token}/status"))).GetProperty("state").GetString()!;
         Assert.Equal("ready", state);
         byte[] package = await client.GetByteArrayAsync($"api/projects/package/{token}");
-        Assert.NotEmpty(package);
+        Assert.Contains(new ZipArchive(new MemoryStream(package)).Entries, e => e.FullName == Path.GetFileName(file));
+        // the backup and the package are copies: the project stays in its file, at the head of the recent list
+        Assert.Equal(file, (await Json(await client.GetAsync("api/projects/current"))).GetProperty("filename").GetString());
+        Assert.Equal(file, (await Json(await client.GetAsync("api/projects/recent")))[0].GetProperty("filename").GetString());
 
         HttpResponseMessage bad = await client.PostAsync("api/projects/upload?name=notes.txt", new ByteArrayContent([1, 2, 3]));
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
@@ -110,17 +116,18 @@ public sealed class ControllerTests
         (HttpClient client, _) = await _web.SignedInAsync();
         await OpenProjectAsync(client);
 
-        Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync("api/compositions"))).ValueKind);
+        Assert.Empty((await Json(await client.GetAsync("api/compositions"))).EnumerateArray());
         JsonElement current = await Json(await client.GetAsync("api/compositions/current"));
-        Assert.Equal(0, current.GetProperty("id").GetInt32());
-        Assert.True(current.TryGetProperty("header", out _) && current.TryGetProperty("elapsed", out _));
+        Assert.Equal((0, "", 0d), (current.GetProperty("id").GetInt32(), current.GetProperty("header").GetString(), current.GetProperty("elapsed").GetDouble()));
         Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync("api/compositions/play/987654", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/compositions/stop", null)).StatusCode);
 
-        Assert.Equal(JsonValueKind.Object, (await Json(await client.GetAsync("api/groups"))).ValueKind);
+        JsonElement ungrouped = Assert.Single((await Json(await client.GetAsync("api/groups"))).GetProperty("targets").EnumerateArray());
+        Assert.True(ungrouped.GetProperty("isUngrouped").GetBoolean());
+        Assert.Equal(0, ungrouped.GetProperty("fixtureCount").GetInt32());
         Assert.True((await Json(await client.GetAsync("api/triggers/board"))).GetProperty("projectOpen").GetBoolean());
         Assert.True((await Json(await client.GetAsync("api/triggers/status"))).GetProperty("projectOpen").GetBoolean());
-        Assert.Equal(JsonValueKind.Array, (await Json(await client.GetAsync("api/triggers"))).ValueKind);
+        Assert.Empty((await Json(await client.GetAsync("api/triggers"))).EnumerateArray());
     }
 
     [Fact]
@@ -152,8 +159,13 @@ public sealed class ControllerTests
         Directory.CreateDirectory(Path.GetDirectoryName(log)!);
         File.WriteAllText(log, "2026-01-01 10:00:00.0000|INFO|Web server: started\n");
 
-        Assert.Equal(JsonValueKind.Object, (await Json(await client.GetAsync("api/diagnostics/status"))).ValueKind);
-        Assert.Equal(JsonValueKind.Object, (await Json(await client.GetAsync("api/diagnostics/summary"))).ValueKind);
+        // device diagnostics has not been set going here: its empty snapshot
+        JsonElement engine = (await Json(await client.GetAsync("api/diagnostics/status"))).GetProperty("engine");
+        Assert.Equal((false, "", "", ""), (engine.GetProperty("running").GetBoolean(), engine.GetProperty("suppressedReason").GetString(),
+            engine.GetProperty("pollError").GetString(), engine.GetProperty("listenerError").GetString()));
+        Assert.Equal(0, (await Json(await client.GetAsync("api/diagnostics/summary"))).GetProperty("total").GetInt32());
+        Assert.Equal(NetworkInterface.GetAllNetworkInterfaces().Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback).Select(n => n.Name),
+            (await Json(await client.GetAsync("api/diagnostics/nics"))).EnumerateArray().Select(n => n.GetProperty("name").GetString()));
         Assert.Equal(1, (await Json(await client.GetAsync("api/log"))).GetProperty("total").GetInt32());
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/log/clear", null)).StatusCode);
         Assert.Equal(0, (await Json(await client.GetAsync("api/log"))).GetProperty("total").GetInt32());
@@ -162,8 +174,10 @@ public sealed class ControllerTests
         for (int i = 0; i < 30 && metrics.StatusCode == HttpStatusCode.ServiceUnavailable; i++, await Task.Delay(200))
             metrics = await client.GetAsync("api/system/metrics");
         Assert.True((await Json(metrics)).GetProperty("memoryTotalBytes").GetInt64() > 0);
-        Assert.Equal(JsonValueKind.Object, (await Json(await client.GetAsync("api/system/info"))).ValueKind);
-        Assert.Equal(JsonValueKind.Object, (await Json(await client.GetAsync("api/system/history?metric=0&hours=1"))).ValueKind);
+        JsonElement info = await Json(await client.GetAsync("api/system/info"));
+        Assert.Equal((RuntimeInformation.OSDescription, ""), (info.GetProperty("windowsVersion").GetString(), info.GetProperty("licenseKey").GetString()));
+        JsonElement history = await Json(await client.GetAsync("api/system/history?metric=0&hours=1"));
+        Assert.Equal(3600, history.GetProperty("to").GetInt64() - history.GetProperty("from").GetInt64());
         Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync("api/system/history?metric=9")).StatusCode);
     }
 
@@ -182,6 +196,7 @@ public sealed class ControllerTests
     public async Task Redundancy_pairs_with_a_backup_on_loopback_and_hands_the_air_over()
     {
         (HttpClient client, _) = await _web.SignedInAsync();
+        string file = await OpenProjectAsync(client);
         int port = WebHostFixture.FreePort();
         ((RedundancyService)_web.Container.Resolve<IRedundancyService>()).LocalAddress = IPAddress.Loopback;
         using RedundancyService backup = new(new SettingsService(Path.Combine(_web.Docs, "backup")),
@@ -194,6 +209,14 @@ public sealed class ControllerTests
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsJsonAsync("api/redundancy/settings", new { enabled = true, role = 1, peerAddress = "" })).StatusCode);
         Assert.Equal("127.0.0.2", (await Json(await client.PostAsJsonAsync("api/redundancy/settings", primary))).GetProperty("peerAddress").GetString());
         await RedundancyStatusAsync(client, s => s.GetProperty("peerOnline").GetBoolean() && State(s.GetProperty("local")) == 2 && State(s.GetProperty("peer")) == 3);
+
+        // with media the project goes over as the package the web download collects
+        string zip = Path.GetFileNameWithoutExtension(file) + ".zip";
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/redundancy/send-project?media=true", null)).StatusCode);
+        await RedundancyStatusAsync(client, s => s.GetProperty("transfer").GetProperty("phase").GetInt32() == 3 && s.GetProperty("transfer").GetProperty("fileName").GetString() == zip);
+        for (int i = 0; i < 50 && !backup.Status().Events.Any(e => e.Detail == "received " + zip); i++) await Task.Delay(100);
+        using (ZipArchive received = ZipFile.OpenRead(Path.Combine(backup.ReceivedFolder, zip)))
+            Assert.Contains(received.Entries, e => e.FullName == Path.GetFileName(file));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsync("api/redundancy/release", null)).StatusCode);
         JsonElement released = await RedundancyStatusAsync(client, s => State(s.GetProperty("local")) == 3 && State(s.GetProperty("peer")) == 2);

@@ -180,7 +180,8 @@ public sealed class WebHostTests
         await scene.ConnectAsync(new Uri(ws, "ws/scene"), CancellationToken.None);
         byte[] buffer = new byte[4096];
         WebSocketReceiveResult first = await scene.ReceiveAsync(buffer, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10));
-        Assert.Matches("\"t\":\"(hello|unavailable)\"", Encoding.UTF8.GetString(buffer, 0, first.Count));
+        // the scene renderer is a stand-in that is never available
+        Assert.Equal("{\"t\":\"unavailable\"}", Encoding.UTF8.GetString(buffer, 0, first.Count));
 
         using ClientWebSocket preview = new();
         preview.Options.SetRequestHeader("Cookie", _web.CookieHeader(cookies));
