@@ -44,11 +44,12 @@ public sealed class ProjectTriggerTests : IDisposable
         c.Resolve<ICurrentLsProjectService>().EndLoad();
     }
 
-    /// <summary>The project opened, saved to <see cref="ProjectFile"/>, then its triggers saved (into the file at once).</summary>
+    /// <summary>The project opened, saved as <see cref="ProjectFile"/>, then its triggers saved (into the file at once).</summary>
     private async Task<IContainerExtension> SaveAsync(LsProject project, params Trigger[] triggers)
     {
         IContainerExtension c = Container();
         Open(c, project);
+        project.Filename = ProjectFile; // as Save As names the project before it saves
         await c.Resolve<IProjectIoService>().SaveAsync(ProjectFile, new SaveOptions());
         c.Resolve<ITriggerConfigurationService>().Save(triggers);
         return c;
