@@ -46,7 +46,7 @@ namespace TorveRia.Common.Redundancy
         public DateTime? StartedUtc { get; set; }
         public DateTime? FinishedUtc { get; set; }
 
-        /// <summary>Laatste foutmelding (leeg bij succes of nog niet gebruikt).</summary>
+        /// <summary>Code van de laatste fout (leeg bij succes of nog niet gebruikt).</summary>
         public string Error { get; set; } = string.Empty;
     }
 

@@ -122,7 +122,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
         }
         catch (SocketException ex)
         {
-            _socketError = ex.Message;
+            _socketError = ex.SocketErrorCode.ToString();
             Log.Warn(ex, "Redundancy: port {0} cannot be opened", settings.Port);
             _udp?.Dispose();
             _udp = null;
@@ -267,7 +267,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
         }
         catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
         {
-            _socketError = ex.Message;
+            _socketError = (ex as SocketException)?.SocketErrorCode.ToString() ?? nameof(SocketError.OperationAborted);
         }
     }
 
@@ -477,8 +477,9 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
             lock (_gate)
             {
                 _transfer.Phase = RedundancyTransferPhase.Failed;
-                _transfer.Error = ex.Message;
+                _transfer.Error = ex is SocketException ? "peer-offline" : "send-failed";
                 _transfer.FinishedUtc = DateTime.UtcNow;
+                AddEvent("error", $"transfer:{_transfer.Error}");
             }
         }
     }
