@@ -127,6 +127,9 @@ public sealed class TriggerActions : ITriggerActions {
 			case "set_property":
 			case "set_text": {
 				var target = ResolveTarget(a);
+				// A web control made without an address is addressed by its target property's id, as the web board sets it.
+				if (condition.Address.Length == 0 && condition.SourceId.StartsWith("WEB", StringComparison.Ordinal))
+					condition.Address = target.GUID.ToString();
 				// A string target is always built as a text action even when set_property was
 				// asked for, so option fields like constant or ranges are ignored for it.
 				if (a.Kind.Trim().ToLowerInvariant() == "set_text" || target is IPropertyValue<string>) {
