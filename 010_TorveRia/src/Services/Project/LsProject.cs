@@ -75,7 +75,10 @@ public sealed class LsProject : ILSProject
 
     public void Resize(Size size) => ProjectMediaLibrary?.Resize(size);
 
-    /// <summary>Writes every store into the document, stamps the program's version and writes the file.</summary>
+    /// <summary>
+    /// Writes every store into the document, stamps the program's version and writes the file; the
+    /// previous version of the file is kept in Backups next to it.
+    /// </summary>
     public void Save(string filename, SaveOptions options)
     {
         XmlDocument doc = XmlDocument;
@@ -98,9 +101,7 @@ public sealed class LsProject : ILSProject
         ModBusProjectData?.SaveToXml(doc);
         WeatherProjectData?.SaveToXml(doc);
 
-        string? folder = Path.GetDirectoryName(Path.GetFullPath(filename));
-        if (!string.IsNullOrEmpty(folder)) Directory.CreateDirectory(folder);
-        doc.Save(filename);
+        FileTools.ReplaceWithBackup(Path.GetFullPath(filename), doc, options?.Streamed);
     }
 
     public Task SaveAsync(string outFilename, SaveOptions options)
