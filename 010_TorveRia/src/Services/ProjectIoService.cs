@@ -11,7 +11,8 @@ namespace TorveRia.Services;
 /// Opens and saves whole projects: a load builds a new project root from the XML document and makes
 /// it current (through the loading guard) and reads the playlists, a save writes the current project with
 /// the playlists and the project roles. A load, and a save into the project's own file, move the file
-/// to the top of the recent list; a save of a copy (backup, package, transfer) leaves it alone. The root element carries the version it was saved with and the demo flag.
+/// to the top of the recent list and mark the project saved; a save of a copy (backup, package, transfer)
+/// leaves both alone. The root element carries the version it was saved with and the demo flag.
 /// </summary>
 public sealed class ProjectIoService : IProjectIoService
 {
@@ -96,6 +97,7 @@ public sealed class ProjectIoService : IProjectIoService
     public async Task SaveAsync(string filename, SaveOptions options)
     {
         ILSProject project = _current.CurrentProject ?? throw new InvalidOperationException("No project is open.");
+        object savePoint = GlobalCommands.CommandsManager.CaptureSavePoint();
         Interlocked.Increment(ref _operations);
         try
         {
@@ -107,7 +109,11 @@ public sealed class ProjectIoService : IProjectIoService
         {
             Interlocked.Decrement(ref _operations);
         }
-        if (filename == project.Filename) _lastProjects.UpProject(filename);
+        if (filename == project.Filename)
+        {
+            _lastProjects.UpProject(filename);
+            GlobalCommands.CommandsManager.MarkSaved(savePoint);
+        }
         Log.Info("Project saved: {0}", filename);
     }
 
