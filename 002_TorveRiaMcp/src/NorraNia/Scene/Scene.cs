@@ -11,6 +11,7 @@ using NorraNia.UniverseLight.Spline;
 using OpenTK.Mathematics;
 using TorveRia.Common;
 using TorveRia.Common.Interfaces;
+using TorveRia.Common.Utils;
 using TorveRiaWPFControls.Commands;
 
 namespace NorraNia
@@ -111,11 +112,16 @@ namespace NorraNia
 
             var scene = document.CreateElement("Scene");
             EnvironmentSettings.SaveToXml(document, scene);
-            foreach (var node in TreeViewManager.Root.Nodes.ToList()) SaveNode(document, scene, node);
+            // A collect writes the background image and the model files as its collector returns them.
+            var collector = options?.Collector;
+            if (collector is not null && scene.LastChild is XmlElement environment)
+                environment.SetAttribute(nameof(IEnvironmentSettings.BackgroundTexturePath),
+                    collector.CollectFile(environment.GetAttribute(nameof(IEnvironmentSettings.BackgroundTexturePath))));
+            foreach (var node in TreeViewManager.Root.Nodes.ToList()) SaveNode(document, scene, node, collector);
             root.AppendChild(scene);
         }
 
-        private static void SaveNode(XmlDocument document, XmlNode parent, Node node)
+        private static void SaveNode(XmlDocument document, XmlNode parent, Node node, ProjectCollector collector)
         {
             var e = document.CreateElement(node.Tag is Group ? "Folder" : "Item");
             switch (node.Tag)
@@ -128,17 +134,17 @@ namespace NorraNia
                     e.SetAttribute("Locked", Bool(g.Locked));
                     break;
                 case SceneItem item when node.Tag is not ControlPoint and not Camera.OpenglCamera:
-                    SaveItem(e, item);
+                    SaveItem(e, item, collector);
                     break;
                 default:
                     return;
             }
 
-            foreach (var child in node.Nodes.ToList()) SaveNode(document, e, child);
+            foreach (var child in node.Nodes.ToList()) SaveNode(document, e, child, collector);
             parent.AppendChild(e);
         }
 
-        private static void SaveItem(XmlElement e, SceneItem item)
+        private static void SaveItem(XmlElement e, SceneItem item, ProjectCollector collector)
         {
             e.SetAttribute("Kind", item switch
             {
@@ -171,7 +177,8 @@ namespace NorraNia
                         e.SetAttribute("Pixels", pixels.ToString(CultureInfo.InvariantCulture));
                     break;
                 case SceneImportedModel model:
-                    e.SetAttribute("File", model.FilePath ?? string.Empty);
+                    var file = model.FilePath ?? string.Empty;
+                    e.SetAttribute("File", collector?.CollectFile(file) ?? file);
                     e.SetAttribute("Normals", model.NormalsMode.ToString());
                     e.SetAttribute("SmoothAngle", model.SmoothAngle.ToString(CultureInfo.InvariantCulture));
                     break;
