@@ -89,7 +89,7 @@ namespace NorraNia.ArtNet
         }
 
         /// <summary>
-        /// Non-empty when <see cref="IPUnicast"/> is outside the IPv4 subnet of the card the converter sends on:
+        /// Non-empty when <see cref="IPUnicast"/> is outside every IPv4 subnet of the card the converter sends on:
         /// its own card when it has one, else the engine's.
         /// </summary>
         public string SubnetWarning
@@ -100,14 +100,14 @@ namespace NorraNia.ArtNet
                 if (mac == null || IPUnicast == null || IPUnicast.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork || IPUnicast.Equals(IPAddress.Any))
                     return string.Empty;
                 NetworkInterface nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n => n.GetPhysicalAddress().Equals(mac));
-                UnicastIPAddressInformation card = nic?.GetIPProperties().UnicastAddresses
-                    .FirstOrDefault(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
-                if (card == null) return string.Empty;
-                byte[] ip = IPUnicast.GetAddressBytes(), own = card.Address.GetAddressBytes();
-                for (int bit = 0; bit < card.PrefixLength; bit++)
-                    if (((ip[bit / 8] ^ own[bit / 8]) & (0x80 >> (bit % 8))) != 0)
-                        return $"{IPUnicast} is outside the subnet of {nic.Name} ({card.Address}/{card.PrefixLength})";
-                return string.Empty;
+                List<UnicastIPAddressInformation> cards = nic?.GetIPProperties().UnicastAddresses
+                    .Where(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToList();
+                if (cards == null || cards.Count == 0) return string.Empty;
+                byte[] ip = IPUnicast.GetAddressBytes();
+                bool Inside(UnicastIPAddressInformation card) => Enumerable.Range(0, card.PrefixLength)
+                    .All(bit => ((ip[bit / 8] ^ card.Address.GetAddressBytes()[bit / 8]) & (0x80 >> (bit % 8))) == 0);
+                if (cards.Any(Inside)) return string.Empty;
+                return $"{IPUnicast} is outside the subnet of {nic.Name} ({string.Join(", ", cards.Select(c => $"{c.Address}/{c.PrefixLength}"))})";
             }
         }
 
