@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Xml;
 using NLog;
@@ -137,7 +138,8 @@ public static class Program
         container.RegisterSingleton<ICurrentLsProjectService, CurrentLsProjectService>();
         container.RegisterSingleton<ILastProjectManager, LastProjectManager>();
         container.RegisterSingleton<IProjectIoService, ProjectIoService>();
-        container.RegisterSingleton<IArtNetEngine, ArtNetEngine>();
+        // The Art-Net card chosen through the remote settings (settings.json) comes back at each start.
+        container.RegisterSingleton<IArtNetEngine>(_ => new ArtNetEngine { DefaultPhysicalAddress = PhysicalAddress.TryParse(settings.Remote.ArtNet.PhysicalAddress, out PhysicalAddress? card) ? card : PhysicalAddress.None });
         container.RegisterSingleton<IRemoteSettingsService, RemoteSettingsService>();
         container.RegisterSingleton<IMediaPlayer, MediaPlayer>();
         container.RegisterSingleton<IGroupPlaybackService, GroupPlaybackService>();
