@@ -2,7 +2,12 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Prism.Ioc;
+using TorveRia.Common;
+using TorveRia.Common.Enums;
+using TorveRia.Common.Interfaces;
 using TorveRia.Support.Core;
+using static TorveRia.Support.Tests.DeviceDiagnosticsTests;
 
 namespace TorveRia.Support.Tests;
 
@@ -29,6 +34,18 @@ public sealed class RemoteToolsTests : SupportTestBase
         Assert.Equal(false, (bool?)j["license"]!["active"]);
         Assert.Equal("1", (string?)j["envLs"]!["LS_TEST_MARK"]);
         Assert.DoesNotContain("productKey", j.ToJsonString());
+    }
+
+    [Fact]
+    public async Task ProjectSummary_counts_the_universes_of_each_DMX_port()
+    {
+        IArtNetConverter Converter(params PhysicalPortMode[] modes) => Fake.Of<IArtNetConverter>(("UniverseCount", 1),
+            ("PortList", new FastObservableCollection<IPhysicalPort>(modes.Select(m => Fake.Of<IPhysicalPort>(("PortMode", m))))));
+        var data = Fake.Of<IArtNetProjectData>(("AllConverters", new[]
+            { Converter(PhysicalPortMode.Dmx, PhysicalPortMode.Dmx), Converter(PhysicalPortMode.Dmx, PhysicalPortMode.Dmx, PhysicalPortMode.Dmx, PhysicalPortMode.Rs485) }));
+        Container.RegisterInstance(Fake.Of<ICurrentLsProjectService>(("CurrentProject", Fake.Of<ILSProject>(("ArtNetProjectData", data)))));
+
+        Assert.Equal(5, (int?)(await Invoke("project.summary", "{}"))["universes"]);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using TorveRia.Common.Enums;
 using TorveRia.Common.Interfaces;
 using TorveRia.Common.Interfaces.Diagnostics;
 using TorveRia.Common.Interfaces.Remote;
@@ -36,7 +37,8 @@ public sealed class ProjectSummaryTool : IRemoteTool
         Count("calendarEvents", () => project.CalendarEventStorage?.Events?.Count);
         Count("converters", () => project.ArtNetProjectData?.AllConverters()?.Count());
         Count("players", () => project.ArtNetProjectData?.TorveRiaPlayerCollection?.Count());
-        Count("universes", () => project.ArtNetProjectData?.AllConverters()?.Sum(c => c.UniverseCount));
+        // As the program counts them: each DMX port sends the converter's universe count.
+        Count("universes", () => project.ArtNetProjectData?.AllConverters()?.Sum(c => c.PortList?.Count(p => p.PortMode == PhysicalPortMode.Dmx) * Math.Max(1, c.UniverseCount) ?? 0));
         return Task.FromResult(RemoteToolResult.Json(j));
     }
 }
