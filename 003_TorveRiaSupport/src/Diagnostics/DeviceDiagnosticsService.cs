@@ -40,6 +40,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     private int _polls;
     private DateTime? _lastPoll;
     private string? _pollError;
+    private string? _pollErrorDetail;
     private string? _listenerError;
     private long _stamp;
 
@@ -56,7 +57,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
         lock (_lock)
         {
             if (_timer is not null) return;
-            AddEvent(DiagnosticsEventKind.Started, Guid.Empty, "", "диагностика устройств запущена");
+            AddEvent(DiagnosticsEventKind.Started, Guid.Empty, "", "Device diagnostics");
             _timer = new Timer(_ => Tick(), null, TimeSpan.Zero, TimeSpan.FromSeconds(PollIntervalSeconds));
         }
     }
@@ -207,8 +208,8 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
         catch (Exception e)
         {
             listener.Dispose();
-            if (_listenerError != e.Message) Log.Info("Device diagnostics: port {0} not available ({1})", Port, e.Message);
-            _listenerError = e.Message;
+            if (_listenerError != FailureCode(e)) Log.Info("Device diagnostics: port {0} not available ({1})", Port, e.Message);
+            _listenerError = FailureCode(e);
         }
     }
 
@@ -242,16 +243,16 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     private void Poll(List<Row> rows)
     {
         if (_listener is null) return;
-        string? error = null;
+        string? error = null, code = null;
         foreach (var ip in rows.Select(r => r.Ip).Where(ip => ip is not null && ip != "0.0.0.0").Distinct())
         {
             try { _listener.SendArtPoll(new IPEndPoint(IPAddress.Parse(ip!), Port)); }
-            catch (Exception e) { error = $"{ip}: {e.Message}"; }
+            catch (Exception e) { error = $"{ip}: {e.Message}"; code = FailureCode(e); }
         }
         _polls++;
         _lastPoll = DateTime.UtcNow;
-        if (error is not null && error != _pollError) AddEvent(DiagnosticsEventKind.PollError, Guid.Empty, "", error);
-        _pollError = error;
+        if (error is not null && error != _pollErrorDetail) AddEvent(DiagnosticsEventKind.PollError, Guid.Empty, "", error);
+        (_pollError, _pollErrorDetail) = (code, error);
     }
 
     private void Publish(List<Row> rows)
@@ -318,10 +319,18 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
             _listenerError ?? "");
 
         _snapshot = new DeviceDiagnosticsSnapshot(info, devices, _events.ToArray(),
-            devices.Count(d => DevicePresenceRules.CountsAsProblem(d.Issues)),
+            devices.Count(d => DevicePresenceRules.CountsAsProblem(d.Issues)) + foreign.Count + (info.Overloaded ? 1 : 0),
             devices.Count(d => d.Presence == DevicePresence.Offline),
             ++_stamp, now);
     }
+
+    /// <summary>The code the page shows for a poll that could not be sent or a port that could not be opened.</summary>
+    public static string FailureCode(Exception e) => (e as SocketException)?.SocketErrorCode switch
+    {
+        SocketError.NetworkUnreachable or SocketError.HostUnreachable => "unreachable",
+        SocketError.AddressAlreadyInUse => "port-in-use",
+        _ => "failed"
+    };
 
     private void AddEvent(string kind, Guid uid, string device, string detail)
     {
