@@ -57,7 +57,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
         lock (_lock)
         {
             if (_timer is not null) return;
-            AddEvent(DiagnosticsEventKind.Started, Guid.Empty, "", "Device diagnostics");
+            AddEvent(DiagnosticsEventKind.Started, Guid.Empty, "", "диагностика устройств запущена");
             _timer = new Timer(_ => Tick(), null, TimeSpan.Zero, TimeSpan.FromSeconds(PollIntervalSeconds));
         }
     }
