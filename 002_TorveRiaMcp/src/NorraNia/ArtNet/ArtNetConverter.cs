@@ -104,8 +104,11 @@ namespace NorraNia.ArtNet
                     .Where(u => u.Address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork).ToList();
                 if (cards == null || cards.Count == 0) return string.Empty;
                 byte[] ip = IPUnicast.GetAddressBytes();
-                bool Inside(UnicastIPAddressInformation card) => Enumerable.Range(0, card.PrefixLength)
-                    .All(bit => ((ip[bit / 8] ^ card.Address.GetAddressBytes()[bit / 8]) & (0x80 >> (bit % 8))) == 0);
+                bool Inside(UnicastIPAddressInformation card)
+                {
+                    byte[] own = card.Address.GetAddressBytes();
+                    return Enumerable.Range(0, card.PrefixLength).All(bit => ((ip[bit / 8] ^ own[bit / 8]) & (0x80 >> (bit % 8))) == 0);
+                }
                 if (cards.Any(Inside)) return string.Empty;
                 return $"{IPUnicast} is outside the subnet of {nic.Name} ({string.Join(", ", cards.Select(c => $"{c.Address}/{c.PrefixLength}"))})";
             }
