@@ -208,8 +208,9 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
         catch (Exception e)
         {
             listener.Dispose();
-            if (_listenerError != FailureCode(e)) Log.Info("Device diagnostics: port {0} not available ({1})", Port, e.Message);
-            _listenerError = FailureCode(e);
+            string code = FailureCode(e);
+            if (_listenerError != code) Log.Info("Device diagnostics: port {0} not available ({1})", Port, e.Message);
+            _listenerError = code;
         }
     }
 
