@@ -66,4 +66,27 @@ public sealed class RedundancyPageTests
             service.Apply(new RedundancySettings { PeerAddress = "127.0.0.1" });
         }
     }
+
+    [Fact]
+    public async Task A_heartbeat_that_goes_through_after_a_failed_one_clears_the_socket_error()
+    {
+        ICurrentLsProjectService current = _web.Container.Resolve<ICurrentLsProjectService>();
+        current.BeginLoad(new LsProject { Filename = new string('x', 40_000) }); // a heartbeat too big for one datagram
+        current.EndLoad();
+        RedundancyService service = (RedundancyService)_web.Container.Resolve<IRedundancyService>();
+        service.LocalAddress = IPAddress.Loopback;
+        try
+        {
+            Assert.Null(service.Apply(new RedundancySettings { Enabled = true, PeerAddress = "127.0.0.1", Port = WebHostFixture.FreePort(), SharedKey = "k", HeartbeatMs = 200 }));
+            for (int i = 0; i < 50 && service.Status().SocketError == ""; i++) await Task.Delay(100);
+            Assert.Equal(nameof(SocketError.MessageSize), service.Status().SocketError);
+            current.CurrentProject!.Filename = "small.ls";
+            for (int i = 0; i < 50 && service.Status().SocketError != ""; i++) await Task.Delay(100);
+            Assert.Equal("", service.Status().SocketError);
+        }
+        finally
+        {
+            service.Apply(new RedundancySettings { PeerAddress = "127.0.0.1" });
+        }
+    }
 }

@@ -264,6 +264,7 @@ public sealed class RedundancyService : IRedundancyService, IDisposable
         try
         {
             await udp.SendAsync(data, data.Length, new IPEndPoint(peer, settings.Port));
+            _socketError = string.Empty;
         }
         catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
         {
