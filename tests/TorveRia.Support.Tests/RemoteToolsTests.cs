@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
@@ -41,11 +42,24 @@ public sealed class RemoteToolsTests : SupportTestBase
     {
         IArtNetConverter Converter(params PhysicalPortMode[] modes) => Fake.Of<IArtNetConverter>(("UniverseCount", 1),
             ("PortList", new FastObservableCollection<IPhysicalPort>(modes.Select(m => Fake.Of<IPhysicalPort>(("PortMode", m))))));
-        var data = Fake.Of<IArtNetProjectData>(("AllConverters", new[]
+        var data = Fake.Of<IArtNetProjectData>(("TorveRiaPlayerCollection", Array.Empty<IBaseTorveRiaPlayer>()), ("StandaloneConverters", new[]
             { Converter(PhysicalPortMode.Dmx, PhysicalPortMode.Dmx), Converter(PhysicalPortMode.Dmx, PhysicalPortMode.Dmx, PhysicalPortMode.Dmx, PhysicalPortMode.Rs485) }));
         Container.RegisterInstance(Fake.Of<ICurrentLsProjectService>(("CurrentProject", Fake.Of<ILSProject>(("ArtNetProjectData", data)))));
 
         Assert.Equal(5, (int?)(await Invoke("project.summary", "{}"))["universes"]);
+    }
+
+    [Fact]
+    public async Task ProjectSummary_leaves_out_the_internal_converter_of_a_player_that_does_not_use_it()
+    {
+        IArtNetConverter Converter(string header) => Fake.Of<IArtNetConverter>(("Header", header), ("UniverseCount", 1),
+            ("PortList", new FastObservableCollection<IPhysicalPort>(new[] { Fake.Of<IPhysicalPort>(("PortMode", PhysicalPortMode.Dmx)) })));
+        IArtNetConverter[] outs = [Converter("Internal"), Converter("Converter")];
+        var player = Fake.Of<IBaseTorveRiaPlayer>(("UseInternalConverter", false), ("ArtNodeOutList", new ObservableCollection<IArtNetConverter>(outs)));
+        var data = Fake.Of<IArtNetProjectData>(("AllConverters", outs), ("TorveRiaPlayerCollection", new[] { player }), ("StandaloneConverters", Array.Empty<IArtNetConverter>()));
+        Container.RegisterInstance(Fake.Of<ICurrentLsProjectService>(("CurrentProject", Fake.Of<ILSProject>(("ArtNetProjectData", data)))));
+
+        Assert.Equal(1, (int?)(await Invoke("project.summary", "{}"))["universes"]);
     }
 
     [Fact]

@@ -37,8 +37,9 @@ public sealed class ProjectSummaryTool : IRemoteTool
         Count("calendarEvents", () => project.CalendarEventStorage?.Events?.Count);
         Count("converters", () => project.ArtNetProjectData?.AllConverters()?.Count());
         Count("players", () => project.ArtNetProjectData?.TorveRiaPlayerCollection?.Count());
-        // As the program counts them: each DMX port sends the converter's universe count.
-        Count("universes", () => project.ArtNetProjectData?.AllConverters()?.Sum(c => c.PortList?.Count(p => p.PortMode == PhysicalPortMode.Dmx) * Math.Max(1, c.UniverseCount) ?? 0));
+        // As the program counts them: each DMX port sends the converter's universe count; a player's internal converter counts only while the player uses it.
+        Count("universes", () => project.ArtNetProjectData?.TorveRiaPlayerCollection?.SelectMany(p => p.ArtNodeOutList.Where(c => c != null && (p.UseInternalConverter || c.Header != "Internal")))
+            .Concat(project.ArtNetProjectData.StandaloneConverters).Sum(c => c.PortList?.Count(p => p.PortMode == PhysicalPortMode.Dmx) * Math.Max(1, c.UniverseCount) ?? 0));
         return Task.FromResult(RemoteToolResult.Json(j));
     }
 }
