@@ -131,6 +131,14 @@ public sealed class ControllerTests
     }
 
     [Fact]
+    public async Task The_panels_master_dial_at_128_is_kept_as_128()
+    {
+        (HttpClient client, _) = await _web.SignedInAsync();
+        Assert.Equal(HttpStatusCode.NoContent, (await client.PostAsJsonAsync("api/triggers/master", new { value = 128 })).StatusCode);
+        Assert.Equal(128, (await Json(await client.GetAsync("api/triggers/status"))).GetProperty("master").GetDouble());
+    }
+
+    [Fact]
     public async Task Calendar_events_are_created_listed_on_the_timeline_and_deleted()
     {
         (HttpClient client, _) = await _web.SignedInAsync();

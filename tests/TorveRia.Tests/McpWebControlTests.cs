@@ -41,7 +41,7 @@ public sealed class McpWebControlTests : IDisposable
 
         board.SetValue(slider.PropertyId, "0.25", slider.Type);
         var brightness = (DoublePropertyValue)c.Resolve<IPropertyValueSearchService>().FindGlobalControl("brightness")!;
-        for (int i = 0; i < 100 && brightness.Value == 1; i++) await Task.Delay(100);
+        for (int i = 0; i < 100 && brightness.Value == 255; i++) await Task.Delay(100);
         Assert.Equal(0.25, brightness.Value, 6);
     }
 }

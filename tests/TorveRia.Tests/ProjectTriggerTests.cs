@@ -55,7 +55,7 @@ public sealed class ProjectTriggerTests : IDisposable
         return c;
     }
 
-    /// <summary>Opens the file in a new container and runs its trigger runtime until the master brightness leaves 1.</summary>
+    /// <summary>Opens the file in a new container and runs its trigger runtime until the master brightness leaves 255.</summary>
     private async Task<double> BrightnessAfterTriggersAsync()
     {
         IContainerExtension c = Container();
@@ -63,7 +63,7 @@ public sealed class ProjectTriggerTests : IDisposable
         var brightness = (DoublePropertyValue)c.Resolve<IPropertyValueSearchService>().FindGlobalControl("brightness")!;
         await using ITriggerRuntime runtime = c.Resolve<ITriggerRuntime>();
         await runtime.StartAsync();
-        for (int i = 0; i < 100 && brightness.Value == 1; i++) await Task.Delay(100);
+        for (int i = 0; i < 100 && brightness.Value == 255; i++) await Task.Delay(100);
         return brightness.Value;
     }
 

@@ -6,7 +6,7 @@ namespace TorveRia.Services;
 /// <summary>
 /// Finds property values for triggers, the web board and the MCP tools: by GUID in the current
 /// project's compositions, and the global controls by name. The one global control is "brightness",
-/// the master level (0..1) of the output; its id is the same at every start, so triggers bound to it stay bound.
+/// the master level (0..255) of the output; its id is the same at every start, so triggers bound to it stay bound.
 /// </summary>
 public sealed class PropertyValueSearchService : IPropertyValueSearchService
 {
@@ -18,8 +18,8 @@ public sealed class PropertyValueSearchService : IPropertyValueSearchService
     public PropertyValueSearchService(ICurrentLsProjectService projects)
     {
         _projects = projects;
-        Brightness = new DoublePropertyValue(BrightnessName, BrightnessName) { Minimum = 0, Maximum = 1 };
-        Brightness.Value = 1;
+        Brightness = new DoublePropertyValue(BrightnessName, BrightnessName) { Minimum = 0, Maximum = 255 };
+        Brightness.Value = 255;
         Brightness.AssignGuid(BrightnessId);
     }
 
