@@ -239,7 +239,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
     private static Row ConverterRow(IArtNetConverter c, string? owner)
         => new(c.Uid, DiagnosedDeviceKind.Converter, c.Header, owner, c.IPUnicast?.ToString(), c.Mac,
             c.StartUniverse, c.UniverseCount, c.PortList?.Count ?? 0, c.Status == RunStatus.Error,
-            string.IsNullOrEmpty(c.SubnetWarning) ? null : c.SubnetWarning);
+            c.SubnetWarning is { Length: > 0 } warning ? warning : null);
 
     private void Poll(List<Row> rows)
     {
