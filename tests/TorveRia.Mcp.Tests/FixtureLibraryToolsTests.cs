@@ -36,6 +36,24 @@ public class FixtureLibraryToolsTests
     }
 
     [Fact]
+    public void User_fixture_moved_to_another_manufacturer_is_linked_in_that_folder()
+    {
+        var host = Start();
+        var tools = new FixtureLibraryTools();
+        int acme = Json(tools.CreateManufacturer("Acme")).GetProperty("manufacturer_id").GetInt32();
+        int beta = Json(tools.CreateManufacturer("Beta")).GetProperty("manufacturer_id").GetInt32();
+        var mode = new FixtureModeSpec { Channels = new() { new ChannelSpec { Type = "red" } } };
+        string Add(string name) => Json(tools.Upsert(new FixtureSpec { Name = name, Manufacturer = "Acme", Modes = new() { mode } })).GetProperty("fixture").GetProperty("fixture_ref").GetString()!;
+        string kept = Add("Spot"), moved = Add("Bar");
+
+        tools.Upsert(new FixtureSpec { Manufacturer = "Beta" }, moved);
+
+        OfflineLibrary.Folder = host.Folder;
+        var links = OfflineLibrary.Load().UserFolders.Root.Children.SelectMany(f => f.Children.Select(c => (c.FixtureGuid.ToString(), f.ManufacturerId)));
+        Assert.Equal(new[] { (kept, acme), (moved, beta) }, links);
+    }
+
+    [Fact]
     public void Gdtf_file_is_imported_and_a_second_import_replaces_it_in_place()
     {
         var host = Start();

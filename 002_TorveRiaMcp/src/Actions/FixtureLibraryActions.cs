@@ -155,7 +155,14 @@ namespace TorveRia.Mcp.Actions
             if (!string.IsNullOrWhiteSpace(spec.Manufacturer))
             {
                 var m = FindManufacturer(clone, spec.Manufacturer!) ?? AddManufacturer(clone, spec.Manufacturer!.Trim());
+                var previousManufacturer = target.manufacturer;
                 target.manufacturer = m.id;
+                // A user fixture edited in place moves its tree link to the new manufacturer's folder.
+                if (!creating && !readOnlyCopy && previousManufacturer != m.id)
+                {
+                    RemoveLinks(clone.UserFolders.Root, target.guid);
+                    AddLink(clone, target);
+                }
             }
 
             // --- modes ---
@@ -364,9 +371,9 @@ namespace TorveRia.Mcp.Actions
         /// </summary>
         private static void CopyTree(LibraryTree src, LibraryTree dst)
         {
+            var children = src.Root.Children.Select(CloneNode).ToList();
             dst.Root.Children.Clear();
-            foreach (var child in src.Root.Children)
-                dst.Root.Children.Add(CloneNode(child));
+            dst.Root.Children.AddRange(children);
         }
 
         private static LibraryNode CloneNode(LibraryNode n)
