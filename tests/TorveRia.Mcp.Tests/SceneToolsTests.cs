@@ -124,6 +124,19 @@ public class SceneToolsTests
     }
 
     [Fact]
+    public void Model_normals_report_the_scene_id_that_other_tools_use()
+    {
+        var (_, scene) = SceneTestHost.Start();
+        scene.Add(new Node { Tag = new SceneImportedModel { Header = "Hall" } });
+        var tools = new SceneTools();
+        var id = Assert.Single(Ids(tools, "model"));
+
+        var models = Json(tools.SetModelNormals(new[] { id }, "flat")).GetProperty("models");
+
+        Assert.Equal(id, models[0].GetProperty("scene_id").GetString());
+    }
+
+    [Fact]
     public async Task Model_import_is_refused_without_a_model_loader()
     {
         SceneTestHost.Start();

@@ -529,7 +529,7 @@ public sealed class SceneActions : ISceneActions
             animated_skipped = animated,
             models = models.Select(m => new
             {
-                scene_id = m.Header,
+                scene_id = _ids.IdOf(m),
                 normals = normals == ImportedModelNormalsMode.FromFile ? "file"
                     : normals == ImportedModelNormalsMode.Smooth ? "smooth"
                     : normals == ImportedModelNormalsMode.Flat ? "flat" : "auto",
