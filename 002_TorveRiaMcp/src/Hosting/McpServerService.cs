@@ -244,6 +244,10 @@ namespace TorveRia.Mcp.Hosting
 			McpServerOptions.RotateToken();
 			if (_host != null)
 			{
+				// The old host is stopped here first, so its port is free before the new host binds.
+				var oldHost = _host;
+				try { oldHost.StopAsync().GetAwaiter().GetResult(); }
+				catch (Exception e) { Log.Warn(e, "MCP server stop"); }
 				// Stop clears _startRequested and Start sets it again, reloading the options with
 				// the new token.
 				Stop();
