@@ -85,4 +85,20 @@ public sealed class CrashReportTests : SupportTestBase
         Assert.True(sizes["system"] > 0);
         Assert.True(sizes["total"] >= sizes["system"] + sizes["project"]);
     }
+
+    [Fact]
+    public async Task Report_archive_of_two_crashes_holds_both()
+    {
+        using var svc = new RemoteSupportService(new RemoteToolRegistry(RemoteToolRegistry.CreateDefault().All.Where(t => t.Name != "artnet.listen")),
+            Container.Resolve<HubClient>(), Container);
+        svc.CrashReports.LiveCrashes = () => [4001, 4002];
+        var now = DateTime.UtcNow;
+        var path = await svc.BuildReportArchiveAsync(new TorveRia.Common.Interfaces.Remote.SupportReportRequest
+            { Crashes = [new UnsentCrash(4001, now.AddSeconds(-30), "show.ls"), new UnsentCrash(4002, now, "show.ls")] }, null, CancellationToken.None);
+
+        using var zip = ZipFile.OpenRead(path!);
+        var names = zip.Entries.Select(e => e.FullName).ToList();
+        Assert.Contains("crashes/4001/crash.txt", names);
+        Assert.Contains("crashes/4002/crash.txt", names);
+    }
 }

@@ -1020,12 +1020,16 @@ public sealed partial class RemoteSupportService : IRemoteSupportService, IDispo
             return await SupportReport.BuildArchiveAsync(_tools, _services, request, progress, ct);
         string? path = null;
         var crashes = request.Crashes;
+        var parts = new List<Diagnostics.PreparedReport>();
         for (var i = 0; i < crashes.Count; i++)
         {
             var build = CrashReports.Prepare([crashes[i]], false);
             using (build.Subscribe(ScaledProgress(progress, i, crashes.Count)))
-                path = (await build.Task.WaitAsync(ct)).Path;
+                parts.Add(await build.Task.WaitAsync(ct));
         }
+        path = parts.Count > 1
+            ? (await CrashReports.MergeAsync(crashes, parts, ct)).Path
+            : parts[0].Path;
 
         progress?.Report(new SupportReportProgress(100, "done", 0, 0));
         return path;
