@@ -222,8 +222,8 @@ namespace ISFLibrary
 
         /// <summary>
         /// A backslash protects the next character from splitting, and the backslash itself is
-        /// dropped here. A trailing lone backslash is dropped. There is always one more part than
-        /// there are unescaped separators, so "" yields one empty part.
+        /// kept here for the later decoding. A trailing lone backslash is kept. There is always
+        /// one more part than there are unescaped separators, so "" yields one empty part.
         /// </summary>
         private static IEnumerable<string> SplitUnescaped(string s, char sep)
         {
@@ -239,6 +239,7 @@ namespace ISFLibrary
                 }
                 if (ch == '\\')
                 {
+                    sb.Append(ch);
                     esc = true;
                     continue;
                 }

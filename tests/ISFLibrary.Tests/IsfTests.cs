@@ -122,6 +122,13 @@ public class IsfTests
     }
 
     [Fact]
+    public void Localization_DecodesEscapesOnce()
+    {
+        Assert.Equal("x", IsfLocalization.Exact(@"@a\=b=x", "a=b"));
+        Assert.Equal(@"C:\dir", IsfLocalization.Primary(@"@en=C:\\dir"));
+    }
+
+    [Fact]
     public void Condition_EnableIfLanguage()
     {
         var values = new Dictionary<string, IsfKnobValue>
