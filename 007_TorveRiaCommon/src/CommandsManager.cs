@@ -164,6 +164,7 @@ namespace TorveRia.Common
             {
                 // A cancelled or empty batch drops its items without undoing them. Dirty is
                 // refreshed because the open batch may have been what made the project dirty.
+                if (Array.Exists(items, ChangesProject)) _savedReachable = false;
                 foreach (var item in items) item.Dispose();
                 RefreshDirty();
                 return false;

@@ -51,6 +51,17 @@ public class UndoTests
     }
 
     [Fact]
+    public void Cancelled_batch_leaves_its_changes_dirty()
+    {
+        var manager = new CommandsManager();
+        int a = 0;
+        manager.BeginBatch("dropped");
+        manager.Execute(Set(v => a = (int)v, 0, 3));
+        manager.CancelBatch();
+        Assert.True(manager.IsDirty);
+    }
+
+    [Fact]
     public void New_step_after_undo_drops_redo_and_no_effect_is_not_recorded()
     {
         var manager = new CommandsManager();
