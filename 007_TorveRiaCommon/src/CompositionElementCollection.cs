@@ -48,7 +48,7 @@ namespace TorveRia.Common
                 if (Remove(mask))
                     return true;
 
-                foreach (var child in this)
+                foreach (var child in this.Where(i => i != null))
                 {
                     var result = child.Children.RemoveElementRecursively(mask);
                     if (result)
@@ -67,7 +67,8 @@ namespace TorveRia.Common
                 base.RemoveItem(index);
                 // Parent is cleared after the base removal, so change handlers still see the old
                 // parent.
-                item.Parent = null;
+                if (item != null)
+                    item.Parent = null;
             }
         }
 
@@ -77,7 +78,7 @@ namespace TorveRia.Common
             {
                 // Works on a copy because each child clears its own subtree while this list is
                 // being walked. base.ClearItems is used to skip the Parent loop in the override.
-                foreach (var item in this.ToList())
+                foreach (var item in this.Where(i => i != null).ToList())
                 {
                     item.Children.ClearRecursively();
                     item.Parent = null;
@@ -90,7 +91,7 @@ namespace TorveRia.Common
         {
             lock (Lock)
             {
-                foreach (var item in this)
+                foreach (var item in this.Where(i => i != null))
                 {
                     item.Parent = null;
                 }
