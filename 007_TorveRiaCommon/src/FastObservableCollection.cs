@@ -260,6 +260,35 @@ namespace TorveRia.Common
             }
         }
 
+        /// <inheritdoc/>
+        protected override void RemoveItem(int index)
+        {
+            lock (_locker)
+            {
+                _hashSet.Remove(this[index]);
+                base.RemoveItem(index);
+            }
+        }
+
+        /// <inheritdoc/>
+        protected override void SetItem(int index, T item)
+        {
+            lock (_locker)
+            {
+                _hashSet.Remove(this[index]);
+                if (_hashSet.Add(item))
+                {
+                    base.SetItem(index, item);
+                }
+                else
+                {
+                    // If the new item is already present, the old slot is removed instead, so
+                    // the item never appears twice.
+                    RemoveAt(index);
+                }
+            }
+        }
+
         #region Infrastructure Overrides
 
         /// <inheritdoc/>
