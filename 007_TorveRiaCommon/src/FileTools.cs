@@ -123,13 +123,13 @@ namespace TorveRia.Common
                 // If the main file is still busy and Replace failed, remove the destination and move the temp file.
                 if (File.Exists(destination))
                     RetryWhileLocked(() => File.Delete(destination));
-                File.Move(tempFile, destination);
+                RetryWhileLocked(() => File.Move(tempFile, destination));
             }
             finally
             {
-                // Runs on every path, so a temp file left after a failed fallback is still
-                // removed.
-                if (File.Exists(tempFile))
+                // Runs on every path; a leftover temp file is removed only while the destination
+                // exists, so the new content is kept if the destination is gone.
+                if (File.Exists(tempFile) && File.Exists(destination))
                     File.Delete(tempFile);
             }
 
