@@ -9,6 +9,8 @@ public class GeoTests
     [InlineData("55.7558, 37.6173", 55.7558, 37.6173)]
     [InlineData("55°45'21\"N 37°37'2\"E", 55.75583, 37.61722)]
     [InlineData("33.86 S, 151.21 E", -33.86, 151.21)]
+    [InlineData("N 40.6892 W 74.0445", 40.6892, -74.0445)]
+    [InlineData("S 33°52' W 151°12'", -33.86667, -151.2)]
     [InlineData("https://www.openstreetmap.org/?mlat=48.8584&mlon=2.2945#map=17/48.85/2.29", 48.8584, 2.2945)]
     [InlineData("https://www.google.com/maps/place/x/@40.6892,-74.0445,17z", 40.6892, -74.0445)]
     public void Coordinates_are_read_from_common_text_forms(string text, double lat, double lon)

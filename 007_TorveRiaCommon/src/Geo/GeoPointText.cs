@@ -13,11 +13,11 @@ namespace TorveRia.Common.Geo
 		private static readonly Regex QueryPair = new Regex(@"[?&](?:q|ll|query|center)=(?<lat>-?\d+(?:\.\d+)?)(?:,|%2C)\s*(?<lon>-?\d+(?:\.\d+)?)", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
 		private static readonly Regex Dms = new Regex(
-			@"(?<h1>[NSEWСЮВЗ])?\s*(?<d>\d+(?:[.,]\d+)?)\s*°\s*(?:(?<m>\d+(?:[.,]\d+)?)\s*'\s*)?(?:(?<s>\d+(?:[.,]\d+)?)\s*""\s*)?(?<h2>[NSEWСЮВЗ](?![A-Za-zА-Яа-я]))?",
+			@"(?<h1>[NSEWСЮВЗ])?\s*(?<d>\d+(?:[.,]\d+)?)\s*°\s*(?:(?<m>\d+(?:[.,]\d+)?)\s*'\s*)?(?:(?<s>\d+(?:[.,]\d+)?)\s*""\s*)?(?(h1)|(?<h2>[NSEWСЮВЗ](?![A-Za-zА-Яа-я]))?)",
 			RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
 		private static readonly Regex Dec = new Regex(
-			@"(?<h1>(?<![A-Za-zА-Яа-я])[NSEWСЮВЗ])?\s*(?<v>[-+−]?\d+(?:[.,]\d+)?)\s*(?<h2>[NSEWСЮВЗ](?![A-Za-zА-Яа-я])|[сю]\.\s*ш\.?|[вз]\.\s*д\.?)?",
+			@"(?<h1>(?<![A-Za-zА-Яа-я])[NSEWСЮВЗ])?\s*(?<v>[-+−]?\d+(?:[.,]\d+)?)\s*(?(h1)|(?<h2>[NSEWСЮВЗ](?![A-Za-zА-Яа-я])|[сю]\.\s*ш\.?|[вз]\.\s*д\.?)?)",
 			RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
 		/// <summary>Пытается извлечь координаты из текста, полученного из буфера обмена.</summary>
