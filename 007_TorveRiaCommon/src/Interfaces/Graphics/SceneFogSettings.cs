@@ -224,7 +224,7 @@ public readonly struct SceneFogSettings
         // expansion is used instead.
         float lit = MathF.Abs(x) < 1e-4f
             ? MathF.Exp(-sunDepth) * opticalDepth * (1f - 0.5f * x)
-            : (MathF.Exp(-sunDepth) - MathF.Exp(-Math.Clamp(sunDepth + x, -80f, 80f))) / ratio;
+            : (MathF.Exp(-sunDepth) - MathF.Exp(-Math.Clamp(rho / sunClimb + x, -80f, 80f))) / ratio;
         // The in-scattered weight 1 - e^-depth, with the series for tiny depths to avoid
         // cancellation.
         float scattered = opticalDepth < 1e-3f ? opticalDepth * (1f - 0.5f * opticalDepth) : 1f - MathF.Exp(-opticalDepth);
