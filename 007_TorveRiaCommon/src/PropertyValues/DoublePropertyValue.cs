@@ -38,13 +38,13 @@ public class DoublePropertyValue : PropertyValue<double>
         get
         {
             var raw = Evaluate(_currentTime);
-            return IsUnlimited ? raw : Math.Max(Minimum, Math.Min(Maximum, raw));
+            return Math.Max(Minimum, Math.Min(Maximum, raw));
         }
         set
         {
-            // Clamped to Minimum..Maximum unless the range is unlimited; NaN passes through
+            // Clamped to Minimum..Maximum; an infinite bound leaves that side open. NaN passes through
             // Math.Max/Min as NaN.
-            double clamped = IsUnlimited ? value : Math.Max(Minimum, Math.Min(Maximum, value));
+            double clamped = Math.Max(Minimum, Math.Min(Maximum, value));
 
             switch (Mode)
             {
