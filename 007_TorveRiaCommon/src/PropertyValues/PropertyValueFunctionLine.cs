@@ -49,7 +49,7 @@ public class PropertyValueFunctionLine : PropertyValueFunction
     }
 
     /// <summary>
-    /// TwoWay is not copied, so a clone is always one-way.
+    /// Creates a copy of the line function, including TwoWay.
     /// </summary>
     internal override object Clone()
     {
@@ -59,6 +59,7 @@ public class PropertyValueFunctionLine : PropertyValueFunction
         clone.Maximum = Maximum;
         clone.OffsetY = OffsetY;
         clone.TimeOffset = TimeOffset;
+        clone.TwoWay = TwoWay;
         return clone;
     }
 
