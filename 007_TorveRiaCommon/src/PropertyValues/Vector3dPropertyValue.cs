@@ -184,6 +184,17 @@ namespace TorveRia.Common.PropertyValues
                 {
                     _minimum = value;
                     OnPropertyChanged(nameof(Minimum));
+                    // A maximum below the new minimum on any axis is raised to it, so the limits
+                    // stay ordered.
+                    var raised = new Vector3d(
+                        Math.Max(_maximum.X, value.X),
+                        Math.Max(_maximum.Y, value.Y),
+                        Math.Max(_maximum.Z, value.Z));
+                    if (!_maximum.Equals(raised))
+                    {
+                        _maximum = raised;
+                        OnPropertyChanged(nameof(Maximum));
+                    }
                     // Re-assigning Value runs it back through the setter, so the stored value is
                     // clamped into the new limits at once.
                     Value = Value;
