@@ -93,7 +93,7 @@ namespace TorveRia.Common
                 if (_replacedKeyFrame != null) animatable.AddKeyFrame(_replacedKeyFrame);
                 _property.OnPropertyChanged(string.Empty);
             }
-            else if (_captured && _oldValue != null)
+            else if (_captured)
             {
                 _property.Set(_oldValue);
             }

@@ -526,9 +526,9 @@ public class PropertyValue<T> : IPropertyValue<T>, IPropertyValueBase, ITimeline
     {
         // Null only passes when T is a reference or nullable type; otherwise null throws
         // InvalidCastException.
-        if (value is T t)
+        if (value is T || (value == null && default(T) == null))
         {
-            Value = t;
+            Value = (T)value;
             return;
         }
         throw new InvalidCastException(
