@@ -154,8 +154,8 @@ public static class FatalOutputCapture
                 .Where(l => !string.IsNullOrWhiteSpace(l))
                 .Select(l => l.TrimEnd())
                 .ToArray();
-            // The first 60 of the tail lines are kept, not the last 60.
-            return lines.Length <= MaxLines ? lines : lines.Take(MaxLines).ToArray();
+            // The last 60 of the tail lines are kept, since the verdict comes at the end.
+            return lines.Length <= MaxLines ? lines : lines.Skip(lines.Length - MaxLines).ToArray();
         }
         catch
         {
