@@ -33,7 +33,7 @@ public class GeoTests
     public void Sunrise_and_sunset_at_the_default_place_follow_the_season()
     {
         // No settings service: the default place (Moscow, 55.8 N 37.6 E) is used.
-        DateTime Utc(DateTime local) => local - GeolocationHelper.TimeZoneOffset;
+        DateTime Utc(DateTime local) => local - TimeZoneInfo.Local.GetUtcOffset(local);
         var june = new DateTime(2025, 6, 21);
         var december = new DateTime(2025, 12, 21);
 

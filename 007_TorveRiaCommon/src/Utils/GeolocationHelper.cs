@@ -116,7 +116,7 @@ namespace TorveRia.Common.Utils
             {
                 var local = cachedTimes.SunsetLocal.Value;
                 local = local.AddMinutes(offsetMinutes);
-                return local.Add(TimeZoneOffset);
+                return local.Add(TimeZoneInfo.Local.GetUtcOffset(local));
             }
 
             var t = CalculateSunTime(date, false);
@@ -134,7 +134,7 @@ namespace TorveRia.Common.Utils
                 // to give local time.
                 var local = t.Value;
                 local = local.AddMinutes(offsetMinutes);
-                return local.Add(TimeZoneOffset);
+                return local.Add(TimeZoneInfo.Local.GetUtcOffset(local));
             }
 
             // Polar day or night, or an invalid time: the caller gets the date it passed in,
@@ -154,7 +154,7 @@ namespace TorveRia.Common.Utils
             {
                 var local = cachedTimes.SunriseLocal.Value;
                 local = local.AddMinutes(offsetMinutes);
-                return local.Add(TimeZoneOffset);
+                return local.Add(TimeZoneInfo.Local.GetUtcOffset(local));
             }
 
             var t = CalculateSunTime(date, true);
@@ -167,7 +167,7 @@ namespace TorveRia.Common.Utils
             {
                 var local = t.Value;
                 local = local.AddMinutes(offsetMinutes);
-                return local.Add(TimeZoneOffset);
+                return local.Add(TimeZoneInfo.Local.GetUtcOffset(local));
             }
 
             return date;
@@ -180,7 +180,13 @@ namespace TorveRia.Common.Utils
             if (_cacheTask != null && !_cacheTask.IsCompleted)
             {
                 _cancellationTokenSource?.Cancel();
-                _cacheTask.Wait();
+                try
+                {
+                    _cacheTask.Wait();
+                }
+                catch (AggregateException ex) when (ex.InnerException is TaskCanceledException)
+                {
+                }
             }
             _cancellationTokenSource = new CancellationTokenSource();
             var token = _cancellationTokenSource.Token;
@@ -209,7 +215,7 @@ namespace TorveRia.Common.Utils
 
         /// <summary>
         /// A zenith of 90.8 degrees places sunrise and sunset slightly below the geometric horizon.
-        /// The returned time is UTC on the calendar date of the given date.
+        /// The returned time is UTC for the event on the local calendar date of the given date.
         /// </summary>
         private static DateTime? CalculateSunTime(DateTime date, bool sunrise, double zenith = 90.8)
         {
@@ -302,19 +308,26 @@ namespace TorveRia.Common.Utils
                 minute -= 60;
                 hour++;
             }
+            var dayShift = 0;
             if (hour >= 24)
             {
-                // After the wrap the time stays on the same calendar date, so an event close to
-                // midnight UTC can come out a day early.
+                // The carry past midnight moves the time onto the next calendar date.
                 hour -= 24;
+                dayShift++;
             }
+            // The local mean time must fall on the given date, so the UTC date moves by a day
+            // when the longitude pushes it across midnight.
+            if (UT + longHour >= 24)
+                dayShift--;
+            else if (UT + longHour < 0)
+                dayShift++;
             try
             {
                 var val = new DateTime(date.Year, date.Month, date.Day,
                     hour,
                     minute,
                     second,
-                    DateTimeKind.Utc);
+                    DateTimeKind.Utc).AddDays(dayShift);
                 return val;
             }
             catch
