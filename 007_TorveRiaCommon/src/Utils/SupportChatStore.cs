@@ -26,6 +26,7 @@ public sealed class SupportChatStore
     public static string DefaultPath => Path.Combine(SupportChatHistory.DefaultDirectory, "chats.json");
 
     private readonly object _gate = new object();
+    private bool _loadFailed;
     private readonly List<SupportChat> _chats = new List<SupportChat>();
     private readonly List<SupportConnection> _connections = new List<SupportConnection>();
 
@@ -277,8 +278,11 @@ public sealed class SupportChatStore
                 }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            // Only a file that could not be read now (locked, no access) is kept; unreadable JSON
+            // is written over by the next save.
+            _loadFailed = ex is IOException or UnauthorizedAccessException && File.Exists(_path);
         }
     }
 
@@ -288,6 +292,10 @@ public sealed class SupportChatStore
     /// </summary>
     public void Save()
     {
+        // A store file that could not be read is left as it is on disk.
+        if (_loadFailed)
+            return;
+
         SupportChat[] chats;
         SupportConnection[] connections;
         lock (_gate)
