@@ -92,22 +92,25 @@ namespace TorveRia.Common.Utils
             if (crash == null)
                 return;
             lock (Gate)
-            {
-                var list = Read();
-                var existing = list.FirstOrDefault(c => c.ProcessId == crash.ProcessId);
-                // Re-adding the same process keeps AutoSend and OfflineNotified if either the old
-                // or the new entry set them. These flags can be turned off only through Update.
-                if (existing != null)
-                    crash = crash with
-                    {
-                        AutoSend = crash.AutoSend || existing.AutoSend,
-                        OfflineNotified = crash.OfflineNotified || existing.OfflineNotified
-                    };
-                var next = list.Where(c => c.ProcessId != crash.ProcessId).ToList();
-                next.Add(crash);
-                Write(next);
-            }
+                AddLocked(crash);
             Raise();
+        }
+
+        static void AddLocked(UnsentCrash crash)
+        {
+            var list = Read();
+            var existing = list.FirstOrDefault(c => c.ProcessId == crash.ProcessId);
+            // Re-adding the same process keeps AutoSend and OfflineNotified if either the old
+            // or the new entry set them. These flags can be turned off only through Update.
+            if (existing != null)
+                crash = crash with
+                {
+                    AutoSend = crash.AutoSend || existing.AutoSend,
+                    OfflineNotified = crash.OfflineNotified || existing.OfflineNotified
+                };
+            var next = list.Where(c => c.ProcessId != crash.ProcessId).ToList();
+            next.Add(crash);
+            Write(next);
         }
 
         public static UnsentCrash AddFromJournal(UnsentCrash crash)
@@ -115,14 +118,14 @@ namespace TorveRia.Common.Utils
             lock (Gate)
             {
                 // An entry already stored wins over the journal copy, except a GpuLost entry,
-                // which the journal entry replaces. Add takes Gate again; Monitor locks are
-                // re-entrant, so this works.
+                // which the journal entry replaces. Changed is raised after Gate is released.
                 if (Read().FirstOrDefault(c => c.ProcessId == crash.ProcessId) is { } existing
                     && existing.Kind != CrashKind.GpuLost)
                     return existing;
-                Add(crash);
-                return crash;
+                AddLocked(crash);
             }
+            Raise();
+            return crash;
         }
 
         public static void MarkSent(IEnumerable<int> processIds)
@@ -154,11 +157,19 @@ namespace TorveRia.Common.Utils
 
         static List<UnsentCrash> Read() => ReadFile(FilePath);
 
-        static void Write(List<UnsentCrash> list) => WriteFile(FilePath, list);
+        [ThreadStatic]
+        static bool lastReadFailed;
+
+        static void Write(List<UnsentCrash> list)
+        {
+            if (!lastReadFailed)
+                WriteFile(FilePath, list);
+        }
 
         internal static List<UnsentCrash> ReadFile(string path)
         {
             var list = new List<UnsentCrash>();
+            lastReadFailed = false;
             try
             {
                 if (!File.Exists(path))
@@ -192,6 +203,7 @@ namespace TorveRia.Common.Utils
             }
             catch (Exception)
             {
+                lastReadFailed = true;
             }
             // The age filter runs on every read, so an entry older than 30 days disappears without
             // any write. At most the newest 20 are returned.
