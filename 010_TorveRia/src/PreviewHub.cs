@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-[AllowAnonymous]
+[Authorize]
 public sealed class PreviewHub : Hub
 {
     private readonly IMediaPlayer _mediaPlayer;

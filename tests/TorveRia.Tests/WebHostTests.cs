@@ -170,6 +170,19 @@ public sealed class WebHostTests
     }
 
     [Fact]
+    public async Task The_media_preview_refuses_a_client_without_a_cookie()
+    {
+        (_, CookieContainer cookies) = await _web.SignedInAsync();
+        await using HubConnection signedIn = new HubConnectionBuilder()
+            .WithUrl(new Uri(_web.BaseAddress, "previewHub"), o => o.Headers.Add("Cookie", _web.CookieHeader(cookies)))
+            .Build();
+        await signedIn.StartAsync();
+
+        await using HubConnection anonymous = new HubConnectionBuilder().WithUrl(new Uri(_web.BaseAddress, "previewHub")).Build();
+        await Assert.ThrowsAnyAsync<InvalidDataException>(() => anonymous.StartAsync());
+    }
+
+    [Fact]
     public async Task The_sockets_accept_a_signed_in_client_and_refuse_others()
     {
         (_, CookieContainer cookies) = await _web.SignedInAsync();
