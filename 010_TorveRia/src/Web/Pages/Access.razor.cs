@@ -168,6 +168,7 @@ public class Access : ComponentBase, IAsyncDisposable
     private Task RevokeQr(AccessController.QrDto qr) => Act(async () =>
     {
         using var response = await Http.DeleteAsync($"api/access/qr/{qr.Token}");
+        response.EnsureSuccessStatusCode();
         // _shown is cleared before the refresh, so the revoked QR disappears even if the Fetch
         // that follows fails.
         if (_shown == qr.Token) _shown = null;
@@ -181,6 +182,7 @@ public class Access : ComponentBase, IAsyncDisposable
         await Act(async () =>
         {
             using var response = await Http.PostAsync("api/access/qr/revoke-all", null);
+            response.EnsureSuccessStatusCode();
             // Every token is revoked, so any displayed QR is hidden regardless of which one it
             // was.
             _shown = null;
@@ -224,6 +226,7 @@ public class Access : ComponentBase, IAsyncDisposable
         {
             using var response = await Http.PostAsJsonAsync($"api/access/sessions/{s.Id}/role",
                 new AccessController.RoleRequest { Role = role });
+            response.EnsureSuccessStatusCode();
             await Fetch();
         });
     }
@@ -649,6 +652,7 @@ public class Access : ComponentBase, IAsyncDisposable
                 // Each row captures its own session s, so a role change is sent for the row that
                 // was edited.
                 builder.AddAttribute(177, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ChangeRole(s, e)));
+                builder.SetUpdatesAttributeName("value");
                 builder.OpenElement(178, "option");
                 builder.AddAttribute(179, "value", "0");
                 builder.AddContent(180, L["Role_Admin"].Value);
