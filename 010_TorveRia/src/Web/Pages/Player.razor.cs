@@ -33,6 +33,7 @@ namespace TorveRia.Web.Pages
         private CancellationTokenSource? _previewCts;
         private Task? _previewTask;
         private string? previewSrc;
+        private bool _disposed;
 
         private bool showFps;
         private int fps;
@@ -45,6 +46,8 @@ namespace TorveRia.Web.Pages
             await LoadSettings();
             await LoadCompositions();
             await LoadCurrentComposition();
+            if (_disposed)
+                return;
 
             // Blazor Server runs this on the server, so the hub client has no browser cookies of
             // its own; the incoming request's Cookie header is copied so the [Authorize] hub sees
@@ -65,6 +68,8 @@ namespace TorveRia.Web.Pages
             try
             {
                 await _hub.StartAsync();
+                if (_disposed)
+                    return;
                 _previewCts = new CancellationTokenSource();
                 // The stream loop runs off the render path so initialization can finish while
                 // frames keep arriving; each frame is re-rendered through InvokeAsync because it
@@ -98,6 +103,8 @@ namespace TorveRia.Web.Pages
                 Console.Error.WriteLine(ex);
             }
 
+            if (_disposed)
+                return;
             timer = new PeriodicTimer(TimeSpan.FromSeconds(1));
             // Not awaited on purpose: the loop only ends when the timer is disposed, and awaiting
             // it here would stop initialization from ever completing.
@@ -186,7 +193,15 @@ namespace TorveRia.Web.Pages
         /// </summary>
         private async Task Play(int id)
         {
-            await Http.PostAsync($"api/compositions/play/{id}", new StringContent(string.Empty));
+            try
+            {
+                await Http.PostAsync($"api/compositions/play/{id}", new StringContent(string.Empty));
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(ex);
+                return;
+            }
             currentCompositionId = id;
         }
 
@@ -196,6 +211,7 @@ namespace TorveRia.Web.Pages
         /// </summary>
         public async ValueTask DisposeAsync()
         {
+            _disposed = true;
             timer?.Dispose();
             if (_previewCts is not null)
             {
