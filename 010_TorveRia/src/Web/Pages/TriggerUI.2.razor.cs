@@ -217,7 +217,8 @@ namespace TorveRia.Web.Pages
         switch (t.Kind)
         {
             case TileKind.Scene:
-                await Http.PostAsync($"api/compositions/play/{t.CompId}", new StringContent(""));
+                try { await Http.PostAsync($"api/compositions/play/{t.CompId}", new StringContent("")); }
+                catch (Exception ex) { Logger?.LogError(ex, "Failed to play composition"); break; }
                 // The live state is set optimistically; the next status poll overwrites it with
                 // the server's value.
                 live = new LiveDto(t.CompId, t.Title, t.Duration, 0);
@@ -225,12 +226,14 @@ namespace TorveRia.Web.Pages
             case TileKind.Action:
                 if (t.Action == ActionKind.Stop)
                 {
-                    await Http.PostAsync("api/compositions/stop", new StringContent(""));
+                    try { await Http.PostAsync("api/compositions/stop", new StringContent("")); }
+                    catch (Exception ex) { Logger?.LogError(ex, "Failed to stop composition"); break; }
                     live = null;
                 }
                 else if (t.Action == ActionKind.Calendar)
                 {
-                    await Http.PostAsync("api/calendar/start", new StringContent(""));
+                    try { await Http.PostAsync("api/calendar/start", new StringContent("")); }
+                    catch (Exception ex) { Logger?.LogError(ex, "Failed to start calendar"); break; }
                     calendarRunning = true;
                 }
                 break;
