@@ -67,6 +67,7 @@ namespace TorveRia.Web.Pages
         private DotNetObjectReference<TriggerUI>? _selfRef;
         private bool _jsReady;
         private bool _needJsEnsure;
+        private bool _disposed;                               // set once DisposeAsync has begun
 
         // ---- flash ----
         private const int FlashHoldMs = 500;     // how long the red edge shows before flipping green
@@ -595,6 +596,10 @@ namespace TorveRia.Web.Pages
             // tile can be right-clicked.
             panelRole = AuthState != null && WebSessionAuth.IsPanel((await AuthState).User);
             await LoadBoardAsync();
+            if (_disposed)
+            {
+                return;
+            }
 
             // The cookie is read once, here; it is sent as a header on the hub's requests.
             var cookie = SelfCookie.Value;
@@ -646,6 +651,10 @@ namespace TorveRia.Web.Pages
             }
 
             // The poll loop starts only after the first board load and the hub start attempt.
+            if (_disposed)
+            {
+                return;
+            }
             _timer = new System.Threading.PeriodicTimer(TimeSpan.FromSeconds(1));
             _pollTask = PollLoopAsync();
         }
@@ -686,6 +695,7 @@ namespace TorveRia.Web.Pages
 
         public async ValueTask DisposeAsync()
         {
+            _disposed = true;
             // Disposing the PeriodicTimer makes its pending WaitForNextTickAsync return false,
             // which lets the poll loop end before it is awaited.
             _timer?.Dispose();
