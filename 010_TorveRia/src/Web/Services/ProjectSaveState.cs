@@ -12,6 +12,8 @@ public sealed class ProjectSaveState
     /// </summary>
     private DateTime? _changedUtc;
     private string? _filename;
+    /// <summary>Incremented by each MarkChanged under _sync.</summary>
+    private long _version;
 
     /// <summary>Records a change to the given project file.</summary>
     public void MarkChanged(string? filename)
@@ -20,6 +22,7 @@ public sealed class ProjectSaveState
         {
             _changedUtc = DateTime.UtcNow;
             _filename = filename;
+            _version++;
         }
     }
 
@@ -41,6 +44,7 @@ public sealed class ProjectSaveState
     {
         DateTime changedUtc;
         string? changedFile;
+        long version;
         // The state is copied under the lock, and the file system is checked outside it so slow
         // disks do not block MarkChanged.
         lock (_sync)
@@ -48,13 +52,14 @@ public sealed class ProjectSaveState
             if (_changedUtc == null) return false;
             changedUtc = _changedUtc.Value;
             changedFile = _filename;
+            version = _version;
         }
 
         // Null and empty compare equal, and case is ignored; a change recorded for another file is
         // cleared and reports false.
         if (!string.Equals(changedFile ?? string.Empty, filename ?? string.Empty, StringComparison.OrdinalIgnoreCase))
         {
-            MarkSaved();
+            ClearIfUnchanged(version);
             return false;
         }
 
@@ -66,7 +71,7 @@ public sealed class ProjectSaveState
             // the flag.
             if (file.Exists && file.LastWriteTimeUtc >= changedUtc)
             {
-                MarkSaved(); // the file on disk already holds everything
+                ClearIfUnchanged(version); // the file on disk already holds everything
                 return false;
             }
         }
@@ -76,5 +81,16 @@ public sealed class ProjectSaveState
         }
 
         return true;
+    }
+
+    /// <summary>Clears the pending change only if no MarkChanged happened since it was read.</summary>
+    private void ClearIfUnchanged(long version)
+    {
+        lock (_sync)
+        {
+            if (_version != version) return;
+            _changedUtc = null;
+            _filename = null;
+        }
     }
 }
