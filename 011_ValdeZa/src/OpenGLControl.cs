@@ -462,7 +462,7 @@ namespace ValdeZa
                     MouseWheel?.Invoke(this, e);
                     break;
                 case MouseEventType.MouseClick:
-                    // MouseClick raises no normal event.
+                    MouseClick?.Invoke(this, e);
                     break;
                 case MouseEventType.MouseDoubleClick:
                     MouseDoubleClick?.Invoke(this, e);
