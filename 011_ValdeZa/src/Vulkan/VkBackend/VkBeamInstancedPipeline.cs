@@ -39,7 +39,7 @@ namespace ValdeZa.Vulkan.VkBackend
         public const int InstanceStride = 112;
         private const uint PushConstantSize = 16;
         /// <summary>
-        /// The fields mirror the shader's mvp, beamUV and addColor in that order, using the same
+        /// The fields mirror the shader's mvp, beamUV, addColor and tint in that order, using the same
         /// layout as the shader comments.
         /// </summary>
         public struct BeamInstance
@@ -47,6 +47,7 @@ namespace ValdeZa.Vulkan.VkBackend
             public Matrix4 Mvp;
             public Vector4 BeamUV;
             public Vector4 AddColor;
+            public Vector4 Tint;
         }
 
         private struct ConeVertex
@@ -692,6 +693,10 @@ namespace ValdeZa.Vulkan.VkBackend
 
             // Descriptor set: texture + instance buffer.
             DescriptorSet set = GetOrCreateDescriptorSet(textureView, textureSampler, _instanceBuffer);
+            if (set.Handle == 0)
+            {
+                return;
+            }
 
             Vk api = _ctx.Api;
             api.CmdBindPipeline(cmd, PipelineBindPoint.Graphics, _pipeline);
@@ -741,7 +746,12 @@ namespace ValdeZa.Vulkan.VkBackend
                 PSetLayouts = &layout,
             };
             DescriptorSet set;
-            _ctx.Api.AllocateDescriptorSets(_ctx.Device, &allocInfo, &set);
+            Result allocResult = _ctx.Api.AllocateDescriptorSets(_ctx.Device, &allocInfo, &set);
+            if (allocResult != Result.Success)
+            {
+                Logger.Error("VkBeamInstancedPipeline: descriptor set allocation failed: {Result}", allocResult);
+                return default;
+            }
 
             DescriptorImageInfo imageInfo = new()
             {
