@@ -119,8 +119,15 @@ public sealed class VkComputePipeline : IComputePipeline
         // GetOrUpdateDescriptorSet.
         if (_boundStorageBuffers.TryGetValue(binding, out var existing) && existing == buffer)
             return; // identical handle at this binding — caller may call this every frame; don't taint descriptors
+        var isNewBinding = existing == null;
         _boundStorageBuffers[binding] = buffer;
         _descriptorsDirty = true;
+        if (isNewBinding && _pipelineCreated)
+        {
+            // New binding introduced after pipeline already created — rebuild.
+            DestroyAsyncSlots();
+            DestroyPipeline();
+        }
     }
 
     /// <inheritdoc />
@@ -144,11 +151,12 @@ public sealed class VkComputePipeline : IComputePipeline
         _descriptorsDirty = true;
 
         // If we already have an allocated pipeline and the new texture introduces a binding
-        // the pipeline wasn't created with, just invalidate the pipeline so the next
-        // dispatch recreates it with the right layout.
+        // the pipeline wasn't created with, release the async slots and invalidate the pipeline
+        // so the next dispatch recreates it with the right layout.
         if (hadPrevious == false && _pipelineCreated)
         {
             // New unit introduced after pipeline already created — rebuild.
+            DestroyAsyncSlots();
             DestroyPipeline();
         }
     }
@@ -648,24 +656,24 @@ public sealed class VkComputePipeline : IComputePipeline
                         $"VkComputePipeline: descriptor set layout failed: {dslResult}");
             }
 
-            // Pool sizing: per-type descriptor budget of 8× the bound count (minimum 4).
+            // Pool sizing: per-type descriptor budget of one per set times the bound count (minimum 4).
             // FreeDescriptorSetBit is required because descriptor sets are freed and
             // re-allocated whenever the bindings change.
             var poolSizes = stackalloc Silk.NET.Vulkan.DescriptorPoolSize[3];
             poolSizes[0] = new Silk.NET.Vulkan.DescriptorPoolSize
             {
                 Type = Silk.NET.Vulkan.DescriptorType.StorageBuffer,
-                DescriptorCount = (uint)Math.Max(ssboCount * 8, 4)
+                DescriptorCount = (uint)Math.Max(ssboCount * (ASYNC_RING_SIZE + 1), 4)
             };
             poolSizes[1] = new Silk.NET.Vulkan.DescriptorPoolSize
             {
                 Type = Silk.NET.Vulkan.DescriptorType.UniformBuffer,
-                DescriptorCount = (uint)Math.Max(8, 4)
+                DescriptorCount = (uint)Math.Max(ASYNC_RING_SIZE + 1, 4)
             };
             poolSizes[2] = new Silk.NET.Vulkan.DescriptorPoolSize
             {
                 Type = Silk.NET.Vulkan.DescriptorType.CombinedImageSampler,
-                DescriptorCount = (uint)Math.Max(tex3dCount * 8, 4)
+                DescriptorCount = (uint)Math.Max(tex3dCount * (ASYNC_RING_SIZE + 1), 4)
             };
 
             var poolInfo = new Silk.NET.Vulkan.DescriptorPoolCreateInfo
