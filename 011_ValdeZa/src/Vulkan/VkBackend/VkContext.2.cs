@@ -306,6 +306,9 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
                             DumpGpuOpTrace(reason);
                             DumpNvCheckpoints(reason);
                         }
+                        var failedCbuf = _frameCommandBuffer;
+                        _vk.FreeCommandBuffers(_device, _commandPool, 1, &failedCbuf);
+                        _frameCommandBuffer = default;
                     }
 
                     // Ring buffer: move current frame → previous frame
@@ -316,7 +319,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
                     // in use, and the one waited on next frame is the one just submitted.
                     _prevFrameFence = _frameFence;
                     _frameFence = oldPrevFence;
-                    _prevFrameInFlight = true;
+                    _prevFrameInFlight = submitResult == Result.Success;
                     // Clearing the handle makes later single-time calls in this frame fall back to
                     // their own submit.
                     _frameCommandBuffer = default;
@@ -838,9 +841,12 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         }
         else NoteGpuWaitProgress();
 
+        // After a timeout the buffer may still be executing, so the fence and buffer are kept.
+        if (waitResult == Result.Timeout) return;
+
         lock (QueueLock)
         {
-            // The fence and buffer are freed here even after a timeout.
+            // The fence and buffer are freed here once the wait has finished.
             if (useFence) _vk.DestroyFence(_device, fence, null);
             _vk.FreeCommandBuffers(_device, freePool, 1, &cmdBuffer);
         }
