@@ -41,7 +41,14 @@ public sealed partial class VkContext : IDisposable, TorveRia.Common.Interfaces.
     public bool IsGpuHung => _gpuHung;
 
     /// <summary>How long the GPU has made no progress across fence waits, in milliseconds.</summary>
-    public double GpuStuckMs => _hangWatch.StuckMs(Stopwatch.GetTimestamp() * 10_000_000L / Stopwatch.Frequency);
+    public double GpuStuckMs => _hangWatch.StuckMs(HangWatchNow());
+
+    private static long HangWatchNow()
+    {
+        var ts = Stopwatch.GetTimestamp();
+        var freq = Stopwatch.Frequency;
+        return ts / freq * 10_000_000L + ts % freq * 10_000_000L / freq;
+    }
 
     private void NoteGpuWaitTimeout(string @where)
     {
@@ -50,7 +57,7 @@ public sealed partial class VkContext : IDisposable, TorveRia.Common.Interfaces.
         if (_deviceLost) return;
         // Converts Stopwatch ticks into 100 ns units (10,000,000 per second), the same unit
         // GpuStuckMs passes to the hang watch, so the two readings can be compared.
-        var now = Stopwatch.GetTimestamp() * 10_000_000L / Stopwatch.Frequency;
+        var now = HangWatchNow();
         // Flags the hang only when the hang watch says so. A single timeout that the watch does
         // not report leaves the device usable.
         if (!_hangWatch.NoteTimeout(now)) return;
