@@ -447,9 +447,12 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
         int indexUInts = gpu ? (int)Math.Min(int.MaxValue, _grid.PlannedEntries) : _grid.IndexCount;
         int records = tree ? LightTreeTotalRecords : count;
         // 24 extra records per slot are reserved beyond the lights, and cell or index growth is
-        // requested only on a rebuild. When any ring could not be created, the frame is skipped.
+        // requested only on a rebuild. When any ring could not be created or grown, the frame is skipped.
         EnsureRings(records + 24, rebuild ? cellUInts : 0, rebuild ? indexUInts : 0);
         if (_lights is null || _cells is null || _indices is null || _frames is null || _ranges is null)
+            return;
+        if (_lightCapacity < records + 24 || _rangeCapacity < (records + 24) * 8
+            || (rebuild && (_cellCapacity < cellUInts || _indexCapacity < indexUInts)))
             return;
 
         // The slot advances only after the rings exist. Slot n is written while up to Slots-1
@@ -473,8 +476,8 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
             {
                 if (gpu)
                 {
-                    // Each light takes 8 uints in the ranges ring. The push constant's RangeBase
-                    // is in those uints: _rangeCapacity counts bytes / 4 per slot.
+                    // Each light takes 8 uints in the ranges ring. The shader reads the ring as
+                    // uvec4, so RangeBase counts uvec4s while _rangeCapacity counts uints per slot.
                     _grid.WriteRanges(new Span<uint>(_ranges.Slot(gridSlot), count * 8));
                     var push = new VkLightGridBuildPipeline.Push
                     {
