@@ -253,9 +253,8 @@ public sealed class VkGizmoRenderer : IGizmoRenderer
             return dot > 0 ? Matrix4d.Identity : Matrix4d.CreateRotationZ(Math.PI);
         }
 
-        // Clamping keeps Acos defined when rounding pushes the dot product of a unit direction
-        // just past ±1; a non-unit dir gives a wrong angle.
-        var angle = Math.Acos(Math.Clamp(dot, -1.0, 1.0));
+        // Atan2 of the cross length and the dot product gives the angle for a dir of any length.
+        var angle = Math.Atan2(cross.Length, dot);
         cross.Normalize();
         return Matrix4d.CreateFromAxisAngle(cross, angle);
     }
