@@ -139,6 +139,25 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void TargetsFilledByBlitsAreBlittedOnward()
+    {
+        var red = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        red.Clear(1f, 0f, 0f, 1f);
+        var first = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        var second = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        var blue = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        blue.Clear(0f, 0f, 1f, 1f);
+
+        Assert.True(_gpu.Device.TryBlitTextureToTarget((int)red.ColorTexture.NativeHandle, first, BlitFilter.Nearest));
+        _gpu.Device.BlitToTarget(first, second, BlitFilter.Nearest);
+        _gpu.Device.BlitToTarget(second, blue, BlitFilter.Nearest);
+
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(_gpu.Rsm.DownloadTextureData((int)blue.ColorTexture.NativeHandle), 30, 15));
+        foreach (var target in new[] { red, first, second, blue })
+            target.Dispose();
+    }
+
+    [Fact]
     public void DeviceLocalBufferOfNoBytesIsRefused()
     {
         Assert.False(_gpu.Context.TryCreateDeviceLocalBuffer(0, Silk.NET.Vulkan.BufferUsageFlags.StorageBufferBit, out _, out _));

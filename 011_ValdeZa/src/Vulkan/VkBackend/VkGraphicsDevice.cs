@@ -496,6 +496,10 @@ namespace ValdeZa.Vulkan.VkBackend
             // Update tracked layouts
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
             dstTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
+
+            // The blit wrote the destination, so it now counts as having content.
+            if (dest is VkRenderTarget vkDest)
+                vkDest.HasContent = true;
         }
 
         /// <inheritdoc />
@@ -617,6 +621,8 @@ namespace ValdeZa.Vulkan.VkBackend
 
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
             dstTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
+            if (dest is VkRenderTarget vkDest)
+                vkDest.HasContent = true;
 
             return true;
         }
@@ -733,6 +739,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
             srcTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
             dstTex.CurrentLayout = ImageLayout.ShaderReadOnlyOptimal;
+            MarkOwningRenderTargetHasContent(dstTex);
         }
 
         /// <inheritdoc />
