@@ -779,6 +779,7 @@ internal sealed class VkIsfPipeline : IDisposable
                 // SamplerBindingIndices keeps SamplerBindings order. UpdateDescriptorSet relies on
                 // index i here matching SamplerBindings[i].
                 cached.SamplerBindingIndices.Add(sb.Binding);
+                cached.SamplerDescriptorCounts.Add(descCount);
             }
         }
 
@@ -801,6 +802,7 @@ internal sealed class VkIsfPipeline : IDisposable
         var result = api.CreateDescriptorSetLayout(_ctx.Device, &dslInfo, null, out cached.DescriptorSetLayout);
         if (result != Result.Success)
         {
+            cached.Dispose(_ctx);
             throw new InvalidOperationException($"Failed to create ISF descriptor set layout: {result}");
         }
 
@@ -844,6 +846,7 @@ internal sealed class VkIsfPipeline : IDisposable
         result = api.CreatePipelineLayout(_ctx.Device, &plInfo, null, out cached.PipelineLayout);
         if (result != Result.Success)
         {
+            cached.Dispose(_ctx);
             throw new InvalidOperationException($"Failed to create ISF pipeline layout: {result}");
         }
 
@@ -1000,6 +1003,7 @@ internal sealed class VkIsfPipeline : IDisposable
 
             if (result != Result.Success)
             {
+                cached.Dispose(_ctx);
                 throw new InvalidOperationException($"Failed to create ISF graphics pipeline: {result}");
             }
         }
@@ -1159,7 +1163,7 @@ internal sealed class VkIsfPipeline : IDisposable
     }
 
     /// <summary>
-    /// Allocates a set and writes one combined image sampler per recorded binding, plus the UBO.
+    /// Allocates a set and writes every combined image sampler of each recorded binding, plus the UBO.
     /// Every slot is guaranteed a valid image through the fallback chain.
     /// </summary>
     private unsafe DescriptorSet UpdateDescriptorSet(
@@ -1187,7 +1191,10 @@ internal sealed class VkIsfPipeline : IDisposable
         // imageInfos is sized to at least 1 so a zero-sampler shader does not stackalloc a
         // zero-length block. Entries must outlive UpdateDescriptorSets because the writes point
         // into it.
-        DescriptorImageInfo* imageInfos = stackalloc DescriptorImageInfo[Math.Max(nActualBindings, 1)];
+        int totalImageInfos = 0;
+        foreach (int c in cached.SamplerDescriptorCounts) totalImageInfos += c;
+        DescriptorImageInfo* imageInfos = stackalloc DescriptorImageInfo[Math.Max(totalImageInfos, 1)];
+        int imageInfoIdx = 0;
 
         for (int i = 0; i < nActualBindings; i++)
         {
@@ -1240,12 +1247,16 @@ internal sealed class VkIsfPipeline : IDisposable
                 vkTex = _placeholderTexture;
             }
 
-            imageInfos[i] = new DescriptorImageInfo
+            int descCount = cached.SamplerDescriptorCounts[i];
+            for (int e = 0; e < descCount; e++)
             {
-                Sampler = vkTex.VkSampler,
-                ImageView = vkTex.VkImageView,
-                ImageLayout = ImageLayout.ShaderReadOnlyOptimal
-            };
+                imageInfos[imageInfoIdx + e] = new DescriptorImageInfo
+                {
+                    Sampler = vkTex.VkSampler,
+                    ImageView = vkTex.VkImageView,
+                    ImageLayout = ImageLayout.ShaderReadOnlyOptimal
+                };
+            }
 
             writes[writeCount] = new WriteDescriptorSet
             {
@@ -1253,9 +1264,10 @@ internal sealed class VkIsfPipeline : IDisposable
                 DstSet = descriptorSet,
                 DstBinding = (uint)bindingSlot,
                 DescriptorType = DescriptorType.CombinedImageSampler,
-                DescriptorCount = 1,
-                PImageInfo = &imageInfos[i]
+                DescriptorCount = (uint)descCount,
+                PImageInfo = &imageInfos[imageInfoIdx]
             };
+            imageInfoIdx += descCount;
             writeCount++;
         }
 
@@ -1724,9 +1736,11 @@ internal sealed class VkIsfPipeline : IDisposable
         public VkDescriptorAllocator DescriptorAllocator;
         /// <summary>
         /// Binding numbers in SamplerBindings order, filled once in CreatePipeline.
-        /// UpdateDescriptorSet writes one sampler descriptor for each entry.
+        /// UpdateDescriptorSet writes one sampler write for each entry.
         /// </summary>
         public List<int> SamplerBindingIndices = new();
+        /// <summary>Descriptor count per entry of SamplerBindingIndices, in the same order.</summary>
+        public List<int> SamplerDescriptorCounts = new();
         /// <summary>
         /// The shader program this pipeline was built from. Compared against the
         /// current shader on every GetOrCreatePipeline hit so a recompile under a
