@@ -83,7 +83,7 @@ void main()
 		private static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
 		/// <summary>Исходник фрагментного шейдера запекания.</summary>
-		internal static readonly string FragmentShaderSource = BakeDeclarations + MainSource;
+		internal static readonly string FragmentShaderSource = PushConstantBlock + BakeDeclarations + MainSource;
 
 		/// <summary><paramref name="pointsLayout"/> — раскладка набора дескрипторов с SSBO точек (set 0).</summary>
 		public VkLightBakePipeline(VkContext ctx, DescriptorSetLayout pointsLayout)
