@@ -503,6 +503,7 @@ internal sealed partial class VkLightMeshInstancedPipeline : IDisposable
     /// </summary>
     private unsafe Buffer EnsureSlotOwnedData(InstanceSlot slot, IntPtr instances, int count, ulong required, long contentHash)
     {
+        bool freshMemory = false;
         if (required > slot.Capacity)
         {
             if (slot.Buffer.Handle != 0)
@@ -525,12 +526,13 @@ internal sealed partial class VkLightMeshInstancedPipeline : IDisposable
             _ctx.Api.MapMemory(_ctx.Device, slot.Memory, 0, newCapacity, 0, &mapped);
             slot.Mapped = (IntPtr)mapped;
             slot.Capacity = newCapacity;
-            // The hash is reset to 0 so the comparison below fails for any non-zero hash. The
-            // upload also triggers on a count change.
+            // The hash is reset to 0 and the upload below is forced, since fresh memory holds
+            // no instance data whatever the hash or count.
             slot.LastContentHash = 0; // fresh memory — force the upload below
+            freshMemory = true;
         }
-        // Upload only when the content or the count changed since the last write.
-        if (contentHash != slot.LastContentHash || count != slot.Count)
+        // Upload when the memory is fresh, or the content or the count changed since the last write.
+        if (freshMemory || contentHash != slot.LastContentHash || count != slot.Count)
         {
             // The destination size passed is the full capacity, but only the `required` bytes
             // (count × 96) are copied. Bytes beyond that keep stale data, which is not read
