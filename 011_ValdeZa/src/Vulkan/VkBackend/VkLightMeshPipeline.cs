@@ -563,6 +563,10 @@ void main()
         _indexFrameOffset += indexBytes;
 
         var descriptorSet = GetOrCreateDescriptorSet(textureId, textureView, textureSampler);
+        if (descriptorSet.Handle == 0)
+        {
+            return;
+        }
 
         api.CmdBindPipeline(cmd, PipelineBindPoint.Graphics, _pipeline);
 
@@ -621,6 +625,10 @@ void main()
         var api = _ctx.Api;
 
         var descriptorSet = GetOrCreateDescriptorSet(_lastTextureId, _lastTextureView, _lastTextureSampler);
+        if (descriptorSet.Handle == 0)
+        {
+            return;
+        }
 
         api.CmdBindPipeline(cmd, PipelineBindPoint.Graphics, _pipeline);
 
@@ -712,7 +720,10 @@ void main()
             DescriptorSetCount = 1,
             PSetLayouts = &dsLayout,
         };
-        _ctx.Api.AllocateDescriptorSets(_ctx.Device, &allocInfo, &descriptorSet);
+        if (_ctx.Api.AllocateDescriptorSets(_ctx.Device, &allocInfo, &descriptorSet) != Result.Success)
+        {
+            return default;
+        }
 
         var imageInfo = new DescriptorImageInfo
         {
