@@ -289,8 +289,9 @@ namespace ValdeZa.Vulkan.VkBackend
             VkShaderProgram active = VkShaderProgram.CurrentActive;
             // Looks up "mvp" first, then "MVP". With no active program the identity matrix is
             // used.
-            if (active != null && !active.TryGetUniform<Matrix4>("mvp", out mvp))
-                active.TryGetUniform<Matrix4>("MVP", out mvp);
+            if (active != null && !active.TryGetUniform<Matrix4>("mvp", out mvp)
+                && !active.TryGetUniform<Matrix4>("MVP", out mvp))
+                mvp = Matrix4.Identity;
 
             // Assumes a fixed vertex order: v0 gives the top Y, v1 the left X and bottom Y, v2 the
             // right X. Example: v0=(10,20), v1=(10,60), v2=(110,60) gives position (10,20) and
