@@ -45,6 +45,25 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void MultisampledPingPongTargetDrawsAfterASwap()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H, pingPong: true, samples: 4));
+        Assert.True(target.IsMultisampled);
+        target.Swap();
+        target.Clear(0f, 0f, 1f, 1f);
+        using var quads = new VkColorQuadPipeline(_gpu.Context);
+        quads.Create(target.VkRenderPass);
+
+        _gpu.DrawInto(target, quads, null, () =>
+            _gpu.Rsm.DrawColorQuad(Matrix4.CreateTranslation(8, 4, 0) * Pixels, new Vector2(16, 8), Color.FromArgb(255, 255, 0, 0)));
+
+        var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(rgba, 10, 6));
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 40, 20));
+        target.Dispose();
+    }
+
+    [Fact]
     public void TexturedQuadDrawnOffscreenReadsBack()
     {
         var texture = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,

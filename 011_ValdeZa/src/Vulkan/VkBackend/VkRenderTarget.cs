@@ -248,9 +248,9 @@ public sealed partial class VkRenderTarget : IRenderTarget
         if (_pingPong && _colorB != null)
         {
             _fbForA = _framebuffer;  // _colorA is always attachment 0 when not swapped
-            // The swap framebuffer has only one color view plus depth; it matches _renderPass only
-            // when that pass has a single color attachment, which holds here because ping-pong
-            // excludes a second color.
+            // The swap framebuffer has one color view (plus the MSAA view when multisampled) and
+            // depth; it matches _renderPass only when that pass has a single color attachment,
+            // which holds here because ping-pong excludes a second color.
             _fbForB = CreateSwapFramebuffer(_colorB);
         }
 
@@ -267,7 +267,7 @@ public sealed partial class VkRenderTarget : IRenderTarget
     {
         // Only used as a render attachment and resolved into the single-sample texture, so it
         // never needs sampled or transfer-source usage.
-        var usage = ImageUsageFlags.ColorAttachmentBit; // Transient MSAA — no sampling needed
+        var usage = ImageUsageFlags.ColorAttachmentBit | ImageUsageFlags.TransferDstBit; // Transient MSAA — no sampling needed
 
         var (img, mem) = _ctx.CreateImage(
             (uint)Width, (uint)Height,
@@ -382,11 +382,12 @@ public sealed partial class VkRenderTarget : IRenderTarget
 
     private unsafe Framebuffer CreateSwapFramebuffer(VkTexture frontTexture)
     {
-        // Simple ping-pong: single color + optional depth/stencil, with depth last
+        // Simple ping-pong: optional MSAA color + single color + optional depth/stencil, with depth last
         // to mirror the main-framebuffer attachment ordering.
-        int count = 1 + (_hasDepth ? 1 : 0);
+        int count = 1 + (_isMsaa ? 1 : 0) + (_hasDepth ? 1 : 0);
         ImageView* attachments = stackalloc ImageView[count];
         int idx = 0;
+        if (_isMsaa) attachments[idx++] = _msColorViewA;
         attachments[idx++] = frontTexture.VkImageView;
         // Depth stays last so attachment indices match the main framebuffer built against the same
         // render pass.
