@@ -580,7 +580,11 @@ namespace ValdeZa.Vulkan.VkBackend
             void* mapped;
             // The fallback writes through a mapping, so the buffer returned here must be
             // host-visible even when it also reports deviceLocal.
-            _ctx.Api.MapMemory(_ctx.Device, m, 0, total, 0, &mapped);
+            if (_ctx.Api.MapMemory(_ctx.Device, m, 0, total, 0, &mapped) != Result.Success)
+            {
+                _ctx.DeferDestroyBuffer(b, m);
+                return null;
+            }
             System.Buffer.MemoryCopy((void*)vertices, mapped, total, vertSize);
             System.Buffer.MemoryCopy((void*)indices, (byte*)mapped + vertSize,
                 total - vertSize, idxSize);
