@@ -552,6 +552,14 @@ internal sealed unsafe partial class VkSceneMeshInstancedPipeline : IDisposable
 				_allocFailureLogged = true;
 				Logger.Error("VkSceneMeshInstancedPipeline: vkAllocateDescriptorSets failed: {Result} (cached {Count}) — draw skipped", allocResult, _descriptorCache.Count);
 			}
+			// Release the cached sets but the dummy's, so later draws can allocate again once the
+			// GPU is done with them while untextured draws go on.
+			foreach (var (cachedKey, cachedSet) in _descriptorCache)
+			{
+				if (cachedSet.Handle == _dummyDescriptorSet.Handle) continue;
+				_descriptorCache.TryRemove(cachedKey, out _);
+				_ctx.DeferFreeDescriptorSet(_descriptorPool, cachedSet);
+			}
 			return default;
 		}
 
