@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using TorveRia.Common.Interfaces.Graphics;
@@ -143,6 +144,7 @@ public sealed class VkStorageBuffer<T> : IStorageBuffer<T> where T : unmanaged
     /// reference is atomically replaced if the old one is too small.
     /// The old buffer is queued for deferred destruction after the copy.
     /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public unsafe void Update(ReadOnlySpan<T> data)
     {
         // The size is computed in int before the cast, so a very large element count times element
@@ -177,8 +179,8 @@ public sealed class VkStorageBuffer<T> : IStorageBuffer<T> where T : unmanaged
                 MemoryPropertyFlags.DeviceLocalBit);
             targetCapacity = newCapacity;
 
-            // _growCount is not updated atomically, so concurrent Update calls can race on it and
-            // on the snapshot.
+            // Update calls are serialized, so _growCount and the snapshot are updated by one
+            // thread at a time.
             _growCount++;
             Logger.Info("[SSBO #{Id}] GROW binding={Bind} need={Need}B {OldCap}B->{NewCap}B " +
                 "oldHandle=0x{Old:X} newHandle=0x{New:X} growCount={Gc} thread={Tid}",
