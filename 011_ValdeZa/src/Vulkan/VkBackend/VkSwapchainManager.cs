@@ -782,6 +782,9 @@ public sealed partial class VkSwapchainManager
 
         foreach (var entry in _deferredPresents)
         {
+            // Skip presents whose swapchain was destroyed above.
+            if (!_swapchains.TryGetValue(entry.Key, out var live) || live.Swapchain.Handle != entry.Swapchain.Handle)
+                continue;
             _pendingPresentEntriesByKey[entry.Key] = entry;
             var local = entry;
             // Each present runs on a thread-pool worker. Its result is consumed by
@@ -847,7 +850,7 @@ public sealed partial class VkSwapchainManager
         double presentMs, Result result)
     {
         LastAsyncPresentMs = presentMs;
-        _lastEndFrameTimings[entry.Key] = (entry.waitFenceMs, entry.fenceSubmitMs, presentMs);
+        _lastEndFrameTimings[entry.Key] = (presentMs, entry.waitFenceMs, entry.fenceSubmitMs);
         if (result == Result.ErrorOutOfDateKhr ||
             result == Result.SuboptimalKhr ||
             result == Result.ErrorSurfaceLostKhr)
