@@ -199,18 +199,19 @@ void main()
                 if (_ctx.Api.CreateDescriptorSetLayout(_ctx.Device, &slci, null, lp) != Result.Success)
                     throw new InvalidOperationException("visualizer compose: descriptor set layout");
 
-            // Each set uses SourceCount combined image samplers, so the pool needs MaxSets ×
-            // SourceCount descriptors.
+            // Each set uses SourceCount combined image samplers. The pool holds the cached MaxSets
+            // sets plus MaxSets more that may still wait for deferred freeing after the cache is
+            // reset, so it needs 2 × MaxSets × SourceCount descriptors.
             DescriptorPoolSize poolSize = new()
             {
                 Type = DescriptorType.CombinedImageSampler,
-                DescriptorCount = (uint)(MaxSets * SourceCount),
+                DescriptorCount = (uint)(MaxSets * 2 * SourceCount),
             };
             DescriptorPoolCreateInfo poolInfo = new()
             {
                 SType = StructureType.DescriptorPoolCreateInfo,
                 Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-                MaxSets = MaxSets,
+                MaxSets = MaxSets * 2,
                 PoolSizeCount = 1,
                 PPoolSizes = &poolSize,
             };
@@ -449,7 +450,7 @@ void main()
             if (_sets.TryGetValue(key, out DescriptorSet existing))
                 return existing;
 
-            // The pool holds MaxSets sets. When the cache is full, every cached set is handed to
+            // The cache holds MaxSets sets. When the cache is full, every cached set is handed to
             // the context's deferred free and the cache starts over, rather than evicting a single
             // entry.
             if (_sets.Count >= MaxSets)
