@@ -224,14 +224,14 @@ internal sealed class VkVisualizerLightRenderer : IDisposable
             DescriptorPoolSize poolSize = new DescriptorPoolSize
             {
                 Type = DescriptorType.CombinedImageSampler,
-                DescriptorCount = 4 * (uint)MaxSets
+                DescriptorCount = 4 * 2 * (uint)MaxSets
             };
 
             DescriptorPoolCreateInfo poolInfo = new DescriptorPoolCreateInfo
             {
                 SType = StructureType.DescriptorPoolCreateInfo,
                 Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-                MaxSets = (uint)MaxSets,
+                MaxSets = 2 * (uint)MaxSets,
                 PoolSizeCount = 1,
                 PPoolSizes = &poolSize
             };
@@ -261,7 +261,7 @@ internal sealed class VkVisualizerLightRenderer : IDisposable
             return existing;
         }
 
-        // The set cache is capped at MaxSets, the same count the pool was created with, so once
+        // The set cache is capped at MaxSets, half the count the pool was created with, so once
         // full every cached set is queued for deferred free before allocating; sets still
         // referenced by in-flight command buffers stay valid until the deferred free runs.
         if (_sets.Count >= MaxSets)
