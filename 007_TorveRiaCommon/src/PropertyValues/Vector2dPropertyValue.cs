@@ -87,6 +87,14 @@ public class Vector2dPropertyValue : PropertyValue<Vector2d>
             {
                 _minimum = value;
                 OnPropertyChanged(nameof(Minimum));
+                // A maximum below the new minimum on either axis is raised to it, so the limits
+                // stay ordered.
+                var raised = new Vector2d(Math.Max(_maximum.X, value.X), Math.Max(_maximum.Y, value.Y));
+                if (!_maximum.Equals(raised))
+                {
+                    _maximum = raised;
+                    OnPropertyChanged(nameof(Maximum));
+                }
                 // Reassigning Value re-runs the clamp against the new bound. In spline mode this
                 // can write a keyframe at the current time.
                 Value = Value;
