@@ -180,6 +180,8 @@ public sealed class WebHostTests
 
         await using HubConnection anonymous = new HubConnectionBuilder().WithUrl(new Uri(_web.BaseAddress, "previewHub")).Build();
         await Assert.ThrowsAnyAsync<InvalidDataException>(() => anonymous.StartAsync());
+        using ClientWebSocket socket = new();
+        await Assert.ThrowsAnyAsync<WebSocketException>(() => socket.ConnectAsync(new Uri(_web.BaseAddress.ToString().Replace("https", "wss") + "ws/preview"), CancellationToken.None));
     }
 
     [Fact]

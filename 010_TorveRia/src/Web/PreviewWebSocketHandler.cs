@@ -31,6 +31,11 @@ namespace TorveRia.Web
                 context.Response.StatusCode = 400;
                 return;
             }
+            if (context.User?.Identity?.IsAuthenticated != true)
+            {
+                context.Response.StatusCode = 401;
+                return;
+            }
 
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
 
