@@ -19,8 +19,9 @@ namespace ValdeZa.Vulkan.VkBackend
         /// <summary>Верхняя граница числа кэшированных конвейеров.</summary>
         private const int MaxPipelines = 8;
         /// <summary>
-        /// Upper limit on sets in the pool; the pool reserves MaxSets * GBufferLayers image
-        /// samplers, so 8 * 3 = 24.
+        /// Upper limit on cached sets; the pool holds twice as many, so a full cache handed to
+        /// deferred free leaves room for new sets, and reserves 2 * MaxSets * GBufferLayers image
+        /// samplers, so 2 * 8 * 3 = 48.
         /// </summary>
         private const int MaxSets      = 8;
         /// <summary>
@@ -253,13 +254,13 @@ namespace ValdeZa.Vulkan.VkBackend
                 var poolSize = new DescriptorPoolSize
                 {
                     Type = DescriptorType.CombinedImageSampler,
-                    DescriptorCount = (uint)MaxSets * GBufferLayers,
+                    DescriptorCount = 2 * (uint)MaxSets * GBufferLayers,
                 };
                 var poolInfo = new DescriptorPoolCreateInfo
                 {
                     SType = StructureType.DescriptorPoolCreateInfo,
                     Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-                    MaxSets = MaxSets,
+                    MaxSets = 2 * MaxSets,
                     PoolSizeCount = 1,
                     PPoolSizes = &poolSize,
                 };
@@ -308,8 +309,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 DescriptorSetCount = 1,
                 PSetLayouts = &setLayout,
             };
-            // Can still fail if deferred frees have not yet returned their slots to the pool; in
-            // that case this draw is skipped.
+            // On failure this draw is skipped.
             var result = _ctx.Api.AllocateDescriptorSets(_ctx.Device, &allocInfo, out var set);
             if (result != Result.Success)
             {
