@@ -707,7 +707,7 @@ void main()
     /// <summary>Кэш наборов дескрипторов по идентификаторам текстур шести привязок и ревизии.</summary>
     private readonly Dictionary<(int A, int B, int C, int D, int E, int F, ulong Rev), DescriptorSet> _sets = new();
 
-    /// <summary>Ёмкость пула наборов дескрипторов.</summary>
+    /// <summary>Ёмкость кэша наборов дескрипторов; пул вдвое больше.</summary>
     private const int MaxSets = 24;
 
     /// <summary>Признак валидности.</summary>
@@ -789,12 +789,12 @@ void main()
                 throw new InvalidOperationException("scene dof: descriptor set layout");
         }
 
-        // The pool holds MaxSets × Bindings = 24 × 6 = 144 combined image sampler descriptors,
-        // enough for 24 full sets.
+        // The pool holds 2 × MaxSets × Bindings = 2 × 24 × 6 = 288 combined image sampler
+        // descriptors, enough for 48 full sets: a full cache handed to deferred free leaves room.
         var poolSize = new DescriptorPoolSize
         {
             Type = DescriptorType.CombinedImageSampler,
-            DescriptorCount = MaxSets * Bindings
+            DescriptorCount = 2 * MaxSets * Bindings
         };
         // FreeDescriptorSetBit is required, because Evict returns single sets to the pool. Without
         // the flag, freeing a single set is not allowed.
@@ -802,7 +802,7 @@ void main()
         {
             SType = StructureType.DescriptorPoolCreateInfo,
             Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-            MaxSets = MaxSets,
+            MaxSets = 2 * MaxSets,
             PoolSizeCount = 1,
             PPoolSizes = &poolSize
         };
