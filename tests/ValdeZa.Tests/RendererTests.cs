@@ -87,6 +87,41 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void QuadsOfAProgramWithoutAnMvpUniformAreDrawnUntransformed()
+    {
+        var texture = _gpu.Device.CreateTexture(new TextureDesc(1, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        texture.Upload(new byte[] { 0, 255, 0, 255 });
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 1f, 1f);
+        var program = (VkShaderProgram)_gpu.Device.LoadShaderProgram("NoMvp");
+        program.Use();
+        _gpu.Rsm.BindTexture(0, (int)texture.NativeHandle);
+        _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
+        try
+        {
+            // The unit quad shifted by half: the middle half of the target.
+            _gpu.Rsm.DrawQuadPosUv(new float[16]);
+            var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+            Assert.Equal(new byte[] { 0, 255, 0, 255 }, Pixel(rgba, 32, 16));
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 2, 2));
+
+            // v0 gives the top, v1 the left and bottom, v2 the right: the whole target.
+            _gpu.Rsm.UpdateAndDrawQuad(new[] { new Vector4(-1, -1, 0, 1), new Vector4(-1, 1, 0, 1), new Vector4(1, 1, 0, 1), new Vector4(1, -1, 0, 1) }, null!);
+            rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+            Assert.Equal(new byte[] { 0, 255, 0, 255 }, Pixel(rgba, 2, 2));
+        }
+        finally
+        {
+            _gpu.Rsm.UnbindFramebuffer();
+            _gpu.Rsm.UnbindTexture(0);
+            program.Dispose();
+            target.Dispose();
+            texture.Dispose();
+        }
+    }
+
+    [Fact]
     public void ComputeDispatchFillsAStorageBuffer()
     {
         const string source = """

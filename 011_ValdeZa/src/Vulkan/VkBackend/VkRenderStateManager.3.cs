@@ -800,7 +800,8 @@ public sealed partial class VkRenderStateManager : IRenderStateManager
         }
 
         Matrix4 mvp = Matrix4.Identity;
-        shader?.TryGetUniform<Matrix4>("MVP", out mvp);
+        if (shader != null && !shader.TryGetUniform<Matrix4>("MVP", out mvp))
+            mvp = Matrix4.Identity;
 
         EnsureOffscreenQuadInitialized();
         if (_offscreenQuadPipeline is { IsValid: true })
