@@ -56,14 +56,17 @@ public partial class Calendar : ComponentBase, IDisposable
 
     private async Task PostAsync(string url)
     {
-        HttpResponseMessage response = await Http.PostAsync(url, null);
+        HttpResponseMessage response;
+        try { response = await Http.PostAsync(url, null); }
+        catch (Exception) { error = L["RequestFailed"]; return; }
         error = response.IsSuccessStatusCode ? null : L["RequestFailed"];
         await LoadStatusAsync();
     }
 
     private async Task SetFadeAsync(bool enabled, int seconds)
     {
-        await Http.PostAsJsonAsync("api/calendar/fade", new CalendarController.FadeDto(enabled, seconds));
+        try { await Http.PostAsJsonAsync("api/calendar/fade", new CalendarController.FadeDto(enabled, seconds)); }
+        catch (Exception) { error = L["RequestFailed"]; return; }
         await LoadStatusAsync();
     }
 
@@ -93,9 +96,14 @@ public partial class Calendar : ComponentBase, IDisposable
     private async Task SaveAsync()
     {
         if (form is null) return;
-        HttpResponseMessage response = editKey is null
-            ? await Http.PostAsJsonAsync("api/calendar/events", form)
-            : await Http.PutAsJsonAsync($"api/calendar/events/{Uri.EscapeDataString(editKey)}", form);
+        HttpResponseMessage response;
+        try
+        {
+            response = editKey is null
+                ? await Http.PostAsJsonAsync("api/calendar/events", form)
+                : await Http.PutAsJsonAsync($"api/calendar/events/{Uri.EscapeDataString(editKey)}", form);
+        }
+        catch (Exception) { error = L["RequestFailed"]; return; }
         if (response.IsSuccessStatusCode)
         {
             form = null;
@@ -111,7 +119,8 @@ public partial class Calendar : ComponentBase, IDisposable
 
     private async Task DeleteAsync(string key)
     {
-        await Http.DeleteAsync($"api/calendar/events/{Uri.EscapeDataString(key)}");
+        try { await Http.DeleteAsync($"api/calendar/events/{Uri.EscapeDataString(key)}"); }
+        catch (Exception) { error = L["RequestFailed"]; return; }
         await LoadAsync();
     }
 
