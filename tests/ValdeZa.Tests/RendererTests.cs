@@ -45,6 +45,25 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void MultisampledPingPongTargetDrawsAfterASwap()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H, pingPong: true, samples: 4));
+        Assert.True(target.IsMultisampled);
+        target.Swap();
+        target.Clear(0f, 0f, 1f, 1f);
+        using var quads = new VkColorQuadPipeline(_gpu.Context);
+        quads.Create(target.VkRenderPass);
+
+        _gpu.DrawInto(target, quads, null, () =>
+            _gpu.Rsm.DrawColorQuad(Matrix4.CreateTranslation(8, 4, 0) * Pixels, new Vector2(16, 8), Color.FromArgb(255, 255, 0, 0)));
+
+        var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(rgba, 10, 6));
+        Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 40, 20));
+        target.Dispose();
+    }
+
+    [Fact]
     public void TexturedQuadDrawnOffscreenReadsBack()
     {
         var texture = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
@@ -65,6 +84,41 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         Assert.Equal(new byte[] { 255, 255, 0 }, Pixel(rgba, 60, 16)[..3]);
         target.Dispose();
         texture.Dispose();
+    }
+
+    [Fact]
+    public void QuadsOfAProgramWithoutAnMvpUniformAreDrawnUntransformed()
+    {
+        var texture = _gpu.Device.CreateTexture(new TextureDesc(1, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        texture.Upload(new byte[] { 0, 255, 0, 255 });
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 1f, 1f);
+        var program = (VkShaderProgram)_gpu.Device.LoadShaderProgram("NoMvp");
+        program.Use();
+        _gpu.Rsm.BindTexture(0, (int)texture.NativeHandle);
+        _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
+        try
+        {
+            // The unit quad shifted by half: the middle half of the target.
+            _gpu.Rsm.DrawQuadPosUv(new float[16]);
+            var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+            Assert.Equal(new byte[] { 0, 255, 0, 255 }, Pixel(rgba, 32, 16));
+            Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 2, 2));
+
+            // v0 gives the top, v1 the left and bottom, v2 the right: the whole target.
+            _gpu.Rsm.UpdateAndDrawQuad(new[] { new Vector4(-1, -1, 0, 1), new Vector4(-1, 1, 0, 1), new Vector4(1, 1, 0, 1), new Vector4(1, -1, 0, 1) }, null!);
+            rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+            Assert.Equal(new byte[] { 0, 255, 0, 255 }, Pixel(rgba, 2, 2));
+        }
+        finally
+        {
+            _gpu.Rsm.UnbindFramebuffer();
+            _gpu.Rsm.UnbindTexture(0);
+            program.Dispose();
+            target.Dispose();
+            texture.Dispose();
+        }
     }
 
     [Fact]
@@ -136,6 +190,25 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         red.Dispose();
         blue.Dispose();
         sum.Dispose();
+    }
+
+    [Fact]
+    public void TargetsFilledByBlitsAreBlittedOnward()
+    {
+        var red = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        red.Clear(1f, 0f, 0f, 1f);
+        var first = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        var second = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        var blue = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        blue.Clear(0f, 0f, 1f, 1f);
+
+        Assert.True(_gpu.Device.TryBlitTextureToTarget((int)red.ColorTexture.NativeHandle, first, BlitFilter.Nearest));
+        _gpu.Device.BlitToTarget(first, second, BlitFilter.Nearest);
+        _gpu.Device.BlitToTarget(second, blue, BlitFilter.Nearest);
+
+        Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(_gpu.Rsm.DownloadTextureData((int)blue.ColorTexture.NativeHandle), 30, 15));
+        foreach (var target in new[] { red, first, second, blue })
+            target.Dispose();
     }
 
     [Fact]
