@@ -345,12 +345,12 @@ namespace ValdeZa
             }
             // Converts the parent-space point into this control's child space. The hit test below
             // still uses globalPos, because Rectangle is in parent space.
-            var globalTometer = globalPos - Location;
+            var localPos = globalPos - Location;
             // Preview goes to children in collection order, and stops as soon as any of them
             // handles the event.
             foreach (var c in Controls)
             {
-                c.DispatchPreview(globalTometer, e, eventType, isHook);
+                c.DispatchPreview(localPos, e, eventType, isHook);
                 if (e.Handled)
                 {
                     return;
@@ -365,7 +365,7 @@ namespace ValdeZa
                 // IsMouseOver is then left unchanged, because hovered is false.
                 if (isHook || hit)
                 {
-                    RaisePreviewEvent(eventType, e, globalTometer, hit);
+                    RaisePreviewEvent(eventType, e, localPos, hit);
                 }
             }
         }
@@ -375,12 +375,12 @@ namespace ValdeZa
             {
                 return;
             }
-            var globalTometer = globalPos - Location;
+            var localPos = globalPos - Location;
             //reverse children must be first
             for (int i = Controls.Count - 1; i >= 0; i--)
             {
                 var c = Controls[i];
-                c.DispatchNormal(globalTometer, e, eventType);
+                c.DispatchNormal(localPos, e, eventType);
             }
 
             if (IsHitVisible)
@@ -390,7 +390,7 @@ namespace ValdeZa
                 // when the point is actually outside.
                 if ((!e.Handled) && (isHook || hit))
                 {
-                    RaiseNormalEvent(eventType, e, globalTometer);
+                    RaiseNormalEvent(eventType, e, localPos);
                 }
                 else
                 {
