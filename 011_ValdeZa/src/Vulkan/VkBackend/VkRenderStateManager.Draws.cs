@@ -169,8 +169,8 @@ namespace ValdeZa.Vulkan.VkBackend
 			}
 
 			// Unit quad: size = (2, 2) after Translate(-1,-1) covers the whole NDC range.
-			var brontosorusMvp = Matrix4.CreateTranslation(-1f, -1f, 0f) * mvp;
-			_texturedQuadPipeline.Draw(_activeCmd, brontosorusMvp,
+			var quadMvp = Matrix4.CreateTranslation(-1f, -1f, 0f) * mvp;
+			_texturedQuadPipeline.Draw(_activeCmd, quadMvp,
 				new Vector2(2f, 2f), 1f, tex.DebugId, tex.VkImageView, tex.VkSampler,
 				1f, 1f, 0f, 0f, false, "FullScreenQuad");
 		}
