@@ -66,10 +66,10 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     {
         get
         {
-            long getSceenStatus = Volatile.Read(ref _reflectionTraceFrame);
+            long requestFrame = Volatile.Read(ref _reflectionTraceFrame);
             // long.MinValue marks that no request has been made yet. A request made in frame N is
             // honoured in frames N and N+1.
-            return getSceenStatus != long.MinValue && FrameCounter - getSceenStatus <= 1;
+            return requestFrame != long.MinValue && FrameCounter - requestFrame <= 1;
         }
     }
     /// <summary>
