@@ -14,7 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Runtime.Intrinsics;
 using System.Threading;
 using Buffer = Silk.NET.Vulkan.Buffer;
-using InterlockedOld = System.Threading.Interlocked;
 using Format = Silk.NET.Vulkan.Format;
 using Image = Silk.NET.Vulkan.Image;
 namespace ValdeZa.Vulkan.VkBackend;
@@ -48,7 +47,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
             var created = new VkPipelineWarmup(this);
             // If two threads race, both build an instance but only one gets stored. The loser's
             // instance is discarded and every caller gets the stored one.
-            return InterlockedOld.CompareExchange(ref _pipelineWarmup, created, null) ?? created;
+            return Interlocked.CompareExchange(ref _pipelineWarmup, created, null) ?? created;
         }
     }
     // One second in Stopwatch ticks.
@@ -80,8 +79,8 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     /// The counter must be paired with EndBlockingSceneCapture. A missing End leaves
     /// SceneCaptureNeedsAllPipelines true permanently.
     /// </summary>
-    internal void BeginBlockingSceneCapture() => InterlockedOld.Increment(ref _blockingSceneCaptures);
-    internal void EndBlockingSceneCapture() => InterlockedOld.Decrement(ref _blockingSceneCaptures);
+    internal void BeginBlockingSceneCapture() => Interlocked.Increment(ref _blockingSceneCaptures);
+    internal void EndBlockingSceneCapture() => Interlocked.Decrement(ref _blockingSceneCaptures);
     private bool ShutdownPipelineWarmup(int timeoutMs)
     {
         var warmup = Volatile.Read(ref _pipelineWarmup);
@@ -209,7 +208,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         if (!_timestampsSupported || cmd.Handle == 0 || string.IsNullOrEmpty(label)) return;
         // The reserve-then-subtract keeps slot indices unique across recording threads. The
         // counter keeps rising past the limit, so overflowing writes are simply dropped.
-        var slot = InterlockedOld.Increment(ref _tsNextIndex) - 1;
+        var slot = Interlocked.Increment(ref _tsNextIndex) - 1;
         // Once the per-frame pool is full, further marks are skipped silently until the next frame
         // reset.
         if (slot >= TimestampSlotCount) return;
