@@ -133,9 +133,9 @@ namespace ValdeZa.Vulkan.VkBackend
             "    vAddColor = inst.addColor.xyz;\r\n" +
             "    vFlatMask = pc.misc.y;\r\n" +
             "    vPlaceholder = inst.addColor.w;\r\n" +
-            "    // Дымка (шаг Ш11б плана освещения): beamUV.w — множитель яркости минус единица.\r\n" +
+            "    // Дымка: beamUV.w — множитель яркости минус единица.\r\n" +
             "    vFogGain = max(inst.beamUV.w + 1.0, 0.0);\r\n" +
-            "    // Цветовая температура лампы (пункт U2, задача №3003): множитель цвета DMX минус единица.\r\n" +
+            "    // Цветовая температура лампы: множитель цвета DMX минус единица.\r\n" +
             "    vTint = max(inst.tint.xyz + vec3(1.0), vec3(0.0));\r\n" +
             "\r\n" +
             "    // Диск светильника: кольцо у вершины (z = 0) ужимается до доли r0 / r1, основание\r\n" +
@@ -166,7 +166,7 @@ namespace ValdeZa.Vulkan.VkBackend
             "layout(set = 0, binding = 0) uniform sampler2D lightTexture;\r\n" +
             "\r\n" +
             "// Прибор за краем поля маппинга — тёмный луч, а не цвет прижатого к краю\r\n" +
-            "// текселя (задача №3092). Клетка прибора — floor(uv*size - 0.5).\r\n" +
+            "// текселя. Клетка прибора — floor(uv*size - 0.5).\r\n" +
             "bool beamOnField(vec2 uv)\r\n" +
             "{\r\n" +
             "    ivec2 sz = textureSize(lightTexture, 0);\r\n" +
@@ -184,7 +184,7 @@ namespace ValdeZa.Vulkan.VkBackend
             "\r\n" +
             "layout(location = 0) out vec4 FragColor;\r\n" +
             "\r\n" +
-            "// Альфа прибора не попадает в полосу объектов (задача №3162, BloomMask.FixtureMark).\r\n" +
+            "// Альфа прибора не попадает в полосу объектов (BloomMask.FixtureMark).\r\n" +
             "float lsFixtureMark(float a)\r\n" +
             "{\r\n" +
             "    if (a <= 0.53 || a >= 0.67) return a;\r\n" +
@@ -211,9 +211,9 @@ namespace ValdeZa.Vulkan.VkBackend
             "    vec3 texColor = ph > 0.0 ? vec3(1.0)\r\n" +
             "        : (beamOnField(vBeamUV) ? texture(lightTexture, vBeamUV).rgb * vTint : vec3(0.0));\r\n" +
             "    float alpha = ph > 0.0 ? vColor.a * ph : vColor.a;\r\n" +
-            "    // Дымка (шаг Ш11б): луч ярче в густой дымке и тусклее за ней — меняется только цвет,\r\n" +
+            "    // Дымка: луч ярче в густой дымке и тусклее за ней — меняется только цвет,\r\n" +
             "    // альфа остаётся меткой свечения кадра.\r\n" +
-            "    // Альфа-метка луча вне полосы «Свечения объектов» (задача №3162).\r\n" +
+            "    // Альфа-метка луча вне полосы «Свечения объектов».\r\n" +
             "    FragColor = vec4((texColor + vAddColor) * alpha * vFogGain, lsFixtureMark(alpha));\r\n" +
             "}\r\n";
 

@@ -125,7 +125,7 @@ layout(push_constant) uniform PushConstants
 layout(set = 0, binding = 0) uniform sampler2D lightTexture;
 
 // Прибор за краем поля маппинга — тёмный луч, а не цвет прижатого к краю
-// текселя (задача №3092). Клетка прибора — floor(uv*size - 0.5).
+// текселя. Клетка прибора — floor(uv*size - 0.5).
 bool beamOnField(vec2 uv)
 {
     ivec2 sz = textureSize(lightTexture, 0);
@@ -138,7 +138,7 @@ layout(location = 0) in vec4 vColor;
 layout(location = 0) out vec4 FragColor;
 
 
-// Альфа прибора не попадает в полосу объектов (задача №3162, BloomMask.FixtureMark).
+// Альфа прибора не попадает в полосу объектов (BloomMask.FixtureMark).
 float lsFixtureMark(float a)
 {
     if (a <= 0.53 || a >= 0.67) return a;
@@ -164,16 +164,16 @@ void main()
     // Sample the DMX texture at the fixture UV to get the beam color
     vec3 texColor = ph > 0.0 ? vec3(1.0)
         : (beamOnField(pc.beamUV) ? texture(lightTexture, pc.beamUV).rgb : vec3(0.0));
-    // Цветовая температура лампы (пункт U2, задача №3003): цвет DMX тонируется оттенком
+    // Цветовая температура лампы: цвет DMX тонируется оттенком
     // чёрного тела (самый яркий канал — единица); заготовка остаётся белой.
     if (ph <= 0.0) texColor *= max(pc.tint.xyz + vec3(1.0), vec3(0.0));
     // Modulate by vertex alpha (1.0 at apex → 0.0 at base) for the gradient
     // Add selection highlight color (addColor)
     float alpha = ph > 0.0 ? vColor.a * ph : vColor.a;
-    // Дымка (шаг Ш11б): множитель яркости луча — placeholder.y + 1 (ноль — дымки нет).
+    // Дымка: множитель яркости луча — placeholder.y + 1 (ноль — дымки нет).
     // Меняется только цвет: альфа — метка свечения кадра, её не трогаем.
     float fogGain = max(pc.placeholder.y + 1.0, 0.0);
-    // Альфа-метка луча вне полосы «Свечения объектов» (задача №3162): градиент луча 0…1
+    // Альфа-метка луча вне полосы «Свечения объектов»: градиент луча 0…1
     // проходил через 0,54…0,66, и луч светился настройками объектов.
     FragColor = vec4((texColor + pc.addColor) * alpha * fogGain, lsFixtureMark(alpha));
 }

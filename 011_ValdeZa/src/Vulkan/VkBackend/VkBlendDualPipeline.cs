@@ -5,7 +5,7 @@ using Silk.NET.Vulkan;
 namespace ValdeZa.Vulkan.VkBackend
 {
     /// <summary>
-    /// Pipeline for DualScene blend passes (задача №3366).
+    /// Pipeline for DualScene blend passes.
     /// Blends the top layer onto the bottom accumulator in two targets at once: the RGB slot and the W slot.
     /// Textures hold premultiplied colour; each blend mode works on straight colour internally and writes premultiplied colour.
     /// Uses the same blend modes as VkBlendPipeline.
@@ -46,7 +46,7 @@ namespace ValdeZa.Vulkan.VkBackend
         private readonly System.Action<int> _evictionCallback;
 
         // =====================================================================
-        //  SHADER SOURCES (#version 450 for shaderc) — задача №3367
+        //  SHADER SOURCES (#version 450 for shaderc)
         //  Статические строки вместо File.ReadAllText: runtime-чтение с неверного
         //  пути в публикации возвращало "" → shader compile failed → смешивание
         //  рисовало «Нормальный» (RenderCounter=0).
@@ -64,7 +64,7 @@ layout(push_constant) uniform PushConstants
     float rectTop;
     float rectRight;
     float rectBottom;
-    int   colorFlags;   // задача №3367: 1 — верх из sRGB в линейный, 2 — итог в sRGB
+    int   colorFlags;   // 1 — верх из sRGB в линейный, 2 — итог в sRGB
     float _pad1;
 } pc;
 
@@ -109,7 +109,7 @@ layout(push_constant) uniform PushConstants
     float rectTop;
     float rectRight;
     float rectBottom;
-    int   colorFlags;   // задача №3367: 1 — верх из sRGB в линейный, 2 — итог в sRGB
+    int   colorFlags;   // 1 — верх из sRGB в линейный, 2 — итог в sRGB
     float _pad1;
 } pc;
 
@@ -900,7 +900,7 @@ vec4 applyBlend(vec4 base, vec4 blend, float opacity, int blendMode)
 
 // ── Main ──
 
-// ── Смешивание в линейном свете (задача №3367) ──
+// ── Смешивание в линейном свете ──
 // Цвет в текстурах премультиплицирован: переводится ЧИСТЫЙ цвет (rgb / a), альфа
 // остаётся, и одиночный цвет туда-обратно не меняется. Каждый канал упирается в 100 %.
 
@@ -944,7 +944,7 @@ void main()
         blendRgb = premulToLinear(blendRgb);
 
     // Слой в «Нормальном» режиме закрывает нижние слои во ВСЕХ каналах, и в
-    // белом тоже (задача №3292). Картинка, гифка, видео белого не пишут — их W
+    // белом тоже. Картинка, гифка, видео белого не пишут — их W
     // пуст, альфа 0, — и сведение W по его собственной альфе пропускало сквозь
     // них белый нижних слоёв («Цвет» с W, «Биодинамический»). Маппинг рисует
     // RGB + W, а превью сцены только RGB, поэтому нижний слой «вылезал» поверх

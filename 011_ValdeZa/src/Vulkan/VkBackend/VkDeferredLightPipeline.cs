@@ -9,9 +9,9 @@ using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 namespace ValdeZa.Vulkan.VkBackend
 {
     /// <summary>
-    /// Доосвещение G-буфера (задача №4102). Полноэкранный проход «G-буфер → цель света кадра». Он идёт между проходом
+    /// Доосвещение G-буфера. Полноэкранный проход «G-буфер → цель света кадра». Он идёт между проходом
     /// G-буфера и проходом мешей.
-    /// Пишет свет приборов, блик и AO точки G-буфера. Вариант дымки вместо этого пишет свет в дымке (задача №4906).
+    /// Пишет свет приборов, блик и AO точки G-буфера. Вариант дымки вместо этого пишет свет в дымке.
     /// При цели света в половину разрешения каждый тексель цели берёт пиксель G-буфера ×2.
     /// </summary>
     internal sealed partial class VkDeferredLightPipeline : IDisposable
@@ -38,11 +38,11 @@ namespace ValdeZa.Vulkan.VkBackend
         private readonly Silk.NET.Vulkan.DescriptorSetLayout _gbufferLayout;
         private readonly bool _rayQuery;
 
-        /// <summary>Вариант пути кадра (задача №4167): цель пишется упакованной (uvec4), а не RGBA16F.</summary>
+        /// <summary>Вариант пути кадра: цель пишется упакованной (uvec4), а не RGBA16F.</summary>
         private readonly bool _packed;
 
         /// <summary>
-        /// Проход дымки (задача №4906, пункт A): выводит только свет в дымке в упакованную цель. Поэтому он всегда
+        /// Проход дымки: выводит только свет в дымке в упакованную цель. Поэтому он всегда
         /// упакованный.
         /// </summary>
         private readonly bool _hazeOnly;
@@ -64,8 +64,8 @@ layout(push_constant) uniform PushConstants
     float outputMode;    // 0 — освещённость, 1 — блик и AO, 2 — служебный вид «Освещённость»
     vec3 lightMultiply;  // множитель старого света
     float unitsPerStored; // единиц сцены в единице G-буфера
-    vec4 extra;          // x — цель света в ½ разрешения (задача №4102), y — правая половина: свет в дымке, z — её
-                         // начало в текселях (задача №4906), w — слот света от приборов
+    vec4 extra;          // x — цель света в ½ разрешения, y — правая половина: свет в дымке, z — её
+                         // начало в текселях, w — слот света от приборов
     vec4 eye;            // xyz — глаз (у ортокамеры — направление на зрителя), w — ортокамера
 } pc;
 int lsLightSlot() { return int(floor(pc.extra.w + 0.01)); }
@@ -85,10 +85,10 @@ layout(location = 0) out vec4 FragColor;
 #endif
 ";
 
-        // Путь кадра (задача №4167): запись в упакованную цель (PackedFormat).
+        // Путь кадра: запись в упакованную цель (PackedFormat).
         private const string PackedDefine = "#define LS_DEFERRED_PACKED\n";
 
-        // Шумодав «четвёрки» 2×2 (задача №4043) — в вариантах с рент-трейсингом.
+        // Шумодав «четвёрки» 2×2 — в вариантах с рент-трейсингом.
         private const string QuadDenoiseDefine = "#define LS_QUAD_DENOISE\n";
 
         // Пиксель G-буфера: целевой тексель ×2, если цель света в половину разрешения.
@@ -100,10 +100,10 @@ ivec2 lsDeferredSourcePixel()
 }
 ";
 
-        // Проход дымки (задача №4906, пункт A): правая половина цели света — inscatter точки G-буфера пикселя-представителя.
+        // Проход дымки: правая половина цели света — inscatter точки G-буфера пикселя-представителя.
         internal const string HazeGlsl = @"
 #ifdef LS_DEFERRED_PACKED
-// Правая половина цели света (задача №4906, пункт A): свет в дымке точки G-буфера пикселя-представителя.
+// Правая половина цели света: свет в дымке точки G-буфера пикселя-представителя.
 // Не поверхность — нули (меши такой тексель не берут: годность — по альфе G-буфера представителя).
 void lsDeferredHazeMain()
 {
@@ -136,7 +136,7 @@ void lsDeferredHazeMain()
         /// </summary>
         private static string MainSource => @"
 #ifdef LS_QUAD_DENOISE
-// Шумодав «четвёрки» 2×2 (задача №4043): свет, блик и AO точки усредняются с соседями по четвёрке, лежащими на ТОЙ ЖЕ
+// Шумодав «четвёрки» 2×2: свет, блик и AO точки усредняются с соседями по четвёрке, лежащими на ТОЙ ЖЕ
 // поверхности (нормали почти совпадают, сосед — в плоскости точки, а не за кромкой). Мягкие тени и AO при этом идут
 // одним лучом (lsQuadDenoise → lsFastRays): четвёрка складывает четыре разные точки диска. Свет в G-буфере — без
 // альбедо, поэтому текстура не размывается; размывается только освещённость на 2×2 пикселя.
@@ -292,7 +292,7 @@ void main()
             VkFragmentTemplate.Shared(VkFragmentTemplate.RayQueryDefine, PushConstantBlock, GBufferDeclarations,
                 HalfResGlsl + QuadDenoiseDefine) + MainSource;
 
-        // Путь кадра (задача №4167): те же входы, запись — в упакованную цель.
+        // Путь кадра: те же входы, запись — в упакованную цель.
         internal static readonly string FragmentShaderSourcePacked =
             VkFragmentTemplate.SceneUniforms.Replace("@LS_SPOT_TERMS@", VkFragmentTemplate.SpotTermsGlsl) +
             VkFragmentTemplate.Shared(PackedDefine, PushConstantBlock, GBufferDeclarations, HalfResGlsl) + MainSource;
@@ -322,10 +322,10 @@ void main()
         /// <summary>Вариант с рент-трейсингом: в раскладку добавлен набор отражений сцены.</summary>
         public bool WithRayQuery => _rayQuery;
 
-        /// <summary>Вариант пути кадра (задача №4167): упакованная цель (PackedFormat) вместо RGBA16F.</summary>
+        /// <summary>Вариант пути кадра: упакованная цель (PackedFormat) вместо RGBA16F.</summary>
         public bool Packed => _packed;
 
-        /// <summary>Вариант прохода дымки (задача №4906): фрагментный шейдер выводит inscatter в упакованную цель света.</summary>
+        /// <summary>Вариант прохода дымки: фрагментный шейдер выводит inscatter в упакованную цель света.</summary>
         public bool HazeOnly => _hazeOnly;
         /// <summary>
         /// Layout and Handle are empty until Create succeeds. Callers must not cache them across
@@ -346,7 +346,7 @@ void main()
             // third descriptor set.
             _rayQuery = withRayQuery && ctx.RayQuerySupported;
 
-            // Проход дымки (задача №4906, пункт A) пишет упакованную цель.
+            // Проход дымки пишет упакованную цель.
             _hazeOnly = hazeOnly;
             // Haze-only always writes the packed target, so a haze pipeline is packed even when
             // the caller passes packed = false; the haze shader only declares FragPacked.

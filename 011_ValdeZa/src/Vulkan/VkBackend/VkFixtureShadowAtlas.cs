@@ -13,7 +13,7 @@ using PrimitiveTopology = Silk.NET.Vulkan.PrimitiveTopology;
 namespace ValdeZa.Vulkan.VkBackend;
 
 /// <summary>
-/// Атлас шадоумапов приборов для теней без RTX (задача №3865): каждый прибор — своим тайлом атласа.
+/// Атлас шадоумапов приборов для теней без RTX: каждый прибор — своим тайлом атласа.
 /// </summary>
 internal sealed class VkFixtureShadowAtlas : IDisposable
 {
@@ -277,7 +277,7 @@ internal sealed class VkFixtureShadowAtlas : IDisposable
         {
             Format = _format,
             Samples = SampleCountFlags.Count1Bit,
-            LoadOp = clear ? AttachmentLoadOp.Clear : AttachmentLoadOp.Load,   // задача №4185
+            LoadOp = clear ? AttachmentLoadOp.Clear : AttachmentLoadOp.Load,
             StoreOp = AttachmentStoreOp.Store,
             StencilLoadOp = AttachmentLoadOp.DontCare,
             StencilStoreOp = AttachmentStoreOp.DontCare,
@@ -374,7 +374,7 @@ internal sealed class VkFixtureShadowAtlas : IDisposable
 
     private const string VertexShaderSource = """
                                               #version 450
-                                              // Атлас теней приборов (задача №3865): мировая точка в клип тайла теми же строками, что читает
+                                              // Атлас теней приборов: мировая точка в клип тайла теми же строками, что читает
                                               // lsFixtureShadowMap. Цвета нет — только глубина; вьюпорт и ножницы — прямоугольник тайла.
                                               layout(location = 0) in vec3 inPosition;
                                               layout(push_constant) uniform Push

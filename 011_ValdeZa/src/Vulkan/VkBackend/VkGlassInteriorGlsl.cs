@@ -19,7 +19,7 @@ namespace ValdeZa.Vulkan.VkBackend
         /// footprint of 0.08 window per pixel to 0 at 0.2.
         /// </summary>
         internal const string FragmentDeclarations = @"
-// ── Интерьер за стеклом (задача №3059, см. VkGlassInteriorGlsl) ──
+// ── Интерьер за стеклом (см. VkGlassInteriorGlsl) ──
 layout(set = 3, binding = 0) uniform sampler2D interiorTexture;
 
 bool lsInteriorOn() { return pc.glass1.y < -0.5; }

@@ -156,7 +156,7 @@ layout(location = 0) in vec2 vUV;
 layout(location = 0) out vec4 FragColor;
 
 
-// Альфа прибора не попадает в полосу объектов (задача №3162, BloomMask.FixtureMark).
+// Альфа прибора не попадает в полосу объектов (BloomMask.FixtureMark).
 float lsFixtureMark(float a)
 {
     if (a <= 0.53 || a >= 0.67) return a;
@@ -182,7 +182,7 @@ void main()
     }
 
     ivec2 sz = textureSize(lightTexture, 0);
-    // Клетка прибора за краем поля — 0, а не прижатый к краю тексель (задача №3092).
+    // Клетка прибора за краем поля — 0, а не прижатый к краю тексель.
     ivec2 px = ivec2(floor(vUV * vec2(sz) - 0.49609375));
     bool onField = px.x >= 0 && px.y >= 0 && px.x < sz.x && px.y < sz.y;
     vec4 texColor = onField ? texelFetch(lightTexture, px, 0) : vec4(0.0);
@@ -201,7 +201,7 @@ void main()
     if (alpha < 1.0 / 255.0)
         discard;
 
-    // Альфа-метка вне полосы объектов (задача №3162).
+    // Альфа-метка вне полосы объектов.
     FragColor = vec4(color, lsFixtureMark(alpha));
 }
 

@@ -9,7 +9,7 @@ using Silk.NET.Vulkan;
 namespace ValdeZa.Vulkan.VkBackend;
 
 /// <summary>
-/// Instanced *shaped* particle billboard pipeline (issue #463).
+/// Instanced *shaped* particle billboard pipeline.
 ///
 /// A particle's world position lives in a persistent storage buffer, so the CPU submits a
 /// tiny per-particle record (position + size) per particle instead of 6 fully-projected
@@ -92,7 +92,7 @@ internal sealed partial class VkParticleBillboardPipeline : IDisposable
                                               """;
 
     // Fragment shader: emits a plus-shape mask (vertical bar OR horizontal bar) onto a
-    // SOLID particle colour, discarding fragments outside the cross (issue #463).
+    // SOLID particle colour, discarding fragments outside the cross.
     // GLSL 450: pc.color is the configured colour shared by every particle.
     private const string FragmentShaderSource = """
                                                 #version 450
@@ -165,7 +165,7 @@ internal sealed partial class VkParticleBillboardPipeline : IDisposable
     /// <summary>
     /// Reset the per-frame persistent-buffer cursor. Call once per frame before any
     /// <see cref="Draw"/> calls so consecutive particle batches in the same pipeline
-    /// don't overwrite each other's instance data (#463 follow-up).
+    /// don't overwrite each other's instance data.
     /// </summary>
     public void BeginFrame() => _instanceFrameOffset = 0;
 

@@ -79,12 +79,12 @@ internal sealed partial class VkSceneMeshPipeline : IDisposable
     /// </summary>
     internal const string DeferredHalfGatherGlsl = """
 
-// Отложенный свет в ½ разрешения (задача №4102, шаг 2) — см. VkSceneMeshPipeline.DeferredHalf.cs.
+// Отложенный свет в ½ разрешения — см. VkSceneMeshPipeline.DeferredHalf.cs.
 const float LS_DEFERRED_HALF_MIN_WEIGHT = 0.05;
 const float LS_DEFERRED_HALF_NORMAL = 0.9;
 const float LS_DEFERRED_HALF_PLANE_SLOPE = 0.03;
 // Свет в дымке (объёмные лучи и зарево города) точки G-буфера, посчитанный проходом отложенного света во ВТОРОЙ
-// половине цели света (задача №4906, пункт A; VkSceneMeshPipeline.DeferredHaze.cs): lsDeferredHazeOffset — ширина
+// половине цели света (VkSceneMeshPipeline.DeferredHaze.cs): lsDeferredHazeOffset — ширина
 // цели света без неё (0 — прохода дымки в кадре нет), lsDeferredHazeOk — свет фрагменту собран.
 int lsDeferredHazeOffset = 0;
 bool lsDeferredHazeOk = false;
@@ -260,11 +260,11 @@ layout(location = 2) in vec3 aPosition;
 layout(location = 0) out vec3 vWorldPos;
 layout(location = 1) out vec3 vWorldNormal;
 layout(location = 2) out vec2 vTexCoord;
-// Зерно горящих окон «из вершин» (задача №4157): общий буфер сводной модели «Местности» несёт зерно своего здания
+// Зерно горящих окон «из вершин»: общий буфер сводной модели «Местности» несёт зерно своего здания
 // в ДЛИНЕ нормали (|n| = 1 + зерно); читает его фрагмент только при glass1.y >= 4096 (lsWindowSeed).
 layout(location = 3) flat out float vWindowSeed;
 
-// Предварительный проход глубины (задача №3331) рисует тем же вершинным шейдером в другом
+// Предварительный проход глубины рисует тем же вершинным шейдером в другом
 // конвейере: глубина обязана совпасть до бита, иначе основной проход с LessOrEqual проиграет
 // своей же глубине и даст «рябь».
 invariant gl_Position;
@@ -275,12 +275,12 @@ void main()
     vWorldPos = worldPos.xyz;
     vWorldNormal = mat3(pc.Model) * aNormal;
     vWindowSeed = max(floor(length(aNormal) + 0.5) - 1.0, 0.0);
-    // Масштаб текстуры (задача №872) домножает координаты, прокрутка сдвигает их
+    // Масштаб текстуры домножает координаты, прокрутка сдвигает их
     // ПОСЛЕ него: оборот прокрутки остаётся оборотом картинки при любом масштабе.
     vTexCoord = vec2(aTexCoord.x, -aTexCoord.y) * pc.extra2.xy + pc.extra.xy;
 
     vec4 clip = pc.MVP * vec4(aPosition, 1.0);
-    // Светящийся меш не тоньше пикселя (задача №3167): у самосветящегося слота с меткой
+    // Светящийся меш не тоньше пикселя: у самосветящегося слота с меткой
     // свечения glass1.zw несут размер пикселя в NDC. Вершина сдвигается на полпикселя
     // по экранной проекции своей нормали — тонкая светящаяся деталь вдали (плафон фонаря)
     // всегда накрывает центр хотя бы одного пикселя и не мигает при движении камеры.
@@ -325,7 +325,7 @@ layout(push_constant) uniform PushConstants
     vec4 glass1;        // x — матовость планарного отражения; yzw — горящие окна (доля, сила, цвет + 2 жилые / + 4 офисные комнаты)
 } pc;
 
-// extra.w: целая часть — слот света от приборов, дробная — блик слота (задача №2901):
+// extra.w: целая часть — слот света от приборов, дробная — блик слота:
 // 0 — нет, 0,25…0,75 — шероховатость 0…1 (MeshGlassParams.PackedSpecular).
 int lsLightSlot() { return int(floor(pc.extra.w + 0.01)); }
 float lsSpecRoughness()
@@ -335,11 +335,11 @@ float lsSpecRoughness()
 }
 
 layout(set = 0, binding = 0) uniform sampler2D diffuseTexture;
-// Карты материала слота (пункт M2, задача №3126): нормали и шероховатость/металличность.
+// Карты материала слота: нормали и шероховатость/металличность.
 // Набор 3 (привязка 0 — интерьер за стеклом). Без карты — заглушки, признаки в extra2.z.
 layout(set = 3, binding = 1) uniform sampler2D normalMap;
 layout(set = 3, binding = 2) uniform sampler2D ormMap;
-// Карта излучения (остаток M2, задача №3144): привязка 3, бит 13 флагов, сила — биты 14–17.
+// Карта излучения : привязка 3, бит 13 флагов, сила — биты 14–17.
 layout(set = 3, binding = 3) uniform sampler2D emissionMap;
 
 // Карта нормалей в касательном пространстве без касательных в вершинах: базис берётся из
@@ -374,7 +374,7 @@ vec3 lsApplyNormalMap(vec3 N, vec3 p, vec2 uv, int flags)
 }
 
 
-// Клетка окна фасада «Местности» (задача №2681): плитка фасада — 4 окна × 4 этажа,
+// Клетка окна фасада «Местности»: плитка фасада — 4 окна × 4 этажа,
 // координаты карты в плитках, поэтому окно — floor(tc × 4). Общая для кадра и для луча
 // отражения: окно обязано гореть в отражении ровно так же, как в кадре.
 vec2 lsWindowCell(vec2 tc) { return floor(tc * 4.0 + 1e-4); }
@@ -386,13 +386,13 @@ float lsWindowHash(vec2 cell, float seed)
     return fract((p.x + p.y) * p.z);
 }
 
-// Яркость окна 0.85…1.15 от силы света слота (задача №2687: яркость дома 10…30 %).
+// Яркость окна 0.85…1.15 от силы света слота (яркость дома 10…30 %).
 float lsWindowBrightness(vec2 cell, float seed)
 {
     return 0.85 + 0.3 * lsWindowHash(cell + vec2(57.0, 113.0), seed + 1931.0);
 }
 
-// Цвет света окна (задача №2703): основной тон слота (warmth 0 — тёплый, 1 — холодный) с
+// Цвет света окна: основной тон слота (warmth 0 — тёплый, 1 — холодный) с
 // небольшим разбросом у каждого окна (±0.08 по шкале тона), и часть окон заметно отходит от
 // основного — около 2 из 10 голубее, около 1 из 10 ближе к розовому. Общая для кадра и луча.
 vec3 lsWindowColor(vec2 cell, float seed, float warmth)
@@ -445,7 +445,7 @@ void main()
     float illum = pc.material.w;
     float unusedSeed = min(vWindowSeed, 0.0);
 
-    // hasDiffuseTexture: 1 — карта, 2 — карта с вырезом по альфе, 3 — только вырез (задача №2969).
+    // hasDiffuseTexture: 1 — карта, 2 — карта с вырезом по альфе, 3 — только вырез.
     if (pc.hasDiffuseTexture > 0.5)
     {
         vec4 texel = texture(diffuseTexture, vTexCoord);

@@ -9,7 +9,7 @@ using VkFormat = Silk.NET.Vulkan.Format;
 namespace ValdeZa.Vulkan.VkBackend
 {
     /// <summary>
-    /// Снимок нелинейной глубины кадра (в r32f) для отражений по кадру (задачи №3265, №3493, №3588).
+    /// Снимок нелинейной глубины кадра (в r32f) для отражений по кадру.
     /// </summary>
     internal sealed partial class VkScreenAoDepth : IDisposable
     {
@@ -116,7 +116,7 @@ namespace ValdeZa.Vulkan.VkBackend
             }
             catch (Exception ex)
             {
-                // (задача №3572) create отказал — кадр продолжается без снимка глубины (HasData false)
+                // create отказал — кадр продолжается без снимка глубины (HasData false)
                 Logger.Warn("VkScreenAoDepth: снимок глубины {W}x{H} не создан ({Msg}) — кадр без отражений по кадру",
                     width, height, ex.Message);
                 // Clears whatever part of the image, memory or view was created before the
@@ -401,7 +401,7 @@ namespace ValdeZa.Vulkan.VkBackend
         {
             return
                 "#version 450\r\n" +
-                "// Снимок глубины для отражений по кадру (задачи №3265, №3493, №3588).\r\n" +
+                "// Снимок глубины для отражений по кадру.\r\n" +
                 "layout(local_size_x = " + GroupSize + ", local_size_y = " + GroupSize + ") in;\r\n" +
                 (multisampled
                     ? "layout(set = 0, binding = 0) uniform sampler2DMS srcDepth;\n"

@@ -9,7 +9,7 @@ using Vector4 = OpenTK.Mathematics.Vector4;
 namespace ValdeZa.Vulkan.VkBackend
 {
 	/// <summary>
-	/// Отражения по кадру <b>в половину разрешения</b> (задача №3523).
+	/// Отражения по кадру <b>в половину разрешения</b>.
 	/// Compute-проход идёт по пулю глубины <see cref="VkScreenAoDepth"/>: у каждого пикселя ½-разрешения
 	/// строится нормаль по снимку глубины, отражённый луч шагает по тому же снимку, и в картинку
 	/// кладутся uv попадания, вес и дальность отражающей поверхности.
@@ -668,7 +668,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			// on an axis stores w = -1 so consumers can tell "no surface" from "no hit". Its push
 			// block is five vec4 plus prm, 96 bytes, which must stay equal to PushBytes.
 			return @"#version 450
-// Отражения по кадру в ½ разрешения (задача №3523, VkScreenReflectionHalf).
+// Отражения по кадру в ½ разрешения (VkScreenReflectionHalf).
 layout(local_size_x = " + GroupSize + @", local_size_y = " + GroupSize + @") in;
 layout(set = 0, binding = 0) uniform sampler2D lsSsrDepth;
 layout(set = 0, binding = 1, rgba32f) uniform writeonly image2D lsSsrOut;
@@ -754,7 +754,7 @@ float lsSsrMarch(sampler2D depthTex, vec4 r0, vec4 r1, vec4 r2, vec4 r3, vec4 dp
         uvHit = vec2(ndc.x * 0.5 + 0.5, 0.5 - ndc.y * 0.5);
     }
 
-    // Вес гаснет ПЛАВНО (задача №3506): у краёв кадра — на 12 % ширины, а не на 6 % (резкий срез у
+    // Вес гаснет ПЛАВНО: у краёв кадра — на 12 % ширины, а не на 6 % (резкий срез у
     // края при повороте камеры), к концу пути луча (найденное на последних шагах — на грани
     // дальности) и у луча, идущего НА камеру (он видит изнанку того, что в кадре заслонено).
     vec2 e = min(uvHit, 1.0 - uvHit);

@@ -13,13 +13,13 @@ namespace ValdeZa.Vulkan.VkBackend;
 
 /// <summary>
 /// Fullscreen-triangle pass that draws outlines around the objects of a selection
-/// ID mask (задача №559).
+/// ID mask.
 ///
 /// The single-channel mask image is sampled at taps around each pixel, and a stroke
 /// is drawn wherever a neighbouring tap holds a HIGHER id than the centre
 /// (Blender-style). The stroke is drawn on the LOWER-id side of every boundary —
 /// object/background AND object/object. Boundaries against the main selected
-/// object use their own colour (задача №945).
+/// object use their own colour.
 /// </summary>
 internal sealed class VkSelectionOutlinePipeline : IDisposable
 {
@@ -505,7 +505,7 @@ void main()
 }
 ";
 
-    // ID-mask outline (Blender-style edge detection, задача №559). 16 taps on the
+    // ID-mask outline (Blender-style edge detection). 16 taps on the
     // full radius and 8 taps on the half radius count how many neighbours hold a
     // higher id than the centre. The stroke sits on the LOWER-id side of each
     // boundary, and the count doubles as cheap anti-aliasing of the outer edge.
@@ -515,7 +515,7 @@ void main()
 layout(push_constant) uniform PushConstants
 {
     vec4  outlineColor;   // rgb + a = opacity
-    vec4  mainColor;      // контур главного выделенного объекта (задача №945)
+    vec4  mainColor;      // контур главного выделенного объекта
     vec2  maskUvScale;    // viewport/RT ratio (1,1 for exact-size RT)
     vec2  texelSize;      // 1/RT size
     float thicknessPx;    // outline radius in mask texels
@@ -534,7 +534,7 @@ layout(location = 0) out vec4 outColor;
 // holds a HIGHER id than the centre — so object/background AND object/object
 // boundaries each get their own contour, drawn on the lower-id side.
 // The stroke is a flat single colour: no rims, no shading, no falloff — the
-// only alpha variation is its own anti-aliased outer edge (задача №559).
+// only alpha variation is its own anti-aliased outer edge.
 // The mask RT must use NEAREST filtering: interpolated IDs are meaningless.
 float idAt(vec2 uv)
 {
@@ -568,7 +568,7 @@ void main()
     // anti-aliasing of the stroke's outer edge (grows smoothly as the boundary
     // approaches). A quarter of the taps already saturates it, so the body of
     // the stroke is one flat colour and never a gradient.
-    // mainOver — из скольких из них виден ГЛАВНЫЙ объект (задача №945): его уровень
+    // mainOver — из скольких из них виден ГЛАВНЫЙ объект: его уровень
     // маски выше всех прочих, и граница, за которой стоит он, красится ярким цветом,
     // а все остальные — приглушённым. Главного нет — mainMaskId больше единицы, и
     // ни одна выборка сюда не попадает: контур выходит одноцветным, как и раньше.

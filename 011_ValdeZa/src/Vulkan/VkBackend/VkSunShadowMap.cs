@@ -94,7 +94,7 @@ internal sealed partial class VkSunShadowMap : IDisposable
     /// stored depth. The push block order must match the Push struct.
     /// </summary>
     private const string VertexShaderSource = @"#version 450
-// Карта теней Солнца (пункт H2, задача №3254): мировая точка в координаты карты теми же
+// Карта теней Солнца: мировая точка в координаты карты теми же
 // строками, что читает lsSunShadowMap. Цвета нет — только глубина.
 layout(location = 0) in vec3 inPosition;
 layout(push_constant) uniform Push

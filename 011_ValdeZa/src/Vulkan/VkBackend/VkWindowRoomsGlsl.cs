@@ -1,7 +1,7 @@
 namespace ValdeZa.Vulkan.VkBackend;
 
 /// <summary>
-/// Комнаты, видимые сквозь горящие окна, и их мебель (задачи №2689 и №2693): вместо серого фона — прямая
+/// Комнаты, видимые сквозь горящие окна, и их мебель: вместо серого фона — прямая
 /// видимость ВНУТРЬ дома или офиса, со своими стенами, полом, потолком, светильниками и мебелью; на
 /// комнату — случайные размер, стены, ткань, свет и вид: квартира, офис, гостиная, спальня, кухня,
 /// детская, кабинет с книгами, столовая, ванная, прихожая, мастерская, комната с растениями,
@@ -22,7 +22,7 @@ internal static class VkWindowRoomsGlsl
     /// declarations. GLSL rejects a call to a function that has not been declared yet.
     /// </summary>
     internal const string FragmentDeclarations = @"
-// ── Комнаты за горящими окнами (задачи №2689, №2693, см. VkWindowRoomsGlsl) ──
+// ── Комнаты за горящими окнами (см. VkWindowRoomsGlsl) ──
 //
 // Виды: 0 квартира, 1 офис, 2 гостиная, 3 спальня, 4 кухня,
 // жилые 5 детская, 6 кабинет с книгами, 7 столовая, 8 ванная, 9 прихожая, 10 мастерская,
@@ -702,7 +702,7 @@ float lsRoomLight(int type, float dist)
     return 0.32 + 0.9 / (1.0 + 3.0 * dist * dist);
 }
 
-// Ядро комнаты (вынесено в задаче №4420 — его зовут и «Проекторы окон», VkWindowProjectorGlsl): cell — клетка окна,
+// Ядро комнаты (его зовут и «Проекторы окон», VkWindowProjectorGlsl): cell — клетка окна,
 // f — точка в окне 0…1, D — направление взгляда, gU/gV — градиенты координат окна по миру (|gU| = 1 / ширина окна),
 // upV — знак верха по gV, inward — косинус взгляда внутрь, lu/lv — |gU|/|gV|, forcedType — вид комнаты (−1 — по хэшу).
 vec3 lsRoomCore(vec2 cell, vec2 f, vec3 D, vec3 gU, vec3 gV, float upV, float inward, float lu, float lv,
@@ -713,7 +713,7 @@ vec3 lsRoomCore(vec2 cell, vec2 f, vec3 D, vec3 gU, vec3 gV, float upV, float in
     if (upV < 0.0) { f.y = 1.0 - f.y; d.y = -d.y; }
     if (lsRoomRnd(cell, seed, 3.0) < 0.5) { f.x = 1.0 - f.x; d.x = -d.x; }
 
-    // forcedType ≥ 0 — вид выбран снаружи («Проекторы окон»: без повтора у соседей, задача №4761).
+    // forcedType ≥ 0 — вид выбран снаружи («Проекторы окон»: без повтора у соседей).
     int type = forcedType >= 0 ? forcedType : lsRoomType(lsRoomRnd(cell, seed, 1.0), style);
     bool office = lsRoomIsOffice(type);
 

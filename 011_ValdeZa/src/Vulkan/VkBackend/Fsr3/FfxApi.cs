@@ -5,7 +5,7 @@ namespace ValdeZa.Vulkan.VkBackend.Fsr3;
 /// Сырой C ABI FidelityFX API 1.1.1 (AMD FSR 3 Vulkan-бэкенд): загрузка
 /// <c>amd_fidelityfx_vk.dll</c> вендора и её единственная точка <c>ffxQuery</c>.
 /// Экспорты самой DLL; без неё Платформа работает как раньше и жалуется на
-/// «недоступно» (задача №3261). Входим лишь в то, что нужно AA 8 / апскейлеру.
+/// «недоступно». Входим лишь в то, что нужно AA 8 / апскейлеру.
 /// Магические числа соответствуют <c>ffx_api.h/ffx_upscale.h/ffx_api_types.h</c>
 /// поставляемой библиотеки версии 1.1.1.8.
 /// </summary>
@@ -96,7 +96,7 @@ internal static unsafe partial class FfxApi
     /// </summary>
     private static readonly bool TraceProcAddr = Environment.GetEnvironmentVariable("LS_FSR3_TRACE_PROCADDR") == "1";
 
-    /// <summary>Путь загрузки файла (работа №3586): та же честная ошибка, какой
+    /// <summary>Путь загрузки файла: та же честная ошибка, какой
     /// первичная загрузка отчитывается в <c>/health</c> — иначе ручная загрузка
     /// на битый файл молчала бы (разрешения 1.2).</summary>
     internal static string LoadError
@@ -107,7 +107,7 @@ internal static unsafe partial class FfxApi
     }
 
     // ------------------------------------------------------------------
-    // Отображение расширений устройства (задачи №3336/№3433).
+    // Отображение расширений устройства.
     //
     // Библиотека вендора ffxCreateContext берёт имена «коротких» расширений
     // Vulkan (VK_KHR_copy_commands2) и спрашивает у вызывающего
@@ -159,7 +159,7 @@ internal static unsafe partial class FfxApi
             : null;
     }
 
-    /// <summary>Путь ручной загрузки (работа №3586): первичный <see cref="EnsureLoaded"/>
+    /// <summary>Путь ручной загрузки: первичный <see cref="EnsureLoaded"/>
     /// уже выставил <c>_tried</c> — без этого сброса повторный вызов молчал бы,
     /// даже когда диск уже смонтирован. Сбрасывает только неудачу: живой
     /// дескриптор библиотеки нельзя перезагружать поверх (разрешения 1.2).</summary>
@@ -179,7 +179,7 @@ internal static unsafe partial class FfxApi
     /// <summary>
     /// Загружает библиотеку при первом обращении. Возвращает <c>false</c>, когда её
     /// нет: тогда бэкенд FSR 3 не создаётся, проход композиции не собирается, и
-    /// Платформа сообщает «недоступно», как и до всего этого (задача №3261).
+    /// Платформа сообщает «недоступно», как и до всего этого.
     /// </summary>
     internal static bool EnsureLoaded()
     {
@@ -445,7 +445,7 @@ internal static unsafe partial class FfxApi
         public uint State;
     }
 
-    /// <summary>FfxApiCreateContextDescUpscale (задача №3438): поддерживаемые потолки
+    /// <summary>FfxApiCreateContextDescUpscale: поддерживаемые потолки
     /// габаритов отрисовки и растянутого кадра; сообщения — тем же callback-делегатом,
     /// что и бэкенд (тексты — из ffx_upscale.h 1.1.1.8).</summary>
     internal struct CreateContextDescUpscale
@@ -469,7 +469,7 @@ internal static unsafe partial class FfxApi
         public nint VkDeviceProcAddr;
     }
 
-    /// <summary>FfxApiFloatCoords2D (задача №4062): пиксели КАДРА — смещение камеры.</summary>
+    /// <summary>FfxApiFloatCoords2D: пиксели КАДРА — смещение камеры.</summary>
     internal struct FloatCoords2D
     {
         public float X;
@@ -484,7 +484,7 @@ internal static unsafe partial class FfxApi
     }
 
     /// <summary>FfxApiDispatchDescUpscale — описание прохода апскейла 1.1.1.8
-    /// (лёгкая наложка на libamd_fidelityfx_upscaler, задача №3946): форма с
+    /// (лёгкая наложка на libamd_fidelityfx_upscaler): форма с
     /// ffx_upscale.h этой версии, чтобы библиотека создавалась и рассчитывала
     /// сдвиги прореживания. Прежнее 1.1.1 общий префикс до
     /// <c>CommandList</c> (16+64+8 байт) совпадает — готовилось с самого
@@ -519,7 +519,7 @@ internal static unsafe partial class FfxApi
         public float CameraNear;
         public float CameraFar;
         public float CameraFovAngleVertical;
-        /// <summary>Задача №4016, урок отчёта 1.6: нулевой множитель делал
+        /// <summary>Нулевой множитель делал
         /// <c>motionVectorScaleX/Y = 0/0</c> (ffx_fsr3upscaler.cpp, Dispatch) —
         /// вектора, деление и вирап выкидывались, движущиеся предметы
         /// оставались на экране. По умолчанию 1 (справочник: unused).</summary>

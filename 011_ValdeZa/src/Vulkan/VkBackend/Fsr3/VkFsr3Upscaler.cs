@@ -8,7 +8,7 @@ using Logger = NLog.Logger;
 namespace ValdeZa.Vulkan.VkBackend.Fsr3;
 
 /// <summary>
-/// FSR 3.1 — временной апскейл кадра (№3336). Кадр сцены рендерится в меньшем разрешении, а этот
+/// FSR 3.1 — временной апскейл кадра. Кадр сцены рендерится в меньшем разрешении, а этот
 /// класс растягивает его до выходного размера.
 ///
 /// <para>Внешнего ввода нет — всё готовится здесь на GPU перед диспатчем: глубина сцены берётся
@@ -848,11 +848,11 @@ internal sealed unsafe class VkFsr3Upscaler : IDisposable
     /// </summary>
     internal static string PrepShaderSource(string mvFormat, string reactiveFormat) =>
         $@"#version 450
-// Подготовка входов FSR 3.1 (задача №3336).
+// Подготовка входов FSR 3.1.
 layout(local_size_x = {GroupSize}, local_size_y = {GroupSize}) in;
 layout(set = 0, binding = 0) uniform sampler2D srcDepth;
 layout(set = 0, binding = 1) uniform sampler2D srcColor;
-layout(set = 0, binding = 2) uniform sampler2D objectMotion; // свои векторы сдвинутых мешей (№3344)
+layout(set = 0, binding = 2) uniform sampler2D objectMotion; // свои векторы сдвинутых мешей
 layout(set = 0, binding = 3, {mvFormat}) uniform writeonly image2D outMotion;
 layout(set = 0, binding = 4, r32f) uniform writeonly image2D outDepth;
 layout(set = 0, binding = 5, {reactiveFormat}) uniform writeonly image2D outReactive;

@@ -753,7 +753,7 @@ namespace ValdeZa.Vulkan.VkBackend.Fsr3
         /// плюс клип прошлого кадра для вектора движения.
         /// </summary>
         internal const string VertexShaderSource = @"#version 450
-// Векторы движения сдвинутых мешей (задача №3344).
+// Векторы движения сдвинутых мешей.
 layout(push_constant) uniform PC
 {
     mat4 MVP;       // как у прохода сцены (со сдвигом камеры FSR)
@@ -781,7 +781,7 @@ void main()
         /// own depth but loses to a wall in front.
         /// </summary>
         internal const string FragmentShaderSource = @"#version 450
-// Векторы движения сдвинутых мешей (задача №3344): rg — прошлое минус текущее в uv, b = 1 — свой вектор.
+// Векторы движения сдвинутых мешей: rg — прошлое минус текущее в uv, b = 1 — свой вектор.
 layout(set = 0, binding = 0) uniform sampler2D sceneDepth;
 layout(push_constant) uniform PC
 {
