@@ -623,11 +623,11 @@ namespace ValdeZa.Vulkan.VkBackend
                 // max, and start steps back from head with +256 so the modulo stays non-negative.
                 // For example, head 3 with count 5 gives start 254, and entries are read from
                 // slots 254, 255, 0, 1, 2, oldest first.
-                var count = (int)Math.Min(Math.Min(_gpuOpTraceCount, 256L), (long)max);
-                var start = (_gpuOpTraceHead - count + 256) % 256;
+                var count = (int)Math.Min(Math.Min(_gpuOpTraceCount, GpuOpTraceCapacity), (long)max);
+                var start = (_gpuOpTraceHead - count + GpuOpTraceCapacity) % GpuOpTraceCapacity;
                 for (var i = 0; i < count; i++)
                 {
-                    var op = _gpuOpTrace[(start + i) % 256];
+                    var op = _gpuOpTrace[(start + i) % GpuOpTraceCapacity];
                     if (op != null)
                     {
                         ops.Add(op);
@@ -888,7 +888,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 // Head wraps at 256 and overwrites the oldest entry, while _gpuOpTraceCount keeps
                 // growing as a global sequence number.
                 _gpuOpTrace[_gpuOpTraceHead] = $"#{_gpuOpTraceCount} f{_frameCounter} t{Environment.CurrentManagedThreadId} {description}";
-                _gpuOpTraceHead = (_gpuOpTraceHead + 1) % 256;
+                _gpuOpTraceHead = (_gpuOpTraceHead + 1) % GpuOpTraceCapacity;
                 _gpuOpTraceCount++;
             }
         }

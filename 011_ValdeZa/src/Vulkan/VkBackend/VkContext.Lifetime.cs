@@ -359,7 +359,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     private readonly Stopwatch _qwiStopwatch = new();
     private readonly Dictionary<string, (int Count, double TotalMs)> _qwiCallers = new();
     private readonly List<string> _frameCommandLog = new();
-    private readonly string[] _gpuOpTrace = new string[256];
+    private readonly string[] _gpuOpTrace = new string[GpuOpTraceCapacity];
     private readonly object _gpuOpTraceLock = new();
     private readonly Stopwatch _descriptorLogStopwatch = Stopwatch.StartNew();
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, int> _descriptorCacheStats = new();
@@ -386,9 +386,9 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     private readonly List<PooledStagingBuffer> _stagingInFlight = new();
     private readonly List<PooledStagingBuffer> _drawAvailable = new();
     private readonly List<PooledStagingBuffer> _drawInFlight = new();
-    private readonly string[] _tsLabels = new string[512];
-    private readonly long[] _tsFrames = new long[512];
-    private readonly int[] _tsThreadIds = new int[512];
+    private readonly string[] _tsLabels = new string[TimestampSlotCount];
+    private readonly long[] _tsFrames = new long[TimestampSlotCount];
+    private readonly int[] _tsThreadIds = new int[TimestampSlotCount];
     private readonly Dictionary<nint, TsCmdState> _tsCmdState = new();
     private readonly object _tsCmdStateLock = new();
     private long _reflectionTraceFrame = long.MinValue;

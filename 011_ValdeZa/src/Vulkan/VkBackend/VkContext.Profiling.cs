@@ -48,17 +48,17 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
             _gpuOpTraceDumped = true;
 
             Logger.Error("VkContext: GPU OP TRACE DUMP — reason: {Reason} (last {Count} ops, frame={Frame})",
-                reason, Math.Min(_gpuOpTraceCount, 256L), _frameCounter);
+                reason, Math.Min(_gpuOpTraceCount, GpuOpTraceCapacity), _frameCounter);
             // The total can exceed 256 once the ring has wrapped, so only the last 256 entries are
             // still held.
-            int count = (int)Math.Min(_gpuOpTraceCount, 256L);
+            int count = (int)Math.Min(_gpuOpTraceCount, GpuOpTraceCapacity);
             // Start of the oldest retained entry in the 256-slot ring. Adding 256 keeps the left
             // operand non-negative before the modulo; e.g. head=10, count=256 gives pos=10, while
             // head=10, count=4 gives pos=6.
-            int pos = (_gpuOpTraceHead - count + 256) % 256;
+            int pos = (_gpuOpTraceHead - count + GpuOpTraceCapacity) % GpuOpTraceCapacity;
             for (int i = 0; i < count; i++)
             {
-                string entry = _gpuOpTrace[(pos + i) % 256];
+                string entry = _gpuOpTrace[(pos + i) % GpuOpTraceCapacity];
                 // Slots that were never written stay null, so they are skipped.
                 if (entry != null)
                     Logger.Error("  [{Idx,4}] {Entry}", i, entry);
