@@ -586,7 +586,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         {
             SType = StructureType.QueryPoolCreateInfo,
             QueryType = QueryType.Timestamp,
-            QueryCount = 512u,
+            QueryCount = GpuZoneHalfQueries * 2,
         };
         if (_vk.CreateQueryPool(_device, in poolInfo, null, out QueryPool framePool) != Result.Success)
         {
@@ -674,7 +674,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         _vk.CmdWriteTimestamp(cmd, PipelineStageFlags.BottomOfPipeBit, _gzFramePool, HalfBase() + 1);
     }
 
-    private uint HalfBase() => (uint)(_gzHalf * 256);
+    private uint HalfBase() => (uint)(_gzHalf * GpuZoneHalfQueries);
 
     /// <summary>Two zone slots in the current half; uint.MaxValue when the half is full.</summary>
     private uint AllocFrameSlots()
