@@ -206,7 +206,7 @@ void main()
 			PipelineStageFlags.DrawIndirectBit, AccessFlags.IndirectCommandReadBit);
 		Dispatches++;
 
-		_tickets.Add((_commands, commandBase * (ulong)CommandStride));
+		_tickets.Add((_commands, commandBase * CommandStride));
 		// Ticket layout: low 15 bits of the frame in bits 16..30, list index plus one in the low
 		// 16 bits. Frame 70000 with the third ticket gives (70000 & 32767) = 4464, so 4464 << 16 |
 		// 3. The sign bit stays clear and 0 never appears, so 0 can mean "not recorded".
@@ -254,7 +254,7 @@ void main()
 		unsafe
 		{
 			fixed (GpuCullEntry* source = entries)
-				System.Buffer.MemoryCopy(source, (void*)(_entriesMapped + (nint)((ulong)entryBase * EntryStride)),
+				System.Buffer.MemoryCopy(source, (void*)(_entriesMapped + (nint)(entryBase * EntryStride)),
 					(long)((_entriesCapacity - entryBase) * EntryStride), (long)(count * EntryStride));
 		}
 		_entriesUsed += count;
@@ -280,7 +280,7 @@ void main()
 		void* nmapped;
 		try
 		{
-			(nb, nm) = _ctx.CreateBuffer(capacity * (ulong)EntryStride,
+			(nb, nm) = _ctx.CreateBuffer(capacity * EntryStride,
 				BufferUsageFlags.StorageBufferBit, MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit);
 		}
 		catch (Exception x)
@@ -288,14 +288,14 @@ void main()
 			Logger.Warn("VkArenaCull: буфер частей не выделен: {0}", x.Message);
 			return false;
 		}
-		_ctx.Api.MapMemory(_ctx.Device, nm, 0, capacity * (ulong)EntryStride, 0, &nmapped);
+		_ctx.Api.MapMemory(_ctx.Device, nm, 0, capacity * EntryStride, 0, &nmapped);
 		ulong cursor = 0;
 		// The map is cleared only after the new buffer exists, so a failed allocation keeps every
 		// arena and the old buffer usable.
 		_arenas.Clear();
 		foreach (var e in kept)
 		{
-			System.Buffer.MemoryCopy((void*)(_entriesMapped + (nint)((ulong)e.start * EntryStride)),
+			System.Buffer.MemoryCopy((void*)(_entriesMapped + (nint)(e.start * EntryStride)),
 				(void*)((nint)nmapped + (nint)(cursor * EntryStride)), (long)((capacity - cursor) * EntryStride), (long)((ulong)e.count * EntryStride));
 			_arenas[e.stamp] = (cursor, e.count, e.frame);
 			cursor += (ulong)e.count;
@@ -325,7 +325,7 @@ void main()
 			ulong capacity = Math.Max(8192, (_commandsUsed + count) * 2);
 			try
 			{
-				var (nb, nm) = _ctx.CreateBuffer(capacity * (ulong)CommandStride,
+				var (nb, nm) = _ctx.CreateBuffer(capacity * CommandStride,
 					BufferUsageFlags.StorageBufferBit | BufferUsageFlags.IndirectBufferBit, MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit);
 				if (_commands.Handle != 0)
 					_ctx.DeferDestroyBuffer(_commands, _commandsMemory);

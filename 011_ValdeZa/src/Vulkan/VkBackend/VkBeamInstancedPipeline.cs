@@ -560,7 +560,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
             // 288 vertices × 28 bytes gives 8064 bytes. VertexStride must equal the ConeVertex
             // layout of a Vector3 plus a Vector4.
-            ulong vSize = (ulong)(totalVertices * VertexStride);
+            ulong vSize = totalVertices * VertexStride;
             (_vertexBuffer, _vertexMemory) = _ctx.CreateBuffer(
                 vSize, BufferUsageFlags.VertexBufferBit, MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit);
             {
@@ -574,7 +574,7 @@ namespace ValdeZa.Vulkan.VkBackend
             }
 
             // 288 indices × 4 bytes gives 1152 bytes.
-            ulong iSize = (ulong)(totalVertices * sizeof(uint));
+            ulong iSize = totalVertices * sizeof(uint);
             (_indexBuffer, _indexMemory) = _ctx.CreateBuffer(
                 iSize, BufferUsageFlags.IndexBufferBit, MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit);
             {
@@ -685,7 +685,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 instanceDataBytes);
 
             // Index of this pass's first instance in the SSBO.
-            uint instanceOffset = (uint)(_instanceFrameOffset / (ulong)InstanceStride);
+            uint instanceOffset = (uint)(_instanceFrameOffset / InstanceStride);
             // This must advance only after instanceOffset is taken. Later Draw calls in the same
             // frame then write after this pass, and this pass's data stays valid until the GPU
             // reads it.

@@ -577,7 +577,7 @@ void main()
             var indexBufferOffset = (uint)(_indexFrameOffset / 4);
             // This divides exactly because every earlier draw advanced the offset by a whole
             // multiple of VertexStride.
-            var vertexBufferStart = (int)(_vertexFrameOffset / (ulong)VertexStride);
+            var vertexBufferStart = (int)(_vertexFrameOffset / VertexStride);
 
             // The offsets advance only after the start positions for this draw have been taken.
             // BeginFrame resets them to 0 for the next frame.

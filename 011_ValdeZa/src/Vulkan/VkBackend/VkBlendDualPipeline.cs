@@ -1050,13 +1050,13 @@ void main()
             var poolSize = new DescriptorPoolSize
             {
                 Type = DescriptorType.CombinedImageSampler,
-                DescriptorCount = (uint)(MaxDescriptorSets * 4)
+                DescriptorCount = MaxDescriptorSets * 4
             };
             var poolInfo = new DescriptorPoolCreateInfo
             {
                 SType = StructureType.DescriptorPoolCreateInfo,
                 Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-                MaxSets = (uint)MaxDescriptorSets,
+                MaxSets = MaxDescriptorSets,
                 PoolSizeCount = 1,
                 PPoolSizes = &poolSize
             };

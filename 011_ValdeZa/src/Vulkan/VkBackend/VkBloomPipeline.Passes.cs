@@ -28,7 +28,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
         // height through ThresholdBlock.
         _referenceBlock = LegacyPixelRules
             ? settings.SafeReferenceBlock
-            : Math.Max(settings.SafeReferenceBlock, GlowScale.ThresholdBlock((float)_height, 8));
+            : Math.Max(settings.SafeReferenceBlock, GlowScale.ThresholdBlock(_height, 8));
         _glowHeight = GlowSizingHeight(settings);
 
         // At most two layers exist, objects and fixtures, in that order, so a two-item stack
@@ -209,7 +209,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
         {
             // When statistics correct fixtures, TexelY carries a height-based scale factor rather
             // than a texel size. In legacy mode that factor is fixed at 1.
-            p.TexelY = LegacyPixelRules ? 1f : MathF.Max(1f, GlowScale.K((float)_height));
+            p.TexelY = LegacyPixelRules ? 1f : MathF.Max(1f, GlowScale.K(_height));
             p.R1 = 2f;
         }
 
@@ -272,7 +272,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
         var p = new PushBlock
         {
             TexelX = _referenceBlock,
-            TexelY = LegacyPixelRules ? 1f : MathF.Max(1f, GlowScale.K((float)_height)),
+            TexelY = LegacyPixelRules ? 1f : MathF.Max(1f, GlowScale.K(_height)),
             SrcW = _width,
             SrcH = _height,
             P0 = 8f,
@@ -439,7 +439,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
         vk.CmdBindDescriptorSets(cmd, PipelineBindPoint.Graphics, _pipelineLayout, 0, 1, &ds, 0, null);
         // Push constants are visible only in the fragment stage, and the size sent is
         // PushBlockSize.
-        vk.CmdPushConstants(cmd, _pipelineLayout, ShaderStageFlags.FragmentBit, 0, (uint)PushBlockSize, &pc);
+        vk.CmdPushConstants(cmd, _pipelineLayout, ShaderStageFlags.FragmentBit, 0, PushBlockSize, &pc);
         // One triangle of three vertices covers the whole target, so no vertex buffer is bound.
         vk.CmdDraw(cmd, 3, 1, 0, 0);
         vk.CmdEndRenderPass(cmd);
@@ -534,7 +534,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
             ImageAspectFlags.ColorBit, 1, ImageViewType.Type2D);
 
         var levels = 1;
-        var top = (uint)Math.Min(_width, _height);
+        var top = Math.Min(_width, _height);
         // Level count stops at 8 or once the shorter side shifted by level plus halo shift drops
         // below 8 pixels. For example, with a shorter side of 1080 and halo shift 1 the chain gets
         // 7 levels, the smallest 16 pixels high. The chain always has at least one image.
@@ -568,7 +568,7 @@ internal sealed partial class VkBloomPipeline : IDisposable
 
     private void CreateStatsImages()
     {
-        var step = LegacyPixelRules ? 1 : GlowScale.ThresholdBlock((float)_height, 8);
+        var step = LegacyPixelRules ? 1 : GlowScale.ThresholdBlock(_height, 8);
         // A stats cell is 8 pixels times the threshold block, and the cell count is rounded up.
         // For example, a width of 1920 with block 2 gives 16-pixel cells and 120 columns.
         var cell = 8 * Math.Max(1, step);

@@ -722,8 +722,8 @@ internal sealed partial class VkBloomPipeline : IDisposable
             _scatterCellTexels = StreakScatter.CellTexels(scaleK, _divider);
             // Ceiling division keeps partial edge cells. For example, a 1000-texel width with
             // 16-texel cells gives 63 columns.
-            _scatterGridW = ((uint)_streakSeed.Width + (uint)_scatterCellTexels - 1) / (uint)_scatterCellTexels;
-            _scatterGridH = ((uint)_streakSeed.Height + (uint)_scatterCellTexels - 1) / (uint)_scatterCellTexels;
+            _scatterGridW = (_streakSeed.Width + (uint)_scatterCellTexels - 1) / (uint)_scatterCellTexels;
+            _scatterGridH = (_streakSeed.Height + (uint)_scatterCellTexels - 1) / (uint)_scatterCellTexels;
             // At least one cell is always counted, so the point buffer is never zero-sized. It
             // holds 32 bytes per cell. The args buffer is 32 bytes and serves both as storage and
             // as the source for indirect draws.

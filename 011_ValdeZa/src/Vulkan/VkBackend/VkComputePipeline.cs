@@ -221,7 +221,7 @@ public sealed class VkComputePipeline : IComputePipeline
         }
         // diag: log every successful dispatch's descriptor-set handle.
         Logger.Debug("[DS] DISPATCH shader='{Shader}' ds=0x{Ds:X} groups=({X},{Y},{Z})",
-            _shader?.Name ?? "<null>", (ulong)descriptorSet.Handle, groupsX, groupsY, groupsZ);
+            _shader?.Name ?? "<null>", descriptorSet.Handle, groupsX, groupsY, groupsZ);
 
         var cmd = _context.BeginDedicatedCommands("Dispatch");
         if (cmd.Handle == 0) return;
@@ -974,7 +974,7 @@ public sealed class VkComputePipeline : IComputePipeline
 
         // diag: log the rebuild trigger reason.
         Logger.Debug("[DS] REBUILD shader='{Shader}' reason={Reason} oldDs=0x{OldDs:X} thread={Tid}",
-            _shader?.Name ?? "<null>", rebuildReason ?? "init", (ulong)prevSetHandle,
+            _shader?.Name ?? "<null>", rebuildReason ?? "init", prevSetHandle,
             System.Environment.CurrentManagedThreadId);
 
         fixed (Silk.NET.Vulkan.DescriptorSetLayout* dslPtr = &_descriptorSetLayout)
@@ -1036,7 +1036,7 @@ public sealed class VkComputePipeline : IComputePipeline
             else if (kvp.Value is ValdeZa.Vulkan.VkBackend.VkStorageBuffer<float> vf4)
             { vkInstanceId = vf4.InstanceId; vkCapacity = vf4.CapacityBytes; vkGrow = vf4.GrowCount; }
             Logger.Debug("[DS]   write binding={Bind} ssbo#{Id} handle=0x{H:X} range={R}B capacity={C}B grows={Gc}",
-                kvp.Key, vkInstanceId, (ulong)vkBuf.Handle, bufferRange, vkCapacity, vkGrow);
+                kvp.Key, vkInstanceId, vkBuf.Handle, bufferRange, vkCapacity, vkGrow);
             // A storage buffer with no Vulkan handle, including an unrecognized type, gets no
             // write, so its binding is left unwritten in the new set.
             if (vkBuf.Handle == 0)
@@ -1127,7 +1127,7 @@ public sealed class VkComputePipeline : IComputePipeline
 
         // diag: one-line descriptor write summary.
         Logger.Debug("[DS] REBUILD shader='{Shader}' done newDs=0x{Ds:X} writes={Wi}",
-            _shader?.Name ?? "<null>", (ulong)_descriptorSet.Handle, writeIdx);
+            _shader?.Name ?? "<null>", _descriptorSet.Handle, writeIdx);
 
         return _descriptorSet;
     }

@@ -623,7 +623,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 // max, and start steps back from head with +256 so the modulo stays non-negative.
                 // For example, head 3 with count 5 gives start 254, and entries are read from
                 // slots 254, 255, 0, 1, 2, oldest first.
-                var count = (int)Math.Min(Math.Min(_gpuOpTraceCount, GpuOpTraceCapacity), (long)max);
+                var count = (int)Math.Min(Math.Min(_gpuOpTraceCount, GpuOpTraceCapacity), max);
                 var start = (_gpuOpTraceHead - count + GpuOpTraceCapacity) % GpuOpTraceCapacity;
                 for (var i = 0; i < count; i++)
                 {

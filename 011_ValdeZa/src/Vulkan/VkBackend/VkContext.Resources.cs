@@ -676,7 +676,7 @@ public sealed partial class VkContext : IDisposable, TorveRia.Common.Interfaces.
     {
         // The highest sampleable mip is mipLevels minus 1. For example, 8 levels give a MaxLod of
         // 7, while 0 or 1 levels give 0.
-        var maxLod = mipLevels > 1 ? (float)(mipLevels - 1) : 0f;
+        var maxLod = mipLevels > 1 ? mipLevels - 1 : 0f;
         // Anisotropy is enabled only when the computed value is above 1. A result of 1 or less
         // leaves it off.
         var anisotropy = TextureAnisotropyFor(minFilter, mipLevels);

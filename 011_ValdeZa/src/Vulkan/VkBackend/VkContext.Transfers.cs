@@ -329,7 +329,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
             // a 1,000,000-tick gap at a period of 1.0 ns/tick prints as +1.000 ms. The float cast
             // drops precision on very large tick gaps.
             double elapsedMs = firstTicks.HasValue
-                ? (float)(ticks - firstTicks.Value) * _timestampNanoSecondsPerTick / 1e6
+                ? (ticks - firstTicks.Value) * _timestampNanoSecondsPerTick / 1e6
                 : 0d;
             var tag = i == lastReached ? "  <-- LAST REACHED" : "";
             Logger.Error("[TS] #{Idx,3} f={F} t={T} +{El,9:F3}ms  {Label}{Tag}", i, frame, threadId, elapsedMs, label, tag);

@@ -206,8 +206,8 @@ namespace ValdeZa.Vulkan.VkBackend
                 Extra = new Vector4(
                     (halfRes && packed) ? 1f : 0f,
                     (hazeOffset >= 0 && packed) ? 1f : 0f,
-                    (hazeOffset >= 0 && packed) ? (float)hazeOffset : 0f,
-                    (float)_ctx.FixtureLights.CurrentSlotBase),
+                    (hazeOffset >= 0 && packed) ? hazeOffset : 0f,
+                    _ctx.FixtureLights.CurrentSlotBase),
                 Eye = new Vector4(eye, ortho ? 1f : 0f),
             };
             vk.CmdPushConstants(cmd, pipeline.Layout,
@@ -254,7 +254,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 var poolSize = new DescriptorPoolSize
                 {
                     Type = DescriptorType.CombinedImageSampler,
-                    DescriptorCount = 2 * (uint)MaxSets * GBufferLayers,
+                    DescriptorCount = 2 * MaxSets * GBufferLayers,
                 };
                 var poolInfo = new DescriptorPoolCreateInfo
                 {

@@ -450,7 +450,7 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
                 new DescriptorPoolSize
                 {
                     Type = DescriptorType.UniformBuffer,
-                    DescriptorCount = (uint)MaxDescriptorSets
+                    DescriptorCount = MaxDescriptorSets
                 }
             });
         _descriptorAllocator.CreatePrimaryPool();

@@ -767,7 +767,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
     Ring? TryCreateRing(int slotBytes,
         BufferUsageFlags usage = BufferUsageFlags.StorageBufferBit | BufferUsageFlags.TransferDstBit)
     {
-        ulong size = (ulong)Slots * (ulong)slotBytes;
+        ulong size = Slots * (ulong)slotBytes;
         var vk = _ctx.Api;
         var device = _ctx.Device;
         Buffer buffer;
@@ -898,7 +898,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
         buffers[2] = new DescriptorBufferInfo { Buffer = _indices.Buffer, Offset = 0, Range = ulong.MaxValue };
         // The uniform range covers exactly Slots lighting frames, unlike the storage buffers,
         // which bind their whole size.
-        buffers[3] = new DescriptorBufferInfo { Buffer = _frames.Buffer, Offset = 0, Range = (ulong)(Slots * LightingFrameBytes) };
+        buffers[3] = new DescriptorBufferInfo { Buffer = _frames.Buffer, Offset = 0, Range = Slots * LightingFrameBytes };
 
         var sun = _ctx.SunShadowMap;
         var sunInfo = Sampled(sun.Sampler, sun.CurrentImageView);
@@ -963,7 +963,7 @@ internal sealed unsafe partial class VkFixtureLightBuffer : IDisposable
         {
             Buffer = _windowFrames.Buffer,
             Offset = 0,
-            Range = (ulong)(Slots * WindowProjectorFrameBytes),
+            Range = Slots * WindowProjectorFrameBytes,
         };
         writes[WindowProjectorFrameBinding] = BufferWrite(set, WindowProjectorFrameBinding,
             DescriptorType.UniformBuffer, &windowFrameInfo);

@@ -115,14 +115,14 @@ internal sealed class VkFixtureTextPipeline : IDisposable
         var poolSize = new DescriptorPoolSize
         {
             Type = DescriptorType.CombinedImageSampler,
-            DescriptorCount = (uint)MaxDescriptorSets
+            DescriptorCount = MaxDescriptorSets
         };
 
         var poolInfo = new DescriptorPoolCreateInfo
         {
             SType = StructureType.DescriptorPoolCreateInfo,
             Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-            MaxSets = (uint)MaxDescriptorSets,
+            MaxSets = MaxDescriptorSets,
             PoolSizeCount = 1,
             PPoolSizes = &poolSize
         };

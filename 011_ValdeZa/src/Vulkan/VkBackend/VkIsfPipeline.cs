@@ -320,8 +320,8 @@ internal sealed class VkIsfPipeline : IDisposable
             var viewport = new Viewport
             {
                 X = 0, Y = 0,
-                Width = (float)renderTarget.Width,
-                Height = (float)renderTarget.Height,
+                Width = renderTarget.Width,
+                Height = renderTarget.Height,
                 MinDepth = 0, MaxDepth = 1
             };
             _ctx.Api.CmdSetViewport(cmd, 0, 1, &viewport);
@@ -786,7 +786,7 @@ internal sealed class VkIsfPipeline : IDisposable
         // UBO binding
         bindings[bindingIdx++] = new DescriptorSetLayoutBinding
         {
-            Binding = (uint)UboBinding,
+            Binding = UboBinding,
             DescriptorType = DescriptorType.UniformBuffer,
             DescriptorCount = 1,
             StageFlags = ShaderStageFlags.VertexBit | ShaderStageFlags.FragmentBit
@@ -1283,7 +1283,7 @@ internal sealed class VkIsfPipeline : IDisposable
         {
             SType = StructureType.WriteDescriptorSet,
             DstSet = descriptorSet,
-            DstBinding = (uint)UboBinding,
+            DstBinding = UboBinding,
             DescriptorType = DescriptorType.UniformBuffer,
             DescriptorCount = 1,
             PBufferInfo = &bufInfo

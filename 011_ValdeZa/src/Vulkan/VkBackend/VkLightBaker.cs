@@ -292,7 +292,7 @@ internal sealed class VkLightBaker : IDisposable
             SType = StructureType.RenderPassBeginInfo,
             RenderPass = _pass,
             Framebuffer = _framebuffer,
-            RenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)Width, (uint)rows)),
+            RenderArea = new Rect2D(new Offset2D(0, 0), new Extent2D(Width, (uint)rows)),
             ClearValueCount = 4,
             PClearValues = clearValues,
         };
@@ -308,7 +308,7 @@ internal sealed class VkLightBaker : IDisposable
             MaxDepth = 1f,
         };
         vk.CmdSetViewport(cmd, 0, 1, &viewport);
-        var scissor = new Rect2D(new Offset2D(0, 0), new Extent2D((uint)Width, (uint)rows));
+        var scissor = new Rect2D(new Offset2D(0, 0), new Extent2D(Width, (uint)rows));
         vk.CmdSetScissor(cmd, 0, 1, &scissor);
         vk.CmdBindPipeline(cmd, PipelineBindPoint.Graphics, _pipeline.Handle);
 
@@ -342,7 +342,7 @@ internal sealed class VkLightBaker : IDisposable
             {
                 BufferOffset = (ulong)layer * Width * MaxRows * 16,
                 ImageSubresource = new ImageSubresourceLayers(ImageAspectFlags.ColorBit, 0, 0, 1),
-                ImageExtent = new Extent3D((uint)Width, (uint)rows, 1),
+                ImageExtent = new Extent3D(Width, (uint)rows, 1),
             };
             vk.CmdCopyImageToBuffer(cmd, _images[layer], ImageLayout.TransferSrcOptimal, _readback, 1, &region);
         }

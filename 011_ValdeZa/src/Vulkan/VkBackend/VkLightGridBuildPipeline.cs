@@ -392,7 +392,7 @@ void main()
         var api = _ctx.Api;
 
         // Счётчики обнулить на GPU — fill, затем барьер transfer -> compute.
-        api.CmdFillBuffer(cmd, cells, (ulong)push.CellBase * 4UL, push.CellCount * 2UL * 4UL, 0u);
+        api.CmdFillBuffer(cmd, cells, push.CellBase * 4UL, push.CellCount * 2UL * 4UL, 0u);
         Barrier(cmd,
             PipelineStageFlags.TransferBit, AccessFlags.TransferWriteBit,
             PipelineStageFlags.ComputeShaderBit, AccessFlags.ShaderReadBit | AccessFlags.ShaderWriteBit);

@@ -497,7 +497,7 @@ internal sealed partial class VkParticleBillboardPipeline : IDisposable
             _instanceCapacity - _instanceFrameOffset, instanceBytes);
 
         // GPU instance-array offset = byte offset / InstanceStride (gl_InstanceIndex base).
-        uint gpuInstanceOffset = (uint)(_instanceFrameOffset / (ulong)InstanceStride);
+        uint gpuInstanceOffset = (uint)(_instanceFrameOffset / InstanceStride);
         _instanceFrameOffset += instanceBytes;
 
         // The set is looked up after EnsureInstanceCapacity, so it always refers to the current

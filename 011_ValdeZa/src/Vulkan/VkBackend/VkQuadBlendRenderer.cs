@@ -585,7 +585,7 @@ namespace ValdeZa.Vulkan.VkBackend
             // The viewport, scissor and render area all take the RGB target's size; the dual
             // framebuffer is built from it too, which is why the caller rejects a W target of a
             // different size.
-            int w = (int)dstRgb.Width, h = (int)dstRgb.Height;
+            int w = dstRgb.Width, h = dstRgb.Height;
             Framebuffer fb = GetOrCreateFramebufferDual(dstRgb, dstW, renderPass);
 
             CommandBuffer cmd = _ctx.BeginSingleTimeCommands("BlendPassDualWithTransitions");

@@ -460,7 +460,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			var tex = _graphicsDevice?.ResolveTexture(textureId);
 			if (tex == null) { return; }
 			_texturedQuadPipeline.Draw(_activeCmd, mvp,
-				new Vector2((float)size.Width, (float)size.Height), opacity,
+				new Vector2(size.Width, size.Height), opacity,
 				tex.DebugId, tex.VkImageView, tex.VkSampler,
 				1f, 1f, 0f, 0f, false, "TexturedQuadSized");
 		}
@@ -473,7 +473,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			// pipeline's quality-upscale path.
 			if (tex == null) { return; }
 			_texturedQuadPipeline.Draw(_activeCmd, mvp,
-				new Vector2((float)size.Width, (float)size.Height), 1f,
+				new Vector2(size.Width, size.Height), 1f,
 				tex.DebugId, tex.VkImageView, tex.VkSampler,
 				1f, 1f, 0f, 0f, true, "QualityUpscale");
 		}
@@ -502,7 +502,7 @@ namespace ValdeZa.Vulkan.VkBackend
 			fxaa.Draw(_activeCmd, 1f / srcSize.Width, 1f / srcSize.Height, 1f, 1f,
 				smooth ? subpix : 0f, edgeThreshold, edgeThresholdMin,
 				tex.DebugId, tex.VkImageView, tex.VkSampler,
-				0, 1f, 1f, 2f, 0f, (ColorGradingSettings?)null,
+				0, 1f, 1f, 2f, 0f, null,
 				smooth && PixelFixtureFxaa.SkipPixels);
 			return true;
 		}

@@ -707,7 +707,7 @@ namespace ValdeZa.Vulkan.VkBackend
             {
                 // Copies at most the buffer size, 16 bytes per Vector4, so a larger array is
                 // truncated to fit; e.g. 1000 points copy 16000 bytes.
-                long toCopy = Math.Min((long)ssboSize, (long)uvData.Length * 16L);
+                long toCopy = Math.Min((long)ssboSize, uvData.Length * 16L);
                 System.Buffer.MemoryCopy(src, _computeUvsPtr, (long)ssboSize, toCopy);
             }
             _computeUvsUploaded = uvData;

@@ -118,10 +118,10 @@ public sealed partial class VkRenderStateManager : IRenderStateManager
             {
                 ref silkvk.Buffer buffer = ref created.Buffers[i];
                 ref silkvk.DeviceMemory memory = ref created.Memories[i];
-                (buffer, memory) = _ctx.CreateBuffer((ulong)LuminanceBytes, BufferUsageFlags.TransferDstBit,
+                (buffer, memory) = _ctx.CreateBuffer(LuminanceBytes, BufferUsageFlags.TransferDstBit,
                     MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit);
                 void* mapped;
-                var mapRes = _ctx.Api.MapMemory(_ctx.Device, created.Memories[i], 0, (ulong)LuminanceBytes, MemoryMapFlags.None, &mapped);
+                var mapRes = _ctx.Api.MapMemory(_ctx.Device, created.Memories[i], 0, LuminanceBytes, MemoryMapFlags.None, &mapped);
                 if (mapRes != Result.Success)
                     throw new InvalidOperationException($"MapMemory failed: {mapRes}");
                 // The pointer stays valid until DestroyLuminanceMeter clears it.

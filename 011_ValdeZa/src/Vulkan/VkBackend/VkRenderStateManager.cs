@@ -461,7 +461,7 @@ namespace ValdeZa.Vulkan.VkBackend
                 return false;
             // Drawing a target into itself would sample the image it is writing, so the call
             // returns false. A destination without a render pass cannot be drawn into either.
-            if (dst.VkRenderPass.Handle == 0 || (object)src == (object)dst)
+            if (dst.VkRenderPass.Handle == 0 || src == dst)
                 return false;
             // The accumulation viewport is the capture rect; the source RT must hold it.
             if (src.Width < size.Width || src.Height < size.Height)

@@ -257,7 +257,7 @@ public sealed partial class VkRenderTarget : IRenderTarget
         DebugId = Interlocked.Increment(ref s_nextDebugId);
         _rtLogger.Log(VkHandleLog.Level, "[VKRT #{Id}] CREATE {W}x{H} {Fmt} pingPong={PP} msaa={MSAA}x depth={D} fb=0x{Fb:X} rp=0x{Rp:X} colorA=VkTexture#{CA}{ColorB} thread={Tid}",
             DebugId, Width, Height, ColorFormat, _pingPong, _samples,
-            _hasDepth, (ulong)_framebuffer.Handle, (ulong)_renderPass.Handle, _colorA.DebugId,
+            _hasDepth, _framebuffer.Handle, _renderPass.Handle, _colorA.DebugId,
             _colorB != null ? $" colorB=VkTexture#{_colorB.DebugId}" : "",
             Environment.CurrentManagedThreadId);
         ctx?.RecordGpuOp($"CREATE VkRenderTarget#{DebugId} {Width}x{Height} {ColorFormat}");

@@ -446,7 +446,7 @@ internal sealed unsafe partial class VkSceneMeshInstancedPipeline : IDisposable
 		var indexOffset = (uint)(indexOffsetBytes / sizeof(int));
 		var vertexBaseOffset = (int)(vertexOffsetBytes / 44);
 		// The first instance index is passed to the shader through the push constants
-		var firstInstance = (uint)(instanceOffsetBytes / (ulong)InstanceStride);
+		var firstInstance = (uint)(instanceOffsetBytes / InstanceStride);
 
 		// The offsets advance before the descriptor lookup, so each later draw in the frame writes
 		// past this one even if this one returns early.

@@ -422,7 +422,7 @@ internal sealed unsafe partial class VkSceneMeshPipeline : IDisposable
 
         // Zero the whole push-constant block, then write mvp / model at offsets 0 / 64.
         var pc = stackalloc byte[(int)PushConstantSize];
-        Unsafe.InitBlock(pc, 0, (uint)PushConstantSize);
+        Unsafe.InitBlock(pc, 0, PushConstantSize);
         // 64 bytes is one Matrix4 of 16 floats. The model matrix follows the mvp matrix at byte
         // 64.
         fixed (Matrix4* mvpPtr = &mvp) Unsafe.CopyBlock(pc, mvpPtr, 64);
@@ -661,7 +661,7 @@ internal sealed unsafe partial class VkSceneMeshPipeline : IDisposable
         // The push-constant block is cleared so the slots this pass leaves unset reach the shader
         // as zero rather than leftover stack bytes.
         var pc = stackalloc byte[(int)PushConstantSize];
-        Unsafe.InitBlock(pc, 0, (uint)PushConstantSize);
+        Unsafe.InitBlock(pc, 0, PushConstantSize);
         fixed (Matrix4* mvpPtr = &mvp) Unsafe.CopyBlock(pc, mvpPtr, 64);
         fixed (Matrix4* modelPtr = &model) Unsafe.CopyBlock(pc + 64, modelPtr, 64);
         var pcFloats = (float*)pc;
@@ -731,7 +731,7 @@ internal sealed unsafe partial class VkSceneMeshPipeline : IDisposable
                 _vertexBuffer, _indexBuffer,
                 0,
                 (uint)(_indexFrameOffset / 4),
-                (int)(_vertexFrameOffset / (ulong)VertexStride));
+                (int)(_vertexFrameOffset / VertexStride));
 
             // The offsets are advanced only after both copies succeed, so a failed mesh never
             // leaves a gap.

@@ -1390,9 +1390,9 @@ namespace ValdeZa.Vulkan.VkBackend
                 SType = StructureType.AccelerationStructureGeometryAabbsDataKhr,
                 Data = new DeviceOrHostAddressConstKHR
                 {
-                    DeviceAddress = set.AabbAddress + (ulong)first * (ulong)AabbBytes,
+                    DeviceAddress = set.AabbAddress + (ulong)first * AabbBytes,
                 },
-                Stride = (ulong)AabbBytes,
+                Stride = AabbBytes,
             };
             var geometry = new AccelerationStructureGeometryKHR
             {

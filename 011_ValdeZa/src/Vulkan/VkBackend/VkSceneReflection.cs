@@ -259,7 +259,7 @@ namespace ValdeZa.Vulkan.VkBackend
         uint width = Math.Min(sourceWidth, ChainMaxWidth);
         // Height keeps the source aspect ratio at the capped width, computed in 64-bit to avoid
         // overflow; e.g. 4096x2048 becomes 1024x512.
-        uint height = Math.Max(1U, (uint) ((ulong) sourceHeight * (ulong) width / sourceWidth));
+        uint height = Math.Max(1U, (uint) (sourceHeight * (ulong) width / sourceWidth));
         uint levels = MipLevelsFor(width, height);
         // A 1x1 chain has no lower levels to blur into, so it is marked failed and not retried for
         // this source.
@@ -529,7 +529,7 @@ namespace ValdeZa.Vulkan.VkBackend
         {
           _probes = Upload(data);
           _probeUploadFailed = false;
-          Logger.Info("Пробы отражений: в видеопамяти {Count} проб, {Mb:F1} МБ", _probes.Count, (double) data.GpuBytes / 1048576.0);
+          Logger.Info("Пробы отражений: в видеопамяти {Count} проб, {Mb:F1} МБ", _probes.Count, data.GpuBytes / 1048576.0);
         }
         catch (Exception ex)
         {

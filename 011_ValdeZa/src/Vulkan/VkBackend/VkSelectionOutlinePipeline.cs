@@ -127,13 +127,13 @@ internal sealed class VkSelectionOutlinePipeline : IDisposable
         var poolSize = new DescriptorPoolSize
         {
             Type = DescriptorType.CombinedImageSampler,
-            DescriptorCount = (uint)MaxDescriptorSets,
+            DescriptorCount = MaxDescriptorSets,
         };
         var poolInfo = new DescriptorPoolCreateInfo
         {
             SType = StructureType.DescriptorPoolCreateInfo,
             Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-            MaxSets = (uint)MaxDescriptorSets,
+            MaxSets = MaxDescriptorSets,
             PoolSizeCount = 1,
             PPoolSizes = &poolSize,
         };

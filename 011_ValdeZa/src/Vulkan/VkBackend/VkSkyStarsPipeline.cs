@@ -158,7 +158,7 @@ void main()
             stageInfo[1] = new PipelineShaderStageCreateInfo { SType = StructureType.PipelineShaderStageCreateInfo, Stage = ShaderStageFlags.FragmentBit, Module = _frag, PName = (byte*)entryName };
 
             // Per-instance rate: one 32-byte record per star, shared by its six vertices.
-            var binding = new VertexInputBindingDescription { Binding = 0, Stride = (uint)InstanceStride, InputRate = VertexInputRate.Instance };
+            var binding = new VertexInputBindingDescription { Binding = 0, Stride = InstanceStride, InputRate = VertexInputRate.Instance };
             var attrs = stackalloc VertexInputAttributeDescription[2];
             attrs[0] = new VertexInputAttributeDescription { Binding = 0, Location = 0, Format = Format.R32G32B32A32Sfloat, Offset = 0 };
             attrs[1] = new VertexInputAttributeDescription { Binding = 0, Location = 1, Format = Format.R32G32B32A32Sfloat, Offset = 16 };

@@ -1059,7 +1059,7 @@ public sealed partial class VkSwapchainManager
         var r = stackalloc ulong[(int)ViewportZoneQueries * 2]; // (value, available) per slot
         // used counts the slots written this frame, frame start and end plus marks, so only those
         // slots are read.
-        var res = _ctx.Api.GetQueryPoolResults(_ctx.Device, st.Pool, 0, used, (nuint)(used * 2 * 8),
+        var res = _ctx.Api.GetQueryPoolResults(_ctx.Device, st.Pool, 0, used, used * 2 * 8,
             r, 16, QueryResultFlags.Result64Bit | QueryResultFlags.ResultWithAvailabilityBit);
         // Once read, the results are consumed, so the next collection without a new end timestamp
         // takes the early "not measured" path.
@@ -1078,7 +1078,7 @@ public sealed partial class VkSwapchainManager
         }
         var marks = new List<(string Label, ulong Value, bool Available)>(st.Marks.Count);
         foreach (var (label, slot) in st.Marks)
-            marks.Add((label, (ulong)r[slot * 2], r[slot * 2 + 1] != 0));
+            marks.Add((label, r[slot * 2], r[slot * 2 + 1] != 0));
         var passes = ViewportZoneMath.Passes(r[0], marks, mask, nsPerTick);
         var preMs = CollectPreFrameZones(st, mask, nsPerTick, passes);
         // Pre-frame zones run in the pre buffer, outside the slot 0 to slot 1 span, so their time
@@ -1508,7 +1508,7 @@ public sealed partial class VkSwapchainManager
         if (used == 0)
             return 0;
         var r = stackalloc ulong[(int)PreZoneQueries * 2];
-        var res = _ctx.Api.GetQueryPoolResults(_ctx.Device, st.PrePool, 0, used, (nuint)(used * 2 * 8),
+        var res = _ctx.Api.GetQueryPoolResults(_ctx.Device, st.PrePool, 0, used, used * 2 * 8,
             r, 16, QueryResultFlags.Result64Bit | QueryResultFlags.ResultWithAvailabilityBit);
         if (res != Result.Success && res != Result.NotReady)
             return 0;

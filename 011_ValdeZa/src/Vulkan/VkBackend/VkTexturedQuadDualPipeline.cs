@@ -169,7 +169,7 @@ void main()
             {
                 SType = StructureType.DescriptorPoolCreateInfo,
                 Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-                MaxSets = (uint)MaxDescriptorSets, PoolSizeCount = 1, PPoolSizes = &poolSize
+                MaxSets = MaxDescriptorSets, PoolSizeCount = 1, PPoolSizes = &poolSize
             };
             fixed (DescriptorPool* pPool = &_descriptorPool)
             {

@@ -159,12 +159,12 @@ void main()
     if (dslResult != Result.Success)
       throw new InvalidOperationException($"Failed to create descriptor set layout: {dslResult}");
 
-    var poolSize = new DescriptorPoolSize { Type = DescriptorType.CombinedImageSampler, DescriptorCount = (uint)MaxDescriptorSets };
+    var poolSize = new DescriptorPoolSize { Type = DescriptorType.CombinedImageSampler, DescriptorCount = MaxDescriptorSets };
     var poolInfo = new DescriptorPoolCreateInfo
     {
       SType = StructureType.DescriptorPoolCreateInfo,
       Flags = DescriptorPoolCreateFlags.FreeDescriptorSetBit,
-      MaxSets = (uint)MaxDescriptorSets,
+      MaxSets = MaxDescriptorSets,
       PoolSizeCount = 1,
       PPoolSizes = &poolSize
     };

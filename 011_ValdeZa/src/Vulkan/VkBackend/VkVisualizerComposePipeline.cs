@@ -205,7 +205,7 @@ void main()
             DescriptorPoolSize poolSize = new()
             {
                 Type = DescriptorType.CombinedImageSampler,
-                DescriptorCount = (uint)(MaxSets * 2 * SourceCount),
+                DescriptorCount = MaxSets * 2 * SourceCount,
             };
             DescriptorPoolCreateInfo poolInfo = new()
             {

@@ -193,7 +193,7 @@ internal sealed partial class VkVolumetricCloudsPipeline : IDisposable
             {
                 StageFlags = ShaderStageFlags.FragmentBit | ShaderStageFlags.VertexBit,
                 Offset = 0,
-                Size = (uint)PushConstantSize,
+                Size = PushConstantSize,
             };
             var layoutCI = new PipelineLayoutCreateInfo
             {

@@ -90,8 +90,8 @@ namespace ValdeZa.Vulkan.VkBackend
                 float* p = (float*)_uboMapped;
                 // Example: a 1920x1080 target writes 1920 and 1080, then two zero padding floats
                 // to fill the 16-byte block.
-                p[0] = (float)width;
-                p[1] = (float)height;
+                p[0] = width;
+                p[1] = height;
                 p[2] = 0f;
                 p[3] = 0f;
             }
@@ -133,7 +133,7 @@ namespace ValdeZa.Vulkan.VkBackend
 
             DescriptorBufferInfo uboInfo = new DescriptorBufferInfo
             {
-                Buffer = _uboBuffer, Offset = 0, Range = (ulong)UboSize,
+                Buffer = _uboBuffer, Offset = 0, Range = UboSize,
             };
             DescriptorBufferInfo uvInfo = new DescriptorBufferInfo
             {
@@ -296,7 +296,7 @@ namespace ValdeZa.Vulkan.VkBackend
         private unsafe void CreateUbo()
         {
             (Silk.NET.Vulkan.Buffer buf, DeviceMemory mem) = _ctx.CreateBuffer(
-                (ulong)UboSize,
+                UboSize,
                 Silk.NET.Vulkan.BufferUsageFlags.UniformBufferBit,
                 Silk.NET.Vulkan.MemoryPropertyFlags.HostVisibleBit | Silk.NET.Vulkan.MemoryPropertyFlags.HostCoherentBit);
             _uboBuffer = buf;
@@ -304,7 +304,7 @@ namespace ValdeZa.Vulkan.VkBackend
             void* mapped;
             // The result of mapping is not checked; a zero pointer here would fault on the first
             // draw's write.
-            _ctx.Api.MapMemory(_ctx.Device, _uboMemory, 0, (ulong)UboSize, 0, &mapped);
+            _ctx.Api.MapMemory(_ctx.Device, _uboMemory, 0, UboSize, 0, &mapped);
             _uboMapped = (IntPtr)mapped;
         }
 
