@@ -464,7 +464,7 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
         // Called a second time below because destroying the caches, lights, reflection and ray
         // tracing may defer more destroys.
         FlushAllDeferredImmediate();
-        DisposeFixtureLights();
+        DisposeLazyHelpers();
         DisposeSceneReflection();
         DisposeSceneRayTracing();
 

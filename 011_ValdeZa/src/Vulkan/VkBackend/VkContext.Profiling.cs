@@ -400,10 +400,10 @@ public sealed partial class VkContext : IDisposable, IGpuZoneProfiler
     internal VkArenaCull? ArenaCullIfCreated => _arenaCull;
     internal ValdeZa.Vulkan.VkBackend.Fsr3.VkFsr3Upscaler? Fsr3IfCreated => _fsr3;
     /// <summary>
-    /// The method disposes every lazily created helper, not only the fixture lights. Fields are
+    /// The method disposes every lazily created helper. Fields are
     /// nulled afterwards, so a later property access would create a new instance.
     /// </summary>
-    private void DisposeFixtureLights()
+    private void DisposeLazyHelpers()
     {
         _arenaCull?.Dispose();
         _arenaCull = null;
