@@ -727,9 +727,9 @@ namespace ValdeZa
                 return;
             }
             var loc = new OpenTK.Mathematics.Vector3d(winFormsArgs.X, winFormsArgs.Y, 0.0);
-            var eStwo = Convert(winFormsArgs);
+            var ev = Convert(winFormsArgs);
             // The final false marks an event as coming from WinForms; the hook path passes true.
-            BaseControl.DispatchEvent(loc, eStwo, type, false); 
+            BaseControl.DispatchEvent(loc, ev, type, false); 
         }
         
         private void DispatchMouseEventHook(MyOpenglMouseEvent e, MouseEventType type)
