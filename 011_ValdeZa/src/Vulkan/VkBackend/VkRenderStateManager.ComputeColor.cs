@@ -603,12 +603,12 @@ namespace ValdeZa.Vulkan.VkBackend
             rt.PrepareForRenderingInCmd(cmd);
 
             // Transition second attachment to COLOR_ATTACHMENT_OPTIMAL
-            var ovt = rt.SecondColorTexture as VkTexture;
-            if (ovt != null && ovt.CurrentLayout != ImageLayout.ColorAttachmentOptimal)
+            var secondTex = rt.SecondColorTexture as VkTexture;
+            if (secondTex != null && secondTex.CurrentLayout != ImageLayout.ColorAttachmentOptimal)
             {
-                _ctx.TransitionImageLayoutInCmd(cmd, ovt.VkImage, ovt.CurrentLayout, ImageLayout.ColorAttachmentOptimal);
+                _ctx.TransitionImageLayoutInCmd(cmd, secondTex.VkImage, secondTex.CurrentLayout, ImageLayout.ColorAttachmentOptimal);
                 // The tracked layout is updated to match the transition that was just recorded.
-                ovt.CurrentLayout = ImageLayout.ColorAttachmentOptimal;
+                secondTex.CurrentLayout = ImageLayout.ColorAttachmentOptimal;
             }
 
             rt.BeginRenderPass(cmd);
