@@ -1266,8 +1266,8 @@ namespace ValdeZa
                 // Maps x from 0..width and y from 0..height onto clip space -1..1. With a width of
                 // 800, x = 400 lands at the center.
                 OpenTK.Mathematics.Matrix4 matrix = OpenTK.Mathematics.Matrix4.CreateOrthographicOffCenter(
-                    0, (float)width,
-                    0, (float)height,
+                    0, width,
+                    0, height,
                     -1, 1);
 
                 t = sw.Elapsed.TotalMilliseconds;
@@ -1360,7 +1360,7 @@ namespace ValdeZa
             {
                 if (ctrl.InvokeRequired)
                 {
-                    ctrl.Invoke((System.Action)Snap);
+                    ctrl.Invoke(Snap);
                 }
                 else
                 {

@@ -200,7 +200,7 @@ namespace ValdeZa
             Cursor.Current = own;
             // A nonzero result tells Windows the cursor was handled, so it does not reset it to
             // the class cursor.
-            m.Result = (IntPtr)1;
+            m.Result = 1;
             return true;
         }
 
@@ -210,7 +210,7 @@ namespace ValdeZa
             {
                 // Claims the erase as done. Without this Windows would paint the class background
                 // over the Vulkan image.
-                m.Result = (IntPtr)1;
+                m.Result = 1;
                 return;
             }
 
