@@ -1589,7 +1589,7 @@ namespace ValdeZa.Vulkan.VkBackend
             {
                 if (_traceOverload.WaitingForMeasure)
                 {
-                    Logger.Info("Кадр 3D ещё не замерен — меши рисует вариант без трассировки отражений, пока замер не покажет, что кадр легче {Hold:F0} мс (задача №4436)", 150d);
+                    Logger.Info("Кадр 3D ещё не замерен — меши рисует вариант без трассировки отражений, пока замер не покажет, что кадр легче {Hold:F0} мс (задача №4436)", MeshTraceOverloadGuard.HoldMs);
                 }
                 else if (!hold)
                 {
@@ -1605,7 +1605,7 @@ namespace ValdeZa.Vulkan.VkBackend
             {
                 if (hold)
                 {
-                    Logger.Warn("Кадр 3D тяжёлый: {Ms:F0} мс видеокарты (порог {Hold:F0} мс) — меши рисует вариант БЕЗ трассировки отражений, чтобы видеокарта не зависла; полный вернётся, когда кадр станет легче {Release:F0} мс (задача №4429, LS_DISABLE_MESH_TRACE_OVERLOAD_GUARD=1 — выключить)", frameMs, 150d, 75d);
+                    Logger.Warn("Кадр 3D тяжёлый: {Ms:F0} мс видеокарты (порог {Hold:F0} мс) — меши рисует вариант БЕЗ трассировки отражений, чтобы видеокарта не зависла; полный вернётся, когда кадр станет легче {Release:F0} мс (задача №4429, LS_DISABLE_MESH_TRACE_OVERLOAD_GUARD=1 — выключить)", frameMs, MeshTraceOverloadGuard.HoldMs, MeshTraceOverloadGuard.ReleaseMs);
                 }
                 else
                 {
