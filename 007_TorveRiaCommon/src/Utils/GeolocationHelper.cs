@@ -27,7 +27,7 @@ namespace TorveRia.Common.Utils
         public static ISettingsService SettingsService { get; set; }
 
         // Сбрасываем ранее сохранённый кэш времени рассвета и заката и заполняем его заново.
-        public static void ClearSunriseSunsetCash()
+        public static void ClearSunriseSunsetCache()
         {
             // The running fill is cancelled before the clear so it does not keep adding entries
             // while the cache is rebuilt.
