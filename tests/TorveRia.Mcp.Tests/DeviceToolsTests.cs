@@ -28,7 +28,7 @@ public class DeviceToolsTests
         int before = fixture.StartUniverse;
         tools.UpdateConverter(id, new ConverterSpec { StartUniverse = model.StartUniverse + 10, SendMode = "broadcast", Protocol = "sacn" });
         Assert.Equal(before + 10, fixture.StartUniverse);
-        Assert.Equal((ArtNetInSendReciveType.Broadcast, EthernetProtocol.sACN), (model.BroadcastMode, model.EthernetProtocol));
+        Assert.Equal((ArtNetInSendReceiveType.Broadcast, EthernetProtocol.sACN), (model.BroadcastMode, model.EthernetProtocol));
         Assert.Throws<McpToolException>(() => tools.UpdateConverter(id, new ConverterSpec { PortCount = 3 }));
 
         string player = Json(new MappingTools().AddTorveRiaPlayer("Box", null)).GetProperty("playerGuid").GetString()!;
@@ -45,7 +45,7 @@ public class DeviceToolsTests
         Assert.Same(model, host.Devices.StandaloneConverters.Single());
         GlobalCommands.Undo();
         Assert.Equal(before, fixture.StartUniverse);
-        Assert.Equal(ArtNetInSendReciveType.Unicast, model.BroadcastMode);
+        Assert.Equal(ArtNetInSendReceiveType.Unicast, model.BroadcastMode);
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public sealed class OnePortTests : SupportTestBase
         int port;
         using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint!).Port;
         var converter = Fake.Of<IArtNetConverter>(("Uid", Guid.NewGuid()), ("Header", "stage"), ("IPUnicast", IPAddress.Parse("127.0.0.2")),
-            ("Mac", ""), ("StartUniverse", 1), ("UniverseCount", 1), ("BroadcastMode", ArtNetInSendReciveType.Broadcast),
+            ("Mac", ""), ("StartUniverse", 1), ("UniverseCount", 1), ("BroadcastMode", ArtNetInSendReceiveType.Broadcast),
             ("PortList", new FastObservableCollection<IPhysicalPort> { Fake.Of<IPhysicalPort>(("StartUniverse1", 1), ("LastUniverse1", 1)) }));
         var data = Fake.Of<IArtNetProjectData>(("TorveRiaPlayerCollection", Array.Empty<IBaseTorveRiaPlayer>()),
             ("StandaloneConverters", new[] { converter }), ("AllConverters", new[] { converter }));

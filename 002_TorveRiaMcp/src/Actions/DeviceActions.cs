@@ -600,16 +600,16 @@ public sealed class DeviceActions : IDeviceActions
         _ => "custom"
     };
 
-    internal static ArtNetInSendReciveType ParseSendMode(string text) =>
+    internal static ArtNetInSendReceiveType ParseSendMode(string text) =>
         text.Trim().ToLowerInvariant() switch
         {
-            "unicast" => ArtNetInSendReciveType.Unicast,
-            "broadcast" => ArtNetInSendReciveType.Broadcast,
+            "unicast" => ArtNetInSendReceiveType.Unicast,
+            "broadcast" => ArtNetInSendReceiveType.Broadcast,
             _ => throw new McpToolException($"send_mode '{text}' is unknown: use unicast | broadcast")
         };
 
-    internal static string SendModeName(ArtNetInSendReciveType mode) =>
-        mode == ArtNetInSendReciveType.Unicast ? "unicast" : "broadcast";
+    internal static string SendModeName(ArtNetInSendReceiveType mode) =>
+        mode == ArtNetInSendReceiveType.Unicast ? "unicast" : "broadcast";
 
     internal static EthernetProtocol ParseProtocol(string text) =>
         text.Trim().ToLowerInvariant() switch

@@ -20,7 +20,7 @@ namespace TorveRia.Mcp.Commands
 
 		public int? Port { get; set; }
 
-		public ArtNetInSendReciveType? SendMode { get; set; }
+		public ArtNetInSendReceiveType? SendMode { get; set; }
 
 		public EthernetProtocol? Protocol { get; set; }
 
@@ -107,8 +107,8 @@ namespace TorveRia.Mcp.Commands
 				_vm.Header = s.Name;
 			if (s.Protocol is EthernetProtocol protocol && protocol != artNode.EthernetProtocol)
 				_vm.EthernetProtocol = protocol;
-			if (s.SendMode is ArtNetInSendReciveType mode && mode != artNode.BroadcastMode)
-				_vm.BroadcastMode = mode == ArtNetInSendReciveType.Broadcast;
+			if (s.SendMode is ArtNetInSendReceiveType mode && mode != artNode.BroadcastMode)
+				_vm.BroadcastMode = mode == ArtNetInSendReceiveType.Broadcast;
 			if (s.Ip != null && !Equals(s.Ip, artNode.IPUnicast))
 				_vm.IpUnicast = s.Ip;
 			if (s.Port is int port && port != artNode.Port)

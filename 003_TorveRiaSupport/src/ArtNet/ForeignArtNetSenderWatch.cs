@@ -108,7 +108,7 @@ public sealed class ForeignArtNetSenderWatch : IForeignArtNetSenderMonitor, IDis
                 if (conv.PortList == null) continue;
                 foreach (var port in conv.PortList.ToArray())
                 {
-                    if (conv.BroadcastMode != ArtNetInSendReciveType.Broadcast) continue;
+                    if (conv.BroadcastMode != ArtNetInSendReceiveType.Broadcast) continue;
                     // At most 256 universes per port are added, so a port with a huge or inverted
                     // range cannot flood the set; for example, StartUniverse1=1 and
                     // LastUniverse1=1000 adds 1 through 256.

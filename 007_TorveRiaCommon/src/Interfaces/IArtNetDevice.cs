@@ -14,7 +14,7 @@ public interface IArtNetDevice : IDevice, INamedObject, ISaveLoad, IDisposable
 	IPAddress IPBroadcast { get; set; }
 	IPAddress IPUnicast { get; set; }
 	int Port { get; set; }
-	ArtNetInSendReciveType BroadcastMode { get; set; }
+	ArtNetInSendReceiveType BroadcastMode { get; set; }
 	/// <summary>
 	/// Gets or sets whether to force the network interface.
 	/// </summary>

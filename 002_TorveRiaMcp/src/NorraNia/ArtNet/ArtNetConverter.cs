@@ -74,7 +74,7 @@ namespace NorraNia.ArtNet
 
         public int Port { get; set; } = 6454;
 
-        public ArtNetInSendReciveType BroadcastMode { get; set; } = ArtNetInSendReciveType.Unicast;
+        public ArtNetInSendReceiveType BroadcastMode { get; set; } = ArtNetInSendReceiveType.Unicast;
 
         public bool UseCustomNetworkInterface { get; set; }
 
@@ -183,7 +183,7 @@ namespace NorraNia.ArtNet
             e.SetAttribute("start", StartUniverse.ToString(CultureInfo.InvariantCulture));
             e.SetAttribute("universes", UniverseCount.ToString(CultureInfo.InvariantCulture));
             e.SetAttribute("protocol", ((int)EthernetProtocol).ToString(CultureInfo.InvariantCulture));
-            e.SetAttribute("broadcast", BroadcastMode == ArtNetInSendReciveType.Broadcast ? "1" : "0");
+            e.SetAttribute("broadcast", BroadcastMode == ArtNetInSendReceiveType.Broadcast ? "1" : "0");
             e.SetAttribute("visible", Visible ? "1" : "0");
             e.SetAttribute("empty", SendEmptyPorts ? "1" : "0");
             e.SetAttribute("esta", EstaManufacturerCode.ToString(CultureInfo.InvariantCulture));
@@ -205,7 +205,7 @@ namespace NorraNia.ArtNet
             StartUniverse = I(e, "start", 1);
             UniverseCount = I(e, "universes", 1);
             EthernetProtocol = (EthernetProtocol)I(e, "protocol", 0);
-            BroadcastMode = e.GetAttribute("broadcast") == "1" ? ArtNetInSendReciveType.Broadcast : ArtNetInSendReciveType.Unicast;
+            BroadcastMode = e.GetAttribute("broadcast") == "1" ? ArtNetInSendReceiveType.Broadcast : ArtNetInSendReceiveType.Unicast;
             Visible = e.GetAttribute("visible") != "0";
             SendEmptyPorts = e.GetAttribute("empty") == "1";
             EstaManufacturerCode = I(e, "esta", 0);

@@ -19,8 +19,8 @@ namespace NorraNia.ArtNet
 
         public bool BroadcastMode
         {
-            get => ArtNodeOut.BroadcastMode == ArtNetInSendReciveType.Broadcast;
-            set => Set(() => ArtNodeOut.BroadcastMode = value ? ArtNetInSendReciveType.Broadcast : ArtNetInSendReciveType.Unicast);
+            get => ArtNodeOut.BroadcastMode == ArtNetInSendReceiveType.Broadcast;
+            set => Set(() => ArtNodeOut.BroadcastMode = value ? ArtNetInSendReceiveType.Broadcast : ArtNetInSendReceiveType.Unicast);
         }
 
         public EthernetProtocol EthernetProtocol

@@ -4,7 +4,7 @@ namespace TorveRia.Common.Enums;
 /// Implicit values: Broadcast is 0 and so is the default.
 /// </summary>
 [SmartAssembly.Attributes.DoNotObfuscateType]
-public enum ArtNetInSendReciveType
+public enum ArtNetInSendReceiveType
 {
     Broadcast,
     Unicast
