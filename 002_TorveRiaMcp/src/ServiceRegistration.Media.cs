@@ -9,7 +9,7 @@ namespace TorveRia.Mcp;
 public static partial class ServiceRegistration
 {
     /// <summary>The compositions', effects' and playlists' services that CompositionActions, PlaylistActions and PlaybackActions resolve.</summary>
-    static partial void RegisterMcp2(IContainerRegistry container)
+    static partial void RegisterMedia(IContainerRegistry container)
     {
         container.RegisterSingleton<IMediaItemFactory, MediaItemFactory>();
         container.RegisterSingleton<ITimelineItemFactory, TimelineItemFactory>();

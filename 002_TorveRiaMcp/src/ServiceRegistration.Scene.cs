@@ -8,7 +8,7 @@ namespace TorveRia.Mcp;
 public static partial class ServiceRegistration
 {
     /// <summary>The 3D scene's services that SceneActions, DrawingImportActions and UiHeadless resolve.</summary>
-    static partial void RegisterMcp3(IContainerRegistry container)
+    static partial void RegisterScene(IContainerRegistry container)
     {
         container.RegisterSingleton<ISceneCommandFactory, SceneCommandFactory>();
         container.RegisterSingleton<ISceneSelectionService, SceneSelectionService>();

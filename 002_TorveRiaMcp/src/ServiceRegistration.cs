@@ -41,13 +41,13 @@ public static partial class ServiceRegistration
 
         // The model services the actions call; each area registers its own.
         RegisterModel(container);
-        RegisterMcp2(container);
-        RegisterMcp3(container);
+        RegisterMedia(container);
+        RegisterScene(container);
     }
 
     static partial void RegisterModel(IContainerRegistry container);
 
-    static partial void RegisterMcp2(IContainerRegistry container);
+    static partial void RegisterMedia(IContainerRegistry container);
 
-    static partial void RegisterMcp3(IContainerRegistry container);
+    static partial void RegisterScene(IContainerRegistry container);
 }
