@@ -11,7 +11,7 @@ namespace TorveRia.Common
     /// Observable collection that ignores duplicate items and raises its collection
     /// change notifications on each handler's own dispatcher.
     /// </summary>
-    public class FastObservableCollection<T> : ObservableRangeCollection1<T>
+    public class FastObservableCollection<T> : ObservableRangeCollection<T>
     {
         /// <summary>
         /// Mirrors the list's contents for O(1) duplicate checks. Every path that changes the list

@@ -11,13 +11,13 @@ namespace TorveRia.Common
     /// Observable collection with range operations that raise one change notification per call
     /// instead of one per item.
     /// </summary>
-    public class ObservableRangeCollection1<T> : ObservableCollection<T>
+    public class ObservableRangeCollection<T> : ObservableCollection<T>
     {
-        public ObservableRangeCollection1()
+        public ObservableRangeCollection()
         {
         }
 
-        public ObservableRangeCollection1(List<T> list) : base(list)
+        public ObservableRangeCollection(List<T> list) : base(list)
         {
         }
 
