@@ -1,6 +1,0 @@
-namespace TorveRia.Web.Pages
-{
-    public partial class TriggerUI
-    {
-    }
-}
