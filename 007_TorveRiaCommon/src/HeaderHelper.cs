@@ -46,8 +46,7 @@ namespace TorveRia.Common
                         {
                             try
                             {
-                                int intNumber = int.Parse(trimed, CultureInfo.InvariantCulture);
-                                return intNumber;
+                                return int.Parse(trimed, CultureInfo.InvariantCulture);
                             }
                             catch
                             {
@@ -87,8 +86,7 @@ namespace TorveRia.Common
                 if (hasDigits)
                 {
                     // "Layer007" gives "Layer"; a name made only of digits gives an empty string.
-                    string unqhead = header.Substring(0, firstDigitPosition);
-                    return unqhead;
+                    return header.Substring(0, firstDigitPosition);
                 }
             }
 

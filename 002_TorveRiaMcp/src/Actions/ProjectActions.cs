@@ -364,8 +364,7 @@ public sealed class ProjectActions : IProjectActions
     {
         // The save is started on the UI thread but awaited by the caller, so the UI thread is not
         // blocked while it runs.
-        Task task = _dispatcher.Invoke(start);
-        return task;
+        return _dispatcher.Invoke(start);
     }
 
     /// <summary>

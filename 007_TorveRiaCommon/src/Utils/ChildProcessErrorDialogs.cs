@@ -30,8 +30,7 @@ public static class ChildProcessErrorDialogs
         {
             uint before = GetErrorMode();
             SetErrorMode(before | SEM_FAILCRITICALERRORS);
-            bool on = (GetErrorMode() & SEM_FAILCRITICALERRORS) != 0;
-            return on;
+            return (GetErrorMode() & SEM_FAILCRITICALERRORS) != 0;
         }
         catch (DllNotFoundException)
         {
