@@ -40,13 +40,13 @@ namespace TorveRia.Common
                     {
                         // "000" trims to empty and returns -1, so an all-zero suffix reads as no
                         // number; "Layer007" gives 7.
-                        string trimed = number.TrimStart('0');
+                        string trimmed = number.TrimStart('0');
 
-                        if (!string.IsNullOrWhiteSpace(trimed))
+                        if (!string.IsNullOrWhiteSpace(trimmed))
                         {
                             try
                             {
-                                return int.Parse(trimed, CultureInfo.InvariantCulture);
+                                return int.Parse(trimmed, CultureInfo.InvariantCulture);
                             }
                             catch
                             {
