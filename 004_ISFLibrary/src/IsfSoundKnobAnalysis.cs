@@ -891,9 +891,9 @@ namespace ISFLibrary
                 // treated as zero.
                 if (core.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
                     return long.TryParse(core.Substring(2), System.Globalization.NumberStyles.HexNumber,
-                        System.Globalization.CultureInfo.InvariantCulture, out long hx) ? (double?)hx : null;
+                        System.Globalization.CultureInfo.InvariantCulture, out long hx) ? hx : null;
                 return double.TryParse(core, System.Globalization.NumberStyles.Float,
-                    System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : (double?)null;
+                    System.Globalization.CultureInfo.InvariantCulture, out double v) ? v : null;
             }
 
             private static Opaque OpaqueOf(List<Tok> toks, int from, int to)
@@ -1271,7 +1271,7 @@ namespace ISFLibrary
                 switch (n)
                 {
                     case Lit l when !l.IsBool: return l.Value;
-                    case Unary u when u.Op == "-": { var v = LitValue(u.X); return v.HasValue ? (double?)(-v.Value) : null; }
+                    case Unary u when u.Op == "-": { var v = LitValue(u.X); return v.HasValue ? -v.Value : null; }
                     case Unary u when u.Op == "+": return LitValue(u.X);
                     default: return null;
                 }

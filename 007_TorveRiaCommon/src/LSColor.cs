@@ -70,9 +70,9 @@ namespace TorveRia.Common
             readonly get => new Vector4(R, G, B, 1f);
             set
             {
-                R = (float)value.X;
-                G = (float)value.Y;
-                B = (float)value.Z;
+                R = value.X;
+                G = value.Y;
+                B = value.Z;
             }
         }
 
@@ -81,9 +81,9 @@ namespace TorveRia.Common
             readonly get => new Vector4(W, W1, W2, 1f);
             set
             {
-                W = (float)value.X;
-                W1 = (float)value.Y;
-                W2 = (float)value.Z;
+                W = value.X;
+                W1 = value.Y;
+                W2 = value.Z;
             }
         }
 

@@ -1006,7 +1006,7 @@ namespace TorveRia.Mcp.Actions
 
                     // The engine only applies group masks when IsEnable is on: when the caller named specific groups but
                     // left enabled unset, enable the master switch too so the selection actually takes effect.
-                    var wantEnable = enabled ?? (wanted != null && wanted.Count > 0 ? (bool?) true : null );
+                    var wantEnable = enabled ?? (wanted != null && wanted.Count > 0 ? true : null );
                     if ( wantEnable is bool on && selection.IsEnable != on )
                     {
                         commands.Execute( new ValueChangeCommand(
@@ -1705,7 +1705,7 @@ namespace TorveRia.Mcp.Actions
                 .Select(p => (object)new
                 {
                     key = p.key,
-                    name = ((INamedObject)p.leaf).Header ?? string.Empty,
+                    name = p.leaf.Header ?? string.Empty,
                     type = p.transform ? "transform" : "effect",
                     valueType = GetValueTypeName(p.leaf),
                     value = FormatValue(p.leaf.Get()),
@@ -1736,7 +1736,7 @@ namespace TorveRia.Mcp.Actions
                 return FindTransformLeaf( effect , paramKey , inner );
             }
 
-            var entry = ((NorraNia.Property.PropertyManager)effect.PropertyManager).Get(paramKey)
+            var entry = effect.PropertyManager.Get(paramKey)
                 ?? throw new McpToolException(
                     $"Parameter '{paramKey}' not found on effect '{effect.GetType().Name}'. " +
                     $"Use composition_get_effect_params to list available keys (the layer transform is addressed as " +

@@ -68,7 +68,7 @@ public sealed class DeviceActions : IDeviceActions
         var usbDmx = LSEngine.Instance.DmxUsbService.GetDevices().OfType<DmxFtdi>()
             .Select((dev, di) => new
             {
-                id = (string)$"usbdmx:{di}",
+                id = $"usbdmx:{di}",
                 name = dev.Header ?? $"USB-DMX {di}",
                 ports = dev.Ports.Select((p, pi) => new
                 {

@@ -195,7 +195,7 @@ namespace TorveRia.Mcp.Actions
         {
             // MainWindowViewModel.Instance is null while the main window loads; this throws a tool
             // error instead of a null reference.
-            return (MainWindowViewModel.Instance?.MyExportManagerViewModel as ExportManagerViewModel)
+            return MainWindowViewModel.Instance?.MyExportManagerViewModel
                    ?? throw new McpToolException("The Export tab is not available yet (the main window is still loading).");
         }
 

@@ -97,7 +97,7 @@ namespace TorveRia.Mcp.Actions
                 var group = RequireGroup(p, groupId);
                 var mounts = PatchLookup.ResolveElements(p, elementGuids);
                 // An empty resolve returns early so no empty command lands in the history.
-                if (mounts.Count == 0) return (object)Describe(group, 0);
+                if (mounts.Count == 0) return Describe(group, 0);
                 // Counting before and after reports the real growth, so members already in the
                 // group do not inflate fixtures_affected.
                 int before = group.Fixtures.Count;
@@ -118,7 +118,7 @@ namespace TorveRia.Mcp.Actions
                 // Only current members are kept, so an id that is not in the group neither counts
                 // as affected nor reaches the delete command.
                 var mounts = PatchLookup.ResolveElements(p, elementGuids).Where(group.Fixtures.Contains).ToList();
-                if (mounts.Count == 0) return (object)Describe(group, 0);
+                if (mounts.Count == 0) return Describe(group, 0);
                 GlobalCommands.CommandsManager.Execute(
                     new DeleteFixturesFromGroupCommand(group, mounts, mgr));
                 // The command may drop the group from the manager once it is emptied; that is
@@ -187,7 +187,7 @@ namespace TorveRia.Mcp.Actions
                 var targets = groupIds.Select(id => FindGroup(p, id)).Where(g => g != null)
                                       .Cast<GroupFixture>().Distinct().ToList();
                 // If no id resolves, no batch is opened, so nothing is added to the history.
-                if (targets.Count == 0) return (object)new { deleted = 0 };
+                if (targets.Count == 0) return new { deleted = 0 };
                 var cm = GlobalCommands.CommandsManager;
                 cm.BeginBatch("mcp: delete groups");
                 bool ok = false;

@@ -254,8 +254,8 @@ namespace TorveRia.Mcp.Actions
                             ? SplineSettingsRules.DistributionName(((FixturePatchSpline)el).DistributionType)
                             : null;
 
-                        bool? snapToPixels = isSpline ? ((FixturePatchSpline)el).SnapToPixels : (bool?)null;
-                        bool? reverse      = isSpline ? ((FixturePatchSpline)el).Spline?.Reverse : (bool?)null;
+                        bool? snapToPixels = isSpline ? ((FixturePatchSpline)el).SnapToPixels : null;
+                        bool? reverse      = isSpline ? ((FixturePatchSpline)el).Spline?.Reverse : null;
 
                         double[] bbox = new[] { minX, minY, maxX, maxY };
                         double[] posAbs = new[] { el.Transform.Position.X, el.Transform.Position.Y };
@@ -270,8 +270,8 @@ namespace TorveRia.Mcp.Actions
                         string portId    = el.Port != null ? PatchLookup.PortId(el.Port) : null;
                         // Universe and address are reported only when the element has a port;
                         // otherwise both are null.
-                        int?   universe  = el.Port != null ? el.StartUniverse : (int?)null;
-                        int?   address   = el.Port != null ? el.StartAddress  : (int?)null;
+                        int?   universe  = el.Port != null ? el.StartUniverse : null;
+                        int?   address   = el.Port != null ? el.StartAddress  : null;
 
                         IEnumerable<string> groupIds = groupsByElement.TryGetValue(el, out var ids) ? ids : null;
 
@@ -299,7 +299,7 @@ namespace TorveRia.Mcp.Actions
 
                 // nextCursor is null once the page reaches the end; with off 100, 50 returned and
                 // 150 total, off + Count equals total and no further cursor is given.
-                int? nextCursor = (off + page.Count) < materialized.Count ? off + page.Count : (int?)null;
+                int? nextCursor = (off + page.Count) < materialized.Count ? off + page.Count : null;
                 return new
                 {
                     fixtures = page,

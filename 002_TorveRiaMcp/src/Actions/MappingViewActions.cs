@@ -132,7 +132,7 @@ namespace TorveRia.Mcp.Actions
                 }
                 // The snapshot is taken after all writes, so it shows the resulting state,
                 // including the values of flags that were omitted.
-                return new { changed, view = (object)Snapshot() };
+                return new { changed, view = Snapshot() };
             });
         }
 

@@ -505,7 +505,7 @@ public sealed class PatchActions : IPatchActions
 
             var portVms = elements.Select(el => fpVm.Find(el)).Where(vm => vm != null).ToList();
             if (portVms.Count == 0)
-                return (object)new { moved = 0 };
+                return new { moved = 0 };
 
             // Ikke angitt: bak elementene som alt hører til porten.
             int index = Math.Clamp(insertIndex ?? existingCount, 0, existingCount);

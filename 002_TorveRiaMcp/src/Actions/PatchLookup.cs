@@ -31,7 +31,7 @@ namespace TorveRia.Mcp.Actions
         /// The (single) patch device tree.
         /// </summary>
         public static FixturePatchViewModel PatchVm =>
-            MainWindowViewModel.Instance?.FixturePatchViewModel as FixturePatchViewModel
+            MainWindowViewModel.Instance?.FixturePatchViewModel
             ?? throw new McpToolException("FixturePatchViewModel not available (project not fully loaded?).");
 
         public static ILSProject Project(ICurrentLsProjectService svc) =>

@@ -102,9 +102,9 @@ namespace TorveRia.Mcp.Commands
 
             // A spline with no underlying curve skips the reverse step; State.Of records such a
             // spline as not reversed.
-            if (spline.Spline is not null && ((NorraNia.Splines.Spline)spline.Spline).Reverse != state.Reversed)
+            if (spline.Spline is not null && spline.Spline.Reverse != state.Reversed)
             {
-                ((NorraNia.Splines.Spline)spline.Spline).Reverse = state.Reversed;
+                spline.Spline.Reverse = state.Reversed;
                 // Flipping Reverse alone leaves the spline's derived data stale, so UpdateAll
                 // recomputes it from the curve.
                 spline.UpdateAll(spline.Spline);
@@ -164,7 +164,7 @@ namespace TorveRia.Mcp.Commands
             /// </summary>
             public static State Of(FixturePatchSpline spline) =>
                 new(spline.DistributionType, spline.CountFixtures, spline.SnapToPixels,
-                    ((NorraNia.Splines.Spline)spline.Spline)?.Reverse ?? false);
+                    spline.Spline?.Reverse ?? false);
         }
     }
 }

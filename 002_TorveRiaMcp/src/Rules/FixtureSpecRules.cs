@@ -240,7 +240,7 @@ namespace TorveRia.Mcp.Rules
             {
                 RenderObjectType2.Light => UnitsToMeters(beam.Height),
                 RenderObjectType2.Strip => UnitsToMeters(beam.Depth),
-                RenderObjectType2.Pixel => (double?)null,
+                RenderObjectType2.Pixel => null,
                 _ => UnitsToMeters(beam.GdtfBeamLength),
             };
 

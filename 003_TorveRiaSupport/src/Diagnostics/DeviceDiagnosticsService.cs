@@ -275,7 +275,7 @@ public sealed class DeviceDiagnosticsService : IDeviceDiagnosticsService, IDispo
             var duplicate = r.Ip is not null && ipCounts.TryGetValue(r.Ip, out var n) && n > 1;
             var issues = DevicePresenceRules.Issues(presence, r.SendError, r.SubnetWarning is not null, duplicate);
 
-            var prev = _previous.TryGetValue(r.Uid, out var p) ? p : (Presence: DevicePresence.Unknown, SendError: false, OfflineSince: (DateTime?)null);
+            var prev = _previous.TryGetValue(r.Uid, out var p) ? p : (Presence: DevicePresence.Unknown, SendError: false, OfflineSince: null);
             DateTime? offlineSince = presence == DevicePresence.Offline ? prev.OfflineSince ?? now : null;
             // A device is "first seen" once; after that it goes offline and comes back online.
             if (presence != prev.Presence)

@@ -35,7 +35,7 @@ public sealed class DiagnosticsBundleTool : IRemoteTool
             var res = await ctx.UploadAsync(fs, fi.Name, "bundle", "application/zip", ct);
             res["bytes"] = fi.Length;
             // No scope list in the session means every scope, so the reply names all of them.
-            res["scopes"] = JsonOut.Arr(ctx.Scopes ?? (IReadOnlyCollection<string>)RemoteScopes.All);
+            res["scopes"] = JsonOut.Arr(ctx.Scopes ?? RemoteScopes.All);
             return RemoteToolResult.Json(res);
         }
         finally
@@ -54,7 +54,7 @@ public sealed class DiagnosticsBundleTool : IRemoteTool
             if (!Directory.Exists(dir)) return 0;
             // Estimate for the consent text: each file is capped at the 5 MB tail and only the
             // first 12 files enumerated are summed, so 3 files of 8 MB report 15,360 KB.
-            return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(p => (long)Math.Min(new FileInfo(p).Length, 5L * 1024 * 1024)).Take(12).Sum() / 1024;
+            return Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories).Select(p => Math.Min(new FileInfo(p).Length, 5L * 1024 * 1024)).Take(12).Sum() / 1024;
         }
         catch (Exception) { return 0; }
     }

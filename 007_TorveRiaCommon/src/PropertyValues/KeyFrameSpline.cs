@@ -86,7 +86,7 @@ public sealed class KeyFrameSpline : KeyFrameSplineBase<KeyFrameDouble, double>
             return right.Value;
 
         // Calculate normalized position within segment
-        double t = (double)(time - left.Time).Ticks / (double)segmentTicks;
+        double t = (double)(time - left.Time).Ticks / segmentTicks;
 
         double v0 = left.Value;
         double v1 = right.Value;

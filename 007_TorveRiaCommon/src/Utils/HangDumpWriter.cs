@@ -197,7 +197,7 @@ namespace TorveRia.Common.Utils
                 // Free space is measured on the drive holding the folder; a relative dir is
                 // resolved against the current directory first.
                 string root = Path.GetPathRoot(Path.GetFullPath(dir));
-                return string.IsNullOrEmpty(root) ? (long?)null : new DriveInfo(root).AvailableFreeSpace;
+                return string.IsNullOrEmpty(root) ? null : new DriveInfo(root).AvailableFreeSpace;
             }
             catch
             {

@@ -39,7 +39,7 @@ public static class QrLoginTokenStore
         => DateTime.SpecifyKind(value, DateTimeKind.Utc);
 
     internal static DateTime? Utc(DateTime? value)
-        => value is { } v ? (DateTime?)Utc(v) : null;
+        => value is { } v ? Utc(v) : null;
 
     /// <summary>
     /// For example a 32-character token reads as its first 6 characters. A token of 6 or fewer

@@ -582,7 +582,7 @@ public class CalendarController : ControllerBase
         }
         var timing = item.TimeManagerContainer;
         // Duration and elapsed time are given in seconds and are 0 when the item has no timing.
-        return new LiveDto(item.ID, ((INamedObject)item).Header ?? string.Empty,
+        return new LiveDto(item.ID, item.Header ?? string.Empty,
             timing?.Duration.TotalSeconds ?? 0, timing?.Elapsed.TotalSeconds ?? 0);
     }
 

@@ -142,7 +142,7 @@ public sealed partial class FixtureLightGrid
         if (_flatCounts.Length < cc) _flatCounts = new int[Math.Max(cc, _flatCounts.Length * 2)];
         if (_freeCounts.Length < cc) _freeCounts = new int[Math.Max(cc, _freeCounts.Length * 2)];
         if (_cellLevel.Length < cc) _cellLevel = new byte[Math.Max(cc, _cellLevel.Length * 2)];
-        if ((long)Cells.Length < 2L * cc) Cells = new uint[Math.Max(2 * cc, Cells.Length * 2)];
+        if (Cells.Length < 2L * cc) Cells = new uint[Math.Max(2 * cc, Cells.Length * 2)];
         if (_cursor.Length < cc) _cursor = new int[Math.Max(cc, _cursor.Length * 2)];
         Array.Clear(_levelCounts, 0, cc * levelCount);
         Array.Clear(_flatCounts, 0, cc);

@@ -117,9 +117,9 @@ public sealed partial class FixtureLightGrid
         long planned = PlannedEntries;
         // Buffers at least double when they grow, so a scene that keeps growing reallocates only a
         // few times.
-        if ((long)Cells.Length < 2L * cc) Cells = new uint[Math.Max(2 * cc, Cells.Length * 2)];
+        if (Cells.Length < 2L * cc) Cells = new uint[Math.Max(2 * cc, Cells.Length * 2)];
         if (_cursor.Length < cc) _cursor = new int[Math.Max(cc, _cursor.Length * 2)];
-        if ((long)Indices.Length < planned) Indices = new uint[Math.Max((int)planned, Indices.Length * 2)];
+        if (Indices.Length < planned) Indices = new uint[Math.Max((int)planned, Indices.Length * 2)];
 
         // Only the first 2 * cc values are cleared, since pass one adds to the counts in place.
         Array.Clear(Cells, 0, 2 * cc);

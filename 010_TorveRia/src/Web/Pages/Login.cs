@@ -108,7 +108,7 @@ namespace TorveRia.Web.Pages
             builder.CloseElement();
 
             builder.OpenComponent<EditForm>(16);
-            builder.AddAttribute(17, "Model", (object)model);
+            builder.AddAttribute(17, "Model", model);
             // OnSubmit runs HandleLogin without EditForm validation, so the Required attributes on
             // LoginModel are not enforced here; HandleLogin performs its own empty check.
             builder.AddAttribute(18, "OnSubmit", EventCallback.Factory.Create<EditContext>(this, HandleLogin));
