@@ -72,7 +72,7 @@ namespace TorveRia.Mcp.Rules
         }
 
         /// <summary>Parses a beam type out of its accepted spellings; null when it names none.</summary>
-        public static RenderObjectType2? ParseBeamType(string? text)
+        public static RenderObjectType? ParseBeamType(string? text)
         {
             // Case, surrounding space, hyphens, underscores and inner spaces are dropped before
             // matching, so "Wall-Washer" and "wall washer" both reach "wallwasher".
@@ -81,27 +81,27 @@ namespace TorveRia.Mcp.Rules
                 case "pixel":
                 case "led":
                 case "dot":
-                    return RenderObjectType2.Pixel;
+                    return RenderObjectType.Pixel;
                 case "strip":
                 case "bar":
                 case "wallwasher":
                 case "linear":
-                    return RenderObjectType2.Strip;
+                    return RenderObjectType.Strip;
                 case "spotlight":
                 case "projector":
                 case "spot":
-                    return RenderObjectType2.Light;
+                    return RenderObjectType.Light;
                 default:
                     return null;
             }
         }
 
         /// <summary>The one short name a beam type is reported as.</summary>
-        public static string BeamTypeName(RenderObjectType2 type) => type switch
+        public static string BeamTypeName(RenderObjectType type) => type switch
         {
-            RenderObjectType2.Pixel => "pixel",
-            RenderObjectType2.Strip => "wallwasher",
-            RenderObjectType2.Light => "spotlight",
+            RenderObjectType.Pixel => "pixel",
+            RenderObjectType.Strip => "wallwasher",
+            RenderObjectType.Light => "spotlight",
             _ => "gdtf",
         };
 
@@ -190,16 +190,16 @@ namespace TorveRia.Mcp.Rules
                 // GdtfBeamLength.
                 switch (beam.RenderObjectType)
                 {
-                    case RenderObjectType2.Light: beam.Height = value; break;
-                    case RenderObjectType2.Strip: beam.Depth = value; break;
-                    case RenderObjectType2.Pixel: warnings.Add("beam.length_m ignored: a pixel has no beam"); break;
+                    case RenderObjectType.Light: beam.Height = value; break;
+                    case RenderObjectType.Strip: beam.Depth = value; break;
+                    case RenderObjectType.Pixel: warnings.Add("beam.length_m ignored: a pixel has no beam"); break;
                     default: beam.GdtfBeamLength = value; break;
                 }
             }
 
             if (spec.WidthM is { } width)
             {
-                if (beam.RenderObjectType == RenderObjectType2.Strip) beam.Length = MetersToUnits(Math.Max(0, width));
+                if (beam.RenderObjectType == RenderObjectType.Strip) beam.Length = MetersToUnits(Math.Max(0, width));
                 else warnings.Add("beam.width_m applies to 'wallwasher' only — ignored");
             }
 
@@ -208,13 +208,13 @@ namespace TorveRia.Mcp.Rules
                 var value = MetersToUnits(Math.Max(0, radius));
                 // A wallwasher stores the source size as SourceWidth, every other type as
                 // SourceRadius, matching DescribeBeam.
-                if (beam.RenderObjectType == RenderObjectType2.Strip) beam.SourceWidth = value;
+                if (beam.RenderObjectType == RenderObjectType.Strip) beam.SourceWidth = value;
                 else beam.SourceRadius = value;
             }
 
             if (spec.FluxLm is { } flux)
             {
-                if (beam.RenderObjectType == RenderObjectType2.Pixel) warnings.Add("beam.flux_lm ignored: a pixel has no beam");
+                if (beam.RenderObjectType == RenderObjectType.Pixel) warnings.Add("beam.flux_lm ignored: a pixel has no beam");
                 else
                 {
                     // Zero or negative flux is stored as 0. Other values are rounded and capped at
@@ -226,7 +226,7 @@ namespace TorveRia.Mcp.Rules
 
             if (spec.ColorTemperatureK is { } kelvin)
             {
-                if (beam.RenderObjectType == RenderObjectType2.Pixel)
+                if (beam.RenderObjectType == RenderObjectType.Pixel)
                     warnings.Add("beam.color_temperature_k ignored: a pixel has no beam");
                 else
                     beam.ColorTemperature = kelvin > 0 ? (decimal)Math.Clamp(Math.Round(kelvin), 1000d, 20000d) : 0m;
@@ -238,9 +238,9 @@ namespace TorveRia.Mcp.Rules
         {
             double? length = beam.RenderObjectType switch
             {
-                RenderObjectType2.Light => UnitsToMeters(beam.Height),
-                RenderObjectType2.Strip => UnitsToMeters(beam.Depth),
-                RenderObjectType2.Pixel => null,
+                RenderObjectType.Light => UnitsToMeters(beam.Height),
+                RenderObjectType.Strip => UnitsToMeters(beam.Depth),
+                RenderObjectType.Pixel => null,
                 _ => UnitsToMeters(beam.GdtfBeamLength),
             };
 
@@ -249,8 +249,8 @@ namespace TorveRia.Mcp.Rules
                 type = BeamTypeName(beam.RenderObjectType),
                 angle = (double)beam.Angle,
                 length_m = length,
-                width_m = beam.RenderObjectType == RenderObjectType2.Strip ? (double?)UnitsToMeters(beam.Length) : null,
-                source_radius_m = beam.RenderObjectType == RenderObjectType2.Strip ? UnitsToMeters(beam.SourceWidth) : UnitsToMeters(beam.SourceRadius),
+                width_m = beam.RenderObjectType == RenderObjectType.Strip ? (double?)UnitsToMeters(beam.Length) : null,
+                source_radius_m = beam.RenderObjectType == RenderObjectType.Strip ? UnitsToMeters(beam.SourceWidth) : UnitsToMeters(beam.SourceRadius),
                 flux_lm = beam.LuminousFlux > 0 ? (double?)beam.LuminousFlux : null,
                 color_temperature_k = beam.ColorTemperature > 0 ? (double?)beam.ColorTemperature : null,
             };

@@ -91,7 +91,7 @@ namespace NorraNia.Fixtures
                     }
                 }
             },
-            BeamSettings = new BeamSettings { RenderObjectType = RenderObjectType2.Pixel },
+            BeamSettings = new BeamSettings { RenderObjectType = RenderObjectType.Pixel },
         };
     }
 
@@ -154,7 +154,7 @@ namespace NorraNia.Fixtures
     }
 
     /// <summary>How a fixture's light is drawn: a pixel, a wall-washer strip, a spot/beam light, or a GDTF model.</summary>
-    public enum RenderObjectType2
+    public enum RenderObjectType
     {
         Pixel = 0,
         Strip = 1,
@@ -165,7 +165,7 @@ namespace NorraNia.Fixtures
     /// <summary>The beam of a fixture type (lengths in scene units, angle in degrees).</summary>
     public partial class BeamSettings : IBeamSettings
     {
-        public RenderObjectType2 RenderObjectType { get; set; } = RenderObjectType2.Pixel;
+        public RenderObjectType RenderObjectType { get; set; } = RenderObjectType.Pixel;
 
         public decimal Angle { get; set; } = 25;
 

@@ -95,7 +95,7 @@ namespace TorveRiaWPFControls.Commands
         public int Count { get; init; }
         public double LengthUnits { get; init; }
         public int? Pixels { get; init; }
-        public RenderObjectType2 Beam { get; init; }
+        public RenderObjectType Beam { get; init; }
     }
 
     public sealed class ModelExtrasGroupChoice
@@ -105,7 +105,7 @@ namespace TorveRiaWPFControls.Commands
         public bool Import { get; set; } = true;
         public int? PixelsPerSpline { get; set; }
         public double? PixelsPerMeter { get; set; }
-        public RenderObjectType2? Beam { get; set; }
+        public RenderObjectType? Beam { get; set; }
     }
 
     public sealed class ModelExtrasOptions

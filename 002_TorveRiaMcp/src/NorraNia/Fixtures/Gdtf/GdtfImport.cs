@@ -110,7 +110,7 @@ namespace NorraNia.Fixtures.Gdtf
                     .FirstOrDefault(m => string.Equals(m.title?.Trim(), gdtf.ManufacturerName?.Trim(), StringComparison.OrdinalIgnoreCase))?.id,
                 title = string.IsNullOrWhiteSpace(gdtf.Header) ? Path.GetFileNameWithoutExtension(path) : gdtf.Header,
                 datetime = DateTime.Now,
-                BeamSettings = new BeamSettings { RenderObjectType = RenderObjectType2.Gdtf },
+                BeamSettings = new BeamSettings { RenderObjectType = RenderObjectType.Gdtf },
             };
             int n = 1;
             foreach (var (name, channels) in gdtf.Modes)
