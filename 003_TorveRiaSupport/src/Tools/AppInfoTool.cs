@@ -208,7 +208,7 @@ public sealed class ArtNetListenTool : IRemoteTool
     {
         // Out-of-range values are clamped to 1..30 seconds and 1..65535 for the port.
         var seconds = JsonOut.Int(args, "seconds", DefaultSeconds, 1, MaxSeconds);
-        var port = JsonOut.Int(args, "port", 6454, 1, 65535);
+        var port = JsonOut.Int(args, "port", ArtNetListener.DefaultPort, 1, 65535);
         return RemoteToolResult.Json(await ListenAsync(seconds, port, ct));
     }
 
