@@ -12,8 +12,9 @@ using TorveRia.Web.Shared;
 namespace TorveRia.Web
 {
     /// <summary>
-    /// Authorize on the root component requires an authenticated user; anonymous requests are
-    /// redirected through NotAuthorized.
+    /// AuthorizeRouteView checks only the routed page's own attributes, not the Authorize on this
+    /// root component: each page carries its own, and anonymous requests to it are redirected
+    /// through NotAuthorized.
     /// </summary>
     [Authorize]
     public class App : ComponentBase
