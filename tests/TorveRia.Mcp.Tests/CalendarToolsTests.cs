@@ -38,4 +38,21 @@ public class CalendarToolsTests
         Assert.Throws<McpToolException>(() => tools.CreateEvent(new EventSpec { StartDate = "2026-01-01", WhatPlayingId = 1 }));
         Assert.Throws<McpToolException>(() => tools.UpdateEvent(Guid.NewGuid().ToString(), new EventSpec()));
     }
+
+    [Fact]
+    public void An_update_that_omits_priority_keeps_it_and_create_defaults_it_to_zero()
+    {
+        var events = Start().Events;
+        var tools = new CalendarTools();
+
+        string id = Json(tools.CreateEvent(new EventSpec { Title = "Show", StartDate = "2026-12-24", Priority = 5 }))
+            .GetProperty("id").GetString()!;
+        tools.UpdateEvent(id, new EventSpec { Title = "Renamed" });
+        Assert.Equal(("Renamed", 5), (events.Single().Title, events.Single().Priority));
+        tools.UpdateEvent(id, new EventSpec { Priority = 2 });
+        Assert.Equal(2, events.Single().Priority);
+
+        Assert.Equal(0, Json(tools.CreateEvent(new EventSpec { Title = "Plain", StartDate = "2026-12-25" }))
+            .GetProperty("priority").GetInt32());
+    }
 }

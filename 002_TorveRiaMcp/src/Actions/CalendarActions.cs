@@ -121,7 +121,7 @@ public sealed class CalendarActions : ICalendarActions
         {
             Id = existing?.Id ?? Guid.NewGuid(),
             Title = spec.Title ?? existing?.Title ?? "Event",
-            Priority = spec.Priority,
+            Priority = spec.Priority ?? 0,
             FromTime = spec.FromTime ?? "00:00",
             ToTime = spec.ToTime ?? "00:00",
             FromTimeType = ParseTimeType(spec.FromTimeType) ?? StartTimeType.Time,
@@ -168,9 +168,7 @@ public sealed class CalendarActions : ICalendarActions
         // it.
         if (spec.Freq != null) ev.Freq = ParseFreq(spec.Freq) ?? ev.Freq;
         if (spec.Interval.HasValue) ev.Interval = spec.Interval.Value;
-        // Priority is always overwritten, so a sparse spec that omits it resets the value to the
-        // spec's default.
-        ev.Priority = spec.Priority; // priority is non-nullable int; the spec always sets it.
+        if (spec.Priority.HasValue) ev.Priority = spec.Priority.Value;
         // A type without an id is ignored here, while BuildEvent rejects the same input.
         if (spec.WhatPlayingType != null)
         {

@@ -18,11 +18,8 @@ namespace TorveRia.Mcp.Actions
         [JsonPropertyName("what_playing_id")]
         public int? WhatPlayingId { get; set; }
 
-        /// <summary>
-        /// Not nullable, so an omitted priority arrives as 0 rather than as "unchanged".
-        /// </summary>
         [JsonPropertyName("priority")]
-        public int Priority { get; set; }
+        public int? Priority { get; set; }
 
         /// <summary>"Once" | "Day" | "Week" | "Month" | "Year".</summary>
         [JsonPropertyName("freq")]

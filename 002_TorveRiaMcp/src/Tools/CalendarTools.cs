@@ -41,13 +41,9 @@ public sealed class CalendarTools
         return Actions.Create(spec);
     }
 
-    /// <summary>
-    /// Priority is always taken from the spec on update, so callers must resend the current
-    /// priority to keep it.
-    /// </summary>
     [McpServerTool(Name = "calendar_update_event"),
      Description(
-     "Replaces an existing event matched by event_id with the spec. Fields you don't pass keep their previous value (except priority which is always read from spec — pass current priority if unchanged).")]
+     "Replaces an existing event matched by event_id with the spec. Fields you don't pass keep their previous value.")]
     public object UpdateEvent(
         [Description("Event id (GUID) from calendar_list_events.")] string event_id,
         [Description("New event spec. Same fields as calendar_create_event.")] EventSpec spec)
