@@ -1,4 +1,6 @@
+using Prism.Ioc;
 using TorveRia.Common;
+using TorveRia.Mcp.Hosting;
 using TorveRia.Mcp.Permissions;
 using TorveRia.Mcp.Tools;
 using NorraNia.Patch;
@@ -37,6 +39,14 @@ public class MappingToolsTests
         GlobalCommands.Undo();
         Assert.Equal(2, host.Elements.Count);
         Assert.NotEqual("Roof", host.Elements[0].Header);
+    }
+
+    [Fact]
+    public void Mapping_work_runs_while_holding_the_patch_lock()
+    {
+        var host = Start();
+        var dispatcher = ContainerLocator.Container.Resolve<IMcpDispatcher>();
+        Assert.True(dispatcher.InvokeMapping(() => Monitor.IsEntered(host.Patch.LockObject)));
     }
 
     [Fact]

@@ -11,10 +11,12 @@ namespace TorveRia.Mcp.Hosting;
 public sealed class McpDispatcher : IMcpDispatcher
 {
     private readonly IUIDispatcher _ui;
+    private readonly ICurrentLsProjectService _projects;
 
-    public McpDispatcher(IUIDispatcher ui)
+    public McpDispatcher(IUIDispatcher ui, ICurrentLsProjectService projects)
     {
         _ui = ui;
+        _projects = projects;
     }
 
     public T Invoke<T>(Func<T> action)
@@ -42,7 +44,14 @@ public sealed class McpDispatcher : IMcpDispatcher
         {
             // finally still runs when the action throws, so a partial edit that changed the stamp
             // still gets a rebuild.
-            return Invoke(action);
+            // The patch lock is taken on the UI thread, where the action runs; without a project
+            // there is no mapping to guard.
+            return Invoke(() =>
+            {
+                var patch = _projects.CurrentProject?.Patch;
+                if (patch is null) return action();
+                lock (patch.LockObject) return action();
+            });
         }
         finally
         {
