@@ -121,6 +121,56 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         }
     }
 
+    /// <summary>An effect program: clip-space quads, its colour from a vec3 and a float uniform that follows it.</summary>
+    private VkShaderProgram EffectProgram()
+    {
+        const string vertex = """
+            #version 450
+            layout(location = 0) in vec3 aPosition;
+            layout(location = 1) in vec2 aTexCoord;
+            void main() { gl_Position = vec4(aPosition, 1.0); }
+            """;
+        const string fragment = """
+            #version 450
+            uniform int uMatteCount;
+            uniform vec3 uTint;
+            uniform float uLevel;
+            void main() { gl_FragColor = vec4(uTint.rg, uLevel, 1.0); }
+            """;
+        var program = (VkShaderProgram)_gpu.Device.CompileShaderProgram(vertex, fragment, "ShaderEffectRender");
+        // A matte count above 0 sends the program's quads through the effect pipeline.
+        program.SetInt("uMatteCount", 1);
+        program.SetVector3("uTint", new Vector3(1, 0, 0));
+        program.SetFloat("uLevel", 1f);
+        return program;
+    }
+
+    /// <summary>The (x, y, z, u, v) quad of the effect pipeline over clip-space x from <paramref name="left"/> to <paramref name="right"/>.</summary>
+    private static float[] EffectQuad(float left, float right) =>
+        new[] { left, -1, 0, 0, 0, right, -1, 0, 1, 0, right, 1, 0, 1, 1, left, 1, 0, 0, 1 };
+
+    [Fact]
+    public void EffectUniformAfterAVec3SitsInItsTail()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 0f, 1f);
+        var program = EffectProgram();
+        program.Use();
+        _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
+        try
+        {
+            _gpu.Rsm.DrawQuadPosUv(EffectQuad(-1, 1));
+            // std140 puts the float right after the vec3, at byte 28: it gives the blue channel.
+            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(_gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle), 32, 16));
+        }
+        finally
+        {
+            _gpu.Rsm.UnbindFramebuffer();
+            program.Dispose();
+            target.Dispose();
+        }
+    }
+
     [Fact]
     public void ComputeDispatchFillsAStorageBuffer()
     {

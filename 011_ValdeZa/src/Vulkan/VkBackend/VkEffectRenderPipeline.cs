@@ -902,7 +902,7 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
         }
 
         // The final offset is the packed size, for example float then vec3 gives 4, padded to 16,
-        // plus 12, padded to 32.
+        // plus 12, so 28.
         return offset;
     }
 
@@ -1002,15 +1002,14 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
                 break;
 
             case "vec3":
-                // A vec3 starts on a 16-byte boundary; the trailing align here pads it to a full
-                // 16 bytes, so a scalar can't follow inside the padding.
+                // A vec3 starts on a 16-byte boundary and advances 12 bytes, so a scalar after it
+                // sits in its last 4 bytes, as std140 places it.
                 Align(ref offset, 16);
                 var v3 = value is OpenTK.Mathematics.Vector3 vv3 ? vv3 : OpenTK.Mathematics.Vector3.Zero;
                 BitConverter.TryWriteBytes(data.AsSpan(offset), v3.X);
                 BitConverter.TryWriteBytes(data.AsSpan(offset + 4), v3.Y);
                 BitConverter.TryWriteBytes(data.AsSpan(offset + 8), v3.Z);
                 offset += 12;
-                Align(ref offset, 16);
                 break;
 
             case "vec4":
@@ -1112,6 +1111,7 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
             case "vec3":
                 // vec3 in array is padded to vec4
                 WriteStd140(data, ref offset, glslType, value);
+                offset += 4;
                 break;
 
             // Every scalar or vec2 element takes a full 16-byte stride, as std140 requires for
