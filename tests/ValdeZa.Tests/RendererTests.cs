@@ -172,6 +172,33 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void EffectDrawsOfOneBatchKeepTheirOwnQuads()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 0f, 1f);
+        var program = EffectProgram();
+        program.Use();
+        _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
+        try
+        {
+            // Both draws are recorded into one batch and run together at its end.
+            _gpu.Context.BeginBatchedSingleTime("ValdeZa.Tests");
+            _gpu.Rsm.DrawQuadPosUv(EffectQuad(-1, 0));
+            _gpu.Rsm.DrawQuadPosUv(EffectQuad(0, 1));
+            _gpu.Context.EndBatchedSingleTime();
+            var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
+            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 10, 16));
+            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 54, 16));
+        }
+        finally
+        {
+            _gpu.Rsm.UnbindFramebuffer();
+            program.Dispose();
+            target.Dispose();
+        }
+    }
+
+    [Fact]
     public void ComputeDispatchFillsAStorageBuffer()
     {
         const string source = """

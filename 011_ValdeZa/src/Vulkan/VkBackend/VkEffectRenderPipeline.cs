@@ -62,6 +62,12 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
     // Quad vertex/index buffers (host-visible for easy upload)
     private SilkBuffer _vertexBuffer;
     private DeviceMemory _vertexMemory;
+    /// <summary>
+    /// One quad vertex buffer per UBO pool slot, for draws that bring their own vertices. It
+    /// follows the UBO pool's reset rule, so draws recorded into one frame or batch scope don't
+    /// overwrite each other's vertices before the GPU has read them.
+    /// </summary>
+    private readonly List<(SilkBuffer Buffer, DeviceMemory Memory)> _quadVertexPool = new();
     private SilkBuffer _indexBuffer;
     private DeviceMemory _indexMemory;
 
@@ -122,12 +128,14 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
             if (_pipeline.Handle == 0)
                 return;
 
-            // Update quad vertex buffer with pass vertex data
-            if (vertexData != null && vertexData.Length >= 4 * FloatsPerVertex)
-                UploadVertexData(vertexData);
-
             // Allocate UBO buffer for this draw
             var uboBuffer = NextUboBuffer();
+
+            // Pass vertex data goes to this draw's own quad vertex buffer; without it the shared
+            // full-target quad is drawn.
+            var vb = vertexData != null && vertexData.Length >= 4 * FloatsPerVertex
+                ? UploadVertexData(vertexData)
+                : _vertexBuffer;
 
             // Pack UBO data from shader.UboMembers + UniformCache
             int uboDataSize = PackUboData(shader, out var uboData);
@@ -233,7 +241,6 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
             var api = _ctx.Api;
             api.CmdBindPipeline(cmd, PipelineBindPoint.Graphics, _pipeline);
             api.CmdBindDescriptorSets(cmd, PipelineBindPoint.Graphics, _pipelineLayout, 0, 1, in descriptorSet, 0, null);
-            var vb = _vertexBuffer;
             ulong voff = 0;
             api.CmdBindVertexBuffers(cmd, 0, 1, in vb, in voff);
             api.CmdBindIndexBuffer(cmd, _indexBuffer, 0, IndexType.Uint16);
@@ -350,11 +357,18 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
         _renderPass = rp;
     }
 
-    private unsafe void UploadVertexData(float[] vertexData)
+    private unsafe SilkBuffer UploadVertexData(float[] vertexData)
     {
-        // Returns when the quad buffers were never created.
+        // Falls back to the shared quad when the quad buffers were never created.
         if (_vertexBuffer.Handle == 0)
-            return;
+            return _vertexBuffer;
+
+        // The slot NextUboBuffer just handed out for this draw.
+        int slot = _uboIndex - 1;
+        while (_quadVertexPool.Count <= slot)
+            _quadVertexPool.Add(_ctx.CreateBuffer(4 * FloatsPerVertex * sizeof(float), BufferUsageFlags.VertexBufferBit,
+                MemoryPropertyFlags.HostVisibleBit | MemoryPropertyFlags.HostCoherentBit));
+        var (buffer, memory) = _quadVertexPool[slot];
 
         // Extract and Y-flip UV coordinates for Vulkan coordinate system
         // Vulkan textures have origin at top-left, so we flip UV.Y = 1.0 - UV.Y
@@ -373,12 +387,14 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
         void* pData;
         // Always copies exactly 20 floats; the array was clamped to at most that many, and Draw
         // only calls this when there are at least that many.
-        if (_ctx.Api.MapMemory(_ctx.Device, _vertexMemory, 0, 4 * FloatsPerVertex * sizeof(float), 0, &pData) == Result.Success)
+        if (_ctx.Api.MapMemory(_ctx.Device, memory, 0, 4 * FloatsPerVertex * sizeof(float), 0, &pData) == Result.Success)
         {
             fixed (float* src = localVertexData)
                 System.Buffer.MemoryCopy(src, pData, 4 * FloatsPerVertex * sizeof(float), 4 * FloatsPerVertex * sizeof(float));
-            _ctx.Api.UnmapMemory(_ctx.Device, _vertexMemory);
+            _ctx.Api.UnmapMemory(_ctx.Device, memory);
         }
+
+        return buffer;
     }
 
     private unsafe void CreatePipeline(VkShaderProgram shader)
@@ -1258,6 +1274,9 @@ internal sealed partial class VkEffectRenderPipeline : IDisposable
             _vertexBuffer = default;
             _vertexMemory = default;
         }
+        foreach (var (buffer, memory) in _quadVertexPool)
+            _ctx.DeferDestroyBuffer(buffer, memory);
+        _quadVertexPool.Clear();
         if (_indexBuffer.Handle != 0 || _indexMemory.Handle != 0)
         {
             _ctx.DeferDestroyBuffer(_indexBuffer, _indexMemory);
