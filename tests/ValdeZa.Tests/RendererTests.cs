@@ -1,4 +1,5 @@
 using System.Drawing;
+using Silk.NET.Vulkan;
 using OpenTK.Mathematics;
 using TorveRia.Common.Enums.Graphics;
 using TorveRia.Common.Interfaces.Graphics;
@@ -41,6 +42,25 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
         Assert.Equal(new byte[] { 255, 0, 0, 255 }, Pixel(rgba, 10, 6));
         Assert.Equal(new byte[] { 0, 0, 255, 255 }, Pixel(rgba, 40, 20));
+        target.Dispose();
+    }
+
+    [Fact]
+    public void FullscreenFillWritesTheWholeColour()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        target.Clear(0f, 0f, 1f, 1f);
+        using var fill = new VkFullscreenQuadPipeline(_gpu.Context);
+        fill.Create(target.VkRenderPass, new Extent2D(W, H));
+        Assert.True(fill.IsValid);
+
+        var cmd = _gpu.Context.BeginDedicatedCommands("ValdeZa.Tests");
+        target.BeginRenderPass(cmd);
+        fill.Draw(cmd, new Extent2D(W, H), 1f, 0f, 0f, 0f);
+        target.EndRenderPass(cmd);
+        _gpu.Context.EndDedicatedCommands(cmd, "ValdeZa.Tests");
+
+        Assert.Equal(new byte[] { 255, 0, 0, 0 }, Pixel(_gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle), 30, 15));
         target.Dispose();
     }
 

@@ -228,12 +228,12 @@ internal sealed class VkFullscreenQuadPipeline : IDisposable
 
             var colorBlendAttachment = new PipelineColorBlendAttachmentState
             {
-                ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit,
+                ColorWriteMask = ColorComponentFlags.RBit | ColorComponentFlags.GBit | ColorComponentFlags.BBit | ColorComponentFlags.ABit,
                 BlendEnable = new Bool32(false),
             };
             // AttachmentCount must equal the colour attachment count of subpass 0 in the given
-            // render pass. The write mask leaves alpha untouched, so A in the push constant does
-            // not reach the attachment.
+            // render pass. The write mask takes all four channels, so A in the push constant
+            // reaches the attachment as well.
             var colorBlend = new PipelineColorBlendStateCreateInfo
             {
                 SType = StructureType.PipelineColorBlendStateCreateInfo,
