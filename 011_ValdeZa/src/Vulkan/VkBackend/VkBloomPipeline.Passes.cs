@@ -70,12 +70,9 @@ internal sealed partial class VkBloomPipeline : IDisposable
             var layer = layers[i];
             _linearGlow = LinearGlowAvailable(LayerWantsLinear(layer, settings));
 
-            RecordChain(cmd, layer, layer.IsFixtures ? _frameStats : default);
-            var streaks = layer.StreakIntensityShare > 0f && RecordStreaks(cmd, settings);
-
             // The composite pass of the previous layer wrote into the frame, so the first layer
-            // reads _sourceImage as it is. Any later linear layer copies the frame again, so its
-            // prefilter sees the frame with earlier glow already blended in.
+            // reads _sourceImage as it is. Any later linear layer copies the frame again before
+            // its chain, so its prefilter sees the frame with earlier glow already blended in.
             if (_linearGlow && i > 0)
             {
                 CopyFrameToSource(cmd, frame, extent, layout, stage, access,
@@ -86,6 +83,9 @@ internal sealed partial class VkBloomPipeline : IDisposable
                 access = AccessFlags.TransferReadBit;
                 stage = PipelineStageFlags.TransferBit;
             }
+
+            RecordChain(cmd, layer, layer.IsFixtures ? _frameStats : default);
+            var streaks = layer.StreakIntensityShare > 0f && RecordStreaks(cmd, settings);
 
             TransitionImageLayout(cmd, frame,
                 layout, ImageLayout.ColorAttachmentOptimal,
