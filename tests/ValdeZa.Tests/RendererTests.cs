@@ -243,6 +243,37 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void ComputeDispatchesInOneFrameUseTheirOwnUniforms()
+    {
+        const string source = """
+            #version 450
+            layout(local_size_x = 4) in;
+            layout(std430, binding = 0) buffer Data { int values[]; };
+            uniform int start;
+            uniform int value;
+            void main() { values[start + int(gl_GlobalInvocationID.x)] = value; }
+            """;
+        using var pipeline = (VkComputePipeline)_gpu.Device.CompileComputePipeline(source);
+        using var buffer = _gpu.Device.CreateStorageBuffer<int>(8, 0);
+        buffer.Update(new int[8]);
+        pipeline.Bind();
+        pipeline.SetStorageBuffer(0, buffer);
+        _gpu.Context.BeginFrameCommands();
+        pipeline.Uniforms.SetInt("start", 0);
+        pipeline.Uniforms.SetInt("value", 1);
+        Assert.True(pipeline.DispatchInFrame(1, 1, 1));
+        pipeline.Uniforms.SetInt("start", 4);
+        pipeline.Uniforms.SetInt("value", 2);
+        Assert.True(pipeline.DispatchInFrame(1, 1, 1));
+        _gpu.Context.EndFrameCommands();
+        _gpu.Context.WaitForAllFrames();
+
+        var values = new int[8];
+        buffer.Read(values);
+        Assert.Equal(new[] { 1, 1, 1, 1, 2, 2, 2, 2 }, values);
+    }
+
+    [Fact]
     public void ColourBufferReadbackSamplesEachMappedPoint()
     {
         var rgb = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,

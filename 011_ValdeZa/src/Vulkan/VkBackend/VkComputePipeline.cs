@@ -45,8 +45,8 @@ public sealed class VkComputePipeline : IComputePipeline
     private const int UBO_BINDING = 15;
 
     /// <summary>
-    /// Async dispatch uniform ring. Each async Dispatch takes a slot, writes UBO/descriptor
-    /// to per-slot memory, and defers fence-wait+free until the slot is reused.
+    /// Async dispatch uniform ring. Each async Dispatch and each DispatchInFrame takes a slot,
+    /// writes UBO/descriptor to per-slot memory, and defers fence-wait+free until the slot is reused.
     /// Each slot owns a UBO + DescriptorSet.
     /// </summary>
     private const int ASYNC_RING_SIZE = 8;
@@ -380,17 +380,28 @@ public sealed class VkComputePipeline : IComputePipeline
             return false;
         }
 
+        // Each in-frame dispatch takes its own slot of the async ring, so a later dispatch in the
+        // same frame does not overwrite the UBO or descriptor set this one records.
+        _asyncSlots ??= new AsyncSlot[ASYNC_RING_SIZE];
+        ref var ringSlot = ref _asyncSlots[_asyncCursor];
+        _asyncCursor = (_asyncCursor + 1) % ASYNC_RING_SIZE;
+        if (ringSlot.Pending.IsValid)
+        {
+            _context.WaitAndFreeDedicatedAsync(ringSlot.Pending, "VkComputePipeline.DispatchInFrame(reuse)");
+            ringSlot.Pending = default;
+        }
+
         var uboData = PackUniformsToStd140();
         if (uboData.Length > 0)
         {
-            EnsureUboCapacity((ulong)uboData.Length);
-            if (_uboMappedPtr != IntPtr.Zero)
+            EnsureAsyncSlotUbo(ref ringSlot, (ulong)uboData.Length);
+            if (ringSlot.UboPtr != IntPtr.Zero)
             {
-                Marshal.Copy(uboData, 0, _uboMappedPtr, uboData.Length);
+                Marshal.Copy(uboData, 0, ringSlot.UboPtr, uboData.Length);
             }
         }
 
-        var descriptorSet = GetOrUpdateDescriptorSet();
+        var descriptorSet = WriteAsyncSlotDescriptor(ref ringSlot) ? ringSlot.Ds : default;
         if (descriptorSet.Handle == 0)
         {
             Logger.Error("VkComputePipeline.DispatchInFrame: descriptor set is null, aborting dispatch");
