@@ -107,6 +107,19 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public unsafe void BgraUploadReadsRowsAtTheGivenRowLength()
+    {
+        var texture = _gpu.Device.CreateTexture(new TextureDesc(2, 2, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+        // Rows of three pixels, of which the upload takes the first two.
+        byte[] source = [1, 1, 1, 1, 2, 2, 2, 2, 9, 9, 9, 9, 3, 3, 3, 3, 4, 4, 4, 4, 9, 9, 9, 9];
+        fixed (byte* data = source)
+            texture.UploadBgra((nint)data, 2, 2, new PixelUploadParams(rowLength: 3));
+        Assert.Equal(new byte[] { 1, 1, 1, 1, 2, 2, 2, 2, 3, 3, 3, 3, 4, 4, 4, 4 }, texture.Download());
+        texture.Dispose();
+    }
+
+    [Fact]
     public void QuadsOfAProgramWithoutAnMvpUniformAreDrawnUntransformed()
     {
         var texture = _gpu.Device.CreateTexture(new TextureDesc(1, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,

@@ -415,7 +415,7 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
 
     public void UploadBgra(nint data, int width, int height, PixelUploadParams uploadParams)
     {
-        Upload(data, width, height);
+        UploadRegion(data, 0, 0, width, height, uploadParams);
     }
 
     public byte[] DownloadBgra()
