@@ -120,6 +120,31 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void ChangingOneSamplerSettingKeepsTheOther()
+    {
+        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
+        using var textured = new VkTexturedQuadPipeline(_gpu.Context);
+        textured.Create(target.VkRenderPass);
+        // A green and a yellow texel, nearest and clamped; the quad's u runs from 0 to uMax across the target.
+        byte[] DrawnPixel(Action<ITexture> change, float uMax, int x)
+        {
+            var texture = _gpu.Device.CreateTexture(new TextureDesc(2, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+                TextureWrap.ClampToEdge, TextureWrap.ClampToEdge));
+            texture.Upload(new byte[] { 0, 255, 0, 255, 255, 255, 0, 255 });
+            change(texture);
+            _gpu.DrawInto(target, null, textured, () =>
+                _gpu.Rsm.DrawFullScreenQuad((int)texture.NativeHandle, Matrix4.Identity,
+                    new[] { new Vector2(0, 1), new Vector2(uMax, 1), new Vector2(uMax, 1), new Vector2(0, 1) }));
+            texture.Dispose();
+            return Pixel(_gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle), x, 16)[..3];
+        }
+
+        // u 1.27 is past the edge: clamped, it shows the yellow texel rather than the texture again.
+        Assert.Equal(new byte[] { 255, 255, 0 }, DrawnPixel(t => t.SetFilter(TextureFilter.Nearest, TextureFilter.Nearest), 2, 40));
+        target.Dispose();
+    }
+
+    [Fact]
     public void QuadsOfAProgramWithoutAnMvpUniformAreDrawnUntransformed()
     {
         var texture = _gpu.Device.CreateTexture(new TextureDesc(1, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,

@@ -30,6 +30,8 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
     private Sampler _sampler;
     private bool _disposed;
     private bool _ownsResources;
+    // Address modes of the current sampler, kept so SetFilter can recreate it with them.
+    private TextureWrap _wrapS, _wrapT;
 
     public int Width { get; private set; }
     public int Height { get; private set; }
@@ -70,6 +72,8 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
         Format = desc.Format;
         MipLevels = Math.Max(desc.MipLevels, 1);
         _ownsResources = true;
+        _wrapS = desc.WrapS;
+        _wrapT = desc.WrapT;
 
         bool isDepth = VkEnumMapping.IsDepthFormat(desc.Format);
         // Depth formats use the context's chosen depth format instead of the mapped one.
@@ -177,6 +181,7 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
         // clamp-to-edge sampler.
         MipLevels = 1;
         _ownsResources = true;
+        _wrapS = _wrapT = TextureWrap.ClampToEdge;
 
         _image = image;
         _memory = memory;
@@ -217,6 +222,8 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
 
     public void SetWrap(TextureWrap s, TextureWrap t)
     {
+        _wrapS = s;
+        _wrapT = t;
         if (_ownsResources)
         {
             // The old sampler may still be referenced by in-flight command buffers, so its
@@ -239,12 +246,11 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
         {
             _ctx.DeferDestroySampler(_sampler);
         }
-        // Address modes reset to Repeat here, so an earlier SetWrap choice is lost.
         _sampler = _ctx.CreateSampler(
             VkEnumMapping.ToVkFilter(min),
             VkEnumMapping.ToVkFilter(mag),
-            SamplerAddressMode.Repeat,
-            SamplerAddressMode.Repeat,
+            VkEnumMapping.ToVkAddressMode(_wrapS),
+            VkEnumMapping.ToVkAddressMode(_wrapT),
             mipLevels: (uint)MipLevels);
     }
 
