@@ -141,6 +141,8 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
 
         // u 1.27 is past the edge: clamped, it shows the yellow texel rather than the texture again.
         Assert.Equal(new byte[] { 255, 255, 0 }, DrawnPixel(t => t.SetFilter(TextureFilter.Nearest, TextureFilter.Nearest), 2, 40));
+        // u 0.45 lies between the texel centres: nearest filtering shows the green texel, not a blend.
+        Assert.Equal(new byte[] { 0, 255, 0 }, DrawnPixel(t => t.SetWrap(TextureWrap.ClampToEdge, TextureWrap.ClampToEdge), 1, 28));
         target.Dispose();
     }
 

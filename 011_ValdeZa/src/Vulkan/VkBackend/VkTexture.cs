@@ -30,7 +30,9 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
     private Sampler _sampler;
     private bool _disposed;
     private bool _ownsResources;
-    // Address modes of the current sampler, kept so SetFilter can recreate it with them.
+    // Filters and address modes of the current sampler, kept so SetWrap and SetFilter can
+    // recreate it with the ones they do not change.
+    private TextureFilter _minFilter = TextureFilter.Linear, _magFilter = TextureFilter.Linear;
     private TextureWrap _wrapS, _wrapT;
 
     public int Width { get; private set; }
@@ -72,6 +74,8 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
         Format = desc.Format;
         MipLevels = Math.Max(desc.MipLevels, 1);
         _ownsResources = true;
+        _minFilter = desc.MinFilter;
+        _magFilter = desc.MagFilter;
         _wrapS = desc.WrapS;
         _wrapT = desc.WrapT;
 
@@ -230,10 +234,9 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
             // destruction is deferred. A borrowed sampler is not destroyed at all.
             _ctx.DeferDestroySampler(_sampler);
         }
-        // Filters are reset to linear here, so an earlier SetFilter choice is lost.
         _sampler = _ctx.CreateSampler(
-            VkEnumMapping.ToVkFilter(TextureFilter.Linear),
-            VkEnumMapping.ToVkFilter(TextureFilter.Linear),
+            VkEnumMapping.ToVkFilter(_minFilter),
+            VkEnumMapping.ToVkFilter(_magFilter),
             VkEnumMapping.ToVkAddressMode(s),
             VkEnumMapping.ToVkAddressMode(t),
             mipLevels: (uint)MipLevels);
@@ -241,6 +244,8 @@ public sealed class VkTexture : ITexture, IMipmappedTexture
 
     public void SetFilter(TextureFilter min, TextureFilter mag)
     {
+        _minFilter = min;
+        _magFilter = mag;
         // Recreate sampler with new filter — Vulkan samplers are immutable
         if (_ownsResources)
         {
