@@ -1,6 +1,7 @@
 using System.Drawing;
 using Silk.NET.Vulkan;
 using OpenTK.Mathematics;
+using TorveRia.Common;
 using TorveRia.Common.Enums.Graphics;
 using TorveRia.Common.Interfaces.Graphics;
 using ValdeZa.Vulkan.VkBackend;
@@ -144,6 +145,20 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         // u 0.45 lies between the texel centres: nearest filtering shows the green texel, not a blend.
         Assert.Equal(new byte[] { 0, 255, 0 }, DrawnPixel(t => t.SetWrap(TextureWrap.ClampToEdge, TextureWrap.ClampToEdge), 1, 28));
         target.Dispose();
+    }
+
+    [Fact]
+    public void OwnedTextureRectanglesReleaseTheirTextureOnDispose()
+    {
+        var desc = new TextureDesc(1, 1, TextureFormat.RGBA8, TextureFilter.Nearest, TextureFilter.Nearest,
+            TextureWrap.ClampToEdge, TextureWrap.ClampToEdge);
+        var borrowed = (VkTexture)_gpu.Device.CreateTexture(desc);
+        var owned = (VkTexture)_gpu.Device.CreateTexture(desc);
+        _gpu.Device.CreateTextureRectangles(BlendModes.Normal, (int)borrowed.NativeHandle, new RectangleF(0, 0, 1, 1), new Size(1, 1)).Dispose();
+        _gpu.Device.CreateOwnedTextureRectangles(BlendModes.Normal, (int)owned.NativeHandle, new RectangleF(0, 0, 1, 1), new Size(1, 1)).Dispose();
+        Assert.False(borrowed.IsDisposed);
+        Assert.True(owned.IsDisposed);
+        borrowed.Dispose();
     }
 
     [Fact]

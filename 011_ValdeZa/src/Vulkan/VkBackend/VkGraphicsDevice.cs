@@ -303,7 +303,7 @@ namespace ValdeZa.Vulkan.VkBackend
             BlendModes mode, int textureHandle,
             RectangleF normalizedRectangle, Size textureSize)
         {
-            return new VkTextureRectangles(mode, textureHandle, normalizedRectangle, textureSize, ownsTexture: true);
+            return new VkTextureRectangles(mode, textureHandle, normalizedRectangle, textureSize, ownsTexture: true, this);
         }
 
         /// <inheritdoc />

@@ -19,23 +19,26 @@ public sealed class VkTextureRectangles : ITextureRectangles
   public float Opacity { get; set; } = 1f;
 
   private readonly bool _ownsTexture;
+  private readonly VkGraphicsDevice? _device;
 
   /// <summary>
   /// The rectangle is kept as given and is expected in normalized units, per the parameter name.
   /// </summary>
-  internal VkTextureRectangles(BlendModes mode, int textureHandle, RectangleF normalizedRectangle, Size textureSize, bool ownsTexture)
+  internal VkTextureRectangles(BlendModes mode, int textureHandle, RectangleF normalizedRectangle, Size textureSize, bool ownsTexture, VkGraphicsDevice? device = null)
   {
     BlendMode = mode;
     TextureHandle = textureHandle;
     Rectangle = normalizedRectangle;
     TextureSize = textureSize;
     _ownsTexture = ownsTexture;
+    _device = device;
   }
 
   /// <summary>
-  /// Does nothing, whatever ownsTexture was given, so the texture is not released here.
+  /// Releases the texture, through the device that resolves its handle, when ownsTexture was given.
   /// </summary>
   public void Dispose()
   {
+    if (_ownsTexture) _device?.ResolveTexture(TextureHandle)?.Dispose();
   }
 }
