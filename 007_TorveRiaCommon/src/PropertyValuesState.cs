@@ -54,15 +54,18 @@ namespace TorveRia.Common
                 if (e.KeyFrames != null)
                 {
                     var kfs = p.SplineBase?.KeyFrames.ToList();
-                    // Only the count and the time of each key frame are compared, so a snapshot
-                    // whose key values differ at the same times reports no difference.
+                    // The count, the time and the value of each key frame are compared.
                     if (kfs == null || kfs.Count != e.KeyFrames.Count) return true;
                     for (int i = 0; i < kfs.Count; i++)
-                        if (kfs[i].Time != e.KeyFrames[i].Time) return true;
+                        if (kfs[i].Time != e.KeyFrames[i].Time
+                            || !System.Collections.Generic.EqualityComparer<object>.Default.Equals(KeyValue(kfs[i]), KeyValue(e.KeyFrames[i]))) return true;
                 }
             }
             return false;
         }
+
+        // Every key frame type implements IKeyFrame<T>, so its value is read by the name Value.
+        private static object KeyValue(TorveRia.Common.PropertyValues.IKeyFrameBase kf) => kf.GetType().GetProperty("Value")?.GetValue(kf);
 
         /// <summary> Привести свойства к снимку (идемпотентно). </summary>
         public void Apply()

@@ -95,6 +95,20 @@ public class PropertyValueTests
     }
 
     [Fact]
+    public void Snapshot_sees_an_edited_key_value_at_the_same_time_and_restores_it()
+    {
+        var p = Spline();
+        var state = PropertyValuesState.Capture(new IPropertyValueBase[] { p });
+        var spline = (KeyFrameSpline)p.SplineValue;
+        spline.KeyFrames[0].Value = 50;
+
+        Assert.True(state.DiffersFromCurrent());
+        state.Apply();
+        Assert.False(state.DiffersFromCurrent());
+        Assert.Equal(new[] { 10.0, 30 }, spline.KeyFrames.Select(k => k.Value));
+    }
+
+    [Fact]
     public void Paste_of_a_key_outside_the_range_is_refused()
     {
         var p = Spline();
