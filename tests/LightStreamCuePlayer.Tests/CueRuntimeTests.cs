@@ -115,6 +115,21 @@ public class CueRuntimeTests
     }
 
     [Fact]
+    public void PooledCue_OnAnOffCompositionGroup_ReleasesTheCompositionCue()
+    {
+        using var runtime = Runtime();
+        var before = Directory.GetFiles(Path.GetTempPath(), "ls_cue_*.dmx");
+        var track = new CueTrack { FrameRate = 10 };
+        track.GroupCueFiles["front"] = WriteCue(2, _ => 90, 1);
+        runtime.LoadComposition("show", track);
+        var mapped = Assert.Single(Directory.GetFiles(Path.GetTempPath(), "ls_cue_*.dmx").Except(before));
+
+        runtime.PlayCueOnGroup("front", "full");
+        Assert.False(File.Exists(mapped));
+        Assert.Equal(200, runtime.RenderFrame(DateTime.UtcNow)[1][0]);
+    }
+
+    [Fact]
     public void UnloadCue_StopsGroupsPlayingIt()
     {
         using var runtime = Runtime();
