@@ -224,8 +224,8 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     private static float[] EffectQuad(float left, float right) =>
         new[] { left, -1, 0, 0, 0, right, -1, 0, 1, 0, right, 1, 0, 1, 1, left, 1, 0, 0, 1 };
 
-    [Fact]
-    public void EffectUniformAfterAVec3SitsInItsTail()
+    /// <summary>Draws the effect program's quads into one batch on a black target and reads the target back.</summary>
+    private byte[] DrawEffectQuads(params float[][] quads)
     {
         var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
         target.Clear(0f, 0f, 0f, 1f);
@@ -234,9 +234,12 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
         _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
         try
         {
-            _gpu.Rsm.DrawQuadPosUv(EffectQuad(-1, 1));
-            // std140 puts the float right after the vec3, at byte 28: it gives the blue channel.
-            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(_gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle), 32, 16));
+            // All draws are recorded into one batch and run together at its end.
+            _gpu.Context.BeginBatchedSingleTime("ValdeZa.Tests");
+            foreach (var quad in quads)
+                _gpu.Rsm.DrawQuadPosUv(quad);
+            _gpu.Context.EndBatchedSingleTime();
+            return _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
         }
         finally
         {
@@ -247,30 +250,18 @@ public class RendererTests : IClassFixture<VulkanDeviceFixture>
     }
 
     [Fact]
+    public void EffectUniformAfterAVec3SitsInItsTail()
+    {
+        // std140 puts the float right after the vec3, at byte 28: it gives the blue channel.
+        Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(DrawEffectQuads(EffectQuad(-1, 1)), 32, 16));
+    }
+
+    [Fact]
     public void EffectDrawsOfOneBatchKeepTheirOwnQuads()
     {
-        var target = (VkRenderTarget)_gpu.Device.CreateRenderTarget(new RenderTargetDesc(W, H));
-        target.Clear(0f, 0f, 0f, 1f);
-        var program = EffectProgram();
-        program.Use();
-        _gpu.Rsm.BindFramebuffer((int)target.NativeHandle);
-        try
-        {
-            // Both draws are recorded into one batch and run together at its end.
-            _gpu.Context.BeginBatchedSingleTime("ValdeZa.Tests");
-            _gpu.Rsm.DrawQuadPosUv(EffectQuad(-1, 0));
-            _gpu.Rsm.DrawQuadPosUv(EffectQuad(0, 1));
-            _gpu.Context.EndBatchedSingleTime();
-            var rgba = _gpu.Rsm.DownloadTextureData((int)target.ColorTexture.NativeHandle);
-            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 10, 16));
-            Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 54, 16));
-        }
-        finally
-        {
-            _gpu.Rsm.UnbindFramebuffer();
-            program.Dispose();
-            target.Dispose();
-        }
+        var rgba = DrawEffectQuads(EffectQuad(-1, 0), EffectQuad(0, 1));
+        Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 10, 16));
+        Assert.Equal(new byte[] { 255, 0, 255, 255 }, Pixel(rgba, 54, 16));
     }
 
     [Fact]
